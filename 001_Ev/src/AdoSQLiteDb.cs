@@ -1,0 +1,107 @@
+namespace Ev
+{
+    using System;
+    using System.Data;
+    using System.Data.SQLite;
+    using System.IO;
+
+    public class AdoSQLiteDb : AdoSQLite
+    {
+        public AdoSQLiteDb(bool LocalDb = true)
+        {
+            string str = string.Empty;
+            if (LocalDb)
+            {
+                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"db\Evidence.db");
+            }
+            else if (string.IsNullOrEmpty(AppSettings.App_PathToDb))
+            {
+                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"db\Evidence.db");
+            }
+            else
+            {
+                str = Path.Combine(AppSettings.App_PathToDb, @"db\Evidence.db");
+            }
+            // A path whose second character is a backslash, such as
+            // "\server\share\db\Evidence.db", gets a second leading backslash to form a UNC path.
+            if (str.Substring(1, 1) == @"\")
+            {
+                str = @"\\" + str;
+            }
+            // The existence check gets every backslash doubled, while the connection string gets
+            // the single-backslash path.
+            this.CreateDbIfNotExists(str.Replace(@"\", @"\\"));
+            this._connectionString = @"Data Source=" + str + ";Pooling=true;FailIfMissing=false";
+            SQL = false;
+            MySQL = false;
+        }
+
+        /// <summary>
+        /// Runs only when the file is absent, so an existing database is never recreated or
+        /// re-seeded.
+        /// </summary>
+        private void CreateDbIfNotExists(string dbFile)
+        {
+            if (!File.Exists(dbFile))
+            {
+                AdoSQLite sQLite = new AdoSQLite();
+                string str = string.Empty;
+                // The version number of an older evidence.db beside the executable is read first
+                // and later stored as the default remark of the new version table.
+                if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"evidence.db")))
+                {
+                    sQLite.SetQuery = "SELECT cislo FROM verze";
+                    sQLite.SetConnectionString = @"Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"evidence.db") + ";Pooling=true;FailIfMissing=false";
+                    str = fce.NullSafeToString(sQLite.ReturnOneValue());
+                }
+                // The file is created empty and the password is set before the first table exists,
+                // so every table is written under that password.
+                SQLiteConnection.CreateFile(dbFile);
+                using (SQLiteConnection connection = new SQLiteConnection(@"Data Source=" + dbFile))
+                {
+                    connection.Open();
+                    connection.ChangePassword(@"DB_PASSWORD_PLACEHOLDER");
+                    string str2 = fce.Encrypt(@"DB_PASSWORD_PLACEHOLDER", "ENCRYPTION_KEY_PLACEHOLDER", true);
+                    // The remark default comes from the old database, so single quotes are doubled
+                    // to keep the SQL literal intact.
+                    string str3 = "CREATE TABLE IF NOT EXISTS [Tbl_Version] (cislo NVARCHAR(10) NOT NULL DEFAULT('" + str2 + "'),remark NVARCHAR(1000) NOT NULL DEFAULT('" + (str ?? string.Empty).Replace("'", "''") + "'))";
+                    new SQLiteCommand(str3, connection).ExecuteNonQuery();
+                }
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Temp\db_ev3.mdb");
+                // Version rows left in Temp\db_ev3.mdb overwrite the defaults just created.
+                if (File.Exists(path))
+                {
+                    DataTable table = new DataTable();
+                    using (SQLiteConnection connection2 = new SQLiteConnection(@"Data Source=" + path + ";Pooling=true;FailIfMissing=false"))
+                    {
+                        using (SQLiteCommand command = new SQLiteCommand(connection2))
+                        {
+                            command.CommandText = "SELECT * FROM tbl_Version";
+                            using (SQLiteDataAdapter adapter = new SQLiteDataAdapter())
+                            {
+                                adapter.SelectCommand = command;
+                                connection2.Open();
+                                adapter.Fill(table);
+                            }
+                        }
+                    }
+                    if (table.Rows.Count > 0)
+                    {
+                        string str3 = "UPDATE Tbl_Version SET ";
+                        // With more than one row the assignments are appended one after another
+                        // with no separator between rows.
+                        for (int i = 0; i < table.Rows.Count; i++)
+                        {
+                            object obj2 = str3;
+                            str3 = string.Concat(new object[] { obj2, "cislo='", table.Rows[i][0].ToString().Replace("'", "''"), "',remark='", table.Rows[i][1].ToString().Replace("'", "''"), "'", table.Rows[i][2].ToString() });
+                        }
+                        str3 = str3 + " WHERE ID=1";
+                        // A new local-database instance runs the update, and because the file now
+                        // exists its constructor does not create it again.
+                        new AdoSQLiteDb(true) { SetQuery = str3 }.ExecuteCommand();
+                    }
+                }
+            }
+        }
+    }
+}
