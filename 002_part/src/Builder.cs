@@ -70,17 +70,13 @@ internal sealed class Projection : IDisposable
     /// </summary>
     public double MaxAccuracy => trace.Count == 0 ? throw new InvalidDataException("No transformation evidence") : trace.Keys.Max(x => x.Accuracy);
     private T Load<T>(string name) where T: Delegate => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(lib, name));
-    [DllImport("kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode)]
-    private static extern nint LoadLibraryEx(string name, nint file, uint flags);
-    [DllImport("kernel32.dll")]
-    private static extern bool FreeLibrary(nint h);
     private readonly Dictionary<(string Name,double Accuracy), long> trace = new();
     public Projection(string dll, string data)
     {
-        if (!OperatingSystem.IsWindows() || !Environment.Is64BitProcess) throw new PlatformNotSupportedException("Windows x64 LAB");
-        // 0x1100 combines LOAD_LIBRARY_SEARCH_DLL_LOAD_DIR and LOAD_LIBRARY_SEARCH_DEFAULT_DIRS,
+        if (!OperatingSystem.IsWindows() && !OperatingSystem.IsLinux() || !Environment.Is64BitProcess) throw new PlatformNotSupportedException("Windows x64 LAB");
+        // On Windows the two flags are 0x1100: LOAD_LIBRARY_SEARCH_DLL_LOAD_DIR and LOAD_LIBRARY_SEARCH_DEFAULT_DIRS,
         // so the DLL's dependencies resolve from its own folder first.
-        lib = LoadLibraryEx(Path.GetFullPath(dll), 0, 0x00001100); if (lib == 0) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "PROJ DLL load failed");
+        lib = NativeLibrary.Load(Path.GetFullPath(dll), typeof(Projection).Assembly, DllImportSearchPath.UseDllDirectoryForDependencies | DllImportSearchPath.SafeDirectories);
         try
         {
             ctxDestroy = Load<Destroy>("proj_context_destroy"); destroy = Load<Destroy>("proj_destroy"); ctx = Load<NewContext>("proj_context_create")(); if (ctx == 0) throw new Exception("PROJ context");
@@ -134,6 +130,6 @@ internal sealed class Projection : IDisposable
     /// Release runs in reverse order of acquisition. The zero checks let the constructor's catch
     /// call this on a partly built instance.
     /// </summary>
-    public void Dispose() { if (pj != 0) { destroy(pj); pj = 0; } if (ctx != 0) { ctxDestroy(ctx); ctx = 0; } if (lib != 0) { FreeLibrary(lib); lib = 0; } }
+    public void Dispose() { if (pj != 0) { destroy(pj); pj = 0; } if (ctx != 0) { ctxDestroy(ctx); ctx = 0; } if (lib != 0) { NativeLibrary.Free(lib); lib = 0; } }
     internal sealed record Operation(string name, double accuracy_m, long count);
 }
