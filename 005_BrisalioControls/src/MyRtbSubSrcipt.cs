@@ -77,7 +77,6 @@ namespace BrisalioControls
                 Select(selStrt, m_SubscriptTxt.Length);
                 SelectionCharOffset = m_CustomCharOffset;
                 SelectionFont = subScrFont;
-                subScrFont.Dispose();
             }
         }
 
@@ -95,7 +94,6 @@ namespace BrisalioControls
                 // The offset is negated, so the default -3 raises the text by 3 px.
                 SelectionCharOffset = -m_CustomCharOffset;
                 SelectionFont = subScrFont;
-                subScrFont.Dispose();
             }
         }
     }

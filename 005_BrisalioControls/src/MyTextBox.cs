@@ -60,7 +60,8 @@ namespace BrisalioControls
         public enum InputTypeEnum : int
         {
             Double = 0,
-            Integer = 1
+            Integer = 1,
+            SimpleText = 2
         }
 
         private InputTypeEnum inputType = InputTypeEnum.Double;
@@ -94,9 +95,9 @@ namespace BrisalioControls
             }
         }
 
-        int _maxValue = int.MaxValue;
+        long _maxValue = int.MaxValue;
         [Category("OwnAttr")]
-        public int MaxValue
+        public long MaxValue
         {
             get { return _maxValue; }
             set { _maxValue = value; }
@@ -140,6 +141,8 @@ namespace BrisalioControls
                 // The border follows the client rectangle, so it lies inside the FixedSingle
                 // frame.
                 ControlPaint.DrawBorder(g, ClientRectangle, _borderColor, _borderStyle);
+                // Mono paints text boxes itself and never calls OnPaint, so the placeholder is drawn here.
+                if (waterMarkTextEnabled) OnPaint(new PaintEventArgs(g, ClientRectangle));
 
             }
             //WM_PASTE
@@ -176,7 +179,8 @@ namespace BrisalioControls
                     // as it was.
                     if (checkInput(NewTextBoxString))
                     {
-                        base.WndProc(ref m);
+                        // Mono's text box has no WM_PASTE handling, so the text is put in here.
+                        SelectedText = PastedText;
                     }
                     else
                     {
@@ -193,6 +197,18 @@ namespace BrisalioControls
             {
                 base.WndProc(ref m);
             }
+        }
+
+        /// <summary>
+        /// Mono pastes Ctrl+V and Shift+Insert without sending WM_PASTE, so they are sent through it.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (ReadOnly || keyData != (Keys.Control | Keys.V) && keyData != (Keys.Shift | Keys.Insert))
+                return base.ProcessCmdKey(ref msg, keyData);
+            Message paste = Message.Create(Handle, 0x0302, IntPtr.Zero, IntPtr.Zero);
+            WndProc(ref paste);
+            return true;
         }
 
         protected override void OnEnter(EventArgs e)
@@ -298,6 +314,9 @@ namespace BrisalioControls
                                 OnInvalidInput(input);
                                 return false;
                             }
+
+                        case InputTypeEnum.SimpleText:
+                            return true;
                     }
                 }
             }
@@ -488,6 +507,8 @@ namespace BrisalioControls
                     // On Czech and Slovak keyboards the top row produces accented letters without
                     // Shift; in numeric mode they are mapped to the digits on the same keys.
                     string curkeb = System.Windows.Forms.InputLanguage.CurrentInputLanguage.Culture.Name;
+                    // Mono gives the input language no culture; the keyboard then follows the UI culture.
+                    if (curkeb == "") curkeb = CultureInfo.CurrentCulture.Name;
                     if (curkeb == "cs-CZ")
                     {
                         switch (newKeyChar.ToLower())

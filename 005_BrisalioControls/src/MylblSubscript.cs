@@ -24,6 +24,11 @@ namespace BrisalioControls
 
         bool _superScript = false;
 
+        public MylblSubscript()
+        {
+            FontChanged += myLabel_FontChanged;
+        }
+
         //-- Text to be used as subscript in text
         [Description("Marker for start/end of subscript text.")]
         [Category("Appearance")]
