@@ -1,18 +1,8 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using SeldeVex.Evidence.Archive;
-using SeldeVex.Evidence.Backups;
-using SeldeVex.Evidence.Blobs;
-using SeldeVex.Evidence.Checkpoints;
 using SeldeVex.Evidence.Contracts;
-using SeldeVex.Evidence.Core;
-using SeldeVex.Evidence.Datasets;
 using SeldeVex.Evidence.Dictionaries;
-using SeldeVex.Evidence.Exports;
 using SeldeVex.Evidence.Ruian;
-using SeldeVex.Evidence.Security;
-using SeldeVex.Evidence.Storage;
-using SeldeVex.Evidence.SyncQueue;
 using SeldeVex.Evidence.Updates;
 using SeldeVex.Evidence.Users;
 
@@ -20,7 +10,7 @@ namespace SeldeVex.Evidence.Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed partial class mu
+    private sealed partial class UserHistoryView
     {
         internal void dsr(object? a, DataGridViewCellEventArgs e)
         {
@@ -236,7 +226,7 @@ internal sealed partial class MainForm : Form
         internal void duz(object? a, EventArgs b) { duy(); }
     }
 
-    private sealed partial class nm
+    private sealed partial class AddressDialog
     {
         public RuianAddressSearch.VerifiedSession session = null!; public bool updateAsset; public AssetLocationTarget[] assets = Array.Empty<AssetLocationTarget>();
         public DataGridView grid = null!; public Button save = null!; public bool searching; public int shownRevision; public int revision;

@@ -51,7 +51,7 @@ internal sealed partial class MainForm
         ReloadLifecycleTab(tabs);
     }
 
-    private sealed partial class LifecycleView
+    private sealed partial class LifecycleHistoryView
     {
         public MainForm owner = null!;
         public LifecycleReport report = null!;

@@ -32,90 +32,51 @@ internal sealed partial class MainForm : Form {
 	/// not asset locations.
 	/// </summary>
 	void CorrectLocations(DataGridView source){EditLocation(source.SelectedRows.Cast<DataGridViewRow>().Select(r=>(Convert.ToString(r.Cells[0].Value,Inv)!,Convert.ToString(r.Cells[1].Value,Inv)!)).ToArray(),null,false);}
-	void EditLocation((string Gtin,string Serial)[] keys,AssetLocationTarget[]? assets,bool updateAsset){Session? session=null;bool stored=false;try{
+	void EditLocation((string Gtin,string Serial)[] keys,AssetLocationTarget[]? assets,bool updateAsset){bool stored=false;var d=new AddressDialog{updateAsset=updateAsset,assets=assets??Array.Empty<AssetLocationTarget>(),now=Workspace.Now(),shownRevision=-1};try{
 		if(syncing||installingUpdate||closeAfterSync){throw new InvalidOperationException("Počkej na dokončení aktuální operace.");}
 		work.Check();
 		var targets=updateAsset?Array.Empty<CorrectionTarget>():LocationCorrection.Capture(work.PathDb,keys);
-		int count=updateAsset?assets!.Length:targets.Length;string objectName=updateAsset?"Aktuální umístění majetku":"Místo skenu";
+		d.count=updateAsset?assets!.Length:targets.Length;string objectName=updateAsset?"Aktuální umístění majetku":"Místo skenu";
 		// Without an active operator, no correction can be attributed, so the dialog is not
 		// opened.
-		var operators=LocationApproval.Operators(work.PathDb);if(operators.Length==0){throw new InvalidOperationException("Založ aktivního pracovníka v ČÍSELNÍKY → Pracovníci.");}
-		var known=LocationApproval.Known(work.PathDb);int shared=targets.Sum(t=>t.SessionMembers.Length);
-		using Form form=new(){Text="Ruční změna – "+objectName,Size=new Size(1100,740),MinimumSize=new Size(780,580),StartPosition=FormStartPosition.CenterParent,Font=Font};
+		d.operators=LocationApproval.Operators(work.PathDb);if(d.operators.Length==0){throw new InvalidOperationException("Založ aktivního pracovníka v ČÍSELNÍKY → Pracovníci.");}
+		d.known=LocationApproval.Known(work.PathDb);d.shared=targets.Sum(t=>t.SessionMembers.Length);
+		using Form form=new(){Text="Ruční změna – "+objectName,Size=new Size(1100,740),MinimumSize=new Size(780,580),StartPosition=FormStartPosition.CenterParent,Font=Font};d.form=form;
 		string old=string.Join(" | ",(updateAsset?assets!.Select(t=>t.Position.Label):targets.Select(t=>t.Previous?.LocationAddress??"Nepřiřazeno")).Distinct());Label current=Info("Dosavadní: "+old);current.AutoEllipsis=true;current.AutoSize=false;current.Height=44;
-		DataGridView grid=Grid(new[]{"ADM","Oficiální adresa RÚIAN","Číselník lokalit"},Array.Empty<object[]>());
-		TextBox city=new(){Width=150,PlaceholderText="např. Chuchelná"};TextBox street=new(){Width=155,PlaceholderText="např. Kopaniny"};TextBox house=new(){Width=80};TextBox adm=new(){Width=100};
-		Label info=Info("Zadej obec nebo ADM. Návrhy se načítají automaticky; vybírej výhradně z výsledků.");
-		TextBox name=new(){Width=300};TextBox tolerance=new(){Width=65,Text="50"};ComboBox op=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=220};
-		foreach(var o in operators)op.Items.Add(o.Id+" — "+o.FirstName+" "+o.LastName);op.SelectedIndex=-1;
-		TextBox reason=new(){Width=330,PlaceholderText="Důvod změny / přiřazení"};
-		using System.Windows.Forms.Timer timer=new(){Interval=650};int revision=0,shownRevision=-1;bool searching=false,closed=false;
-		Button save=ButtonOf("ULOŽIT ZMĚNU LOKALITY",()=>{});save.Enabled=false;
-		// Saving needs one selected result row, an operator and a reason of at least 5 non-blank
-		// characters, and no search in progress.
-		void Validate(){save.Enabled=!searching&&grid.SelectedRows.Count==1&&grid.SelectedRows[0].Tag is ApprovalChoice&&op.SelectedIndex>=0&&reason.Text.Trim().Length>=5;}
-		void Search(){
-			// Only one search runs at a time because the session is shared; a request during a
-			// search re-arms the timer and retries.
-			if(closed)return;if(searching){timer.Start();return;}
-			// Each search takes a new revision number, so a slower earlier result can be
-			// recognised as stale and discarded.
-			int id=++revision;string cityText=city.Text.Trim(),streetText=street.Text.Trim(),houseText=house.Text.Trim(),admText=adm.Text.Trim();grid.Rows.Clear();save.Enabled=false;
-			// A filled ADM field overrides city, street and house. It must be exactly 9 digits
-			// before the register is queried.
-			if(admText.Length>0){if(admText.Length!=9||!ulong.TryParse(admText,out _)){info.Text="ADM musí mít 9 číslic a musí existovat v RÚIAN.";return;}info.Text="Kontroluji ADM v RÚIAN…";}
-			else if(cityText.Length<(streetText.Length>0?2:3)){info.Text=streetText.Length>0?"Zadej obec a alespoň 2 znaky ulice/části.":"Pro rozumný výběr zadej alespoň 3 znaky začátku obce.";return;}
-			else info.Text="Počítám návrhy…";
-			searching=true;
-			// The register session is opened lazily on the worker thread and reused by later
-			// searches. It is disposed only in the outer finally, after the save.
-			Task.Run<ApprovalChoice[]>(()=>{session??=Session.Open(Path.Combine(Workspace.Root,"RUIAN","RUIAN.sqlite"));if(admText.Length==0)return LocationApproval.Address(session,cityText,streetText,houseText);LocationApproval.TryAdmAddress(session,admText,out var exact);return exact==null?Array.Empty<ApprovalChoice>():new[]{exact};})
-				.ContinueWith(t=>{if(!closed&&form.IsHandleCreated)form.BeginInvoke(new Action(()=>ShowAddressSearch(id,t)));},TaskScheduler.Default);
-		}
-		void ShowAddressSearch(int id,Task<ApprovalChoice[]> found){
-			// The busy flag is cleared even for a stale result; otherwise a newer queued search
-			// could never start.
-			searching=false;if(closed||id!=revision)return;
-			if(found.IsFaulted){info.Text="Vyhledání selhalo: "+found.Exception!.GetBaseException().Message;return;}
-			shownRevision=id;grid.Rows.Clear();
-			foreach(var m in found.Result){int row=grid.Rows.Add(m.Key,m.Address,known.FirstOrDefault(k=>k.Id=="ADM:"+m.Key)?.Name??"");grid.Rows[row].Tag=m;}
-			grid.ClearSelection();info.Text=found.Result.Length==0?"Nic nenalezeno – zkontroluj zadání.":$"Návrhů: {found.Result.Length}. Vyber jeden řádek.";Validate();
-		}
-		grid.SelectionChanged+=(_,_)=>Validate();op.SelectedIndexChanged+=(_,_)=>Validate();reason.TextChanged+=(_,_)=>Validate();
+		d.grid=Grid(new[]{"ADM","Oficiální adresa RÚIAN","Číselník lokalit"},Array.Empty<object[]>());
+		d.city=new(){Width=150,PlaceholderText="např. Chuchelná"};d.street=new(){Width=155,PlaceholderText="např. Kopaniny"};d.house=new(){Width=80};d.adm=new(){Width=100};
+		d.info=Info("Zadej obec nebo ADM. Návrhy se načítají automaticky; vybírej výhradně z výsledků.");
+		d.name=new(){Width=300};d.tolerance=new(){Width=65,Text="50"};d.op=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=220};
+		foreach(var o in d.operators)d.op.Items.Add(o.Id+" — "+o.FirstName+" "+o.LastName);d.op.SelectedIndex=-1;
+		d.reason=new(){Width=330,PlaceholderText="Důvod změny / přiřazení"};
 		// Each edit restarts the 650 ms timer, so a burst of typing triggers one search after the
-		// pause.
-		foreach(TextBox box in new[]{city,street,house,adm})box.TextChanged+=(_,_)=>{save.Enabled=false;timer.Stop();timer.Start();};
-		timer.Tick+=(_,_)=>{timer.Stop();if(!closed)Search();};
-		var saved=known.Where(l=>l.Id.StartsWith("ADM:",StringComparison.Ordinal)).OrderBy(l=>l.Name).ToArray();
-		ComboBox savedCombo=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=290};
-		foreach(var l in saved)savedCombo.Items.Add(l.Name+" — "+l.Address);savedCombo.SelectedIndex=-1;
-		// A saved location is re-checked against the register by its ADM rather than trusted as
-		// stored.
-		savedCombo.SelectedIndexChanged+=(_,_)=>{if(savedCombo.SelectedIndex<0)return;var l=saved[savedCombo.SelectedIndex];adm.Text=LocationApproval.Adm(l.Id);street.Text="";house.Text="";timer.Stop();Search();};
-		FlowLayoutPanel picker=Bar();picker.Controls.Add(Info("Existující lokality (ověření RÚIAN)"));picker.Controls.Add(savedCombo);
-		FlowLayoutPanel searchBar=Bar();searchBar.Controls.Add(Info("Obec"));searchBar.Controls.Add(city);searchBar.Controls.Add(Info("Ulice / část"));searchBar.Controls.Add(street);searchBar.Controls.Add(Info("Č. domu"));searchBar.Controls.Add(house);searchBar.Controls.Add(Info("ADM (má přednost)"));searchBar.Controls.Add(adm);Button search=ButtonOf("HLEDAT",()=>{});search.Click+=(_,_)=>{info.Text="";timer.Stop();Search();};searchBar.Controls.Add(search);
-		FlowLayoutPanel nameBar=Bar();nameBar.Controls.Add(Info("Vlastní název"));nameBar.Controls.Add(name);nameBar.Controls.Add(Info("Tolerance m"));nameBar.Controls.Add(tolerance);
-		FlowLayoutPanel opBar=Bar();opBar.Controls.Add(Info("Pracovník"));opBar.Controls.Add(op);opBar.Controls.Add(Info("Důvod"));opBar.Controls.Add(reason);
-		ApprovalChoice? selectedAddress=null;string? selectedName=null;Operator? selectedOp=null;string? selectedReason=null;double selectedTolerance=0;
-		// The tolerance accepts a comma decimal ("12,5" becomes 12.5) and must be 0–100000 m. The
-		// choices are copied out because the dialog controls are disposed before the save runs.
-		save.Click+=(_,_)=>{if(grid.SelectedRows.Count!=1||grid.SelectedRows[0].Tag is not ApprovalChoice choice||op.SelectedIndex<0)return;if(!double.TryParse(tolerance.Text.Replace(",",".",StringComparison.Ordinal),System.Globalization.NumberStyles.Float,Inv,out double tol)||tol<0||tol>100000){MessageBox.Show(form,"Tolerance musí být číslo 0–100000 m.","EVIDENCE",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}selectedAddress=choice;selectedName=name.Text.Trim().Length>0?name.Text.Trim():null;selectedOp=operators[op.SelectedIndex];selectedReason=reason.Text.Trim();selectedTolerance=tol;form.DialogResult=DialogResult.OK;};
-		form.FormClosing+=(_,_)=>{closed=true;timer.Stop();};
-		FlowLayoutPanel buttons=Bar();buttons.Controls.Add(save);buttons.Controls.Add(ButtonOf("ZRUŠIT",()=>form.DialogResult=DialogResult.Cancel));
-		form.Controls.Add(Section(grid,Heading($"{objectName} – {count} vybraných {(updateAsset?"lůžek":"GPS cílů")}"),current,Info($"Navázané inventurní skeny bez individuálního přiřazení: {shared}. Obec a ulice: prefix s českou diakritikou; ADM: přesný kód."),picker,searchBar,info,nameBar,opBar,buttons));
-		Validate();
+		// pause (AddressDialog).
+		using System.Windows.Forms.Timer timer=new(){Interval=650};d.timer=timer;timer.Tick+=d.OnTimerTick;
+		d.save=ButtonOf("ULOŽIT ZMĚNU LOKALITY",()=>{});d.save.Enabled=false;d.save.Click+=d.OnSave;
+		d.grid.SelectionChanged+=d.dvv;d.op.SelectedIndexChanged+=d.dvw;d.reason.TextChanged+=d.dvx;foreach(TextBox box in new[]{d.city,d.street,d.house,d.adm})box.TextChanged+=d.dwa;
+		d.saved=d.known.Where(l=>l.Id.StartsWith("ADM:",StringComparison.Ordinal)).OrderBy(l=>l.Name).ToArray();
+		d.savedCombo=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=290};
+		foreach(var l in d.saved)d.savedCombo.Items.Add(l.Name+" — "+l.Address);d.savedCombo.SelectedIndex=-1;d.savedCombo.SelectedIndexChanged+=d.OnSavedSelected;
+		FlowLayoutPanel picker=Bar();picker.Controls.Add(Info("Existující lokality (ověření RÚIAN)"));picker.Controls.Add(d.savedCombo);
+		FlowLayoutPanel searchBar=Bar();searchBar.Controls.Add(Info("Obec"));searchBar.Controls.Add(d.city);searchBar.Controls.Add(Info("Ulice / část"));searchBar.Controls.Add(d.street);searchBar.Controls.Add(Info("Č. domu"));searchBar.Controls.Add(d.house);searchBar.Controls.Add(Info("ADM (má přednost)"));searchBar.Controls.Add(d.adm);Button search=ButtonOf("HLEDAT",()=>{});search.Click+=d.OnSearchRequested;searchBar.Controls.Add(search);
+		FlowLayoutPanel nameBar=Bar();nameBar.Controls.Add(Info("Vlastní název"));nameBar.Controls.Add(d.name);nameBar.Controls.Add(Info("Tolerance m"));nameBar.Controls.Add(d.tolerance);
+		FlowLayoutPanel opBar=Bar();opBar.Controls.Add(Info("Pracovník"));opBar.Controls.Add(d.op);opBar.Controls.Add(Info("Důvod"));opBar.Controls.Add(d.reason);
+		form.FormClosing+=d.OnFormClosing;
+		FlowLayoutPanel buttons=Bar();buttons.Controls.Add(d.save);buttons.Controls.Add(ButtonOf("ZRUŠIT",d.Cancel));
+		form.Controls.Add(Section(d.grid,Heading($"{objectName} – {d.count} vybraných {(updateAsset?"lůžek":"GPS cílů")}"),current,Info($"Navázané inventurní skeny bez individuálního přiřazení: {d.shared}. Obec a ulice: prefix s českou diakritikou; ADM: přesný kód."),picker,searchBar,d.info,nameBar,opBar,buttons));
+		d.dvt();
 		// A register session exists only if a search has run, and the save needs that session.
-		if(UiDesign.ShowDialog(form,this)!=DialogResult.OK||selectedAddress==null||session==null)return;
+		if(UiDesign.ShowDialog(form,this)!=DialogResult.OK||d.selectedAddress==null||d.session==null)return;
 		// Sync or update may have started while the dialog was open, so this is checked again
 		// before writing.
 		if(syncing||installingUpdate||closeAfterSync)throw new InvalidOperationException("Počkej na dokončení aktuální operace a opakuj výběr.");
-		// When scans are corrected together with known assets, any asset missing from the table is
-		// inserted with a manual-correction marker inside the same correction call.
-		work.Check();string now=Workspace.Now();BackupReceipt receipt=updateAsset?AssetLocations.Update(work.PathDb,work.Backups,assets!,session,selectedAddress.Key,selectedName,selectedTolerance,selectedOp!,now,selectedReason):LocationCorrection.Correct(work.PathDb,work.Backups,targets,session,selectedAddress.Key,selectedName,selectedTolerance,selectedOp!,now,selectedReason,assets==null?null:d=>{foreach(var t in assets){if(d.Query<string?>("select gtin from assets where gtin=@g and serial=@s",new(){["@g"]=t.Gtin,["@s"]=t.Serial})==null)d.Execute("insert into assets(gtin,serial,first_seen_at,latest_event_at,last_operation_name,last_location_id,surface_sha256) values(@g,@s,@n,@n,'MANUAL_LOCATION_CORRECTION',null,null)",new(){["@g"]=t.Gtin,["@s"]=t.Serial,["@n"]=now});}});
+		// When scans are corrected together with known assets, the asset targets are validated
+		// inside the same correction call.
+		work.Check();BackupReceipt receipt=updateAsset?AssetLocations.Update(work.PathDb,work.Backups,assets!,d.session,d.selectedAddress.Key,d.selectedName,d.selectedTolerance,d.selectedOp,d.now,d.selectedReason):LocationCorrection.Correct(work.PathDb,work.Backups,targets,d.session,d.selectedAddress.Key,d.selectedName,d.selectedTolerance,d.selectedOp,d.now,d.selectedReason,assets==null?null:d.ValidateTargets);
 		// stored is set before any UI work, so a later failure reports "saved" with a display
 		// error rather than "not saved". The refresh is queued in finally so it runs even if
 		// Render throws.
-		stored=true;MessageBox.Show(this,$"ULOŽENO: {count} {(updateAsset?"lůžek":"GPS cílů")}.\n{selectedAddress.Address}\nOvěřená záloha: {receipt.path}","EVIDENCE – PASS");InvalidateDiscovery("Korekce uložena – obnova návrhů");if(page=="LOKALITY")locationTabIndex=0;try{Render();}finally{QueueDiscovery();}}catch(Exception ex){MessageBox.Show(this,(stored?"Změna byla uložena; chyba obnovy zobrazení: ":"Změna neuložena: ")+ex.Message,"EVIDENCE – kontrola korekce",MessageBoxButtons.OK,MessageBoxIcon.Warning);}finally{session?.Dispose();}}
+		stored=true;MessageBox.Show(this,$"ULOŽENO: {d.count} {(updateAsset?"lůžek":"GPS cílů")}.\n{d.selectedAddress.Address}\nOvěřená záloha: {receipt.path}","EVIDENCE – PASS");InvalidateDiscovery("Korekce uložena – obnova návrhů");if(page=="LOKALITY")locationTabIndex=0;try{Render();}finally{QueueDiscovery();}}catch(Exception ex){MessageBox.Show(this,(stored?"Změna byla uložena; chyba obnovy zobrazení: ":"Změna neuložena: ")+ex.Message,"EVIDENCE – kontrola korekce",MessageBoxButtons.OK,MessageBoxIcon.Warning);}finally{d.session?.Dispose();}}
 
 	void InitDiscovery(){
 		Panel bar=new(){Dock=DockStyle.Bottom,Height=26,BackColor=Color.White,Padding=new Padding(6,2,6,2)};

@@ -1,11 +1,6 @@
 namespace SeldeVex.Evidence.Dashboard;
 sealed internal partial class MainForm
 {
-    private sealed class TaskViewMemory
-    {
-        public string Worker = ""; public string State = ""; public int Archive = 0; public string Date = ""; public int Top = 0;
-        public int Horizontal = 0;
-    }
     Control TaskPlansPage(bool inventory, Action<TaskPublication> edit, Action<TaskPublication> approve, Action<TaskPublication> cancel,
         string? kind = null)
     {
@@ -161,7 +156,7 @@ sealed internal partial class MainForm
     /// <summary>
     /// Joins first and last name. A missing operator is shown as a historical worker.
     /// </summary>
-    static string WorkerName(Database db, string id) => db.Query("SELECT first_name,last_name FROM operators WHERE operator_id=" + TaskPlanActions.L(id)).Select(r => string.Join(" ", r)).SingleOrDefault() ?? "Historický pracovník";
+    static string WorkerName(Database.Database db, string id) => db.Query("SELECT first_name,last_name FROM operators WHERE operator_id=" + TaskPlanActions.L(id)).Select(r => string.Join(" ", r)).SingleOrDefault() ?? "Historický pracovník";
     void ShowTaskDetail(TaskPublication selected)
     {
         using var f = TaskDialog("DETAIL PLÁNU");

@@ -1,4 +1,4 @@
-using System.IO.Compression; using System.Diagnostics; using System.Drawing.Drawing2D; using System.Runtime.InteropServices; using System.Security.Cryptography.X509Certificates; using System.Text.Json; using System.Text.Json.Nodes; using SeldeVex.Evidence.Database; using SeldeVex.Evidence.Contracts;using SeldeVex.Evidence.Sync; using SeldeVex.Evidence.Users; using SeldeVex.Evidence.PostmanProtocol;
+using System.IO.Compression; using System.Diagnostics; using System.Drawing.Drawing2D; using System.Runtime.InteropServices; using System.Security.Cryptography.X509Certificates; using System.Text.Json; using System.Text.Json.Nodes; using SeldeVex.Evidence.Database; using SeldeVex.Evidence.Contracts;using SeldeVex.Evidence.Users; 
 using SeldeVex.Evidence.Inventory;
 namespace SeldeVex.Evidence.Dashboard;
 internal sealed partial class MainForm : Form

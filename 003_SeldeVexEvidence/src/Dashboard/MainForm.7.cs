@@ -1,13 +1,9 @@
 using System.Drawing;
 using System.IO.Compression;
 using System.Text.Json;
-using SeldeVex.Evidence.Application;
-using SeldeVex.Evidence.Catalog;
-using SeldeVex.Evidence.Core;
 using SeldeVex.Evidence.Database;
 using SeldeVex.Evidence.Inventory;
 using SeldeVex.Evidence.Maintenance;
-using SeldeVex.Evidence.Synchronization;
 using SeldeVex.Evidence.Users;
 namespace SeldeVex.Evidence.Dashboard;
 internal sealed partial class MainForm:Form

@@ -1,12 +1,5 @@
-using SeldeVex.Evidence.Archive;
-using SeldeVex.Evidence.Assets;
 using SeldeVex.Evidence.Database;
-using SeldeVex.Evidence.Field;
-using SeldeVex.Evidence.Importer;
 using SeldeVex.Evidence.Inventory;
-using SeldeVex.Evidence.Location;
-using SeldeVex.Evidence.Market;
-using SeldeVex.Evidence.Postman;
 using SeldeVex.Evidence.Ruian;
 using System.Collections.Concurrent;
 using System.Data;
@@ -14,7 +7,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using SeldeVex.Evidence.Retirement;
 
 namespace SeldeVex.Evidence.Dashboard;
 

@@ -4,8 +4,6 @@ using SeldeVex.Evidence.Gps;
 using SeldeVex.Evidence.History;
 using SeldeVex.Evidence.Registry;
 using SeldeVex.Evidence.Ruian;
-using SeldeVex.Evidence.Source;
-using SeldeVex.Evidence.Windows;
 
 namespace SeldeVex.Evidence.Dashboard;
 

@@ -2,13 +2,8 @@ using System.Data;
 using System.Diagnostics;
 using System.Text;
 using SeldeVex.Evidence.Database;
-using SeldeVex.Evidence.Discovery;
-using SeldeVex.Evidence.GS1;
-using SeldeVex.Evidence.GS1.Validator;
 using SeldeVex.Evidence.History;
 using SeldeVex.Evidence.Maintenance;
-using SeldeVex.Evidence.Sync;
-using SeldeVex.Evidence.Xml;
 
 namespace SeldeVex.Evidence.Dashboard;
 

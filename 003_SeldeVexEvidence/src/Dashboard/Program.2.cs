@@ -5,21 +5,11 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Xml.Linq;
 using SeldeVex.Evidence.Backup;
-using SeldeVex.Evidence.Crypto;
 using SeldeVex.Evidence.Database;
 using SeldeVex.Evidence.Dashboard;
 using SeldeVex.Evidence.Dictionaries;
-using SeldeVex.Evidence.Exchange;
-using SeldeVex.Evidence.HiFlip;
-using SeldeVex.Evidence.HiFlip.Players;
-using SeldeVex.Evidence.Labelling;
-using SeldeVex.Evidence.QualCubes;
 using SeldeVex.Evidence.Ruian;
-using SeldeVex.Evidence.Scanner;
-using SeldeVex.Evidence.Scanner.Sources;
-using SeldeVex.Evidence.Tasks;
 using SeldeVex.Evidence.Users;
-using static SeldeVex.Evidence.Database.ObjectStore;
 
 namespace SeldeVex.Evidence.Dashboard;
 

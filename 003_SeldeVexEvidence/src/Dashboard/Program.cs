@@ -582,7 +582,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private sealed partial class lj
+    private sealed partial class HistoryFilter
     {
         public System.Collections.Generic.Dictionary<System.ValueTuple<string, string>,
             SeldeVex.Evidence.History.AssetState> byKey;

@@ -265,9 +265,8 @@ internal sealed class ResponsiveHome : Panel
         if (!layingOut) RequestReflow();
     }
 
-    protected override void OnDpiChangedAfterParent(EventArgs e)
+    protected void OnDpiChangedAfterParent(EventArgs e)
     {
-        base.OnDpiChangedAfterParent(e);
         RequestReflow();
     }
 
@@ -308,7 +307,7 @@ internal sealed class ResponsiveHome : Panel
         {
             return;
         }
-        int dimensionKey = ClientSize.Width; int dpiKey = DeviceDpi;
+        int dimensionKey = ClientSize.Width; int dpiKey = this.DeviceDpi;
         if (!forceLayout && appliedWidth == dimensionKey && appliedDpi == dpiKey)
         {
             return;
@@ -318,7 +317,7 @@ internal sealed class ResponsiveHome : Panel
         canvas.SuspendLayout();
         try
         {
-            int dpi = DeviceDpi;
+            int dpi = this.DeviceDpi;
             int P(int n) => ResponsiveGrid.Px(n, dpi);
             int gap = P(10);
             using Graphics dc = CreateGraphics();

@@ -53,14 +53,14 @@ internal sealed class ResponsiveTable : DataGridView
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); dirty = true; SyncTimer(); }
     protected override void OnHandleDestroyed(EventArgs e) { if (ready) sizingTimer.Stop(); base.OnHandleDestroyed(e); }
     protected override void OnVisibleChanged(EventArgs e) { base.OnVisibleChanged(e); SyncTimer(); }
-    protected override void OnDpiChangedAfterParent(EventArgs e)
-    { base.OnDpiChangedAfterParent(e); dirty = true; natural = null; manualPixels.Clear(); SyncTimer(); }
+    protected void OnDpiChangedAfterParent(EventArgs e)
+    { dirty = true; natural = null; manualPixels.Clear(); SyncTimer(); }
     protected override void OnColumnWidthChanged(DataGridViewColumnEventArgs e)
     {
         base.OnColumnWidthChanged(e);
         // Only user resizes are pinned: Fit sets widths while applying is true, and changes before
         // the first fit or at another DPI are ignored.
-        if (ready && !applying && natural != null && appliedDpi == DeviceDpi && e.Column.Index >= 0)
+        if (ready && !applying && natural != null && appliedDpi == this.DeviceDpi && e.Column.Index >= 0)
         {
             manualPixels[e.Column.Index] = e.Column.Width; dirty = true;
         }
@@ -75,7 +75,7 @@ internal sealed class ResponsiveTable : DataGridView
     {
         if (!ready || applying || !IsHandleCreated || !Visible || IsDisposed || Disposing ||
             Columns.Count == 0 || ClientSize.Width < 40) return;
-        var dpi = DeviceDpi;
+        var dpi = this.DeviceDpi;
         var available = Math.Max(
             0, ClientSize.Width - (VerticalScrollBar.Visible ? VerticalScrollBar.Width : 0) - 2);
         // The timer ticks every 100 ms, so this returns early unless content, width or DPI

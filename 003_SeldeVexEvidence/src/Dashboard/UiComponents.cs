@@ -30,7 +30,7 @@ internal sealed class UiSummary : Panel
 {
     private readonly UiCard[] cards;
     private bool laying;
-    internal UiSummary((string Title,int Value,Color Color,string Value2)[] values)
+    internal UiSummary(params (string Title,int Value,Color Color,string Value2)[] values)
     {
         Dock = DockStyle.Top; BackColor = UiDesign.Pale;
         cards = values.Select(x => {
@@ -80,7 +80,7 @@ internal sealed class UiSummary : Panel
         }
         finally { laying = false; }
     }
-    protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); PerformLayout(); }
+    protected void OnDpiChangedAfterParent(EventArgs e) { PerformLayout(); }
 }
 
 internal sealed class UiTabs : TabControl

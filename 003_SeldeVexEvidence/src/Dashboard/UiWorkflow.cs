@@ -136,7 +136,7 @@ internal sealed class UserProfileCard : Panel
         card.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         portrait.Dock = DockStyle.Top; fields.Dock = DockStyle.Top;
         card.Controls.Add(portrait, 0, 0); card.Controls.Add(fields, 1, 0); Controls.Add(card);
-        ClientSizeChanged += (_, _) => Fit(); DpiChangedAfterParent += (_, _) => Fit();
+        ClientSizeChanged += (_, _) => Fit();this.DpiChangedAfterParent += (_, _) => Fit();
         ShowProfile(null, null, false);
     }
     private static Label Caption(string text)
