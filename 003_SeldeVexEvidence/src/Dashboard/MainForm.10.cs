@@ -16,17 +16,17 @@ internal sealed partial class MainForm : Form
         {
             // Ignores header clicks and rows without a history tag.
             if (e.RowIndex < 0 || grid.Rows[e.RowIndex].Tag is not UserHistoryRow row) return;
-            try { using var form = new Form { Text = "Detail historie | EVIDENCE", StartPosition = FormStartPosition.CenterParent, Size = new Size(780, 600), MinimumSize = new Size(330, 260), AutoScaleMode = AutoScaleMode.Dpi, Font = dsh.Font };
+            try { using var form = new Form { Text = "Detail historie | EVIDENCE", StartPosition = FormStartPosition.CenterParent, Size = new Size(780, 600), MinimumSize = new Size(330, 260), AutoScaleMode = AutoScaleMode.Dpi, Font = owner.Font };
                 var text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Text = UserHistory.Detail(row) };
-                form.Controls.Add(text); UiDesign.ShowDialog(form, dsh); }
-            catch (Exception x) { MessageBox.Show(dsh, "FAIL – detail: " + x.Message); }
+                form.Controls.Add(text); UiDesign.ShowDialog(form, owner); }
+            catch (Exception x) { MessageBox.Show(owner, "FAIL – detail: " + x.Message); }
         }
-        internal void dss(object? a, EventArgs b) { dsl(); }
-        internal void dsu(object? a, EventArgs b) { dsk(); }
-        internal void dsv(object? a, EventArgs b) { dsk(); }
-        internal void dsw(object? a, EventArgs b) { dsk(); }
-        internal void dsx(object? a, EventArgs b) { dsk(); }
-        internal void dsy(object? a, EventArgs b) { dsk(); }
+        internal void dss(object? a, EventArgs b) { LoadSelected(); }
+        internal void dsu(object? a, EventArgs b) { ApplyFilter(); }
+        internal void dsv(object? a, EventArgs b) { ApplyFilter(); }
+        internal void dsw(object? a, EventArgs b) { ApplyFilter(); }
+        internal void dsx(object? a, EventArgs b) { ApplyFilter(); }
+        internal void dsy(object? a, EventArgs b) { ApplyFilter(); }
         /// <summary>
         /// The host is shown only outside audit mode and with at least 680×370 DPI-scaled pixels;
         /// otherwise the one-line count replaces it.

@@ -28,6 +28,15 @@ internal sealed partial class MainForm
 
     private static bool IsLastEvent(HistoryEvent e, long? last) => e.At == last;
 
+    /// <summary>
+    /// The time of a row's latest effective event, and the events at that time.
+    /// </summary>
+    private sealed class lk
+    {
+        public long? last;
+        internal bool dll(HistoryEvent e) => IsLastEvent(e, last);
+    }
+
     private void ReloadLifecycleTab(UiTabs tabs)
     {
         var page = tabs.TabPages[tabs.SelectedIndex];

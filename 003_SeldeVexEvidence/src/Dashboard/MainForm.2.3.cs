@@ -29,8 +29,8 @@ internal sealed partial class MainForm
             }
             AssetState asset = all[combo.SelectedIndex];
             // The chosen asset is recorded on the owner form as its current selection.
-            dni.selected = (asset.Gtin, asset.Serial);
-            LifecycleReport lifecycle = AssetLifecycle.Read(dni.work.PathDb, asset.Gtin, asset.Serial, Workspace.Now());
+            owner.selected = (asset.Gtin, asset.Serial);
+            LifecycleReport lifecycle = AssetLifecycle.Read(owner.work.PathDb, asset.Gtin, asset.Serial, Workspace.Now());
             report = lifecycle;
             LifecycleStats stats = lifecycle.Stats;
             grid = Grid(new[] { "Index", "UUID", "Čas UTC", "Operace", "Původ", "Stav záznamu", "Pracovník", "Doložená lokalita", "Poznámka" },
@@ -63,11 +63,11 @@ internal sealed partial class MainForm
             }
             catch (Exception error)
             {
-                MessageBox.Show(dni, error.Message, "Historie", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, error.Message, "Historie", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
-        internal void ShowOperation() => dni.Run(OperationDetail, false);
+        internal void ShowOperation() => owner.Run(OperationDetail, false);
 
         internal void OperationDetail()
         {
@@ -78,15 +78,15 @@ internal sealed partial class MainForm
             // The entry is found by the hidden index cell rather than the row position, which
             // changes after sorting.
             LifecycleEntry entry = current.Entries[int.Parse(Cell(view, 0), CultureInfo.InvariantCulture)];
-            dni.ShowText("Detail operace / zdroj", JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true }));
+            owner.ShowText("Detail operace / zdroj", JsonSerializer.Serialize(entry, new JsonSerializerOptions { WriteIndented = true }));
         }
 
-        internal void ShowIntervals() => dni.Run(Intervals, false);
+        internal void ShowIntervals() => owner.Run(Intervals, false);
 
         internal void Intervals()
         {
             LifecycleReport current = report ?? throw new InvalidOperationException("Vyber majetek.");
-            dni.ShowText("Doložené intervaly a mezery", JsonSerializer.Serialize(current.Stats, new JsonSerializerOptions { WriteIndented = true }));
+            owner.ShowText("Doložené intervaly a mezery", JsonSerializer.Serialize(current.Stats, new JsonSerializerOptions { WriteIndented = true }));
         }
     }
 

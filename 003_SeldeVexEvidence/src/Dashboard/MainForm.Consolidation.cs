@@ -95,109 +95,28 @@ internal sealed partial class MainForm
         tabs.TabPages.Add(new TabPage("ZDROJOVÉ ZÁZNAMY A KOREKCE"));
         // The stored index is clamped to the two tabs that exist.
         tabs.SelectedIndex = Math.Clamp(lifecycleTabIndex, 0, 1);
-        tabs.SelectedIndexChanged += (_, _) =>
-        {
-            lifecycleTabIndex = tabs.SelectedIndex;
-            Render();
-        };
-        Render();
+        // Only the visible tab is filled. Its content is rebuilt on every switch, and the other
+        // tab stays empty until it is chosen.
+        tabs.SelectedIndexChanged += (_, _) => LifecycleTabChanged(tabs);
+        ReloadLifecycleTab(tabs);
         return Section(tabs, Heading("HISTORIE MAJETKU"));
-
-        void Render()
-        {
-            // Only the visible tab is filled. Its content is rebuilt on every switch, and the
-            // other tab stays empty until it is chosen.
-            tabs.SelectedPage!.Controls.Clear();
-            tabs.SelectedPage.Controls.Add(tabs.SelectedIndex == 0
-                ? LifecyclePage()
-                : Operations());
-        }
     }
 
     private Control LifecyclePage()
     {
-        var all = data.History;
-        var combo = new ComboBox
-        {
-            DropDownStyle = ComboBoxStyle.DropDownList,
-            Width = 370
-        };
-        combo.Items.AddRange([.. all.Select(a => a.Gtin + " / " + a.Serial)]);
-        int index = selected is null
-            ? -1
-            : Array.FindIndex(all, a => a.Gtin == selected.Value.Gtin && a.Serial == selected.Value.Serial);
+        var view = new LifecycleHistoryView { owner = this, all = data.History, host = new Panel { Dock = DockStyle.Fill }, combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 370 } };
+        view.combo.Items.AddRange([.. view.all.Select(a => a.Gtin + " / " + a.Serial)]);
+        int index = selected is null ? -1 : Array.FindIndex(view.all, view.IsSelected);
         // Prefer the asset selected elsewhere, then fall back to the first one. With an empty
         // history the index is -1.
-        combo.SelectedIndex = index >= 0 ? index : all.Length > 0 ? 0 : -1;
-        var host = new Panel { Dock = DockStyle.Fill };
+        view.combo.SelectedIndex = index >= 0 ? index : view.all.Length > 0 ? 0 : -1;
+        view.combo.SelectedIndexChanged += view.AssetChanged;
         var bar = Bar();
-        bar.Controls.Add(combo);
-        ReadabilityReport? report = null;
-        DataGridView? grid = null;
-        combo.SelectedIndexChanged += delegate
-        {
-            // Clear the previous asset's report and grid so the buttons never use them after the
-            // selection changes.
-            report = null;
-            grid = null;
-            Render();
-        };
-        bar.Controls.Add(ButtonOf("DETAIL OPERACE", delegate
-        {
-            if (report is null)
-            {
-                return;
-            }
-
-            using var f = ChildForm("DETAIL OPERACE", new Size(980, 640));
-            var text = new TextBox
-            {
-                Dock = DockStyle.Fill,
-                Font = new Font("Consolas", 10F),
-                Multiline = true,
-                ReadOnly = true,
-                ScrollBars = ScrollBars.Both,
-                Text = Report.Render(report)
-            };
-            f.Controls.Add(text);
-            UiDesign.ShowDialog(f, this);
-        }));
-        bar.Controls.Add(ButtonOf("POBYTY A ROZDÍLY",
-            delegate { ShowAssetLocationHistory(grid ?? Grid(AssetHeaders, [])); }));
-
-        void Render()
-        {
-            if (all.Length == 0)
-            {
-                host.SetContent(Info("Zatím nevznikla žádná historie."));
-                return;
-            }
-
-            // The clamp keeps a -1 selection inside the array bounds; an empty array has already
-            // returned above.
-            var state = all[Math.Clamp(combo.SelectedIndex, 0, all.Length - 1)];
-            var trust = TrustState.Create(state);
-            var rows = state.History.Select(e =>
-            {
-                var expected = TrustState.ExpectedState(e);
-                return new object[]
-                {
-                    e.At.ToString(Inv), Label(e.Code), e.Origin, Label(e.Reason),
-                    DisplayText(trust.Movement(e), "není první událostí"),
-                    DisplayText(expected.Home, "není první událostí"),
-                    DisplayText(expected.Actual, "není první událostí"),
-                    DisplayText(e.State.Home), DisplayText(e.State.Actual), e.EvidenceId
-                };
-            }).ToArray();
-            grid = Grid(["Čas", "Událost", "Vstup", "Důvod",
-                "Odvozený pohyb", "Očekávaný Sklad", "Očekávané Skutečné",
-                "Zapsaný Sklad", "Zapsané Skutečné", "ID"], rows);
-            report = Report.Build(state.Gtin, state.Serial, trust.Events);
-            host.SetContent(grid);
-        }
-
-        Render();
-        return Section(host, bar);
+        bar.Controls.Add(view.combo);
+        bar.Controls.Add(ButtonOf("DETAIL OPERACE", view.ShowOperation));
+        bar.Controls.Add(ButtonOf("POBYTY A ROZDÍLY", view.ShowIntervals));
+        view.Render();
+        return Section(view.host, bar);
     }
 
     /// <summary>

@@ -597,7 +597,7 @@ internal sealed partial class MainForm : Form
             var latest = new lk();
             // The indexer throws when a dashboard row has no matching asset state.
             var x = byKey[(row.Gtin, row.Serial)];
-            var effective = x.Effective.Where(dlf ??= dlh).ToArray();
+            var effective = x.Effective.Where(dlf ??= IsOpenE09).ToArray();
             // With no filtered effective events, the time and worker columns stay null.
             latest.last = effective.Length == 0 ? null : (long?)effective.Max(e => e.At);
             var worker = latest.last == null ? null : string.Join("; ",
