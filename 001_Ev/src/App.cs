@@ -91,5 +91,42 @@ namespace Ev
         public static bool bAdministrace = false;
         public static int Jazyk = 0;
         internal static string hy = string.Empty;
+        /// <summary>File of SaveSettingsToXML (form sizes and control settings), next to the program.</summary>
+        public const string ConfigFile = "Settings.xml";
+        /// <summary>Thousands separator, removed before a number is parsed.</summary>
+        public const string Tisic = " ";
+        public const string PointChar = ".";
+        public const string B = "B";
+        public const string KB = "KB";
+        public const string MB = "MB";
+        public const string GB = "GB";
+        /// <summary>
+        /// Operators of the programmable date filter (PridejFiltr, criterion 21), tested in the
+        /// order PO, NEOP, NE, EQ, GT, GE; PF separates the two dates of a range.
+        /// </summary>
+        public const string PO = "<=";
+        public const string NEOP = ">=";
+        public const string NE = "<>";
+        public const string EQ = "=";
+        public const string GT = ">";
+        public const string GE = "<";
+        public const string PF = "|";
+        /// <summary>Markers in ColumnsDescription.colDbFce (compared upper-cased).</summary>
+        public const string FirstLetterToField = "FIRSTLETTERTOFIELD";
+        public const string IDSHARE = "IDSHARE";
+        /// <summary>Node of the last folder used, in the XML config.</summary>
+        public const string OPEN_LAST_FOLDER = "Config/OpenLastFolder";
+        public const string NEPRIHLASEN_UZIVATEL = "Nejste přihlášen. Chcete se přihlásit?";
+        public const string NEMAS_VIDITELNAOST_MUSIS_SE_PRIHLASIT_ROLI_KTERA_TUTO_VIDITELNOST_MA = "Nemáte viditelnost této tabulky, musíte se přihlásit rolí, která tuto viditelnost má.";
+        public const string NEMAS_OPRAVNENI_EDITOVAT_TUTO_POLOZKU_UPDATE = "Nemáte oprávnění editovat tuto položku.";
+        public const string NEMAS_OPRAVNENI_EDITOVAT_CISELNIKY_UPDATE_FUNCI = "Nemáte oprávnění editovat číselníky.";
+        public const string NEMAS_OPRAVNENI_PRO_VLOZENI_NOVE_POLOZKY = "Nemáte oprávnění vložit novou položku.";
+        public const string NEMAS_OPRAVNENI_VKLADAT_DO_CISELNIKU = "Nemáte oprávnění vkládat do číselníků.";
+        public const string NEMAS_OPRAVNENI_MAZAT_ZAZNAMY = "Nemáte oprávnění mazat záznamy.";
+        public const string NEMAS_OPRAVNENI_TISKNOUT_ZAZNAMY = "Nemáte oprávnění tisknout záznamy.";
+        public const string NEMAS_OPRAVNENI_EXPORTOVAT_TABULKU = "Nemáte oprávnění exportovat tuto tabulku.";
+        public const string NEMAS_OPRAVNENI_EXPORTOVAT_DATA = "Nemáte oprávnění exportovat data.";
+        public const string NEMAS_OPRAVNENI_ODESILAT_EMAILY = "Nemáte oprávnění odesílat e-maily.";
+        public const string NEMAS_OPRAVNENI_OTEVRIT_DOKUMNETY = "Nemáte oprávnění otevírat dokumenty.";
     }
 }

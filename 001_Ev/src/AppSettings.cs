@@ -13,6 +13,10 @@ namespace Ev
 {
     public static class AppSettings
     {
+        /// <summary>File of cXML (global and portable settings, form controls) and its root element.</summary>
+        public const string File_Conf = "Config.xml";
+        public const string RootNode = "Config";
+
         public enum RegKey
         {
             PoslKontrola,
@@ -1695,10 +1699,8 @@ namespace Ev
                 sKey = q._9511_ForChk + sKey;
             }
 
-            // The comparison and the restore both use upper-cased paths, so x.Path is left
-            // upper-cased even when no switch took place.
-            string sCurrentPath = AppDomain.CurrentDomain.BaseDirectory.ToUpper();
-            string sOldPath = x.Path.ToUpper();
+            string sCurrentPath = AppDomain.CurrentDomain.BaseDirectory;
+            string sOldPath = x.Path;
             string sValue = string.Empty;
 
             if (sOldPath != sCurrentPath)
@@ -1831,8 +1833,8 @@ namespace Ev
 
             // A null x is allowed here, unlike in the reading overloads.
             if (x == null) x = new cXML();
-            string sCurrentPath = AppDomain.CurrentDomain.BaseDirectory.ToUpper();
-            string sOldPath = x.Path.ToUpper();
+            string sCurrentPath = AppDomain.CurrentDomain.BaseDirectory;
+            string sOldPath = x.Path;
             if (sOldPath != sCurrentPath)
             {
                 x.Path = sCurrentPath;

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using Quamenix;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
@@ -20,6 +21,14 @@ namespace Ev
 {
 	public static class fce
 	{
+		/// <summary>Separator of folder and file name in a path (the system's own).</summary>
+		public static readonly string BackSlash = Path.DirectorySeparatorChar.ToString();
+		/// <summary>Czech culture: dates as d.M.yyyy, decimal comma.</summary>
+		public static readonly System.Globalization.CultureInfo NationalCultureInfo = new System.Globalization.CultureInfo("cs-CZ");
+		public static T FirstOrNull<T>(this IEnumerable<T> source) where T : class
+		{
+			return source.FirstOrDefault();
+		}
 		#region Hodnoty v DataGridView
 		public static bool IsDouble(string hodnota)
 		{
@@ -28,7 +37,7 @@ namespace Ev
 			else
 				return false;
 		}
-		public static double IsDouble2(object o, double returnVal)
+		public static double IsDouble2(this object o, double returnVal = 0)
 		{
 			if (o == null)
 				return returnVal;
@@ -41,7 +50,7 @@ namespace Ev
 			}
 		}
 
-		public static bool IsInteger(string sValue)
+		public static bool IsInteger(this string sValue)
 		{
 			if (sValue == null)
 				return false;
@@ -50,7 +59,7 @@ namespace Ev
 			else
 				return false;
 		}
-		public static int IsInteger2(string sValue, int returnVal)
+		public static int IsInteger2(this string sValue, int returnVal = 0)
 		{
 			if (sValue == null)
 				return returnVal;
@@ -428,7 +437,7 @@ namespace Ev
 		/// <param name="sValue">text</param>
 		/// <param name="iMaxLength">velikost labelu, tzn. chceme vracet iMaxLength posledních znaků</param>
 		/// <returns></returns>
-		public static string Right(string sValue, int iMaxLength)
+		public static string Right(this string sValue, int iMaxLength)
 		{
 			//Check if the value exists
 			if (string.IsNullOrEmpty(sValue))
@@ -1879,7 +1888,7 @@ namespace Ev
 		/// <param name="maxWidth"></param>
 		/// <param name="maxHeight"></param>
 		/// <returns></returns>
-		public static Image ScaleImage(Image image, int maxWidth, int maxHeight)
+		public static Image ScaleImage(this Image image, int maxWidth, int maxHeight)
 		{
 			var ratioX = (double)maxWidth / image.Width;
 			var ratioY = (double)maxHeight / image.Height;

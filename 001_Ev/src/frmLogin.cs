@@ -1,4 +1,5 @@
 using System;
+using Quamenix;
 using System.Windows.Forms;
 using System.Data;
 using System.DirectoryServices.AccountManagement;

@@ -1,4 +1,5 @@
 using System;
+using Quamenix;
 using System.DirectoryServices.AccountManagement;
 using System.Data;
 

@@ -8,6 +8,7 @@ using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.IO;
+using Ev;
 
 namespace Quamenix
 {
