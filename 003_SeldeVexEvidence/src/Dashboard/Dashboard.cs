@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SeldeVex.Evidence;
-using SeldeVex.Evidence.Postman;
-using SeldeVex.Evidence.RBAC;
 using SeldeVex.Evidence.Users;
 using SeldeVex.Evidence.ZipCsv;
 

@@ -5,12 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using SeldeVex.Evidence.Licensing;
-using SeldeVex.Evidence.IdentityCore;
-using SeldeVex.Evidence.Notifications.Queue;
-using SeldeVex.Evidence.Sync;
-using SeldeVex.Evidence.WorkflowCore;
-using SeldeVex.Evidence.Security;
 namespace SeldeVex.Evidence.Dashboard;
 /// <summary>
 /// Property names are lowercase with underscores; System.Text.Json writes names as declared unless

@@ -1,4 +1,3 @@
-using SeldeVex.Evidence.Btk; 
 namespace SeldeVex.Evidence.Dashboard; 
 /// <summary>
 /// Record equality compares Alerts by reference, so equal contents still differ.

@@ -46,7 +46,7 @@ internal static class RegistryExport {
   Need(assets.Select(a=>(a.Gtin,a.SerialNumber)).Distinct().Count()==assets.Length,"EXPORT_DUPLICATE_KEY");
   return(assets,meta);
  }
- internal static (ExportManifest,RegistryAsset[]) Verify(byte[] zip){
+ internal static (ExportManifest Export,RegistryAsset[] Assets) Verify(byte[] zip){
   Need(zip.Length!=0&&zip.Length<=16777216,"EXPORT_ZIP_LIMIT");using var ms=new MemoryStream(zip,false);
   // Reads exactly the declared length, then requires end of stream and a CRC matching the entry
   // header, so a size or content mismatch fails.

@@ -25,7 +25,7 @@ internal static class TransportRevisions
                   zip.Length <= 1_048_576 && Evidence.ZipCsv.ZipCsvReader.Hash(zip) == m.zip_sha256;
         GenerationWire.Need(ok, "REGISTRY_MAP_INVALID");
         // The snapshot inside the zip must carry the same revision as the record.
-        GenerationWire.Need(RegistryExport.Verify(zip).snapshot.registry_revision == m.transport_revision, "REGISTRY_MAP_REVISION");
+        GenerationWire.Need(RegistryExport.Verify(zip).Export.registry_revision == m.transport_revision, "REGISTRY_MAP_REVISION");
     }
 
     internal static void Stage(string folder, RegistryTransportMap map, byte[] zip)

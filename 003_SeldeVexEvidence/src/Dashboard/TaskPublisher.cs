@@ -5,7 +5,6 @@ using SeldeVex.Evidence.Contracts;
 using SeldeVex.Evidence.Inventory;
 using SeldeVex.Evidence.ZipCsv;
 namespace SeldeVex.Evidence.Dashboard;
-internal sealed record TaskSyncReceipt(int Published, int Stored, string? Error);
 internal static class TaskPublisher
 {
     internal static bool Eligible(PlanHeader h)=>h.Approved is not null && h.Status is "APPROVED" or "CANCELLED";

@@ -222,7 +222,7 @@ internal static class TaskResults
         var l = new List<string> { plan.Header.Title, "PLÁN: " + id, "PRACOVNÍK: " + plan.Header.OperatorId, "STAV: " + Status(db, plan.Header), "PLÁNOVÁNO: " + plan.Items.Length };
         foreach (var r in results)
         {
-            var observed = r.Data.items.Where(i => i.record_id is not null).Select(i => (i.gtin, i.serial_number)).ToHashSet();
+            var observed = r.Data.items.Where(i => i.record_id is not null).Select(i => (Gtin: i.gtin, Serial: i.serial_number)).ToHashSet();
             // Only registered items count as observed. For example, 10 planned items with 7
             // registered and 1 off-register gives "7 / 10" and 3 not found.
             l.Add(""); l.Add("VÝSLEDEK: " + r.Data.result_id + " | " + r.Data.status + " | " + r.Validation + " " + r.Reason); l.Add("REVIZE ZAHÁJENÍ: " + r.Data.plan_revision); l.Add((r.Validation == "VALID" ? "HOTOVO: " : "HLÁŠENO (NEOVĚŘENO): ") + expected.Intersect(observed).Count() + " / " + expected.Count); l.Add("NENALEZENO / NEPROVEDENO: " + expected.Except(observed).Count()); l.Add("MIMO PLÁN: " + r.Data.items.Count(i => !expected.Contains((i.gtin, i.serial_number)))); l.Add("MIMO REGISTR: " + r.Data.items.Count(i => i.record_id is null)); l.Add("POZNÁMKA: " + r.Data.note);

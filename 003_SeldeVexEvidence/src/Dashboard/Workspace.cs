@@ -58,7 +58,7 @@ internal sealed class Workspace {
         Need(string.Equals(Path.GetDirectoryName(Folder), Audit, StringComparison.OrdinalIgnoreCase) && Path.GetFileName(Folder).StartsWith("HD-", StringComparison.Ordinal) && (reopen ? Directory.Exists(Folder) : !Directory.Exists(Folder)), "FRESH_AUDIT_WORKSPACE_REQUIRED");
         // Reopening runs the same upgrade steps as creation, so older workspaces reach the current
         // schema before use.
-        if (reopen) { Check(); Ruian.AssetLocations.EnsureV5(PathDb,Backups); Users.UserRegistry.EnsureV6(PathDb,Backups); Inventory.InventoryPlanner.EnsureV7(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); Inventory.MaintenancePlanner.EnsureV8(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); TaskResults.EnsureV10(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); return; }
+        if (reopen) { Check(); Ruian.AssetLocations.EnsureV5(PathDb,Backups); Users.UserRegistry.EnsureV6(PathDb,Backups); InventoryPlanner.EnsureV7(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); MaintenancePlanner.EnsureV8(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); TaskResults.EnsureV10(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); return; }
         Directory.CreateDirectory(Folder); DirectorySafe(Folder);
         foreach (var child in new[]{Backups,Post,Imports,Snapshots}) Directory.CreateDirectory(child);
         // With initialize false the folders are created but no database is, leaving the file for a
@@ -66,7 +66,7 @@ internal sealed class Workspace {
         if (initialize) {
             // The handle is disposed at once so each migration opens the file itself.
             using (Database.Database.CreateNew(PathDb)) { }
-            Dictionaries.Dictionaries.Migrate(PathDb,Backups); Manual.ManualEvents.Migrate(PathDb,Backups); Gps.GpsLocations.Migrate(PathDb,Backups); Ruian.AssetLocations.EnsureV5(PathDb,Backups); Users.UserRegistry.EnsureV6(PathDb,Backups); Inventory.InventoryPlanner.EnsureV7(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); Inventory.MaintenancePlanner.EnsureV8(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); TaskResults.EnsureV10(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db));
+            Dictionaries.Dictionaries.Migrate(PathDb,Backups); Manual.ManualEvents.Migrate(PathDb,Backups); Gps.GpsLocations.Migrate(PathDb,Backups); Ruian.AssetLocations.EnsureV5(PathDb,Backups); Users.UserRegistry.EnsureV6(PathDb,Backups); InventoryPlanner.EnsureV7(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); MaintenancePlanner.EnsureV8(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db)); TaskResults.EnsureV10(PathDb,Backups,db=>WorkspaceBackup.CheckPlanCapacity(this,db));
         }
     }
     internal static Workspace ReopenTest(string folder) => new(folder, false, true);

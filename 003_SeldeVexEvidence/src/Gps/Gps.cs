@@ -8,13 +8,6 @@ using System.Globalization;
 
 namespace SeldeVex.Evidence.Gps;
 
-internal sealed record GpsFix(string? Status, double? Latitude, double? Longitude, double? AccuracyM, long? At, string? Provider, int? Precise);
-internal sealed record LocationDistance(string Id, double DistanceM, double ToleranceM, bool FullyInside, bool Intersects);
-internal sealed record GpsMatch(string Status, string? LocationId, IReadOnlyList<LocationDistance> Top);
-internal sealed record Assignment(string Id, string Kind, string TargetId, string LocationId, string Name, string? Address, double Latitude, double Longitude, double ToleranceM, string OperatorId, string FirstName, string LastName, long CreatedAtMs, string? Reason, string? SupersedesId);
-internal sealed record LocationObservation(string Kind, string Id, GpsFix Fix, GpsMatch Match, IReadOnlyList<Assignment> Assignments, Assignment? Current, string CurrentStatus, string? CurrentLocationId, string Provenance);
-internal sealed record AssignmentDraft(string Id, string Kind, string TargetId, string LocationId, string OperatorId, string? Reason, long CreatedAtMs, string? SupersedesId);
-
 internal static class GpsLocations
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

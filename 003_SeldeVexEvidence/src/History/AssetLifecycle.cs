@@ -98,8 +98,8 @@ internal static class AssetLifecycle {
         }
         foreach(var loc in AssetLocations.Decisions(db,gtin,serial).Where(d=>d.At<=at))
             rows.Add(new(loc.Id,loc.At,loc.At,"WIN",null,"Rozhodnutí o lokalitě","Zásah HI",loc.OperatorId,loc.Address,loc.Reason,loc));
-        foreach(var x in AssetArchive.History(db,gtin,serial).Where(x=>x.At<=at))
-            rows.Add(new("ARCHIVE:"+x.Id.ToString(CultureInfo.InvariantCulture),x.At,x.At,"WIN",null,x.Deleted?"Vymazáno do archivu":"Obnoveno z archivu","Zásah HI",null,null,null,new{x.Id,x.At,x.Deleted}));
+        foreach(var x in AssetArchive.History(db,gtin,serial).Where(x=>x.AtMs<=at))
+            rows.Add(new("ARCHIVE:"+x.Sequence.ToString(CultureInfo.InvariantCulture),x.AtMs,x.AtMs,"WIN",null,x.Archived?"Vymazáno do archivu":"Obnoveno z archivu","Zásah HI",null,null,null,new{x.Sequence,x.AtMs,x.Archived}));
         // Rows sort by time, then recording time, then Id. Without a projection, the statuses read
         // UNKNOWN and the summary is empty.
         return new(gtin,serial,cur?.Movement.Status??"UNKNOWN",cur?.Lifecycle.Status??"UNKNOWN",cur==null?"Lokalita nepotvrzena":AssetLocations.Resolve(db,cur,at).Label,rows.OrderBy(r=>r.At).ThenBy(r=>r.Created).ThenBy(r=>r.Id,StringComparer.Ordinal).ToArray(),Summarize(cur?.Effective??Array.Empty<HistoryEvent>(),at));

@@ -97,7 +97,7 @@ internal static class DataIntegrity
             {
                 // Spaces are removed before hex decoding. The decoded bytes must be valid UTF-8
                 // and must parse to the same GS1 identity as column 5.
-                var raw = Utf.GetString(FromHexString(hex.Replace(" ", "")));
+                var raw = Utf.GetString(Convert.FromHexString(hex.Replace(" ", "")));
                 var rawParsed = Gs1Parser.Parse(raw).Identity;
                 Need(rawParsed is not null && rawParsed.Gtin == parsed.Gtin && rawParsed.SerialNumber == parsed.SerialNumber && rawParsed.ProductionDateRaw == parsed.ProductionDateRaw, "RAW_HEX_IDENTITY");
             }
@@ -113,7 +113,7 @@ internal static class DataIntegrity
     {
         null => "NULL",
         // 文字以 UTF-8 hex 寫入，不直接嵌入 SQL 字串常數。
-        string s => "CAST(X'" + ToHexString(Utf.GetBytes(s)) + "' AS TEXT)",
+        string s => "CAST(X'" + Convert.ToHexString(Utf.GetBytes(s)) + "' AS TEXT)",
         long l => l.ToString(Inv),
         // R 格式可往返還原 double；非有限值拒絕。
         double d when double.IsFinite(d) => "CAST(" + d.ToString("R", Inv) + " AS REAL)",
@@ -151,7 +151,7 @@ internal static class DataIntegrity
         var reals = session ? new[] { 9, 10, 11 } : new[] { 14, 15, 16 };
         return db.Query("SELECT " + select + " FROM " + (session ? "inventory_sessions" : "evidence_records") + " WHERE " + where)
             .Select((r, i) => ConvertRow(r.Select((v, j) => new Cell(
-                v is null ? null : Utf.GetString(FromHexString(v)),
+                v is null ? null : Utf.GetString(Convert.FromHexString(v)),
                 v is not null && !ints.Contains(j) && !reals.Contains(j))).ToArray(), session, i + 1)).ToArray();
     }
     // 唯一允許的就地更新是 OPEN→FINISHED：識別與開始時間欄位不變，既有 GPS 不覆蓋。

@@ -3,7 +3,6 @@ using SeldeVex.Evidence.Backup;
 using SeldeVex.Evidence.Contracts;
 using SeldeVex.Evidence.Dictionaries;
 using SeldeVex.Evidence.Database;
-using SeldeVex.Evidence.Hardware;
 
 namespace SeldeVex.Evidence.Integrity;
 

@@ -210,7 +210,7 @@ internal static class InventoryPlanner
                     (a[0] == "APPROVE" && old.Header.Status == "DRAFT" && snap.Header.Status == "APPROVED") || (a[0] == "CANCEL" && old.Header.Status != "CANCELLED" && snap.Header.Status == "CANCELLED" && a[6] == snap.Header.CancelReason)), "PLAN_AUDIT_TRANSITION");
                 if (old is not null)
                 {
-                    var oh = old.Header, nh = snap.Header;
+                    var oh = old.Header; var nh = snap.Header;
                     Need(nh.Created == oh.Created && nh.Author == oh.Author && nh.Updated >= oh.Updated, "PLAN_AUDIT_HISTORY");
                     // Approval and cancellation change only status and timestamps. Title, date,
                     // worker, registry revision and items must stay as they were.

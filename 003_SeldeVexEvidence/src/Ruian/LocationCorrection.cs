@@ -1,8 +1,5 @@
 using System.Text.Json;
 using SeldeVex.Evidence.Dictionaries;
-using SeldeVex.Evidence.Dialogs;
-using SeldeVex.Evidence.Reports;
-using SeldeVex.Evidence.Imports;
 using SeldeVex.Evidence.Contracts;
 using SeldeVex.Evidence.Backup;
 using SeldeVex.Evidence.Database;

@@ -6,7 +6,7 @@ namespace SeldeVex.Evidence.Ruian;
 public sealed class RuianEngine:IDisposable{
  nint db; readonly string coverage,sourceHash; readonly double marginBase;const string Columns="adm,municipality_code,municipality,district,prague_district,part,street,building_type,house,orientation,orientation_suffix,postal,y,x,lat,lon,valid_from";
  public RuianEngine(string path){
-  if(!OperatingSystem.IsWindows()||!Environment.Is64BitProcess)throw new PlatformNotSupportedException("Windows x64 required");
+  if(!OperatingSystem.IsWindows()&&!OperatingSystem.IsLinux()||!Environment.Is64BitProcess)throw new PlatformNotSupportedException("Windows x64 required");
   if(!File.Exists(path))throw new FileNotFoundException("RUIAN database not found",path);
   var open=Native.sqlite3_open_v2(Path.GetFullPath(path),out db,Native.Ro,0);
   // Any failure from here on closes the handle through the catch, including a failed open that

@@ -103,8 +103,8 @@ internal static class RuianMonthly
     {
         // The full distribution is verified even when a monthly pointer exists.
         var full = RuianDistribution.OpenVerified(legacy, p, ct);
-        using var _ = full.Keep;
-        return HasPointer(legacy) ? Active(legacy) : UpdateCore.Baseline(full.Path);
+        using var _ = full.stream;
+        return HasPointer(legacy) ? Active(legacy) : UpdateCore.Baseline(full.path);
     }
     internal static string StateDate(string legacy) => HasPointer(legacy) ? Active(legacy).StateDate : "2026-10-31";
     private static long[] Protected(Workspace work)

@@ -37,7 +37,7 @@ internal static class NativeUpdater
         // Content-Length may be absent or wrong, so the read loop below enforces the same 16 KiB
         // cap.
         response.EnsureSuccessStatusCode(); if (response.Content.Headers.ContentLength > 16384) throw new InvalidDataException("Manifest je příliš velký.");
-        await using var stream = await response.Content.ReadAsStreamAsync(token); using var memory = new MemoryStream(); var buffer = new byte[4096]; int n;
+        using var stream = await response.Content.ReadAsStreamAsync(token); using var memory = new MemoryStream(); var buffer = new byte[4096]; int n;
         while ((n = await stream.ReadAsync(buffer, token)) != 0) { if (memory.Length + n > 16384) throw new InvalidDataException("Manifest je příliš velký."); memory.Write(buffer, 0, n); }
         var release = UpdateContract.Verify(memory.ToArray(), PublicKey()); return UpdateContract.ParseVersion(release.Version) > Current ? release : null;
     }
@@ -54,8 +54,8 @@ internal static class NativeUpdater
             // A length header must match exactly. A missing header still meets the byte cap below
             // and the final size check.
             response.EnsureSuccessStatusCode(); if (response.Content.Headers.ContentLength is { } length && length != release.Bytes) throw new InvalidDataException("Velikost stahování nesouhlasí.");
-            await using (var input = await response.Content.ReadAsStreamAsync(token))
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
+            using (var input = await response.Content.ReadAsStreamAsync(token))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
             {
                 var buffer = new byte[65536]; long count = 0; int n;
                 while ((n = await input.ReadAsync(buffer, token)) != 0) { count += n; if (count > release.Bytes) throw new InvalidDataException("Překročená velikost instalátoru."); await output.WriteAsync(buffer.AsMemory(0, n), token); }
@@ -63,7 +63,7 @@ internal static class NativeUpdater
             }
             // The file is renamed only after its size and hash match. On any failure the .part
             // file is deleted and the error rethrown.
-            await using (var staged = File.OpenRead(temp)) UpdateContract.VerifyInstaller(staged, release);
+            using (var staged = File.OpenRead(temp)) UpdateContract.VerifyInstaller(staged, release);
             File.Move(temp, path, false); return new StagedUpdate(path, release);
         }
         catch { try { File.Delete(temp); } catch { } throw; }

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using SeldeVex.Evidence.Contracts;
-using SeldeVex.Evidence.Facility;
 using SeldeVex.Evidence.Dashboard;
 using Net.Codecrete.QrCodeGenerator;
 namespace SeldeVex.Evidence.Users;
@@ -29,6 +28,6 @@ internal static class UserQr {
   if(Encoding.UTF8.GetByteCount(payload)>2300)throw new InvalidOperationException("Údaje pracovníka jsou pro QR příliš dlouhé. Zkrať je v profilu; nic nebylo vynecháno.");
   // ECI 26 marks the bytes as UTF-8. There are four quiet-zone modules on each side at 8 px each,
   // so size 21 gives 232 px.
-  var code=QrCode.EncodeSegments([QrSegment.MakeEci(26),QrSegment.MakeBytes(Encoding.UTF8.GetBytes(payload))],QrCode.Ecc.Medium,1,40,-1,false);int pixels=(code.Size+8)*8;using var bitmap=new Bitmap(pixels,pixels,System.Drawing.Imaging.PixelFormat.Format24bppRgb);using(var graphics=Graphics.FromImage(bitmap)) {graphics.Clear(System.Drawing.Color.White);for(int y=0;y<code.Size;y++)for(int x=0;x<code.Size;x++)if(code.GetModule(x,y))graphics.FillRectangle(System.Drawing.Brushes.Black,(x+4)*8,(y+4)*8,8,8);}using var stream=new MemoryStream();bitmap.Save(stream,System.Drawing.Imaging.ImageFormat.Png);return stream.ToArray();
+  var code=QrCode.EncodeSegments(DataSegment.FromBinaryData(Encoding.UTF8.GetBytes(payload),ECI.UTF8),QrCode.Ecc.Medium,1,40,false);int pixels=(code.Size+8)*8;using var bitmap=new Bitmap(pixels,pixels,System.Drawing.Imaging.PixelFormat.Format24bppRgb);using(var graphics=Graphics.FromImage(bitmap)) {graphics.Clear(System.Drawing.Color.White);for(int y=0;y<code.Size;y++)for(int x=0;x<code.Size;x++)if(code.GetModule(x,y))graphics.FillRectangle(System.Drawing.Brushes.Black,(x+4)*8,(y+4)*8,8,8);}using var stream=new MemoryStream();bitmap.Save(stream,System.Drawing.Imaging.ImageFormat.Png);return stream.ToArray();
  }
 }

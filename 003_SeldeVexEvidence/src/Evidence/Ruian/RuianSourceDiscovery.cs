@@ -93,8 +93,8 @@ public static class CuzkSourceDiscovery
             var type = r.Content.Headers.ContentType?.MediaType;
             Need(type is "text/xml" or "application/xml" or "application/atom+xml", "Unexpected feed Content-Type: " + type);
             Need(r.Content.Headers.ContentLength is null or <= 1_048_576, "Oversize HTTP response");
-            await using var source = await r.Content.ReadAsStreamAsync(timeout.Token);
-            await using var output = new MemoryStream(); var buffer=new byte[8192]; int n;
+            using var source = await r.Content.ReadAsStreamAsync(timeout.Token);
+            using var output = new MemoryStream(); var buffer=new byte[8192]; int n;
             // The header can be absent or can describe the compressed body, so the limit is
             // enforced again on the decompressed bytes actually read.
             while((n=await source.ReadAsync(buffer,timeout.Token))!=0){Need(output.Length+n <= MaxXml, "Oversize XML stream");output.Write(buffer,0,n);}
