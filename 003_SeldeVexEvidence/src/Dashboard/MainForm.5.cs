@@ -1,140 +1,70 @@
 namespace SeldeVex.Evidence.Dashboard;
 sealed internal partial class MainForm
 {
-    Control TaskPlansPage(bool inventory, Action<TaskPublication> edit, Action<TaskPublication> approve, Action<TaskPublication> cancel,
+    Control TaskPlansPage(bool inventory, Action<TaskPublication?> open, Action<TaskPublication> approve, Action<TaskPublication> cancel,
         string? kind = null)
     {
-        TaskPublication[] plans;
-        using (var db = Database.OpenReadSnapshot(work.PathDb))
-            plans = TaskPlanActions.Read(db).Where(p => kind is null ? p.Kind == (inventory ? "INVENTURA" : "PREVENCE") : p.Kind == kind).ToArray();
+        var v = new TaskPlansView { owner = this, inventory = inventory, kind = kind, edit = open, approve = approve, cancel = cancel, chosen = new(StringComparer.Ordinal), capabilities = new(StringComparer.Ordinal) };
+        using (var db = Database.Database.OpenReadSnapshot(work.PathDb))
+            v.plans = TaskPlanActions.Read(db).Where(v.Matches).ToArray();
         // Filters and scroll position are remembered separately for each work folder, page and
         // kind.
-        var viewKey = (work.Folder, inventory, kind);
-        if (!taskViewMemory.TryGetValue(viewKey, out var memory)) {
-            memory = new TaskViewMemory();
-            taskViewMemory.Add(viewKey, memory);
+        var viewKey = (work.Folder, inventory, kind ?? "");
+        if (!taskViewMemory.TryGetValue(viewKey, out v.memory)) {
+            v.memory = new TaskViewMemory();
+            taskViewMemory.Add(viewKey, v.memory);
         }
-        var workers = Inventory.InventoryPlanner.Catalog(work.PathDb).Workers.ToDictionary(w => w.Id, w => w.Name, StringComparer.Ordinal);
-        var archived = TaskPlanActions.LoadArchive(work);
-        var chosen = new HashSet<string>(StringComparer.Ordinal);
-        // Resolves the current selection against the plans loaded when the page was built. It
-        // returns null when nothing is selected or the plan is not in that set.
-        TaskPublication? Current() => selected is { } key ? plans.FirstOrDefault(p => p.Kind == key.Item1 && p.Header.Id == key.Item2) : null;
-        var g = Grid(["ID plánu","Typ","Název","Pracovník","Lůžka","Termín","Stav","Revize","Realizace","Archiv"]);
+        v.workers = Inventory.InventoryPlanner.Catalog(work.PathDb).Workers.ToDictionary(w => w.Id, w => w.Name, StringComparer.Ordinal);
+        v.archived = TaskPlanActions.LoadArchive(work);
+        var g = v.g = Grid(["ID plánu","Typ","Název","Pracovník","Lůžka","Termín","Stav","Revize","Realizace","Archiv"], []);
         // The grid stays editable only so the check box column can be ticked. Every other column
         // is made read-only below.
-        g.Columns[0].Visible = false; g.ReadOnly = false;
+        g.ReadOnly = false;
         foreach (DataGridViewColumn column in g.Columns) column.ReadOnly = true;
-        var check = new DataGridViewCheckBoxColumn { Name = "Výběr", HeaderText = "Výběr", ReadOnly = false, SortMode = DataGridViewColumnSortMode.NotSortable };
+        var check = v.check = new DataGridViewCheckBoxColumn { Name = "Výběr", HeaderText = "Výběr", ReadOnly = false, SortMode = DataGridViewColumnSortMode.NotSortable };
         // DisplayIndex only moves the check box to the left edge. Its column index stays after the
-        // data columns, so Cells[0] is still the hidden plan key.
+        // data columns, so Cells[0] is still the plan id.
         g.Columns.Add(check); check.DisplayIndex = 0;
         var a = Bar(); var f = Bar(); var b = Bar();
         // Index 0 is the empty key for "all workers", so each combo index maps directly into
         // workerIds.
-        var workerIds = new[] { "" }.Concat(plans.Select(p => p.Header.OperatorId).Distinct().OrderBy(x => x, StringComparer.Ordinal)).ToArray();
-        var worker = PlanFilter(new[] { "Všichni pracovníci" }.Concat(workerIds.Skip(1).Select(id =>
-            $"{id} – {workers.GetValueOrDefault(id) ?? "Historický pracovník"}")));
-        if (!inventory) worker.Width = 250;
-        string[] stateKeys = ["", "DRAFT", "APPROVED", "REVIEW", "CLOSED", "CANCELLED"];
-        var state = PlanFilter(new[] { "Všechny stavy" }.Concat(stateKeys.Skip(1).Select(PlanStatus)));
-        var date = new TextBox { Width = 115, PlaceholderText = "RRRR-MM-DD", Text = memory.Date };
-        var archive = PlanFilter(["Aktivní přehled","Archiv","Vše včetně archivu"]);
+        v.workerIds = new[] { "" }.Concat(v.plans.Select(p => p.Header.OperatorId).Distinct().OrderBy(x => x, StringComparer.Ordinal)).ToArray();
+        v.worker = PlanFilter(new[] { "Všichni pracovníci" }.Concat(v.workerIds.Skip(1).Select(v.WorkerName)));
+        if (!inventory) v.worker.Width = 250;
+        v.stateKeys = ["", "DRAFT", "APPROVED", "REVIEW", "CLOSED", "CANCELLED"];
+        v.state = PlanFilter(new[] { "Všechny stavy" }.Concat(v.stateKeys.Skip(1).Select(PlanStatus)));
+        v.date = new TextBox { Width = 115, PlaceholderText = "RRRR-MM-DD", Text = v.memory.Date };
+        v.archive = PlanFilter(["Aktivní přehled","Archiv","Vše včetně archivu"]);
         // IndexOf returns -1 when the remembered worker no longer has plans, and Math.Max falls
         // back to all workers.
-        worker.SelectedIndex = Math.Max(0, Array.IndexOf(workerIds, memory.Worker));
-        state.SelectedIndex = Math.Max(0, Array.IndexOf(stateKeys, memory.State));
-        // Keeps the remembered index within the three archive views.
-        archive.SelectedIndex = Math.Clamp(memory.Archive, 0, 2);
-        var count = FilterLabel(""); var openArchive = ButtonOf("ARCHIV", () => { memory.Archive = 1; archive.SelectedIndex = 1; });
-        f.Controls.AddRange(new Control[] { FilterLabel("Pracovník"), worker, FilterLabel("Stav"), state, FilterLabel("Termín"), date,
-            archive, openArchive });
-        var summary = new UiSummary([("Celkem",0,Petrol,""),("Rozpracované",0,UiDesign.Amber,""),("Schválené",0,UiDesign.Green,""),
+        v.worker.SelectedIndex = Math.Max(0, Array.IndexOf(v.workerIds, v.memory.Worker));
+        v.state.SelectedIndex = Math.Max(0, Array.IndexOf(v.stateKeys, v.memory.State));
+        v.archive.SelectedIndex = Math.Clamp(v.memory.Archive, 0, 2);
+        v.count = FilterLabel(""); v.openArchive = ButtonOf("ARCHIV", v.ToggleArchive);
+        f.Controls.AddRange(new Control[] { FilterLabel("Pracovník"), v.worker, FilterLabel("Stav"), v.state, FilterLabel("Termín"), v.date, v.archive, v.openArchive });
+        v.summary = new UiSummary([("Celkem",0,Petrol,""),("Rozpracované",0,UiDesign.Amber,""),("Schválené",0,UiDesign.Green,""),
             ("K vyhodnocení",0,UiDesign.Amber,""),("Uzavřené",0,UiDesign.Green,""),("Zrušené",0,Navy,""),("Archivované",0,UiDesign.Muted,"")]);
-        var capabilities = new Dictionary<string, (string Realization, bool Edit, bool Approve, bool Cancel, bool Delete, bool Archive)>(StringComparer.Ordinal);
-        var filling = false;
-        var detail = ButtonOf("DETAIL", () => { if (Current() is var s && s is not null) ShowTaskDetail(s); else Toast("Vyberte plán", true); });
-        var result = ButtonOf("VÝSLEDEK", () => {
-            if (Current() is not { } s) return;
-            TaskPublication p;
-            // Re-reads the plan from a fresh snapshot so the result dialog uses its current state.
-            // Single throws if the plan is gone.
-            using (var db = Database.OpenReadSnapshot(work.PathDb)) p = TaskPlanActions.Read(db).Single(x => x.Header.Id == s.Header.Id);
-            ShowApproved(p, p.Kind == "INVENTURA" ? run => TaskPlanActions.InventoryObservations(work, p, run) : run => TaskPlanActions.MaintenanceResult(work, p, run));
-        });
-        var evaluate = ButtonOf("VYHODNOTIT", () => { if (Current() is var s && s is not null) Navigate(s.Kind == "INVENTURA" ? PageId.Inventory : PageId.Maintenance); });
-        var editButton = ButtonOf("EDITOVAT", () => { if (Current() is var s && s is not null) edit(s); });
-        var approveButton = ButtonOf("SCHVÁLIT", () => { if (Current() is var s && s is not null) approve(s); });
-        var cancelButton = ButtonOf("ZRUŠIT", () => { if (Current() is var s && s is not null) cancel(s); });
-        var remove = ButtonOf("SMAZAT", () => {
-            if (Current() is not { } p || !capabilities[p.Header.Id].Delete) return;
-            if (MessageBox.Show(this, "Smazat vytvořený plán? Realizace se nemění a akce zůstane v auditu.", "Smazat plán",
-                MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-            try { if (p.Kind == "INVENTURA") Inventory.InventoryPlanner.Delete(work, p.Header); else Inventory.MaintenancePlanner.Delete(work, p.Header); Navigate(PageId.Tasks); }
-            catch (Exception ex) { Toast(ex.Message, true); }
-        });
-        var archiveButton = ButtonOf("ARCHIVOVAT", () => {
-            if (Current() is not { } p) return;
-            // The same now is passed to Archive, so the check and the archive record share one
-            // timestamp.
-            var now = Cas.Nyni(); if (Cas.Hotovo(now).HasValue) return;
-            // An empty reason cancels without changes.
-            string reason = Prompt(this, "Archivovat dokončený plán", "Důvod archivace"); if (reason.Length == 0) return;
-            try { TaskPlanActions.Archive(work, p, reason, now); Load(); Toast("Plán je archivován"); }
-            catch (Exception ex) { Toast(ex.Message, true); }
-        });
-        var restore = inventory ? ButtonOf("Z ARCHIVU", () => {
-            if (Current() is not { } p) return;
-            // In the combined view, the restore target is checked before the user is asked for a
-            // reason.
-            if (memory.Archive == 2) { try { TaskPlanActions.RequireActiveTarget(work, p); } catch (Exception ex) { Toast(ex.Message, true); return; } }
-            var now = Cas.Nyni(); string reason = Prompt(this, "Vrátit plán z archivu", "Důvod vrácení"); if (reason.Length == 0) return;
-            long? planId = TaskPlanActions.PlanId(work, p);
-            if (planId is null) return;
-            try { TaskPlanActions.Restore(work, p, planId.Value, reason, now); Load(); Toast("Plán je vrácen z archivu"); }
-            catch (Exception ex) { Toast(ex.Message, true); }
-        }) : null;
+        v.detail = ButtonOf("DETAIL", v.ShowDetail); v.result = ButtonOf("VÝSLEDEK", v.ShowResult); v.evaluate = ButtonOf("VYHODNOTIT", v.EditResult);
+        v.editButton = ButtonOf("EDITOVAT", v.EditSelected); v.approveButton = ButtonOf("SCHVÁLIT", v.ApproveSelected); v.cancelButton = ButtonOf("ZRUŠIT", v.CancelSelected);
+        v.removeButton = ButtonOf("SMAZAT", v.DeleteDrafts); v.archiveButton = ButtonOf("ARCHIVOVAT", v.ArchiveSelected);
+        v.restoreButton = inventory ? ButtonOf("Z ARCHIVU", v.RestoreSelected) : null;
         // Captured before the grid is filled, since the Scroll handler overwrites memory.Top and
         // memory.Horizontal whenever the grid scrolls.
-        var topAtOpen = memory.Top; var horizontalAtOpen = memory.Horizontal;
-        // Commits the check box as soon as it is clicked, so CellValueChanged fires right away
-        // instead of when the cell loses focus.
-        g.CurrentCellDirtyStateChanged += (_, _) => { if (g.IsCurrentCellDirty) g.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-        g.CellValueChanged += (_, cell) => { if (filling || cell.ColumnIndex != check.Index || cell.RowIndex < 0) return;
-            var selectionKey = g.Rows[cell.RowIndex].Cells[0].Value?.ToString();
-            // A row whose key starts with "CANCELLED:" is unticked at once and never enters
-            // chosen.
-            if (g[check.Index,cell.RowIndex].Value is true) { if (selectionKey?.StartsWith("CANCELLED:", StringComparison.Ordinal) == true) { g[check.Index,cell.RowIndex].Value=false; return; } if (selectionKey is not null) chosen.Add(selectionKey); }
-            else if (selectionKey is not null) chosen.Remove(selectionKey); Refresh(); };
-        g.SelectionChanged += (_, _) => { selected = PlanByKey(plans, g.CurrentRow?.Cells[0].Value?.ToString()) is { } p ? (p.Kind, p.Header.Id) : null; Capability(inventory); };
-        // FirstDisplayedScrollingRowIndex is -1 when no row is shown.
-        g.Scroll += (_, _) => { memory.Top = Math.Max(0, g.FirstDisplayedScrollingRowIndex); memory.Horizontal = g.HorizontalScrollingOffset; };
-        // Sorting moves rows, so the remembered (Kind, Id) is selected again.
-        g.Sorted += (_, _) => { if (selected is { } current) Select(current); };
-        // Replacing chosen is seen by every handler, because the lambdas capture the variable
-        // rather than the set.
-        b.Controls.AddRange(new Control[] { ButtonOf("VYBRAT VŠE", () => { chosen = new HashSet<string>(CurrentRows().Where(p => p.Header.State != "CANCELLED" && capabilities[p.Header.Id].Delete &&
-            p.Items.Length == 0).Select(p => p.Kind + ":" + p.Header.Id), StringComparer.Ordinal);
-            foreach (DataGridViewRow row in g.Rows) if (TaskActionModel.CanSelectForDelete(PlanByKey(plans, row.Cells[0].Value?.ToString()), capabilities)) row.Cells[check.Index].Value = true; Refresh(); }),
-            ButtonOf("ZRUŠIT VÝBĚR", () => { chosen.Clear(); foreach (DataGridViewRow row in g.Rows) row.Cells[check.Index].Value = false; Refresh(); }), count });
-        a.Controls.AddRange(new Control[] { ButtonOf("NOVÝ PLÁN", () => { if (inventory) Navigate(PageId.Inventory); else Navigate(PageId.Senior); }),
-            detail, result, evaluate, editButton, approveButton, cancelButton, remove, archiveButton });
-        if (restore is not null) a.Controls.Add(restore);
-        // SelectedIndex -1 maps to the empty key, meaning no filter. memory is updated before
-        // Load.
-        worker.SelectedIndexChanged += (_, _) => { memory.Worker = worker.SelectedIndex < 0 ? "" : workerIds[worker.SelectedIndex]; Load(); g.ClearSelection(); Refresh(); };
-        state.SelectedIndexChanged += (_, _) => { memory.State = state.SelectedIndex < 0 ? "" : stateKeys[state.SelectedIndex]; Load(); g.ClearSelection(); Refresh(); };
-        // Skips the reload when the text already matches the remembered date.
-        date.TextChanged += (_, _) => { if (memory.Date == date.Text) return; memory.Date = date.Text; Load(); g.ClearSelection(); Refresh(); };
-        // -1 falls back to the active overview.
-        archive.SelectedIndexChanged += (_, _) => { memory.Archive = Math.Max(0, archive.SelectedIndex); Load(); g.ClearSelection(); Refresh(); };
-        Load(true);
-        // RestoreScroll is hooked to both handle creation and visibility, so the position is
-        // applied once the grid can actually scroll.
-        var scrollRestored = false;
-        g.HandleCreated += (_, _) => RestoreScroll();
-        g.VisibleChanged += (_, _) => RestoreScroll();
-        return Section(g, [summary, Info("KPI podle zvoleného přehledu a filtru; Archivované = počet archivovaných odpovídajících filtru. Uzavřený plán je jen ke čtení; archivace je místní a vratná. ACK-S ≠ doručení do telefonu."),
+        v.topAtOpen = v.memory.Top; v.horizontalAtOpen = v.memory.Horizontal;
+        // Commits the check box as soon as it is clicked.
+        g.CurrentCellDirtyStateChanged += v.CurrentCellDirtyChanged; g.CellContentClick += v.CellContentClicked;
+        g.SelectionChanged += v.SelectionChanged; g.Scroll += v.GridScrolled; g.Sorted += v.LayoutChanged;
+        b.Controls.AddRange(new Control[] { ButtonOf("VYBRAT VŠE", v.CheckAll), ButtonOf("ZRUŠIT VÝBĚR", v.UncheckAll), v.count });
+        a.Controls.AddRange(new Control[] { ButtonOf("NOVÝ PLÁN", v.NewPlan), v.detail, v.result, v.evaluate, v.editButton, v.approveButton, v.cancelButton, v.removeButton, v.archiveButton });
+        if (v.restoreButton is not null) a.Controls.Add(v.restoreButton);
+        v.worker.SelectedIndexChanged += v.WorkerChanged; v.state.SelectedIndexChanged += v.StateChanged;
+        v.date.TextChanged += v.DateChanged; v.archive.SelectedIndexChanged += v.ArchiveChanged;
+        v.Fill(true);
+        // Restore is hooked to both handle creation and visibility, so the position is applied
+        // once the grid can actually scroll.
+        g.HandleCreated += v.OnHandleCreated;
+        g.VisibleChanged += v.OnVisibleChanged;
+        return Section(g, [v.summary, Info("KPI podle zvoleného přehledu a filtru; Archivované = počet archivovaných odpovídajících filtru. Uzavřený plán je jen ke čtení; archivace je místní a vratná. ACK-S ≠ doručení do telefonu."),
             f,b,a]);
     }
     static Form TaskDialog(string title) => new() { Text = title, Size = new(1100, 740), MinimumSize = new(760, 580),
@@ -160,7 +90,7 @@ sealed internal partial class MainForm
     void ShowTaskDetail(TaskPublication selected)
     {
         using var f = TaskDialog("DETAIL PLÁNU");
-        using (var db = Database.OpenReadSnapshot(work.PathDb))
+        using (var db = Database.Database.OpenReadSnapshot(work.PathDb))
         {
             // Detail is read from its own snapshot, not from the copy taken when the page was
             // built.

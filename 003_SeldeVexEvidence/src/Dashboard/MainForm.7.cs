@@ -213,7 +213,7 @@ internal sealed partial class MainForm:Form
     {
      var edited=new UserFields(first.Text,last.Text,empty(mail.Text),empty(phone.Text),empty(note.Text),active.Checked);var duplicates=ApproveEmail(path,edited,original?.Id);if(duplicates==null)return;
      CheckUserWrite(path);
-     if(original==null)UserRegistry.Create(path,work.Backups,edited,duplicates);
+     if(original==null)UserRegistry.CreateProfile(path,work.Backups,edited,duplicates);
      else UserRegistry.UpdateProfile(path,work.Backups,original,edited,duplicates);
      userSelected=original==null?UserRegistry.ReadProfiles(path).Max(x=>x.Id):original.Id;QueueUserSync();dialog.DialogResult=DialogResult.OK;
     }

@@ -97,7 +97,7 @@ internal sealed partial class MainForm
     /// The detail button uses the selected grid row's index as an index into discoveryResult.Rows.
     /// RefreshDiscoveryGrid adds one grid row per result row, in the same order.
     /// </summary>
-    private Control DiscoveryPage() { discoveryInfo = Info(discoveryStatus); var g = Grid(["Druh", "UUID", "SN", "E", "Lat", "Lon", "Přesnost m", "Stav návrhu", "Zdroj", "Návrh", "Detail"], []); discoveryGrid = g; RefreshDiscoveryGrid(); FlowLayoutPanel bar = Bar(); bar.Controls.Add(ButtonOf("OBNOVIT NÁVRHY", () => QueueDiscovery(true))); bar.Controls.Add(ButtonOf("DETAIL NÁVRHU", () => { if (g.SelectedRows.Count != 1 || discoveryResult is null) return; DiscoveryRow row = discoveryResult.Rows[g.SelectedRows[0].Index]; ShowText("Nástěnný návrh", $"{row.Input.Sort}\n{row.Status}\nAdresa: {row.Address}\n{row.Detail}"); })); return Section(g, [Info("Automatické návrhy místa skenu. Nejde o potvrzené umístění lůžka. Žádné automatické přiřazení; schvalování je v záložce Konsolidace. Inventurní GPS se zpracuje za relaci, nikoliv nezávisle za každé lůžko."), discoveryInfo, bar]); }
+    private Control DiscoveryPage() { discoveryInfo = Info(discoveryStatus); var g = Grid(["Druh", "UUID", "SN", "E", "Lat", "Lon", "Přesnost m", "Stav návrhu", "Zdroj", "Návrh", "Detail"], []); discoveryGrid = g; RefreshDiscoveryGrid(); FlowLayoutPanel bar = Bar(); var details = new DiscoveryDetails { owner = this, grid = g }; bar.Controls.Add(ButtonOf("OBNOVIT NÁVRHY", details.Refresh)); bar.Controls.Add(ButtonOf("DETAIL NÁVRHU", details.ShowSelected)); return Section(g, [Info("Automatické návrhy místa skenu. Nejde o potvrzené umístění lůžka. Žádné automatické přiřazení; schvalování je v záložce Konsolidace. Inventurní GPS se zpracuje za relaci, nikoliv nezávisle za každé lůžko."), discoveryInfo, bar]); }
     private static string PlanStatus(string s) => s switch { "DRAFT" => "Rozpracovaný", "APPROVED" => "Schválený", "CANCELLED" => "Zrušený", "CLOSED" => "Uzavřený", "REVIEW" => "K vyhodnocení", _ => s };
     private Control Inventories()
     {
@@ -116,13 +116,13 @@ internal sealed partial class MainForm
     private static Label FilterLabel(string text) => new() { Text = text, AutoSize = true, Margin = new Padding(8, 8, 2, 0) };
     private Control InventoryPlansPage() => TaskPlansPage(
         inventory: true,
-        open: x => Inspect(x is null ? null : InventoryPlanOf(x)),
+        open: x => EditInventoryPlan(x is null ? null : ToInventoryPlan(x)),
         approve: x =>
         {
             // Approval is refused while a sync runs, so the plan set does not change underneath
             // it.
             if (syncing) throw new InvalidOperationException("Nejdříve dokonči synchronizaci.");
-            InventoryPlan plan = InventoryPlanOf(x);
+            InventoryPlan plan = ToInventoryPlan(x);
             PlanReview review = InventoryPlanner.Review(work.PathDb, plan);
             // Warnings are shown for information only; the confirmation below still decides.
             if (review.Warnings.Length > 0) ShowText("Upozornění – zkontroluj všechna", string.Join("\n", review.Warnings));
@@ -140,7 +140,7 @@ internal sealed partial class MainForm
             using (Database.Database db = Database.Database.OpenReadSnapshot(work.PathDb))
                 if (!TaskPlanActions.CanCancel(db, x))
                     throw new InvalidOperationException("Výsledek již existuje; plán je chráněn.");
-            InventoryPlan plan = InventoryPlanOf(x);
+            InventoryPlan plan = ToInventoryPlan(x);
             using Form dialog = new() { Text = "Důvod zrušení inventury", StartPosition = FormStartPosition.CenterParent, Size = new Size(500, 250), MinimumSize = new Size(400, 200) };
             // A blank or whitespace-only reason keeps the dialog open. The reason is capped at
             // 1000 characters.

@@ -340,9 +340,9 @@ internal sealed partial class MainForm
     /// Any kind other than BTK is labelled SERVIS.
     /// </summary>
     private Control MaintenancePlansPage(string kind)=>TaskPlansPage(false,
-        publication=>ShowTaskPublicationHistory(kind),
-        publication=>ClosePublication(kind,publication),
-        publication=>DismissPublication(kind,publication),
+        publication=>EditPlanTask(kind,publication),
+        ApprovePlan,
+        CancelPlan,
         kind=="BTK"?"BTK":"SERVIS");
     /// <summary>
     /// While registrations are unloaded or failed to load, every user shows as unconfirmed.

@@ -15,7 +15,7 @@ namespace SeldeVex.Evidence.Dashboard;
 
 internal sealed partial class MainForm : Form
 {
-    sealed partial class GridScrollRestore
+    sealed partial class TaskPlansView
     {
         internal void Restore()
         {
@@ -30,7 +30,7 @@ internal sealed partial class MainForm : Form
                 // The top row is found by its key rather than its index, so a reloaded or
                 // reordered grid still opens on the same record. If that key is gone, only the
                 // horizontal offset is restored.
-                var top = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => RowKey(r) == topAtOpen);
+                var top = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => RowId(r) == topAtOpen);
                 if (top != null) g.FirstDisplayedScrollingRowIndex = top.Index;
                 g.HorizontalScrollingOffset = horizontalAtOpen;
             } catch (InvalidOperationException) {
@@ -46,6 +46,12 @@ internal sealed partial class MainForm : Form
         internal void OnHandleCreated(object? sender, EventArgs e)
         {
             Restore();
+        }
+
+        void Detach()
+        {
+            g.VisibleChanged -= OnVisibleChanged;
+            g.HandleCreated -= OnHandleCreated;
         }
     }
 

@@ -47,6 +47,10 @@ internal static class UiDesign
     /// Plain buttons that a dialog made itself get the same look as the window's.
     /// </summary>
     internal static void Apply(Control root) { foreach (Control c in root.Controls) { if (c is Button b && b.FlatStyle != FlatStyle.Flat) Style(b); Apply(c); } }
+    /// <summary>
+    /// Text fit for a file name: characters that a file name may not hold are left out.
+    /// </summary>
+    internal static string Clean(this string text) => string.Concat(text.Split(Path.GetInvalidFileNameChars())).Trim();
     internal static DialogResult ShowDialog(Form form, IWin32Window owner) { Apply(form); return form.ShowDialog(owner); }
     internal static UiSummary AssetSummary(DashboardData data, bool registry)
     {
