@@ -266,6 +266,12 @@ async void CheckUpdatesManually()=>await CheckUpdateAsync(true);
  void RefreshStatusTip(object sender,EventArgs e)=>statusTips.SetToolTip(status,status.Text);
  internal static Task RunInBackground(Action action)=>Task.Run(action);
  /// <summary>
+ /// Runs the local database steps of a sync off the UI thread, one at a time as RunGeneration
+ /// awaits them.
+ /// </summary>
+ static class GenerationRunner{internal static Task Publish(Workspace work,Action publish)=>RunInBackground(publish);}
+ static void LayoutAskEditors(FlowLayoutPanel p,List<TextBox> edits)=>new kn{p=p,edits=edits}.dgp();
+ /// <summary>
  /// A null first cell gives "".
  /// </summary>
  internal static string RowId(DataGridViewRow row)=>Convert.ToString(row.Cells[0].Value)??"";
