@@ -12,15 +12,15 @@ namespace Ev
             string str = string.Empty;
             if (LocalDb)
             {
-                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"db\Evidence.db");
+                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
             }
             else if (string.IsNullOrEmpty(AppSettings.App_PathToDb))
             {
-                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"db\Evidence.db");
+                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
             }
             else
             {
-                str = Path.Combine(AppSettings.App_PathToDb, @"db\Evidence.db");
+                str = Path.Combine(AppSettings.App_PathToDb, "db", "Evidence.db");
             }
             // A path whose second character is a backslash, such as
             // "\server\share\db\Evidence.db", gets a second leading backslash to form a UNC path.

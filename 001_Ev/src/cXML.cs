@@ -365,6 +365,9 @@ namespace Ev
             {
                 actual = actual + nodes[i] + "/";
                 strNode = actual.Substring(0, actual.Length - 1);
+                // A path from the document ("/Config/...") has an empty first segment.
+                if (strNode.Length == 0)
+                    continue;
                 Node = this.mXmlDoc.SelectSingleNode(strNode);
                 if (parentNode != string.Empty)
                 {

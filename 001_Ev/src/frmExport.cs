@@ -48,8 +48,8 @@ namespace Ev
 
             // Keys carry the table id so each table remembers its own split columns. The stored
             // value is the header text, not an index.
-            string CboColIndex = cXml.GetValueFromNod("cboCol_Index" + _id_Table.ToString());
-            string CboCol2Index = cXml.GetValueFromNod(("cboCol2_Index" + _id_Table.ToString()));
+            string CboColIndex = cXml.GetValueFromNod(AppSettings.RootNode + "/cboCol_Index" + _id_Table.ToString());
+            string CboCol2Index = cXml.GetValueFromNod((AppSettings.RootNode + "/cboCol2_Index" + _id_Table.ToString()));
 
             _isLoadCulture = false;
             if (!string.IsNullOrEmpty(CboColIndex))
@@ -134,8 +134,8 @@ namespace Ev
             cXML cXml = new cXML();
             cXml.Path = fce.pathToFile();
 
-            cXml.WriteValue("cboCol_Index" + _id_Table.ToString(), cboCol.Text);
-            cXml.WriteValue("cboCol2_Index" + _id_Table.ToString(), cboCol2.Text);
+            cXml.WriteValue(AppSettings.RootNode + "/cboCol_Index" + _id_Table.ToString(), cboCol.Text);
+            cXml.WriteValue(AppSettings.RootNode + "/cboCol2_Index" + _id_Table.ToString(), cboCol2.Text);
 
             DialogResult = DialogResult.OK;
             return;

@@ -95,7 +95,7 @@ namespace Ev
                                        ,R.OTEVRENI_DOC,R.ZOBRAZIT_TBL,R.UPRAVA_CISELNIKU,R.OTEVRENI_ADRESARE,X.ID_OSOBA,X.LOGIN,X.HESLO, X.EMAIL, X.JMENO, X.PRIJMENI, X.MAIL_HESLO
                                         from OSOBA X
                                         INNER JOIN ROLE R ON R.ID_ROLE = X.ID_ROLE
-                                        where X.LOGIN = {0}and X.STAV = 1";
+                                        where X.LOGIN = @0 and X.STAV = 1";
                         adodb.AddParameter("0", txtUser.Text, false, false);
                         DataTable dt = adodb.ReturnDataTable();
                         // No OSOBA row means this is the first domain login for this name. A row
@@ -105,7 +105,7 @@ namespace Ev
                         if (dt.Rows.Count == 0)
                         {
                             adodb = new AdoSQLite();
-                            adodb.SetQuery = @"insert into OSOBA(ID_ROLE, LOGIN, DAT_ZALOZENI, HESLO, STAV, F_NUCENY_PRISTUP) values(0, {0}, '{1}', '{2}',1,0)";
+                            adodb.SetQuery = @"insert into OSOBA(ID_ROLE, LOGIN, DAT_ZALOZENI, HESLO, STAV, F_NUCENY_PRISTUP) values(0, @0, @1, @2,1,0)";
                             adodb.AddParameter("0", txtUser.Text, false, false);
                             adodb.AddParameterAsDateTime("1", System.DateTime.Now.ToString(fce.NationalCultureInfo));
                             adodb.AddParameter("2", Guid.NewGuid().ToString(), false, false);
@@ -114,7 +114,7 @@ namespace Ev
                         else
                         {
                             adodb = new AdoSQLite();
-                            adodb.SetQuery = "update OSOBA set POSLEDNI_LOGIN='{1}' where LOGIN = {0}";
+                            adodb.SetQuery = "update OSOBA set POSLEDNI_LOGIN=@1 where LOGIN = @0";
                             adodb.AddParameter("0", txtUser.Text, false, false);
                             adodb.AddParameterAsDateTime("1", System.DateTime.Now.ToString(fce.NationalCultureInfo));
                             adodb.ExecuteCommand();
@@ -148,7 +148,7 @@ namespace Ev
                             App.UserEmail = dt.Rows[0]["EMAIL"].ToString();
                             App.PswForEmail = dt.Rows[0]["MAIL_HESLO"].ToString();
                             adodb = new AdoSQLite();
-                            adodb.SetQuery = @"select * from ROLE_TABULKY where ID_ROLE = {0}";
+                            adodb.SetQuery = @"select * from ROLE_TABULKY where ID_ROLE = @0";
                             adodb.AddParameter("0", App.IdRole, false, false);
                             // This loads the per-table rights of the role. Other forms read them
                             // from App.dtTabulkyRole.
@@ -190,7 +190,7 @@ namespace Ev
                                     ,X.JMENO, X.PRIJMENI,X.POSLEDNI_LOGIN,X.MAIL_HESLO
                                     from OSOBA X
                                     INNER JOIN ROLE R ON R.ID_ROLE = X.ID_ROLE
-                                    where X.LOGIN = {0} and X.HESLO = {1} and X.STAV = 1";
+                                    where X.LOGIN = @0 and X.HESLO = @1 and X.STAV = 1";
                 adodb.AddParameter("0", txtUser.Text, false, false);
                 adodb.AddParameter("1", psw, false, false);
                 DataTable dt = adodb.ReturnDataTable();
@@ -225,7 +225,7 @@ namespace Ev
                     App.UserEmail = dt.Rows[0]["EMAIL"].ToString();
                     App.PswForEmail = dt.Rows[0]["MAIL_HESLO"].ToString();
                     adodb = new AdoSQLite();
-                    adodb.SetQuery = @"select * from ROLE_TABULKY where ID_ROLE = {0}";
+                    adodb.SetQuery = @"select * from ROLE_TABULKY where ID_ROLE = @0";
                     adodb.AddParameter("0", App.IdRole, false, false);
                     App.dtTabulkyRole = adodb.ReturnDataTable();
                     // A failure to record the last login time is only logged. The login itself
@@ -233,7 +233,7 @@ namespace Ev
                     try
                     {
                         adodb = new AdoSQLite();
-                        adodb.SetQuery = "update OSOBA set POSLEDNI_LOGIN='{1}' where LOGIN = {0}";
+                        adodb.SetQuery = "update OSOBA set POSLEDNI_LOGIN=@1 where LOGIN = @0";
                         adodb.AddParameter("0", txtUser.Text.ToUpper(), false, false);
                         adodb.AddParameterAsDateTime("1", System.DateTime.Now.ToString(fce.NationalCultureInfo));
                         adodb.ExecuteCommand();

@@ -9,7 +9,8 @@ namespace Ev
     {
         private static string T([CallerMemberName] string name = null) => name;
 
-        public static string ci(int id) => "ci" + id;
+        // Two equal halves around '|', so the token is also accepted where a file-dialog filter is expected.
+        public static string ci(int id) => "ci" + id + "|ci" + id;
 
         public static string _366061753 => T();
         public static string _366061775 => T();
