@@ -64,69 +64,8 @@ internal sealed partial class MainForm
             // rows are ordered by the key column.
             using(var db=Database.Database.OpenReadSnapshot(work.PathDb))rows=db.Query($"SELECT {string.Join(',',cols)} FROM {table} ORDER BY {cols[0]}").ToArray();
             var g=Grid(cols,rows.Select(x=>x.Cast<object>().ToArray()));
-            void NewItem()
-            {
-                var f=new UiDialog("Nová položka v číselníku – "+title);
-                var txt=new Dictionary<string,TextBox>();
-                for(var i=0;i<cols.Length;i++)f.Add(cols[i],txt[cols[i]]=new TextBox(),i==0);
-                if(new[]{"locations","products"}.Contains(table))f.Add("source type",new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Items={"MANUAL"}});
-                f.Add("user_relative_workspace_path",new TextBox{Text="",ReadOnly=true});f.Add("active",new CheckBox{Checked=true});
-                if(f.ShowDialog(this)!=DialogResult.OK)return;
-                // The trimmed key column is the record ID; an empty ID is rejected before any
-                // write.
-                var id=txt[cols[0]].Text.Trim();
-                if(id.Length==0||Database.Database.Columns(2)[table].Skip(1).Any(c=>txt[c].Text.Trim().Length==0))throw new InvalidDataException("Povinná pole jsou prázdná");
-                if(string.IsNullOrEmpty(DashboardCommands.Prefix(id)))throw new InvalidDataException("Neplatná struktura identifikátoru");
-                if(Database.Database.Columns(2)[table].Skip(1).ToHashSet().Overlaps(g.Rows.Cast<DataGridViewRow>().Select(r=>r.Cells[1].Value?.ToString())))throw new InvalidDataException("Jméno již existuje");
-                // The mutation is prepared before the write connection opens.
-                PrepareMutation("PUBLIC_DICTIONARIES");
-                var rec=Database.Database.TableRecord(table,txt.Select(p=>new ImportValue(p.Key,p.Key is "active"?(((CheckBox)f.Controls.Find("active",true)[0]).Checked?"1":"0"):((p.Key=="source_type"?"MANUAL":"")+p.Value.Text)))).ToArray();
-                var sql="INSERT INTO "+table+" ("+string.Join(',',cols)+") VALUES ("+string.Join(',',rec.Select(v=>v.SqlLiteral))+");";
-                using var db=Database.Database.OpenWrite(work.PathDb,new(work.Relative("locations/.backups")));
-                // The outbox entry is queued on the same connection before the INSERT runs.
-                BusinessSyncOutbox.EnqueueStatic(db,BusinessSyncDomain.Locations,table,id,"CREATE",SafeJson.Stable(rec.Select(v=>new System.Collections.DictionaryEntry(v.Column,v.PlainText))));
-                // The commit comes first, then discovery results built on the old lists are
-                // invalidated, then the page is rebuilt.
-                db.Execute(sql);CommitProduced("Nový číselník");InvalidateDiscovery("Nový číselník");RefreshAll();
-            }
-            void EditItem()
-            {
-                // Without a selected row nothing is edited.
-                var c=Cell(g);if(c.Length==0)throw new InvalidDataException("Vyberte záznam");
-                // Single throws if the ID is missing from the grid or appears more than once.
-                var r=g.Rows.Cast<DataGridViewRow>().Single(x=>x.Cells[0].Value.ToString()==c);
-                var f=new UiDialog("Editace číselníku – "+title);
-                // The key column is read-only, so the WHERE clause always targets the row that was
-                // opened.
-                var txt=new Dictionary<string,TextBox>();for(var i=0;i<cols.Length;i++)f.Add(cols[i],txt[cols[i]]=new TextBox{Text=r.Cells[i].Value.ToString(),ReadOnly=i==0},i==0);
-                var act=new CheckBox();f.Add("active",act);
-                if(f.ShowDialog(this)!=DialogResult.OK)return;
-                PrepareMutation("PUBLIC_DICTIONARIES");
-                // The UPDATE runs only when a compared field or the active flag differs; otherwise
-                // the page is just refreshed.
-                if(txt.Skip(2).Any(x=>x.Value.Text!=r.Cells[Array.IndexOf(cols,x.Key)].Value.ToString())||act.Checked!=r.Cells["active"].Value.ToString()=="1")
-                {
-                    var values=new StringBuilder();
-                    // Index 0 is the key and is never part of SET.
-                    for(var i=1;i<cols.Length;i++)
-                    {
-                        if(i>1)values.Append(',');
-                        var name=cols[i];
-                        var raw=name=="active"?(act.Checked?"1":"0"):txt[name].Text;
-                        values.Append(Database.Database.TableValue(table,name,raw));
-                    }
-                    // Single quotes are doubled for the SQL literal, e.g. ID ab'c becomes 'ab''c'.
-                    var key="'"+c.Replace("'","''")+"'";
-                    using var db=Database.Database.OpenWrite(work.PathDb,new(work.Relative("locations/.backups")));
-                    // The previous active value is read before the UPDATE so the outbox gets both
-                    // old and new state; it is null when no row matches.
-                    var oldValue=db.QueryOne("SELECT `active` FROM "+table+" WHERE "+cols[0]+"="+key+" LIMIT 1")?[0];
-                    BusinessSyncOutbox.EnqueueDictionaryOperational(db,table,c,oldValue,act.Checked);
-                    db.Execute($"UPDATE {table} SET {values} WHERE {cols[0]}={key}");CommitProduced("Změna číselníku");InvalidateDiscovery("Změna číselníku");
-                }
-                RefreshAll();
-            }
-            var bar=Bar();bar.Controls.Add(ButtonOf("NOVÝ",NewItem));bar.Controls.Add(ButtonOf("UPRAVIT / DEAKTIVOVAT",EditItem));
+            var d=new la{title=title,table=table,g=g,cols=cols,djg=this};
+            var bar=Bar();bar.Controls.Add(ButtonOf("NOVÝ",d.djl));bar.Controls.Add(ButtonOf("UPRAVIT / DEAKTIVOVAT",d.djn));
             var page=new TabPage(title);page.Controls.Add(Section(g,bar));tabs.TabPages.Add(page);
         }
         return Section(tabs,Heading("ČÍSELNÍKY"),Info(UiDesign.Subtitle("ČÍSELNÍKY")));
@@ -192,12 +131,12 @@ internal sealed partial class MainForm
         // File times are shown in UTC and formatted with the invariant culture, so sorting by text
         // matches time order.
         var g=Grid(["Záložní ZIP","Čas souboru UTC","Velikost B"],paths.Select(x=>new object[]{Path.GetFileName(x),File.GetLastWriteTimeUtc(x).ToString("yyyy-MM-dd HH:mm:ss",Inv),new FileInfo(x).Length}));
-        var bar=Bar();
-        bar.Controls.Add(ButtonOf("VYTVOŘIT ZÁLOHU",()=>Run(()=>{var r=WorkspaceBackup.OnExit(work);ShowText("Záloha",r.ArchivePath);},true)));
-        bar.Controls.Add(ButtonOf("OTEVŘÍT SLOŽKU ZÁLOH",()=>Process.Start(new ProcessStartInfo{FileName=WorkspaceBackup.Root,UseShellExecute=true})));
-        bar.Controls.Add(ButtonOf("OVĚŘIT / DETAIL",()=>Run(()=>ShowText("Záložní ZIP",System.Text.Json.JsonSerializer.Serialize(WorkspaceBackup.Validate(Cell(g)),new System.Text.Json.JsonSerializerOptions{WriteIndented=true})))));
-        bar.Controls.Add(ButtonOf("OBNOVIT VYBRANOU ZÁLOHU",()=>Run(()=>{if(!Confirm("Obnovit komplet workspace? Dnešek i externí data dostanou nové datum a obnovení vznikne jako nová akce."))return;var r=WorkspaceBackup.Import(Cell(g),true);ShowText("Obnova",r.Workspace);RefreshAll();},true)));
-        bar.Controls.Add(ButtonOf("DŮKAZY MIGRACE G001",()=>Run(()=>ShowText("Generace",System.Text.Json.JsonSerializer.Serialize(syncState.EnsureInitialGeneration(work).Evidence,new System.Text.Json.JsonSerializerOptions{WriteIndented=true})))));
+        var bar=Bar();var d=new ld{g=g,paths=paths,djy=this};
+        bar.Controls.Add(ButtonOf("VYTVOŘIT ZÁLOHU",d.dkg));
+        bar.Controls.Add(ButtonOf("OTEVŘÍT SLOŽKU ZÁLOH",d.dki));
+        bar.Controls.Add(ButtonOf("OVĚŘIT / DETAIL",d.dkj));
+        bar.Controls.Add(ButtonOf("OBNOVIT VYBRANOU ZÁLOHU",d.dkl));
+        bar.Controls.Add(ButtonOf("DŮKAZY MIGRACE G001",d.dkn));
         bar.Controls.Add(ButtonOf("PŘIŘADIT OVĚŘENOU G001",RegisterInitialGeneration));
         bar.Controls.Add(ButtonOf("OBNOVIT ARCHIVOVANOU GENERACI",RestoreArchivedGeneration));
         bar.Controls.Add(ButtonOf("UVOLNIT MOBILNÍ PROVOZ",ReleaseGenerationMobile));
@@ -209,22 +148,8 @@ internal sealed partial class MainForm
             var loaded=BackupLocations.Load(Workspace.Root);
             targetText=loaded?.Target??"Vypnuto";
         }catch(Exception error){targetText="Chyba nastavení: "+error.Message;}
-        targetBar.Controls.Add(ButtonOf("VYBRAT DRUHÉ ÚLOŽIŠTĚ",()=>Run(()=>
-        {
-            // The target cannot change once the secondary sync of the current generation has
-            // started.
-            if(BackupLocations.SecondarySyncStarted(Workspace.Root))throw new InvalidDataException("Nejprve vyčkejte dokončení synchronizace aktuální generace");
-            using var d=new FolderBrowserDialog{UseDescriptionForTitle=true,Description="Vyberte složku nebo odpojený disk pro druhé úložiště",ShowNewFolderButton=true};
-            // Cancelling the folder dialog keeps the old target; the current value is still shown.
-            if(d.ShowDialog(this)==DialogResult.OK)BackupLocations.SetTarget(Workspace.Root,d.SelectedPath);
-            RefreshAll();ShowText("Druhé úložiště",BackupLocations.Load(Workspace.Root)?.Target??"Vypnuto");
-        },true)));
-        targetBar.Controls.Add(ButtonOf("VYPNOUT DRUHÉ ÚLOŽIŠTĚ",()=>Run(()=>
-        {
-            if(BackupLocations.SecondarySyncStarted(Workspace.Root))throw new InvalidDataException("Služba už synchronizuje generaci; vypnutí se nepotvrzuje");
-            if(!Confirm("Vypnout zápis do druhého úložiště? Už vytvořené zálohy se nesmažou."))return;
-            BackupLocations.ClearTarget(Workspace.Root);RefreshAll();ShowText("Druhé úložiště","Vypnuto");
-        })));
+        targetBar.Controls.Add(ButtonOf("VYBRAT DRUHÉ ÚLOŽIŠTĚ",d.dkp));
+        targetBar.Controls.Add(ButtonOf("VYPNOUT DRUHÉ ÚLOŽIŠTĚ",d.dkr));
         return Section(g,Heading("ZÁLOHOVÁNÍ A OBNOVA"),Info(
             $"SQLite V{CurrentSchema()} | REV {data.Revision} | aktuální integrita ověřena při načtení.\n"+
             $"Lokální: {WorkspaceBackup.Root}\nDruhé úložiště: {targetText}\nAutomatická záloha při ukončení: ZAPNUTO. Retence: 3 ověřené ZIP na každé úložiště.\nZIP integrita se ověřuje při výběru, SQLite při obnově. Interní bezpečnostní snímky se nemažou."),
@@ -232,8 +157,8 @@ internal sealed partial class MainForm
     }
     private void AttachMaintenanceDetail(DataGridView grid,FlowLayoutPanel bar)
     {
-        // The bound row is a string array whose first two cells are GTIN and serial.
-        var detail=ButtonOf("DETAIL",()=>ShowMaintenanceDetail(((string[])grid.SelectedRows[0].DataBoundItem!)[0],((string[])grid.SelectedRows[0].DataBoundItem!)[1]));
+        // The first two cells of the row are GTIN and serial.
+        var detail=ButtonOf("DETAIL",()=>ShowMaintenanceDetail(Cell(grid,0),Cell(grid,1)));
         bar.Controls.Add(detail);
         // The detail needs exactly one selected row and is unavailable while syncing.
         detail.Enabled=grid.SelectedRows.Count==1&&!syncing;
@@ -296,30 +221,22 @@ internal sealed partial class MainForm
         // Snapshot rendering avoids replaying the full asset history for every row on
         // each repaint; the latest E09 remains a static text column and can be sorted.
         long now=Workspace.Now();
-        // ToDictionary throws on a duplicate GTIN and serial, and the lookup below throws for an
-        // asset absent from the projection.
-        var byKey=MaintenanceHistory(now).ToDictionary(a=>(a.Gtin,a.Serial));
-        var g=Grid(["GTIN","SN","Produkt","Pohyb","Hygiena","Poslední E09 (UTC)","Pracovník","Vyskladnění – hygiena","E02 bez doložené dezinfekce"],data.Assets.Select(a=>
-        {
-            var s=byKey[(a.Gtin,a.Serial)]; var req=s.HygieneRequired&&SeldeVex.Evidence.Maintenance.Disinfection.Status(s,now).Due;
-            var dispatches=HygieneGuard.UnprotectedDispatches(s,now);
-            // A bed without any E09 shows time 0.
-            return new object[]{a.Gtin,a.Serial,a.Product,DisplayMovement(a),DisplayHygiene(a),
-                When(s.Current.History.LastOrDefault(e=>e.Code=="E09")?.At??0),s.Current.History.Where(e=>e.Code=="E09").OrderByDescending(e=>e.At).FirstOrDefault() is{}last?EventWorker(last):"",
-                req?"DĚKUJI – za LASIK":dispatches.Length==0?"Ne":"Ano – "+dispatches.Length};
-        }));
+        // ToDictionary throws on a duplicate GTIN and serial, and the lookup in HistoryFilter throws
+        // for an asset absent from the projection.
+        var h=new HistoryFilter{now=now,byKey=MaintenanceHistory(now).ToDictionary(a=>(a.Gtin,a.Serial))};
+        var g=h.g=Grid(["GTIN","SN","Produkt","Pohyb","Hygiena","Poslední E09 (UTC)","Pracovník","Vyskladnění – hygiena","E02 bez doložené dezinfekce"],data.Assets.Select(h.dlg));
         var bar=Bar();AttachMaintenanceDetail(g,bar);
         var filters=Bar();
         // Filter choices are built from the already rendered cells, so they list only values
         // present in the grid.
-        var state=PlanFilter(new[]{"Všechny stavy"}.Concat(g.Rows.Cast<DataGridViewRow>().Select(r=>Convert.ToString(r.Cells[4].Value)??"").Distinct().OrderBy(x=>x)));
-        var workerFilter=PlanFilter(new[]{"Všichni pracovníci"}.Concat(g.Rows.Cast<DataGridViewRow>().Select(r=>Convert.ToString(r.Cells[6].Value)??"").Where(x=>x.Length>0).Distinct().OrderBy(x=>x)));
+        var state=h.state=PlanFilter(new[]{"Všechny stavy"}.Concat(g.Rows.Cast<DataGridViewRow>().Select(r=>Convert.ToString(r.Cells[4].Value)??"").Distinct().OrderBy(x=>x)));
+        var workerFilter=h.workerFilter=PlanFilter(new[]{"Všichni pracovníci"}.Concat(g.Rows.Cast<DataGridViewRow>().Select(r=>Convert.ToString(r.Cells[6].Value)??"").Where(x=>x.Length>0).Distinct().OrderBy(x=>x)));
         workerFilter.Width=250;
         filters.Controls.AddRange([FilterLabel("Pracovník"),workerFilter,FilterLabel("Hygiena"),state]);
         // Column indices 4 and 6 must stay aligned with the Hygiena and Pracovník columns of the
         // grid.
-        state.SelectedIndexChanged+=(_,_)=>FilterGrid(g,state,4);
-        workerFilter.SelectedIndexChanged+=(_,_)=>FilterGrid(g,workerFilter,6);
+        state.SelectedIndexChanged+=h.OnStateChanged;
+        workerFilter.SelectedIndexChanged+=h.OnWorkerChanged;
         return Section(g,Heading("DEZINFEKCE"),Info("Přehled evidovaných E09 bez plánování. Hygienická podmínka neznamená celkové povolení výdeje. Importované E02 bez doložené předchozí E09 se zachovávají; upozornění je odvozeno z dostupné historie."),filters,bar);
     }
     private Control Maintenance()
