@@ -8,8 +8,8 @@ using SeldeVex.Evidence.Ruian;
 partial class MainForm
 {
     /// <summary>
-    /// Builds and shows the modal RÚIAN maintenance dialog. It refuses to open while a sync, app
-    /// update or close sequence is running, so it never competes with those operations.
+    /// Builds and shows the modal RÚIAN maintenance dialog (RuianDialog). It refuses to open while a
+    /// sync, app update or close sequence is running, so it never competes with those operations.
     /// </summary>
     void ShowRuianMaintenance()
     {
@@ -18,164 +18,47 @@ partial class MainForm
             MessageBox.Show(this, "Počkej na dokončení aktuální operace.");
             return;
         }
-        Form form = new()
+        var d = new RuianDialog { owner = this, legacy = LegacyRuianPath };
+        using Form form = d.f = new()
         {
             Text = "Aktualizace – RÚIAN", StartPosition = FormStartPosition.CenterParent, Font = Font,
             AutoScaleMode = AutoScaleMode.Dpi, Size = new Size(810, 650), MinimumSize = new Size(440, 360)
         };
-        try
+        d.scroll = new() { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(12) };
+        d.layout = new()
         {
-            Panel scroll = new() { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(12) };
-            TableLayoutPanel layout = new()
-            {
-                Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                ColumnCount = 1, RowCount = 0
-            };
-            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            Label info = Info("Zjišťuji stav lokální adresní databáze…");
-            Label feed = Info("Kontrola ČÚZK dosud neproběhla.");
-            Label activity = Info("Připraveno.");
-            ProgressBar progress = new() { Height = 22, Dock = DockStyle.Fill, Minimum = 0, Maximum = 100 };
-            Button install = ButtonOf("NAINSTALOVAT OVĚŘENÁ DATA C01", () => { });
-            Button check = ButtonOf("ZKONTROLOVAT KATALOG ČÚZK", () => { });
-            Button cancel = ButtonOf("PŘERUŠIT OPERACI", () => { });
-            Button close = ButtonOf("ZAVŘÍT", form.Close);
-            layout.Controls.Add(Heading("RÚIAN – adresní databáze"));
-            layout.Controls.Add(Info("První instalace z podepsaného balíku SELDEVEX. Měsíční aktualizace z ČÚZK běží na pozadí, ověřený kandidát se aktivuje při příštím spuštění EVIDENCE."));
-            layout.Controls.Add(info); layout.Controls.Add(feed); layout.Controls.Add(activity);
-            layout.Controls.Add(progress); layout.Controls.Add(install); layout.Controls.Add(check); layout.Controls.Add(cancel);
-            Button startMonthly = ButtonOf("AKTUALIZOVAT RÚIAN NA POZADÍ", () => _ = RunMonthly(false));
-            layout.Controls.Add(startMonthly);
-            layout.Controls.Add(ButtonOf("PŘERUŠIT AKTUALIZACI NA POZADÍ", CancelMonthly));
-            layout.Controls.Add(Info(monthlyStartupNotice));
-            layout.Controls.Add(Info(monthlyResult));
-            layout.Controls.Add(close);
-            scroll.Controls.Add(layout); form.Controls.Add(scroll);
-            // Fits every row to the scroll panel's client width, but never narrower than 250 px.
-            // Labels are then resized to their preferred height so wrapped text is not clipped.
-            void UpdateResponsive(object? _, EventArgs __)
-            {
-                int width = Math.Max(250, scroll.ClientSize.Width - scroll.Padding.Horizontal - 24);
-                foreach (Control control in layout.Controls)
-                {
-                    control.Width = width; control.Left = 0;
-                    if (control is FlowLayoutPanel panel)
-                        foreach (Control child in panel.Controls) child.Width = Math.Max(1, child.Width + width - panel.Width);
-                    if (control is Label label) label.Height = label.PreferredHeight;
-                }
-            }
-            // Runs once immediately because ClientSizeChanged may not fire before the dialog is
-            // first shown.
-            scroll.ClientSizeChanged += UpdateResponsive; UpdateResponsive(null, EventArgs.Empty);
-
-            CancellationTokenSource? cancellation = null;
-            LatestUiProgress<DiscoveryProgress>? reports = null;
-            long[]? idsBefore = null;
-            bool installed = false, localValid = false;
-            DateOnly? localDate = null;
-            string? busy = null;
-            string legacy = LegacyRuianPath;
-
-            form.Shown += async (_, __) => await StartupState();
-            check.Click += async (_, __) => await CheckFeed();
-            install.Click += async (_, __) => await Install();
-            cancel.Click += (_, __) => { if (busy == "install") idsBefore = SeldeVex.Evidence.Ruian.RuianDistribution.InternalAssigntIds(legacy); cancellation?.Cancel(); };
-            // The dialog cannot close while a check or install is running. The user must cancel
-            // first, so the finally blocks always run while the controls still exist.
-            form.FormClosing += (_, e) => { if (busy != null) { e.Cancel = true; activity.Text = "Ukonči aktuální operaci tlačítkem Přerušit operaci."; } };
-            void SetBusy(bool isBusy)
-            {
-                // Close stays enabled even while busy. FormClosing rejects the attempt and
-                // explains why.
-                check.Enabled = !isBusy; install.Enabled = !isBusy; close.Enabled = true; cancel.Enabled = isBusy;
-            }
-            // Reads the active database state on first show. Unused candidates are quarantined
-            // before the manifest is checked, so a leftover candidate is never mistaken for active
-            // data.
-            async Task StartupState()
-            {
-                await Task.Run(() => RuianDistribution.QuarantineUnusedCandidates(Workspace.StableDataRoot));
-                string active = Path.Combine(Workspace.StableDataRoot, "ruian");
-                RuianManifest? manifest = null;
-                try
-                {
-                    // With no manifest file, the database is reported as not installed without
-                    // raising an exception. A manifest that exists but fails verification throws
-                    // and lands in the catch below.
-                    if (File.Exists(Path.Combine(active, "ruian.manifest.json")))
-                        manifest = RuianDistribution.VerifyActive(Workspace.StableDataRoot);
-                    localValid = manifest != null;
-                    localDate = manifest != null ? RuianDistribution.DataDate(manifest).date : null;
-                    installed = manifest != null;
-                    info.Text = manifest == null
-                        ? "Lokální adresní databáze RÚIAN nebyla nalezena v požadovaném nedotknutelném stavu. EVIDENCE proto nezahájila rekavalifikaci. Archiv a staré soubory se nemažou; následující verifikovaný balík se připraví do uvolněného kandidátního prostoru."
-                        : $"Lokální adresní databáze RÚIAN je ověřena a aktivní. Projekt A01 platí od {((DateOnly)localDate!).ToString("dd.MM.yyyy")}.";
-                    activity.Text = legacy;
-                    // A failure here only changes the monthly notice. It does not mark the
-                    // verified local data as invalid.
-                    try { SetMonthlyStartup(RuianMonthly.ReportAssignmentPause(legacy)); } catch (Exception exception) { SetMonthlyStartup(exception.Message); }
-                }
-                catch (Exception exception)
-                {
-                    localValid = false; localDate = null;
-                    info.Text = "Aktivní databáze RÚIAN není aktuálně ověřitelná. Všechna data jsou chráněna proti mazání a EVIDENCE nebude sama pracovat s podezřelým stavem.";
-                    activity.Text = exception.Message;
-                }
-                install.Text = localValid ? "Aktualizovat osvědčenou databázi monolitickým verifikovaným balíkem" : "Nainstalovat ověřená data C01 na nové zařízení";
-            }
-            // Verifies that the catalog source can be reached. This path does not change any local
-            // data.
-            async Task CheckFeed()
-            {
-                busy = "check"; SetBusy(true); progress.Value = 0; feed.Text = "Kontroluji aktuální katalog ČÚZK…";
-                try
-                {
-                    DiscoveryProgress p = new(1, 1, "Připojuji se a porovnávám verifikační parametry", 0);
-                    RuianFeedFile result = await Task.Run(() => RuianDistribution.CheckCatalogAsync(p));
-                    progress.Value = 100; feed.Text = "Zdroj katalogu je dostupný. " + result.Name;
-                    activity.Text = $"Velikost {result.Length:N0} B; SHA256 {result.Checksum}; servis ČÚZK vrací Last-Modified, ETag ani Content-MD5.";
-                }
-                catch (OperationCanceledException) { activity.Text = "Zjišťování přerušeno – lokální data beze změny."; }
-                catch (Exception exception) { feed.Text = exception.Message; activity.Text = legacy; }
-                finally { busy = null; SetBusy(false); }
-            }
-            // Publishes the bundled package. The busy check stops a second click from starting a
-            // parallel install.
-            async Task Install()
-            {
-                if (busy != null) return;
-                busy = "install"; SetBusy(true);
-                cancellation = new CancellationTokenSource();
-                reports = new LatestUiProgress<DiscoveryProgress>((DiscoveryProgress p) =>
-                { progress.Value = p.Total > 0 ? Math.Clamp((int)(100L * p.Done / p.Total), 0, 100) : 0; activity.Text = p.ToString(); });
-                try
-                {
-                    // The assignment ids captured before publishing are the baseline that
-                    // VerifyPromotedState compares against afterwards.
-                    idsBefore = RuianDistribution.InternalAssigntIds(legacy);
-                    RuianPublishReport outcome = await Task.Run(() =>
-                        RuianDistribution.CheckpointedPublish(Path.Combine(AppContext.BaseDirectory, "RUIAN-PACKAGE"), cancellation!.Token, reports));
-                    string finalCheck = await Task.Run(() => RuianDistribution.VerifyPromotedState(Workspace.StableDataRoot, legacy, idsBefore!, outcome));
-                    // Set only after post-publish verification returns. A failed or cancelled
-                    // install leaves it false.
-                    installed = true;
-                    info.Text = $"RÚIAN databáze je aktivována, součásti jsou ověřeny a {outcome.ArchivedPreviousObjects:N0} starých verzí zůstalo archivováno. Provádí se kontrola souhlasu adresního vazebního klíče.";
-                    feed.Text = "Kaskádový souhlas adresního vazebního klíče" + (string.IsNullOrEmpty(finalCheck) ? " ověřen." : ": " + finalCheck);
-                    activity.Text = outcome.Summary();
-                    InvalidateDiscovery("Nová ověřená databáze RÚIAN");
-                    QueueDiscovery(false);
-                }
-                catch (OperationCanceledException) { progress.Value = 0; activity.Text = "Instalace přerušena. Aktivní data se nepřepínají. Oddělený archiv zůstává zachován."; }
-                catch (Exception exception) { feed.Text = exception.Message; activity.Text = "STOP – neobnovovat, aktivní data nezměněna."; }
-                finally { reports = null; cancellation?.Dispose(); cancellation = null; busy = null; SetBusy(false); }
-            }
-            UpdateRuianButtons();
-            UiDesign.ShowDialog(form, this);
-            // Discovery is invalidated again after the dialog closes, so the dashboard refreshes
-            // against the newly activated data.
-            if (installed) { InvalidateDiscovery("Nová ověřená databáze RÚIAN"); QueueDiscovery(false); }
-        }
-        finally { form.Dispose(); }
+            Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+            ColumnCount = 1, RowCount = 0
+        };
+        d.layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        d.info = Info("Zjišťuji stav lokální adresní databáze…");
+        d.feed = Info("Kontrola ČÚZK dosud neproběhla.");
+        d.activity = Info("Připraveno.");
+        d.progress = new() { Height = 22, Minimum = 0, Maximum = 100 };
+        d.install = ButtonOf("NAINSTALOVAT OVĚŘENÁ DATA C01", () => { }); d.install.Click += d.OnInstallClick;
+        d.check = ButtonOf("OVĚŘIT LOKÁLNÍ DATA RÚIAN", () => { }); d.check.Click += d.OnCheckClick;
+        var feed = ButtonOf("ZKONTROLOVAT KATALOG ČÚZK", () => { }); feed.Click += d.OnFeedClick;
+        d.cancel = ButtonOf("PŘERUŠIT OPERACI", () => { }); d.cancel.Click += d.OnCancelClick;
+        d.startMonthly = ButtonOf("AKTUALIZOVAT RÚIAN NA POZADÍ", d.CloseAndStartMonthly);
+        d.close = ButtonOf("ZAVŘÍT", d.CloseDialog);
+        foreach (var row in new Control[] { Heading("RÚIAN – adresní databáze"),
+            Info("První instalace z podepsaného balíku SELDEVEX. Měsíční aktualizace z ČÚZK běží na pozadí, ověřený kandidát se aktivuje při příštím spuštění EVIDENCE."),
+            d.info, d.feed, d.activity, d.progress, d.install, d.check, feed, d.cancel, d.startMonthly,
+            ButtonOf("PŘERUŠIT AKTUALIZACI NA POZADÍ", d.CancelMonthly), Info(monthlyStartupNotice), Info(monthlyResult), d.close })
+            d.AddRow(row);
+        d.scroll.Controls.Add(d.layout); form.Controls.Add(d.scroll);
+        // Labels wrap to the scroll panel's width; this runs once now because ClientSizeChanged
+        // may not fire before the dialog is first shown.
+        d.scroll.ClientSizeChanged += d.OnScrollResize; d.FitLabels();
+        // The dialog cannot close while a run is busy; the run is cancelled instead. The local
+        // data are verified when the dialog is first shown.
+        form.FormClosing += d.OnFormClosing;
+        form.Shown += d.OnCheckClick;
+        d.UpdateButtons();
+        UiDesign.ShowDialog(form, this);
+        // Discovery is invalidated after the dialog closes, so the dashboard refreshes against
+        // the newly activated data.
+        if (d.installed) { InvalidateDiscovery("Nová ověřená databáze RÚIAN"); QueueDiscovery(false); }
     }
     internal void SetMonthlyStartup(string message)
     {
