@@ -119,7 +119,7 @@ internal sealed class ResponsiveHome : Panel
 
     internal static string SyncValue(string status, string key)
     {
-        foreach (string value in status.Split('|', StringSplitOptions.TrimEntries))
+        foreach (string value in status.Split('|').Select(x => x.Trim()))
             if (value.StartsWith(key + " ", StringComparison.Ordinal) && long.TryParse(value[(key.Length + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out long n))
                 return n.ToString(CultureInfo.InvariantCulture);
         return "—";
@@ -162,7 +162,7 @@ internal sealed class ResponsiveHome : Panel
             => value is "0" or "—" ? Muted : Amber;
         Color syncTone = syncText == "OK" ? Green : syncText == "STOP" ? Red : Amber;
         syncStatus = L("Diagnostika: " + status, smallFont, syncTone);
-        string successful = lastSuccessful.Replace("Poslední úspěšná synchronizace evidence: ", "", StringComparison.Ordinal);
+        string successful = lastSuccessful.Replace("Poslední úspěšná synchronizace evidence: ", "");
         string foto = SyncValue(status, "FOTO KONFLIKTY");
         string pending = SyncValue(status, "ČEKÁ");
         system =
