@@ -33,7 +33,7 @@ internal static class HistoryPublisher{
   var intervals=db.Query("SELECT gtin,btk_interval_months FROM products").ToDictionary(r=>r[0],r=>long.TryParse(r[1],out var i)&&i is>=1 and<=1200?i:(long?)null,StringComparer.Ordinal);
   // The due-date day is taken in Central Europe time. For example, 23:30 UTC in winter is already
   // the next day there.
-  var local=TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(at),TimeZoneInfo.FindSystemTimeZoneById("Central Europe Standard Time"));
+  var local=TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(at),TZConvert.GetTimeZoneInfo("Central Europe Standard Time"));
   var day=DateOnly.FromDateTime(local.DateTime);var archived=AssetArchive.Keys(db);
   var plans=ProcessGuard.ReadServicePlans(db);
   var states=HistoryState.Read(db);

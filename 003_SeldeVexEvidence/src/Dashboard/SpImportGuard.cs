@@ -75,7 +75,7 @@ static class SpImportGuard
         // A plan interval outside 1..1200 months, or one that is not an integer, is treated as
         // having no interval.
         var interval=long.TryParse(db.Scalar("SELECT btk_interval_months FROM products WHERE gtin IS "+L(gtin)),NumberStyles.Integer,CultureInfo.InvariantCulture,out var plan)&&plan is>=1 and<=1200?plan:(long?)null;
-        var today=DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(now),TimeZoneInfo.FindSystemTimeZoneById("Central Europe Standard Time")).DateTime);
+        var today=DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(now),TZConvert.GetTimeZoneInfo("Central Europe Standard Time")).DateTime);
         var plans=ProcessGuard.ReadServicePlans(db);
         var service=BtkService.Evaluate(state,interval,now,today,asset.ProductionDate);
         var reasons=ProcessGuard.Evaluate(state,service,now,false,plans.Open.Contains(key),plans.Closed[key]).Reasons(type!).ToList();

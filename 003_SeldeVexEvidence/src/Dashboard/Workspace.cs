@@ -94,7 +94,7 @@ internal sealed class Workspace {
         // Keeps only events created by `at` and not dated after it, giving the state as of `at`.
         var approved=HistoryState.Project(registry,history.SelectMany(a=>a.History).Where(e=>e.Created<=at&&!(e.At>at)));
         var intervals=db.Query("SELECT gtin,btk_interval_months,model FROM products").ToDictionary(r=>r[0],r=>r,StringComparer.Ordinal);
-        var prague=TimeZoneInfo.FindSystemTimeZoneById("Central Europe Standard Time");
+        var prague=TZConvert.GetTimeZoneInfo("Central Europe Standard Time");
         // The day is counted in Central European time: 23:30 UTC in winter is 00:30 there, so it
         // falls on the next calendar day.
         var day=DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(at),prague).DateTime);

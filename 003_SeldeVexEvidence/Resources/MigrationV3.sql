@@ -1,0 +1,2 @@
+CREATE TABLE manual_events(record_id TEXT PRIMARY KEY NOT NULL,gtin TEXT NOT NULL,serial_number TEXT NOT NULL,production_date TEXT NOT NULL,origin TEXT NOT NULL CHECK(origin IN ('MANUAL','CORRECTION','ASSET_APPROVAL')),event_type TEXT,event_at_ms INTEGER NOT NULL,created_at_ms INTEGER NOT NULL,event_time_zone_id TEXT NOT NULL,operator_id TEXT NOT NULL,operator_first_name TEXT,operator_last_name TEXT,event_note TEXT,correction_target_kind TEXT,correction_target_id TEXT,correction_reason TEXT);
+CREATE INDEX manual_events_bed_idx ON manual_events(gtin,serial_number);

@@ -1,0 +1,2 @@
+CREATE TABLE location_assignments(assignment_id TEXT PRIMARY KEY NOT NULL,target_kind TEXT NOT NULL CHECK(target_kind IN ('SCAN','MANUAL','SESSION')),target_id TEXT NOT NULL,location_id TEXT NOT NULL,location_name TEXT NOT NULL,location_address TEXT,location_latitude REAL NOT NULL,location_longitude REAL NOT NULL,location_tolerance_m REAL NOT NULL,operator_id TEXT NOT NULL,operator_first_name TEXT,operator_last_name TEXT,created_at_ms INTEGER NOT NULL,reason TEXT,supersedes_id TEXT);
+CREATE INDEX location_assignments_target_idx ON location_assignments(target_kind,target_id);

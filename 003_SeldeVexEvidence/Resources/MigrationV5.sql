@@ -1,0 +1,2 @@
+CREATE TABLE asset_location_decisions(decision_id TEXT PRIMARY KEY NOT NULL,gtin TEXT NOT NULL,serial_number TEXT NOT NULL,location_id TEXT NOT NULL,location_name TEXT NOT NULL,location_address TEXT,location_latitude REAL NOT NULL,location_longitude REAL NOT NULL,location_tolerance_m REAL NOT NULL,operator_id TEXT NOT NULL,operator_first_name TEXT,operator_last_name TEXT,created_at_ms INTEGER NOT NULL,reason TEXT);
+CREATE INDEX asset_location_decisions_bed_idx ON asset_location_decisions(gtin,serial_number);

@@ -1,0 +1,4 @@
+CREATE TABLE operator_profiles(operator_id TEXT PRIMARY KEY NOT NULL,email TEXT,phone TEXT,admin_note TEXT,photo_blob BLOB,photo_sha256 TEXT,profile_revision INTEGER NOT NULL,created_at_ms INTEGER NOT NULL,updated_at_ms INTEGER NOT NULL);
+CREATE TABLE operator_permissions(operator_id TEXT PRIMARY KEY NOT NULL,permissions_mask INTEGER,permissions_revision INTEGER NOT NULL,updated_at_ms INTEGER NOT NULL);
+CREATE TABLE operator_id_reservations(operator_id TEXT PRIMARY KEY NOT NULL,reservation_origin TEXT NOT NULL CHECK(reservation_origin IN ('EXISTING','HISTORY','ALLOCATED')),reserved_at_ms INTEGER NOT NULL);
+CREATE TABLE operator_audit(audit_id TEXT PRIMARY KEY NOT NULL,operator_id TEXT NOT NULL,action_type TEXT NOT NULL,changed_at_ms INTEGER NOT NULL,actor_id TEXT NOT NULL,before_json TEXT,after_json TEXT);

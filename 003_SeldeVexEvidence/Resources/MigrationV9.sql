@@ -1,0 +1,2 @@
+CREATE TABLE task_results(result_id TEXT PRIMARY KEY NOT NULL,plan_id TEXT NOT NULL,device TEXT NOT NULL,manifest_sha256 TEXT NOT NULL,sha256 TEXT NOT NULL,manifest TEXT NOT NULL,payload TEXT NOT NULL,received_at_ms INTEGER NOT NULL,validation TEXT NOT NULL,validation_reason TEXT,evaluated_at_ms INTEGER,evaluation_note TEXT);
+CREATE TABLE task_delivery(plan_id TEXT NOT NULL,revision INTEGER NOT NULL,sha256 TEXT NOT NULL,PRIMARY KEY(plan_id,revision));

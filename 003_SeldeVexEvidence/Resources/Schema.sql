@@ -1,0 +1,10 @@
+CREATE TABLE inventory_sessions(inventory_session_id TEXT PRIMARY KEY NOT NULL,operator_id TEXT NOT NULL,app_instance_id TEXT,started_at_ms INTEGER NOT NULL,finished_at_ms INTEGER,inventory_status TEXT NOT NULL,registry_revision INTEGER NOT NULL,inventory_note TEXT,location_status TEXT,latitude REAL,longitude REAL,accuracy_m REAL,location_at_ms INTEGER,location_provider TEXT,precise_permission INTEGER);
+CREATE TABLE evidence_records(record_id TEXT PRIMARY KEY NOT NULL,gtin TEXT NOT NULL,serial_number TEXT NOT NULL,production_date_raw TEXT,production_date_iso TEXT,raw_text TEXT NOT NULL,raw_hex TEXT,scanned_at_ms INTEGER NOT NULL,scan_time_zone_id TEXT NOT NULL,operator_id TEXT NOT NULL,operator_first_name TEXT,operator_last_name TEXT,app_instance_id TEXT,location_status TEXT,latitude REAL,longitude REAL,accuracy_m REAL,location_at_ms INTEGER,location_provider TEXT,precise_permission INTEGER,event_type TEXT,event_note TEXT,inventory_session_id TEXT REFERENCES inventory_sessions(inventory_session_id));
+CREATE INDEX evidence_bed_idx ON evidence_records(gtin,serial_number);
+CREATE INDEX evidence_time_idx ON evidence_records(scanned_at_ms);
+CREATE INDEX inventory_session_bed_idx ON evidence_records(inventory_session_id,gtin,serial_number);
+CREATE TRIGGER inventory_e07_link_insert BEFORE INSERT ON evidence_records WHEN NEW.inventory_session_id IS NOT NULL AND NEW.event_type IS NOT 'E07' BEGIN SELECT RAISE(ABORT,'INVENTORY_SESSION_REQUIRES_E07'); END;
+CREATE TRIGGER inventory_e07_link_update BEFORE UPDATE OF event_type,inventory_session_id ON evidence_records WHEN NEW.inventory_session_id IS NOT NULL AND NEW.event_type IS NOT 'E07' BEGIN SELECT RAISE(ABORT,'INVENTORY_SESSION_REQUIRES_E07'); END;
+CREATE TABLE master_registry(gtin TEXT NOT NULL,serial_number TEXT NOT NULL,production_date TEXT NOT NULL,asset_id TEXT,product_name TEXT,PRIMARY KEY(gtin,serial_number));
+CREATE TABLE registry_metadata(id INTEGER PRIMARY KEY CHECK(id=1),revision INTEGER NOT NULL,last_import_id TEXT,imported_at_ms INTEGER);
+CREATE TABLE engine_probe(id INTEGER PRIMARY KEY);
