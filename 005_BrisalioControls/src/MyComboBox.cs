@@ -88,6 +88,13 @@ namespace BrisalioControls
                                   e.Bounds,
                                   e.ForeColor,
                                   textAlign);
+            // libgdiplus draws no strikeout on a window, so the line is drawn here.
+            if (e.Font.Strikeout)
+            {
+                int w = TextRenderer.MeasureText(text, e.Font).Width, y = e.Bounds.Top + e.Bounds.Height / 2;
+                int x = textAlign == TextFormatFlags.Right ? e.Bounds.Right - w : textAlign == TextFormatFlags.HorizontalCenter ? e.Bounds.Left + (e.Bounds.Width - w) / 2 : e.Bounds.Left;
+                using (Pen pen = new Pen(e.ForeColor)) e.Graphics.DrawLine(pen, x, y, x + w, y);
+            }
             e.DrawFocusRectangle();   // if focused, draw the rectangle
         }
 

@@ -148,7 +148,8 @@ namespace BrisalioControls
                 }
                 else
                 {
-                    RowsDefaultCellStyle = null;
+                    // Mono keeps a null style and then fails to paint the rows.
+                    RowsDefaultCellStyle = new DataGridViewCellStyle();
                 }
             }
         }
@@ -172,7 +173,8 @@ namespace BrisalioControls
                 }
                 else
                 {
-                    AlternatingRowsDefaultCellStyle = null;
+                    // Mono keeps a null style and then fails to paint the rows.
+                    AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle();
                 }
             }
         }

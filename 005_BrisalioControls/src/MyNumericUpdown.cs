@@ -5,7 +5,7 @@ using System.Drawing;
 namespace BrisalioControls
 {
     /// <summary>
-    /// Right-aligned numeric box with a black border and a minimum of 1. Selecting its text on
+    /// Numeric box with a black border and a minimum of 1. Selecting its text on
     /// entry and on click lets the next typed digits replace the value.
     /// </summary>
     public class MyNumericUpDown : NumericUpDown
@@ -29,7 +29,7 @@ namespace BrisalioControls
         }
         public MyNumericUpDown():base()
         {
-            TextAlign = HorizontalAlignment.Right;
+            // Mono leaves a right-aligned up-down box blank, so the value stays left-aligned.
             // Values typed below Minimum are raised to 1 when the control validates its text.
             Minimum = 1;
             Value = 1;

@@ -202,6 +202,10 @@ namespace BrisalioControls
                     string obecnaCestaSoubor = myDataGridView1[col_Cesta.Index, r].FormattedValue.ToString() + myDataGridView1[col_Nazev.Index, r].FormattedValue.ToString();
                     if (System.IO.File.Exists(obecnaCestaSoubor))
                     {
+                        // Mono cannot open a document by its type, so on Linux the desktop's xdg-open does.
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                            System.Diagnostics.Process.Start("xdg-open", "\"" + obecnaCestaSoubor + "\"");
+                        else
                         System.Diagnostics.Process.Start(obecnaCestaSoubor);
                     }
                 }

@@ -242,13 +242,19 @@ namespace Parts.Tests.Controls
         [Fact]
         public void SouboryDeletesRowFromLastColumn()
         {
-            var s = new uc_Soubory();
-            MyDataGridView g = s.myDataGridView1;
-            g.Rows.Add(null, "/tmp/", "a.pdf");
-            g.Rows.Add(null, "/tmp/", "b.pdf");
-            Call(g, "OnCellContentClick", new DataGridViewCellEventArgs(g.Columns.Count - 1, 0));
-            Assert.Equal(1, g.Rows.Count);
-            Assert.Equal("b.pdf", g[2, 0].Value);
+            using (var f = new Form { Width = 900 })
+            {
+                var s = new uc_Soubory();
+                f.Controls.Add(s);
+                f.Show();
+                MyDataGridView g = s.myDataGridView1;
+                g.Rows.Add(null, "/tmp/", "a.pdf");
+                g.Rows.Add(null, "/tmp/", "b.pdf");
+                g.Refresh();
+                Call(g, "OnCellContentClick", new DataGridViewCellEventArgs(g.Columns.Count - 1, 0));
+                Assert.Equal(1, g.Rows.Count);
+                Assert.Equal("b.pdf", g[2, 0].Value);
+            }
         }
     }
 }
