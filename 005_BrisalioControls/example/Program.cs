@@ -80,10 +80,14 @@ namespace ControlsExample
             var group = Add(new MyGroupBoxMOD { Text = "Záložky", Height = 330, BorderColor = Color.SteelBlue, BorderRadius = 6 }, 500, 55, 520);
             var tabs = Add(new MyTabControl { Height = 150 }, 10, 20, 500, group);
             var tabs2 = Add(new MyTabControl2 { Height = 140, Podbarveni = ColorTemplate.Grey }, 10, 180, 500, group);
+            var icon = new Bitmap(16, 16);
+            using (Graphics g = Graphics.FromImage(icon)) g.Clear(Color.SteelBlue);
+            tabs2.ImageList = new ImageList();
+            tabs2.ImageList.Images.Add(icon);
             foreach (string name in new[] { "Přehled", "Položky", "Poznámky" })
             {
                 tabs.TabPages.Add(name);
-                tabs2.TabPages.Add(name);
+                tabs2.TabPages.Add(new TabPage(name) { ImageIndex = 0 });
             }
             Add(new lblGradient { Text = "lblGradient", Height = 30, Barva1 = Color.White, Barva2 = Color.SteelBlue }, 500, 395, 520);
             Add(new uc_Soubory(), 10, 560, 1010);
