@@ -63,7 +63,7 @@ namespace System
         {
             public void ImportFromPem(string pem)
             {
-                var m = Text.RegularExpressions.Regex.Match(pem, "-----BEGIN (RSA )?PUBLIC KEY-----([A-Za-z0-9+/=\\s]+)-----END \\1PUBLIC KEY-----");
+                var m = Text.RegularExpressions.Regex.Match(pem, "-----BEGIN (RSA )?PUBLIC KEY-----([A-Za-z0-9+/=\\s]+)-----END (RSA )?PUBLIC KEY-----");
                 if (!m.Success) throw new ArgumentException("No supported PEM key", nameof(pem));
                 var der = Convert.FromBase64String(m.Groups[2].Value);
                 if (m.Groups[1].Success) { rsa.ImportParameters(ReadPkcs1(der)); return; }

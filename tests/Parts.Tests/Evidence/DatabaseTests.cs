@@ -82,4 +82,12 @@ public class DatabaseTests
         using var live = Database.OpenExisting(w.PathDb);
         Assert.Equal("1", live.Scalar("SELECT group_concat(id) FROM engine_probe"));
     }
+
+    [Fact]
+    public void TheUpdateKeyImportsAndTheRuianPinRefusesIt()
+    {
+        var envelope = System.Text.Encoding.UTF8.GetBytes("{\"payload\":\"e30=\",\"signature\":\"AAAA\"}");
+        var e = Assert.Throws<InvalidDataException>(() => SeldeVex.Evidence.Ruian.RuianDistribution.Verify(envelope, SeldeVex.Evidence.Ruian.RuianDistribution.PublicKey()));
+        Assert.Equal("Identita veřejného klíče RÚIAN nesouhlasí.", e.Message);
+    }
 }
