@@ -22,6 +22,10 @@ namespace System
         {
             public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
         }
+        extension(Array)
+        {
+            public static void Fill<T>(T[] array, T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
+        }
         extension(IntPtr)
         {
             public static int Size => IntPtr.Size;
