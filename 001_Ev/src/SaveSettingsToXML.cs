@@ -651,6 +651,8 @@ namespace Ev
             XmlNode parentNode = m_doc.SelectSingleNode("/Config");
             foreach (string name in xNodes)
             {
+                // A path from the document ("/Config/...") has an empty first segment.
+                if (name.Length == 0) { navString = "/"; continue; }
                 navString = navString + name;
                 node = m_doc.SelectSingleNode(navString);
                 if (node == null)
