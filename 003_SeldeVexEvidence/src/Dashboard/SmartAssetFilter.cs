@@ -87,7 +87,7 @@ internal static class SmartAssetFilter
         var boxes = new TextBox[4];
         var combos = new ComboBox[5];
         var values = new string[9];
-        values.AsSpan().Fill("");
+        Array.Fill(values, "");
         var buttons = new Button[Prefilters.Length];
         // The remembered index may be out of range; 0..8 covers every Prefilters button.
         var active = Math.Clamp(initialPre, 0, 8);
@@ -225,7 +225,7 @@ internal static class SmartAssetFilter
                 if (all)
                     active = 0;
                 remember?.Invoke(active, expanded);
-                values.AsSpan().Fill("");
+                Array.Fill(values, "");
                 foreach (var b in boxes)
                     b.Clear();
                 foreach (var c in combos)
