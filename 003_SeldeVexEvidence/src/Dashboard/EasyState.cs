@@ -674,7 +674,7 @@ internal sealed partial class EasyState : IDisposable
         var folder = Path.Combine(OperationalRoot, "transport-history"); Ensure(folder);
         // The "history-" prefix is 8 characters. The floor spans every activation sequence, so a
         // new revision never reuses a staged file name.
-        var localFloor = Directory.GetFiles(folder, "history-*.json").Select(p => long.Parse(Path.GetFileNameWithoutExtension(p).AsSpan()[8..], CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
+        var localFloor = Directory.GetFiles(folder, "history-*.json").Select(p => long.Parse(Path.GetFileNameWithoutExtension(p)[8..], CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
         var revision = TransportRevisions.Next(Math.Max(localFloor, prior?.Revision ?? 0), server.history_high_watermark);
         var next = HistoryPublisher.Create(content, revision, Workspace.Now());
         var stage = new StagedHistory(server.activation_sequence, server.active_database_id, revision, TransferFormat.Hash(next.Packet.Payload), next.Packet.Payload);
@@ -709,7 +709,7 @@ internal sealed partial class EasyState : IDisposable
                     var ready = false;
                     // Ready only when exactly one stored result has this address, is VALID, and
                     // its links check VALID.
-                    await local(() => { using var db = Database.Database.OpenReadSnapshot(w.PathDb); var got = TaskResults.Read(db, a.plan_id); ready = got.Length == 1 && got[0].Address == a && got[0].Validation == "VALID" && TaskResults.CheckLinks(db, got[0].Data).status == "VALID"; });
+                    await local(() => { using var db = Database.Database.OpenReadSnapshot(w.PathDb); var got = TaskResults.Read(db, a.plan_id); ready = got.Length == 1 && got[0].Address == a && got[0].Validation == "VALID" && TaskResults.CheckLinks(db, got[0].Data).Item1 == "VALID"; });
                     if (!ready) { pending++; continue; }
                     await client.AckResult(a, ct); ack++;
                 } catch (Exception e) when (!ct.IsCancellationRequested) { pending++; Record(e, "RESULT_ACK"); }
@@ -778,7 +778,7 @@ internal sealed partial class EasyState : IDisposable
             // The name is "registry-map-" (13 characters) plus 9 digits, 22 in all, so revision 42
             // is registry-map-000000042.
             var name = Path.GetFileNameWithoutExtension(p); GenerationWire.Need(name.Length == 22 && long.TryParse(name.AsSpan(13), out _), "REGISTRY_MAP_NAME");
-            return TransportRevisions.Read(folder, long.Parse(name.AsSpan(13), CultureInfo.InvariantCulture));
+            return TransportRevisions.Read(folder, long.Parse(name[13..], CultureInfo.InvariantCulture));
         }).OrderBy(x => x.map.transport_revision).ToArray();
         // Every map must belong to the active database and to no later activation sequence than
         // the server's.
@@ -807,7 +807,7 @@ internal sealed partial class EasyState : IDisposable
         GenerationWire.Need(map.database_id == databaseId, "REGISTRY_MAP_GENERATION");
         var snapshot = DatabaseGenerations.ReadBounded(Path.Combine(w.Snapshots, $"revision-{map.local_revision:D19}.json"), 16 * 1024 * 1024);
         var value = JsonSerializer.Deserialize<RegistrySnapshot>(snapshot) ?? throw new InvalidDataException("REGISTRY_SNAPSHOT_JSON");
-        var verified = RegistryExport.Verify(loaded.bytes);
+        var verified = RegistryExport.Verify(loaded.zip);
         GenerationWire.Need(ZipCsvReader.Hash(snapshot) == map.snapshot_sha256 && value.Metadata.Revision == map.local_revision && value.Assets.SequenceEqual(verified.Assets) &&
             value.Metadata.LastImportId == verified.Export.last_import_id && value.Metadata.ImportedAtMs == verified.Export.registry_imported_at_ms, "REGISTRY_SNAPSHOT_MISMATCH");
         return (map, snapshot);

@@ -9,7 +9,7 @@ internal sealed record GenerationSwitchRequest(string contract, int version, str
 internal sealed record GenerationReleaseRequest(string contract, int version, string operation_id, string database_id, long expected_activation_sequence);
 internal static class GenerationWire
 {
-	internal const string Contract = "BRAVIRA_GENERATION";
+	internal const string Contract = "HIAI_GENERATION";
 	/// <summary>
 	/// Requires the canonical lowercase hyphenated form; the round-trip comparison rejects the
 	/// uppercase hex that parsing alone accepts.
