@@ -26,7 +26,7 @@ namespace Parts.Tests.Ev
 
         public static void Exec(string sql)
         {
-            foreach (string s in sql.Split(';'))
+            foreach (string s in sql.Split(new[] { ";\n", ";\r\n" }, StringSplitOptions.None))
                 if (s.Trim().Length > 0)
                     new AdoSQLite { SetQuery = s }.ExecuteCommand();
         }

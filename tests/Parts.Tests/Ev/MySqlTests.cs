@@ -24,7 +24,7 @@ namespace Parts.Tests.Ev
             AppSettings.SQL_Database = Env("DB");
             try
             {
-                EvEnv.Exec("DROP TABLE IF EXISTS [ZBOZI]; CREATE TABLE [ZBOZI] ([ID] INT AUTO_INCREMENT PRIMARY KEY, [NAZEV] VARCHAR(50), [CENA] DOUBLE)");
+                EvEnv.Exec("DROP TABLE IF EXISTS [ZBOZI];\nCREATE TABLE [ZBOZI] ([ID] INT AUTO_INCREMENT PRIMARY KEY, [NAZEV] VARCHAR(50), [CENA] DOUBLE)");
                 AdoSQLite a = new AdoSQLite();
                 foreach (string n in new[] { "A", "B" })
                 {
