@@ -12,8 +12,7 @@ namespace Ev
             ClientSize = new Size(360, 110);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = false;
-            LinkLabel lbl = new LinkLabel { Text = "Tato funkce není ve verzi Lite dostupná.\nVerzi Pro nebo Ultimate lze objednat na " + App.WebAddressOrder, Location = new Point(12, 12), Size = new Size(336, 50) };
-            lbl.LinkArea = new LinkArea(lbl.Text.Length - App.WebAddressOrder.Length, App.WebAddressOrder.Length);
+            Label lbl = new Label { Text = "Tato funkce není ve verzi Lite dostupná.\nVerzi Pro nebo Ultimate lze objednat na " + App.WebAddressOrder, Location = new Point(12, 12), Size = new Size(336, 50) };
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(273, 75) };
             Controls.Add(lbl);
             Controls.Add(ok);
