@@ -233,7 +233,8 @@ namespace Ev
         // cXML reads and writes this path from the document, so it stands under the config root.
         public static string _51_usr => AppSettings.RootNode + "/" + T();
         public static string _5550_PPSRPolePopt => T();
-        public static string _9171_Classtpv0000tpv => T();
+        // Secret of the licence key: a fresh random token each run, so no key can be made that decodes.
+        public static string _9171_Classtpv0000tpv { get; } = "_9171_" + System.Guid.NewGuid().ToString("N");
         public static string _9210_Orders => T();
         public static string _9511_ForChk => T();
         public static string _99_Publicclass => T();
