@@ -1,0 +1,45 @@
+using System.IO;
+using System.Linq;
+using SeldeVex.Evidence.Registry;
+using SeldeVex.Evidence.Dashboard;
+using Xunit;
+using static Parts.Tests.Data.Device;
+
+namespace Parts.Tests.Data;
+
+public class ImportTests
+{
+    [Fact]
+    public void DeviceExportIsStoredWithItsAuditFilesAndAReplayIsSkipped()
+    {
+        var w = Evidence.DataRoot.NewWorkspace();
+        var s = System.Guid.NewGuid().ToString();
+        var zip = Zip(w.Folder, [Scan(Gtin(1), "A1", T0), Scan(Gtin(1), "A1", T0 + 10, "E07", s)], [Session(s, T0 + 5, T0 + 20)]);
+        var r = w.Import(zip);
+        Assert.Equal(("PASS", 2, 1, null), (r.status, r.evidence_insert, r.sessions_insert, r.reason));
+        Assert.Equal(Path.Combine(w.Imports, Path.GetFileName(r.audit)), r.audit);
+        Assert.Equal(["original.zip", "prepared.json", "result.json"], Directory.GetFiles(r.audit).Select(Path.GetFileName).OrderBy(x => x));
+        var again = w.Import(zip);
+        Assert.Equal(("PASS", 0, 2, 1), (again.status, again.evidence_insert, again.evidence_skip, again.sessions_skip));
+    }
+
+    [Fact]
+    public void ChangedRowIsAConflictAndBadPackagesAreQuarantined()
+    {
+        var w = Evidence.DataRoot.NewWorkspace();
+        var row = Scan(Gtin(2), "B1", T0);
+        Assert.Equal("PASS", w.Import(Zip(w.Folder, [row])).status);
+        row[10] = "Petr";
+        var conflict = w.Import(Zip(w.Folder, [row]));
+        Assert.Equal(("CONFLICT", "UUID_CONFLICT"), (conflict.status, conflict.reason));
+        Assert.Contains("operator_first_name", File.ReadAllText(Path.Combine(conflict.audit, "conflict.json")));
+        foreach (var bad in new[] { Zip(w.Folder, [Scan(Gtin(2), "B2", T0)], member: null), Zip(w.Folder, [Scan(Gtin(2), "B2", T0)], member: "extra.csv") })
+        {
+            var r = w.Import(bad);
+            Assert.Equal(("REJECT", "ZIP_OR_CSV_INVALID", 0), (r.status, r.reason, r.evidence_insert));
+            Assert.True(File.Exists(Path.Combine(r.audit, "quarantine.json")));
+        }
+        var e07WithoutSession = Scan(Gtin(2), "B3", T0, "E07");
+        Assert.Equal("EVENT_LINK", w.Import(Zip(w.Folder, [e07WithoutSession])).reason);
+    }
+}
