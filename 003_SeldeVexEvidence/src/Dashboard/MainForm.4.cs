@@ -51,15 +51,10 @@ internal sealed partial class MainForm:Form{
  /// The previously selected asset is preselected if it is still listed. Otherwise the first asset
  /// is chosen, or no item at all when the list is empty.
  /// </summary>
- Control SourceHistory(){var combo=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=370};var all=data.History;foreach(var a in all)combo.Items.Add(a.Gtin+" / "+a.Serial);int at=selected==null?-1:Array.FindIndex(all,a=>a.Gtin==selected.Value.Item1&&a.Serial==selected.Value.Item2);combo.SelectedIndex=at>=0?at:all.Length>0?0:-1;var bar=Bar();bar.Controls.Add(combo);var host=new Panel{Dock=DockStyle.Fill};var g=(DataGridView?)null;
-   combo.SelectedIndexChanged+=(_,_)=>Render_();bar.Controls.Add(ButtonOf("RUČNÍ UDÁLOST",()=>MenuEdit()));bar.Controls.Add(ButtonOf("KOREKCE",()=>MenuCorrect()));bar.Controls.Add(ButtonOf("ZDROJ ZÁZNAMU",()=>MenuSource()));Render_();return Section(host,Heading("HISTORIE A KOREKCE"),Info(UiDesign.Subtitle("HISTORIE")),bar);
-  // The grid is rebuilt on every change of selection. The shared selection is updated so that
+ Control SourceHistory(){var k=new kt{dhx=this,all=data.History,host=new Panel{Dock=DockStyle.Fill},combo=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=370}};foreach(var a in k.all)k.combo.Items.Add(a.Gtin+" / "+a.Serial);int at=selected==null?-1:Array.FindIndex(k.all,k.did);k.combo.SelectedIndex=at>=0?at:k.all.Length>0?0:-1;var bar=Bar();bar.Controls.Add(k.combo);
+  // The grid is rebuilt on every change of selection (kt). The shared selection is updated so that
   // other pages open on the same asset.
-  void Render_(){host.Controls.Clear();if(combo.SelectedIndex<0){host.Controls.Add(Info("Nejprve založ nebo schval majetek."));return;}var a=all[combo.SelectedIndex];selected=(a.Gtin,a.Serial);var events=a.History;g=Grid(["Čas UTC","Kód","Název události","Pracovník","Poznámka / přesný RESULT kód","Stav"],events.Select(e=>new object[]{When(e.At),e.Code,e.Code is null?e.Origin:Contracts.DataContract.Events.GetValueOrDefault(e.Code,e.Code),EventWorker(e),e.Note??"",a.Effective.Contains(e)?"Účinná":"Nahrazená"}));g.Dock=DockStyle.Fill;host.Controls.Add(g);}
-  void MenuEdit(){var a=Selection();if(a!=null)EditEvent(a,null);}void MenuCorrect(){var a=Selection();var e=SelectedEvent();if(a!=null&&e!=null)EditEvent(a,e);}void MenuSource(){var e=SelectedEvent();if(e?.Source==null)MessageBox.Show("Nejsou k dispozici.","Zdroj");else ShowText("Zdroj záznamu",JsonSerializer.Serialize(e.Source,new JsonSerializerOptions{WriteIndented=true}));}
-  AssetState? Selection()=>combo.SelectedIndex<0?null:all[combo.SelectedIndex];
-  // A grid row past the end of the history yields no event rather than an index error.
-  HistoryEvent? SelectedEvent(){var a=Selection();if(a==null||g==null||g.CurrentRow==null||g.CurrentRow.Index>=a.History.Length)return null;return a.History[g.CurrentRow.Index];} }
+  k.combo.SelectedIndexChanged+=k.dif;bar.Controls.Add(ButtonOf("RUČNÍ UDÁLOST",k.dig));bar.Controls.Add(ButtonOf("KOREKCE",k.dii));bar.Controls.Add(ButtonOf("ZDROJ ZÁZNAMU",k.dil));k.die();return Section(k.host,Heading("HISTORIE A KOREKCE"),Info(UiDesign.Subtitle("HISTORIE")),bar);}
  void ShowText(string title,string value){using var f=new Form{Text=title,Size=new(800,540),StartPosition=FormStartPosition.CenterParent};f.Controls.Add(new TextBox{Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Text=value,Font=new("Consolas",10)});UiDesign.ShowDialog(f,this);}
  /// <summary>
  /// Approval events are not movement events, so they can be neither corrected nor used as a base.

@@ -200,27 +200,16 @@ internal sealed partial class MainForm:Form
   var fields=original?.Fields??new UserFields("","",null,null,null,true);
   using(var dialog=new Form{Text=(original==null?"Nový uživatel":"Upravit uživatele")+" | EVIDENCE",Font=Font,StartPosition=FormStartPosition.CenterParent,Size=new Size(600,680),MinimumSize=new Size(380,330),AutoScaleMode=AutoScaleMode.Dpi,MinimizeBox=false,MaximizeBox=false})
   {
-   var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(12)};
-   TextBox field(string caption,string value,bool multiline){panel.Controls.Add(Info(caption));var box=new TextBox{Text=value??"",Multiline=multiline,Width=540};if(multiline)box.Height=100;panel.Controls.Add(box);return box;}
-   // Blank or whitespace-only optional fields are stored as null.
-   static string empty(string text)=>string.IsNullOrWhiteSpace(text)?null:text;
-   panel.Controls.Add(Info("NUMER ID: "+(original?.Id??"Přidělí WIN při uložení")));
-   TextBox first=field("Jméno *",fields.FirstName,false),last=field("Příjmení *",fields.LastName,false),mail=field("E-mail",fields.Email,false),phone=field("Telefon",fields.Phone,false),note=field("Poznámka ADMINA",fields.Note,true);
-   var active=new CheckBox{Text="Aktivní uživatel",Checked=fields.Active,AutoSize=true};panel.Controls.Add(active);if(original==null)panel.Controls.Add(Info("Výchozí oprávnění: 0/9"));
+   // The fields are validated, the duplicate e-mail is confirmed and the profile is saved by ne.
+   var e=new ne{duu=this,path=path,original=original,dialog=dialog,panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(12)}};
+   e.panel.Controls.Add(Info("NUMER ID: "+(original?.Id??"Přidělí WIN při uložení")));
+   e.first=e.duv("Jméno *",fields.FirstName);e.last=e.duv("Příjmení *",fields.LastName);e.mail=e.duv("E-mail",fields.Email);e.phone=e.duv("Telefon",fields.Phone);e.note=e.duv("Poznámka ADMINA",fields.Note,true);
+   e.active=new CheckBox{Text="Aktivní uživatel",Checked=fields.Active,AutoSize=true};e.panel.Controls.Add(e.active);if(original==null)e.panel.Controls.Add(Info("Výchozí oprávnění: 0/9"));
    var bar=Bar();bar.Dock=DockStyle.Bottom;
-   var save=ButtonOf("ULOŽIT",()=>{
-    try
-    {
-     var edited=new UserFields(first.Text,last.Text,empty(mail.Text),empty(phone.Text),empty(note.Text),active.Checked);var duplicates=ApproveEmail(path,edited,original?.Id);if(duplicates==null)return;
-     CheckUserWrite(path);
-     if(original==null)UserRegistry.CreateProfile(path,work.Backups,edited,duplicates);
-     else UserRegistry.UpdateProfile(path,work.Backups,original,edited,duplicates);
-     userSelected=original==null?UserRegistry.ReadProfiles(path).Max(x=>x.Id):original.Id;QueueUserSync();dialog.DialogResult=DialogResult.OK;
-    }
-    catch(Exception x){MessageBox.Show(dialog,x.Message,"Uživatel",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
-   });
-   var cancel=ButtonOf("ZRUŠIT",()=>dialog.DialogResult=DialogResult.Cancel);
-   bar.Controls.Add(save);bar.Controls.Add(cancel);dialog.Controls.Add(panel);dialog.Controls.Add(bar);
+   var save=ButtonOf("ULOŽIT",e.duw);
+   var cancel=ButtonOf("ZRUŠIT",e.dux);
+   bar.Controls.Add(save);bar.Controls.Add(cancel);dialog.Controls.Add(e.panel);dialog.Controls.Add(bar);
+   e.panel.ClientSizeChanged+=e.duz;e.duy();
    dialog.AcceptButton=save;dialog.CancelButton=cancel;UiDesign.ShowDialog(dialog,this);
   }
  }

@@ -157,14 +157,14 @@ internal sealed partial class MainForm
     }
     private void AttachMaintenanceDetail(DataGridView grid,FlowLayoutPanel bar)
     {
-        // The first two cells of the row are GTIN and serial.
-        var detail=ButtonOf("DETAIL",()=>ShowMaintenanceDetail(Cell(grid,0),Cell(grid,1)));
-        bar.Controls.Add(detail);
+        var d=new lg{dkw=this,grid=grid};
+        d.detail=ButtonOf("DETAIL",d.dkx);
+        bar.Controls.Add(d.detail);
         // The detail needs exactly one selected row and is unavailable while syncing.
-        detail.Enabled=grid.SelectedRows.Count==1&&!syncing;
-        grid.SelectionChanged+=(_,_)=>detail.Enabled=grid.SelectedRows.Count==1&&!syncing;
+        d.detail.Enabled=grid.SelectedRows.Count==1&&!syncing;
+        grid.SelectionChanged+=d.dky;
         // Double-clicks on the header (RowIndex −1) are ignored.
-        grid.CellMouseDoubleClick+=(_,e)=>{if(e.RowIndex>=0&&grid.SelectedRows.Count==1)detail.PerformClick();};
+        grid.CellMouseDoubleClick+=d.dkz;
     }
     /// <summary>
     /// No source gives "Neuveden"; a source without names gives a placeholder; an operator ID is
