@@ -91,7 +91,7 @@ internal static class WorkspaceBackup
         // Files are grouped by import folder. Each folder needs original.zip, and every JSON
         // record in it must carry that archive's SHA-256 as source_sha256.
         foreach(var import in files.Where(x=>x.Key.StartsWith("IMPORTS/",StringComparison.Ordinal)).GroupBy(x=>x.Key[..x.Key.LastIndexOf('/')]))
-        { var original=import.SingleOrDefault(x=>x.Key.EndsWith("/original.zip",StringComparison.Ordinal)); Need(original.Value is not null,"IMPORT_ORIGINAL_MISSING"); string oh=Hash(original.Value); foreach(var j in import.Where(x=>x.Key.EndsWith(".json",StringComparison.Ordinal))){using var d=JsonDocument.Parse(j.Value); Need(d.RootElement.TryGetProperty("source_sha256",out var h)&&h.GetString()==oh,"IMPORT_SOURCE_HASH_MISMATCH");}}
+        { var original=import.SingleOrDefault(x=>x.Key.EndsWith("/original.zip",StringComparison.Ordinal)); Need(original.Value is not null,"IMPORT_ORIGINAL_MISSING"); string oh=Hash(original.Value); foreach(var j in import.Where(x=>x.Key.EndsWith(".json",StringComparison.Ordinal))){using var d=JsonDocument.Parse(j.Value); Need((d.RootElement.TryGetProperty("source_sha256",out var h)||d.RootElement.TryGetProperty("SourceZipSha",out h))&&h.GetString()==oh,"IMPORT_SOURCE_HASH_MISMATCH");}}
     }
     static BundleManifest Describe(string path,Dictionary<string,byte[]> files,string reason,long at)
     {
