@@ -86,7 +86,7 @@ public sealed class Server : IDisposable
             lock (s) { answer = Route(c.Request, c.Request.Url.AbsolutePath.Trim('/').Split('/'), m.ToArray()); Save(); }
         }
         catch (Fail f) { code = f.Code; answer = Json(Error(f.Message)); }
-        catch (Exception e) when (e is JsonException or FormatException or KeyNotFoundException or InvalidOperationException or IndexOutOfRangeException) { code = 400; answer = Json(Error("BAD_REQUEST")); }
+        catch (Exception) { code = 400; answer = Json(Error("BAD_REQUEST")); }
         c.Response.StatusCode = code; c.Response.ContentType = "application/json";
         c.Response.OutputStream.Write(answer, 0, answer.Length); c.Response.Close();
     }
