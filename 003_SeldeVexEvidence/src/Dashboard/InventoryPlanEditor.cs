@@ -33,6 +33,7 @@ internal sealed class InventoryPlanEditor : Form
         note.Text = old?.Header.Note ?? ""; date.Text = old?.Header.Date ?? DateTime.Today.AddDays(7).ToString("yyyy-MM-dd");
         grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Výběr", Width = 60 });
         foreach (var c in new[] { "GTIN", "SN", "Produkt", "Lokalita", "Skupina", "Termín BTK" }) grid.Columns.Add(c, c);
+        UiDesign.Table(grid); grid.BackgroundColor = UiDesign.White;
         grid.Columns[5].Visible = groups is not null; grid.Columns[6].Visible = due is not null;
         for (int i = 1; i < grid.Columns.Count; i++) grid.Columns[i].ReadOnly = true;
         var chosen = new HashSet<(string, string)>(old?.Items.Select(x => (x.Gtin, x.Serial)) ?? []);

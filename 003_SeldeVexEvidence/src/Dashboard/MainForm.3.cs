@@ -20,7 +20,7 @@ sealed partial class MainForm : Form
     /// Top bars are added in reverse, so top[0] is docked first and sits highest. The content was
     /// added first and fills whatever space the bars leave.
     /// </summary>
-    static Panel Section(Control content,params Control[] top){var p=new Panel{Dock=DockStyle.Fill,Padding=new Padding(0,0,0,4)};p.Controls.Add(content);for(int i=top.Length-1;i>=0;i--){top[i].Dock=DockStyle.Top;if(top[i] is FlowLayoutPanel f)f.AutoSizeMode=AutoSizeMode.GrowAndShrink;p.Controls.Add(top[i]);}p.ClientSizeChanged += (_,_) =>
+    static Panel Section(Control content,params Control[] top){var p=new Panel{Dock=DockStyle.Fill,Padding=new Padding(0,0,0,4)};p.Controls.Add(content);for(int i=top.Length-1;i>=0;i--){top[i].Dock=DockStyle.Top;if(top[i] is FlowLayoutPanel f)f.AutoSizeMode=AutoSizeMode.GrowAndShrink;p.Controls.Add(top[i]);}var wrap=new LabelWrapper{panel=p,top=top};p.Resize+=wrap.OnResize;p.VisibleChanged+=wrap.OnVisibleChanged;p.ClientSizeChanged += (_,_) =>
     {
         foreach (var control in p.Controls.OfType<ResponsiveHome>())
             control.RequestReflow();

@@ -218,9 +218,9 @@ partial class MainForm
         // at the top, the detail under it and the bar at the bottom.
         card.Controls.Add(syncProgress); card.Controls.Add(detail); card.Controls.Add(syncTitle);
         syncOverlay.Controls.Add(card); syncOverlay.BackgroundImageLayout = ImageLayout.Stretch;
-        syncOverlay.SizeChanged += (_, _) => card.Location = new Point((syncOverlay.Width - card.Width) / 2, (syncOverlay.Height - card.Height) / 2);
+        var layout = new SyncOverlayLayout { card = card, owner = this }; syncOverlay.SizeChanged += layout.OverlayResized;
         // Initial centering, because SizeChanged has not fired yet.
-        shell.Controls.Add(syncOverlay); card.Location = new Point((shell.ClientSize.Width - card.Width) / 2, (shell.ClientSize.Height - card.Height) / 2);
+        shell.Controls.Add(syncOverlay); layout.Center();
         Disposed += (_, _) => {
             // The image is detached before the bitmap is disposed, so the panel never paints a
             // disposed bitmap.

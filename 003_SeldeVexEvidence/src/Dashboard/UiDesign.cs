@@ -25,7 +25,7 @@ internal static class UiDesign
         return b;
     }
     static void Style(Button b) { b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderSize = 0; b.BackColor = Petrol; b.ForeColor = White; b.Font = new Font(FontName, 9, FontStyle.Bold); b.UseVisualStyleBackColor = false; }
-    internal static void Nav(Button b, string route) { b.Font = new Font(FontName, 10, FontStyle.Bold); b.TextAlign = ContentAlignment.MiddleLeft; b.Dock = DockStyle.Fill; b.AccessibleName = route; }
+    internal static void Nav(Button b, string route) { b.Font = new Font(FontName, 10, FontStyle.Bold); b.TextAlign = ContentAlignment.MiddleLeft; b.Dock = DockStyle.Fill; b.MinimumSize = new Size(0, 46); b.AccessibleName = route; }
     internal static Label Info(string text) => new() { Text = text, AutoSize = true, ForeColor = Muted, Margin = new Padding(0, 8, 8, 4) };
     internal static Label Heading(string text) => new() { Text = text, AutoSize = true, ForeColor = Navy, Font = new Font(FontName, 17, FontStyle.Bold), Margin = new Padding(0, 4, 0, 4) };
     internal static FlowLayoutPanel Bar() => new() { AutoSize = true, WrapContents = true, BackColor = Pale, Padding = new Padding(0, 2, 0, 2) };
