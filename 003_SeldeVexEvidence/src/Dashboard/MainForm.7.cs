@@ -113,6 +113,8 @@ internal sealed partial class MainForm:Form
   var info=Info($"NUMER ID {profile.Id} | {profile.Fields.FirstName} {profile.Fields.LastName} | {(profile.Fields.Active?"Aktivní":"Neaktivní")} | Oprávnění: {PermissionBits.Summary(permissions.Mask)}");info.Dock=DockStyle.Top;
   var warning=Info("AKTIVAČNÍ QR – obsahuje tajný jednorázový klíč. Předej pouze danému pracovníkovi. Platnost do "+DateTimeOffset.FromUnixTimeSeconds(expires).ToLocalTime().ToString("dd.MM.yyyy HH:mm")+".");warning.Dock=DockStyle.Top;
   var preview=new PictureBox{Dock=DockStyle.Fill,BackColor=Color.White,SizeMode=PictureBoxSizeMode.Zoom,Image=image};
+  // The labels wrap to the dialog width (nc).
+  var wrap=new nc{dialog=dialog,info=info,warning=warning,profile=profile,bytes=bytes};dialog.ClientSizeChanged+=wrap.dup;wrap.duo();
   // Saves exactly the bytes that were shown. The file name is the cleaned full name followed by
   // the ID.
   var bar=Bar();bar.Dock=DockStyle.Bottom;var save=ButtonOf("ULOŽIT PNG",()=>{using var saveDialog=new SaveFileDialog{Filter="PNG|*.png",FileName=$"{(profile.Fields.FirstName+" "+profile.Fields.LastName).Clean()} - {profile.Id}.png",OverwritePrompt=true};if(saveDialog.ShowDialog(dialog)==DialogResult.OK)File.WriteAllBytes(saveDialog.FileName,bytes);});
