@@ -21,8 +21,12 @@ public sealed class WindowRun : MarshalByRefObject
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     static object Field(object o, string name) => o.GetType().GetField(name, Any)!.GetValue(o)!;
 
-    public string[] Start(out string[] opened, out int result)
+    /// <summary>The data root is fixed in this domain while XDG_DATA_HOME names the test's folder.</summary>
+    public string Prepare() => Workspace.Root;
+
+    public string[] Start(out string[] opened, out int result, out string folder)
     {
+        string work = null;
         var routes = MainForm.Routes;
         var open = new List<string>(); var warnings = new List<string>(); int code = -1;
         var thread = new Thread(() =>
@@ -39,6 +43,7 @@ public sealed class WindowRun : MarshalByRefObject
                     other.Close(); return;
                 }
                 if (main is null || !main.Visible || (bool)Field(main, "syncing")) return;
+                work ??= ((Workspace)Field(main, "work")).Folder;
                 if (open.Count == routes.Length) { timer.Stop(); main.Close(); return; }
                 var route = routes[open.Count];
                 main.GetType().GetMethod("Go", Any)!.Invoke(main, new object[] { route });
@@ -53,30 +58,39 @@ public sealed class WindowRun : MarshalByRefObject
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         if (!thread.Join(TimeSpan.FromMinutes(4))) warnings.Add("window did not close");
-        opened = open.ToArray(); result = code;
+        opened = open.ToArray(); result = code; folder = work;
         return warnings.ToArray();
     }
 }
 
 public class WindowTests
 {
-    [Fact]
-    public void ProgramStartsTheWindowOpensEveryRouteAndBacksUpOnExit()
+    static string[] Start(string home, out string[] opened, out int result, out string folder)
     {
-        // The other tests' data root is fixed first, so they keep theirs.
-        _ = Parts.Tests.Evidence.DataRoot.NewWorkspace();
-        var home = Path.Combine(Path.GetTempPath(), "evidence-window-" + Guid.NewGuid().ToString("N"));
+        var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         var domain = AppDomain.CreateDomain("window", null, AppDomain.CurrentDomain.SetupInformation);
         try
         {
             var run = (WindowRun)domain.CreateInstanceAndUnwrap(typeof(WindowRun).Assembly.FullName, typeof(WindowRun).FullName);
-            var warnings = run.Start(out var opened, out var result);
-            Assert.True(warnings.Length == 0, string.Join("\n", warnings));
-            Assert.Equal(MainForm.Routes, opened);
-            Assert.Equal(0, result);
+            run.Prepare(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            return run.Start(out opened, out result, out folder);
         }
         finally { AppDomain.Unload(domain); }
+    }
+
+    [Fact]
+    public void ProgramStartsTheWindowOpensEveryRouteBacksUpOnExitAndReopensTheWorkspace()
+    {
+        // The other tests' data root is fixed first, so they keep theirs.
+        _ = Parts.Tests.Evidence.DataRoot.NewWorkspace();
+        var home = Path.Combine(Path.GetTempPath(), "evidence-window-" + Guid.NewGuid().ToString("N"));
+        var warnings = Start(home, out var opened, out var result, out var first);
+        Assert.True(warnings.Length == 0, string.Join("\n", warnings));
+        Assert.Equal(MainForm.Routes, opened);
+        Assert.Equal(0, result);
         Assert.NotEmpty(Directory.GetFiles(home, "EVIDENCE_BACKUP_ON_EXIT_*.zip", SearchOption.AllDirectories));
+        Assert.Empty(Start(home, out _, out result, out var second));
+        Assert.Equal((0, first), (result, second));
     }
 }
