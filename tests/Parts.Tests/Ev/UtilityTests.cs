@@ -139,17 +139,27 @@ namespace Parts.Tests.Ev
         [Fact]
         public void InputBoxReturnsTheTypedText()
         {
-            var t = new System.Windows.Forms.Timer { Interval = 200 };
-            t.Tick += (s, e) =>
+            InputBoxResult r = null;
+            // Its own UI thread, so no message loop state of other tests reaches the dialog.
+            Thread ui = new Thread(() =>
             {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Name == "frmInputBox");
-                if (box == null || !box.Visible || box.Controls.Find("btnOK", true).Length == 0) return;
-                t.Stop();
-                box.Controls.Find("txtInput", true)[0].Text += " 7";
-                ((Button)box.Controls.Find("btnOK", true)[0]).PerformClick();
-            };
-            t.Start();
-            InputBoxResult r = InputBox.Show("Počet kusů", "Sklad", "Kusů:");
+                var t = new System.Windows.Forms.Timer { Interval = 200 };
+                t.Tick += (s, e) =>
+                {
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Name == "frmInputBox");
+                    if (box == null || !box.Visible || box.Controls.Find("btnOK", true).Length == 0) return;
+                    t.Stop();
+                    box.Controls.Find("txtInput", true)[0].Text += " 7";
+                    ((Button)box.Controls.Find("btnOK", true)[0]).PerformClick();
+                };
+                t.Start();
+                // Messages left by other tests' controls would end the first modal loop at once.
+                for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                r = InputBox.Show("Počet kusů", "Sklad", "Kusů:");
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ui.Join(20000));
             Assert.Equal((DialogResult.OK, "Kusů: 7"), (r.ReturnCode, r.Text));
         }
 
