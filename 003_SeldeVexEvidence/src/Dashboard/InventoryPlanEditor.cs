@@ -43,7 +43,7 @@ internal sealed class InventoryPlanEditor : Form
         head.Controls.AddRange(new Control[] { UiDesign.Info("Název"), title, UiDesign.Info("Termín (RRRR-MM-DD)"), date, UiDesign.Info("Pracovník"), worker, UiDesign.Info("Poznámka"), note });
         var bar = UiDesign.Bar(); bar.Dock = DockStyle.Bottom;
         bar.Controls.Add(UiDesign.Button("VYBRAT VŠE", () => { foreach (DataGridViewRow r in grid.Rows) r.Cells[0].Value = true; }));
-        bar.Controls.Add(UiDesign.Button("ULOŽIT", () => { if (worker.SelectedIndex < 0) throw new InputException("Vyber pracovníka s oprávněním pro tento plán."); grid.EndEdit(); DialogResult = DialogResult.OK; }));
+        bar.Controls.Add(UiDesign.Button("ULOŽIT", () => { if (worker.SelectedIndex < 0) throw new InvalidOperationException("Vyber pracovníka s oprávněním pro tento plán."); grid.EndEdit(); DialogResult = DialogResult.OK; }));
         bar.Controls.Add(UiDesign.Button("ZRUŠIT", () => DialogResult = DialogResult.Cancel));
         Controls.Add(grid); Controls.Add(head); Controls.Add(bar);
     }

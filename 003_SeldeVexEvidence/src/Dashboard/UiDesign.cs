@@ -60,7 +60,3 @@ internal static class UiDesign
             : new UiSummary(("BTK po termínu", Alert("BTK_OVERDUE"), Red, ""), ("BTK do 30 dní", Alert("BTK_WARNING") + Alert("BTK_DUE_TODAY"), Amber, ""), ("Neodstraněné závady", Alert("SERVICE_FAULT_UNRESOLVED"), Red, ""), ("Čeká na dezinfekci", Alert("HYGIENE_PENDING_DISINFECTION"), Amber, ""));
     }
 }
-/// <summary>
-/// A refused input in a dialog: the dialog stays open and shows the message.
-/// </summary>
-internal sealed class InputException(string message) : Exception(message);
