@@ -43,7 +43,7 @@ public sealed class SyncTests : IDisposable
         File.WriteAllText(EasyKeys.WinFile, JsonSerializer.Serialize(new { server = keys.Server.ToString(), key = Key }));
         http.DefaultRequestHeaders.Add("Authorization", "Bearer " + Key);
     }
-    public void Dispose() { server.Dispose(); http.Dispose(); }
+    public void Dispose() { server.Dispose(); http.Dispose(); File.Delete(EasyKeys.WinFile); }
 
     static Task Local(Action a) { a(); return Task.CompletedTask; }
     async Task<JsonElement> Post(string path, object body)
