@@ -200,6 +200,7 @@ internal static class RuianAddressSearch
         nint db = 0;
         try
         {
+            Database.Database.Extended();
             // Flag 1 asks for a read-only open, and sqlite3_db_readonly confirms it. The handle is
             // closed in the finally block whenever it is nonzero, even when the open failed.
             if (sqlite3_open_v2(path, out db, 1, 0) != 0 ||

@@ -23,6 +23,24 @@ static class Device
          App, "NO_PERMISSION", null, null, null, null, null, null, code, null, session];
     internal static object[] Session(string id, long start, long? end) =>
         [id, "7", App, start, end, end is null ? "OPEN" : "FINISHED", 1L, null, "NO_PERMISSION", null, null, null, null, null, null];
+    /// <summary>Gives a scan or session row (location columns from 13, or 8 for a session) an ACQUIRED GPS fix.</summary>
+    internal static object[] Gps(object[] row, double lat, double lon, int at = 13)
+    {
+        object[] fix = ["ACQUIRED", lat, lon, 5.0, T0, "gps", 1L];
+        fix.CopyTo(row, at);
+        return row;
+    }
+    /// <summary>A small RUIAN.sqlite from 002's Builder (RuianFixture), made once per run.</summary>
+    internal static string Ruian => ruian.Value;
+    static readonly Lazy<string> ruian = new(() =>
+    {
+        var bin = AppDomain.CurrentDomain.BaseDirectory;
+        // With --artifacts-path X: X/bin/Parts.Tests/debug → X/bin/Builder/debug; otherwise tests/Parts.Tests/bin/Debug/net48 → 002_part/bin/Debug/net10.0.
+        var builder = new[] { Path.Combine(bin, "..", "..", "Builder", "debug", "Builder.dll"), Path.Combine(bin, "..", "..", "..", "..", "..", "002_part", "bin", "Debug", "net10.0", "Builder.dll") }.First(File.Exists);
+        var dir = Path.Combine(Path.GetTempPath(), "evidence-ruian-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return RuianFixture.Build(builder, dir);
+    });
     internal static readonly string App = Guid.NewGuid().ToString();
     internal static byte[] Csv(System.Collections.Generic.IReadOnlyList<string> columns, object[][] rows) =>
         [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes(string.Concat(new[] { columns.Select(c => (object)c).ToArray() }.Concat(rows).Select(r => string.Join(";", r.Select(DataContract.CsvField)) + "\r\n"))) ];
