@@ -15,7 +15,7 @@ using SeldeVex.Evidence.ZipCsv;
 
 namespace SeldeVex.Evidence.Dashboard;
 
-internal sealed partial class EasyState : IDisposable
+internal sealed class EasyState : IDisposable
 {
     private readonly string root;
     private readonly FileStream lease;
@@ -78,6 +78,10 @@ internal sealed partial class EasyState : IDisposable
         return server;
     }
     internal string GenerationId(Workspace w) => ActiveBinding(w).database_id;
+    internal static string Logical(Workspace w) {
+        using var db = Database.Database.OpenReadSnapshot(w.PathDb);
+        return BackupGuard.LogicalHash(db);
+    }
     /// <summary>
     /// Digest of a sync context: relative path with forward slashes, length and content hash of
     /// each file under the three required folders, the two optional transport folders, and the
@@ -266,6 +270,7 @@ internal sealed partial class EasyState : IDisposable
         RegisterVerifiedInitial(w, status, m.logical_sha256, m.sync_context_digest);
     }
 
+    internal static string DefaultRoot => Path.Combine(Workspace.Audit, "EASY_SYNC_STATE_100");
     /// <summary>
     /// A null labCache means root itself is the operational context; otherwise it is the LAB-
     /// subfolder. It is set from the pointer and updated whenever the pointer is rewritten.
@@ -273,6 +278,10 @@ internal sealed partial class EasyState : IDisposable
     private string? labCache; private string OperationalRoot => labCache == null ? root : Path.Combine(root, labCache);
     private string Pointer => Path.Combine(root, "active.txt"); private string Cache => Path.Combine(OperationalRoot, "registry");
     private string Archive => Path.Combine(OperationalRoot, "received"); private string Receipts => Path.Combine(OperationalRoot, "committed");
+    /// <summary>
+    /// Rejects directories and reparse points. File.GetAttributes throws if p does not exist.
+    /// </summary>
+    internal static void SafeFile(string p) => Workspace.Need((File.GetAttributes(p) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) == 0, "UNSAFE_SYNC_FILE");
     private static void Ensure(string p) { Directory.CreateDirectory(p); Workspace.DirectorySafe(p); }
     internal EasyState(string folder) {
         Workspace.Guard(); root = Path.GetFullPath(folder);
