@@ -6,7 +6,7 @@ namespace SeldeVex.Evidence.Ruian;
 
 internal static class RuianDistribution
 {
-    internal const string BaseUrl = "https://evidence.seldevex.example/downloads/ruian/";
+    internal static string BaseUrl => System.Configuration.ConfigurationManager.AppSettings["RuianBaseUrl"] ?? "https://evidence.seldevex.example/downloads/ruian/";
     internal const string StateDate = "2026-10-31";
     internal const string Pin = "083f40af26f4bb49c74b16bd3f650aca4749a6d4a9878d2b8b7af7a27a5b54fd";
     internal const string Folder = "C01-20261031";
@@ -88,7 +88,7 @@ internal static class RuianDistribution
     /// </summary>
     private static HttpClient Client()=>new(new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=System.Net.DecompressionMethods.None,UseCookies=false}){Timeout=Timeout.InfiniteTimeSpan};
     private static async Task<byte[]> FetchManifest(HttpClient c,CancellationToken ct)
-    {using var r=await c.GetAsync("https://evidence.seldevex.example/downloads/ruian/version.json",HttpCompletionOption.ResponseHeadersRead,ct);Need(r.StatusCode==System.Net.HttpStatusCode.OK,"Manifest HTTP "+(int)r.StatusCode);Need(r.Content.Headers.ContentLength is null or <=MaxManifest,"Manifest příliš velký.");
+    {using var r=await c.GetAsync(BaseUrl+"version.json",HttpCompletionOption.ResponseHeadersRead,ct);Need(r.StatusCode==System.Net.HttpStatusCode.OK,"Manifest HTTP "+(int)r.StatusCode);Need(r.Content.Headers.ContentLength is null or <=MaxManifest,"Manifest příliš velký.");
         // The size check runs before each write, so the buffer never holds more than MaxManifest
         // bytes, even when no Content-Length was sent.
         using var src=await r.Content.ReadAsStreamAsync(ct);using var dst=new MemoryStream();byte[] b=new byte[4096];int n;while((n=await src.ReadAsync(b.AsMemory(),ct))!=0){Need(dst.Length+n<=MaxManifest,"Manifest příliš velký.");dst.Write(b,0,n);}return dst.ToArray();}

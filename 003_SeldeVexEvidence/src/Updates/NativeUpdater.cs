@@ -15,7 +15,7 @@ internal static class NativeUpdater
     /// ToString(3) keeps only major.minor.build, the three-part form that ParseVersion accepts.
     /// </summary>
     internal static Version Current { get; } = UpdateContract.ParseVersion(typeof(NativeUpdater).Assembly.GetName().Version!.ToString(3));
-    internal const string BaseUrl = "https://updates.example/downloads/win/";
+    internal static string BaseUrl => System.Configuration.ConfigurationManager.AppSettings["UpdateBaseUrl"] ?? "https://updates.example/downloads/win/";
     /// <summary>
     /// A redirect is not followed, so a 3xx reply fails EnsureSuccessStatusCode. Only BaseUrl is
     /// ever fetched.
