@@ -292,7 +292,7 @@ internal static class RuianMonthly
             AutomaticDecompression = DecompressionMethods.None, UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromMinutes(30)); ct = timeout.Token;
-        using var res = await client.GetAsync(m.ArchiveUrl, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var res = await client.GetAsync(CuzkSourceDiscovery.Address(new Uri(m.ArchiveUrl)), HttpCompletionOption.ResponseHeadersRead, ct);
         // A Content-Length header is optional, but when present it must equal ArchiveBytes.
         Guard.Need(res.StatusCode == System.Net.HttpStatusCode.OK && (res.Content.Headers.ContentLength is not { } len || len == m.ArchiveBytes) && res.Content.Headers.ContentEncoding.Count == 0, "Neplatná odpověď ČÚZK.");
         using var src = await res.Content.ReadAsStreamAsync(ct); using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

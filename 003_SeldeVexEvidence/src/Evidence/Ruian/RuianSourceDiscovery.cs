@@ -78,6 +78,18 @@ public static class CuzkSourceDiscovery
         var relation = localDate is null ? "LOCAL_DATE_UNKNOWN" : date>localDate.Value ? "NEWER_AVAILABLE" : date<localDate.Value ? "OLDER_DO_NOT_DOWNGRADE" : "SAME_DATE_CONTENT_UNVERIFIED";
         return new(DatasetId, ServiceUrl, datasetUrl.AbsoluteUri, u.AbsoluteUri, date.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture), published.ToString("O",CultureInfo.InvariantCulture), bytes, "EPSG:5513", relation, "ZIP_NOT_DOWNLOADED_NO_HASH_IN_FEED");
     }
+    /// <summary>
+    /// The server that answers for ČÚZK: cuzk-server.json in the data root ({"server":"http://127.0.0.1:8718/"}, README) names
+    /// one that serves the same paths, such as the replacement in stubs/Cuzk; without the file, the official address itself.
+    /// What the feeds say is checked against the official addresses either way.
+    /// </summary>
+    internal static Uri Address(Uri official)
+    {
+        var setting = Path.Combine(SeldeVex.Evidence.Dashboard.Workspace.Root, "cuzk-server.json");
+        if (!File.Exists(setting)) return official;
+        using var d = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(setting));
+        return new Uri(new Uri(d.RootElement.GetProperty("server").GetString() ?? throw new InvalidDataException("cuzk-server.json")), official.AbsolutePath);
+    }
     public static async Task<SourceMetadata> DiscoverAsync(DateOnly? localDate, CancellationToken cancellationToken = default)
     {
         // Redirects are refused so that every fetched address has passed the allowlist; a 3xx
@@ -100,7 +112,7 @@ public static class CuzkSourceDiscovery
             while((n=await source.ReadAsync(buffer,timeout.Token))!=0){Need(output.Length+n <= MaxXml, "Oversize XML stream");output.Write(buffer,0,n);}
             return output.ToArray();
         }
-        var service = ReadService(await Read(new Uri(ServiceUrl)));
-        return ReadDataset(await Read(service.DatasetUrl), service.DatasetUrl, service.Published, localDate);
+        var service = ReadService(await Read(Address(new Uri(ServiceUrl))));
+        return ReadDataset(await Read(Address(service.DatasetUrl)), service.DatasetUrl, service.Published, localDate);
     }
 }
