@@ -13,8 +13,8 @@ namespace Parts.Tests.Data;
 
 public class AssetTests
 {
-    static ManualDraft Draft(string gtin, string serial, string origin, string code, long at, string op, string targetKind = null, string targetId = null, string reason = null) =>
-        new(Workspace.Id(), gtin, serial, "2024-01-15", origin, code, at, origin == "ASSET_APPROVAL" ? at : at + 1, "UTC", op, null, targetKind, targetId, reason);
+    static ManualDraft Draft(string gtin, string serial, string origin, string code, long at, string op, string targetKind = null, string targetId = null, string reason = null, string note = null) =>
+        new(Workspace.Id(), gtin, serial, "2024-01-15", origin, code, at, origin == "ASSET_APPROVAL" ? at : at + 1, "UTC", op, note, targetKind, targetId, reason);
 
     [Fact]
     public void HandMadeAssetGetsEventsACorrectionAndADashboardRow()
@@ -41,6 +41,35 @@ public class AssetTests
         Assert.Equal("MANUAL_IDENTITY", Assert.Throws<InvalidOperationException>(() => ManualEvents.Save(w.PathDb, w.Backups, w.Post, Draft(gtin, "D1", "MANUAL", "E01", T0, "x"))).Message);
         Assert.Equal("MANUAL_EVENT", Assert.Throws<InvalidOperationException>(() => ManualEvents.Save(w.PathDb, w.Backups, w.Post, Draft(gtin, "D1", "MANUAL", "E07", T0, op))).Message);
         Assert.Equal("APPROVED_ASSET_REQUIRED", Assert.Throws<InvalidOperationException>(() => ManualEvents.Save(w.PathDb, w.Backups, w.Post, Draft(gtin, "D9", "MANUAL", "E01", T0, op))).Message);
+    }
+
+    [Fact]
+    public void DashboardRowsFollowTheBtkTermResultsAndHygieneRules()
+    {
+        var w = Evidence.DataRoot.NewWorkspace();
+        var gtin = Gtin(10);
+        Dictionaries.SaveProduct(w.PathDb, w.Backups, new(gtin, "Výrobce", "Lůžko", 12));
+        var op = UserRegistry.Create(w.PathDb, w.Backups, "Jan", "Novák");
+        var day = 86_400_000L; var now = Workspace.Now() - 1000;
+        ManualEvents.ApproveNew(w.PathDb, w.Backups, w.Post, w.Snapshots, new(gtin, "K1", "2024-01-15"), Draft(gtin, "K1", "ASSET_APPROVAL", null, now - 100 * day, op));
+        DashboardRow Row() => w.Read(Workspace.Now()).Assets.Single();
+        // The first term runs from the production date: 2025-01-15 is long past.
+        Assert.Equal(("OVERDUE", "2025-01-15", "FIRST_TERM_FROM_PRODUCTION_DATE"), (Row().BtkTerm, Row().Due, Row().BtkBasis));
+        Assert.Equal(["MOVEMENT_SEQUENCE", "HYGIENE_REQUIRED", "BTK_OVERDUE"], Row().Process.Reasons("E02"));
+        void Save(string code, long at, string note = null) => ManualEvents.Save(w.PathDb, w.Backups, w.Post, Draft(gtin, "K1", "MANUAL", code, at, op, note: note));
+        Save("E06", now - 50 * day, "RESULT=FAIL");
+        Assert.Equal(("IN_INTERVAL", "FAIL"), (Row().BtkTerm, Row().BtkResult));
+        Assert.Contains("BTK_FAILURE_UNRESOLVED", Row().Alerts);
+        Save("E06", now - 40 * day, "RESULT=PASS");
+        Assert.Equal("PASS", Row().BtkResult);
+        Assert.DoesNotContain(Row().Alerts, a => a.StartsWith("BTK_"));
+        // A dispatch needs a disinfection after the last receipt.
+        Save("E01", now - 30 * day);
+        Assert.StartsWith("Vyskladnění E02 zablokováno", Assert.Throws<InvalidOperationException>(() => Save("E02", now - 20 * day)).Message);
+        Save("E09", now - 25 * day);
+        Assert.Equal(("DISINFECTION_RECORDED", 0), (Row().Hygiene, Row().Alerts.Length));
+        Save("E02", now - 20 * day);
+        Assert.Equal("OUTSIDE_WAREHOUSE", Row().Movement);
     }
 
     [Fact]

@@ -41,5 +41,20 @@ public class ImportTests
         }
         var e07WithoutSession = Scan(Gtin(2), "B3", T0, "E07");
         Assert.Equal("EVENT_LINK", w.Import(Zip(w.Folder, [e07WithoutSession])).reason);
+        var empty = Path.Combine(w.Folder, "empty.zip"); File.WriteAllBytes(empty, []);
+        Assert.Equal("ZIP_SIZE", Assert.Throws<InvalidDataException>(() => w.Import(empty)).Message);
+    }
+
+    [Theory]
+    [InlineData("\"a\";\"b\"\r\n\"x\";1\r\n", "CSV_BOM_OR_SIZE", false)]
+    [InlineData("\"a\";\"b\"\n", "CSV_EXPECT_CRLF", true)]
+    [InlineData("\"b\";\"a\"\r\n", "CSV_HEADER", true)]
+    [InlineData("\"a\";\"b\"\r\nx;1\r\n", "CSV_UNQUOTED_NOT_NUMBER", true)]
+    [InlineData("\"a\";\"b\"\r\n\"x\";1;2\r\n", "CSV_COLUMN_COUNT", true)]
+    [InlineData("\"a\";\"b\"\r\n\"x;1\r\n", "CSV_UNCLOSED_QUOTE", true)]
+    public void CsvNeedsBomCrlfQuotedHeaderAndTypedFields(string text, string error, bool bom)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        Assert.Equal(error, Assert.Throws<InvalidDataException>(() => SeldeVex.Evidence.ZipCsv.ZipCsvReader.ParseCsv(bom ? [0xEF, 0xBB, 0xBF, .. bytes] : bytes, ["a", "b"])).Message);
     }
 }
