@@ -2,7 +2,7 @@
 // feed and the monthly archives), which 003 reads through CuzkSourceDiscovery and RuianMonthly and
 // which cannot be reached here. It publishes the newest YYYYMMDD_OB_ADR_csv.zip of its data folder:
 // the feeds name it by its official address, with its length and its file time as the publication.
-// Start: mono Cuzk.exe --url http://127.0.0.1:8718/ --data FOLDER
+// Start: mono Cuzk.exe --url http://127.0.0.1:8719/ --data FOLDER
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -63,7 +63,7 @@ public sealed class Server : IDisposable
 
     static void Main(string[] args)
     {
-        string Arg(string name) { var i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? args[i + 1] : throw new ArgumentException("Usage: Cuzk.exe --url http://127.0.0.1:8718/ --data FOLDER"); }
+        string Arg(string name) { var i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? args[i + 1] : throw new ArgumentException("Usage: Cuzk.exe --url http://127.0.0.1:8719/ --data FOLDER"); }
         using var server = new Server(Arg("--url"), Arg("--data"));
         Console.WriteLine("ČÚZK stand-in on " + Arg("--url"));
         Thread.Sleep(Timeout.Infinite);

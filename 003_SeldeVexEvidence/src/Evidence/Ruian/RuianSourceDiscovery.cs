@@ -79,7 +79,7 @@ public static class CuzkSourceDiscovery
         return new(DatasetId, ServiceUrl, datasetUrl.AbsoluteUri, u.AbsoluteUri, date.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture), published.ToString("O",CultureInfo.InvariantCulture), bytes, "EPSG:5513", relation, "ZIP_NOT_DOWNLOADED_NO_HASH_IN_FEED");
     }
     /// <summary>
-    /// The server that answers for ČÚZK: cuzk-server.json in the data root ({"server":"http://127.0.0.1:8718/"}, README) names
+    /// The server that answers for ČÚZK: cuzk-server.json in the data root ({"server":"http://127.0.0.1:8719/"}, README) names
     /// one that serves the same paths, such as the replacement in stubs/Cuzk; without the file, the official address itself.
     /// What the feeds say is checked against the official addresses either way.
     /// </summary>
