@@ -51,9 +51,8 @@ namespace OwnForm
                             "col_Kooperant=@col_Kooperant, col_Mena=@col_Mena, col_DodAddr=@col_DodAddr, col_DodJmeno=@col_DodJmeno, col_DodCity=@col_DodCity, col_DodZip=@col_DodZip, col_DodCountry=@col_DodCountry, col_Nakupci=@col_Nakupci, col_PoznKoop=@col_PoznKoop " +
                             "WHERE Id=@Id;";
 
-                        // Parameters are bound by name. The command text uses @Id while this binds
-                        // @id, so matching must be case-insensitive.
-                        ado.AddParameter("@id", POBJCount.Rows[i]["Id"].ToString());
+                        // Parameters are bound by name, as the command text spells them.
+                        ado.AddParameter("@Id", POBJCount.Rows[i]["Id"].ToString());
                         ado.AddParameterAsDate("@col_TermPOBJ", POBJRow.Rows[0]["POBJ_radek_plneni"].ToString());
                         ado.AddParameter("@col_CisObj", POBJRow.Rows[0]["NO_Cislo"].ToString());
                         ado.AddParameterAsInt("@col_Radek2", POBJRow.Rows[0]["NO_Radek"].ToString());
@@ -150,7 +149,7 @@ namespace OwnForm
                             @"UPDATE tb_b_Kooperace SET col_TermPOBJ=@col_TermPOBJ, col_CisObj=@col_CisObj, col_Radek2=@col_Radek2, col_TermZObj=@col_TermZObj, col_SkutCena=@col_SkutCena, 
                                     col_Kooperant=@col_Kooperant, col_Mena=@col_Mena, col_StavKoop2=6, col_DodAddr=@col_DodAddr, col_DodJmeno=@col_DodJmeno, col_DodCity=@col_DodCity, col_DodZip=@col_DodZip, col_DodCountry=@col_DodCountry, col_Nakupci=@col_Nakupci, col_PoznKoop=@col_PoznKoop WHERE Id=@Id;";
 
-                        ado.AddParameter("@id", POBJCount.Rows[i]["Id"].ToString());
+                        ado.AddParameter("@Id", POBJCount.Rows[i]["Id"].ToString());
                         ado.AddParameterAsDate("@col_TermPOBJ", POBJRow.Rows[0]["POBJ_radek_plneni"].ToString());
                         ado.AddParameter("@col_CisObj", POBJRow.Rows[0]["NO_Cislo"].ToString());
                         ado.AddParameterAsInt("@col_Radek2", POBJRow.Rows[0]["NO_Radek"].ToString());

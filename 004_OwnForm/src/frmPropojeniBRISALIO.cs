@@ -461,11 +461,11 @@ namespace OwnForm
                                     adosql.AddParameter("@col_VykresPol", DBNull.Value, true);
                                 }
                                 adosql.AddParameter("@col_Hm", dtPostup.Rows[p]["Pom6"].ToString());
-                                adosql.AddParameter("@col_pozn", dtPostup.Rows[p]["Poznamka"].ToString());
+                                adosql.AddParameter("@col_Pozn", dtPostup.Rows[p]["Poznamka"].ToString());
                                 adosql.AddParameter("@MachineName", Environment.MachineName);
                                 adosql.AddParameter("@UserName", Environment.UserName);
                                 adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                adosql.AddParameter("@datum", DateTime.Now);
+                                adosql.AddParameter("@Datum", DateTime.Now);
 
                                 // A price of zero or below is stored as an empty string instead of
                                 // 0, so the catalogue shows no price for that tier.
@@ -540,7 +540,7 @@ namespace OwnForm
                                         adosql.AddParameter("@MachineName", Environment.MachineName);
                                         adosql.AddParameter("@UserName", Environment.UserName);
                                         adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                        adosql.AddParameter("@datum", DateTime.Now);
+                                        adosql.AddParameter("@Datum", DateTime.Now);
 
                                         adosql.SetQuery = @"INSERT INTO tb_a_Obrazky (Id_Tabulky, Id_Zaznamu, Obrazek, Datum, MachineName, UserName, LogonName)
                                             VALUES (
@@ -568,7 +568,7 @@ namespace OwnForm
                                         adosql.AddParameter("@MachineName", Environment.MachineName);
                                         adosql.AddParameter("@UserName", Environment.UserName);
                                         adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                        adosql.AddParameter("@datum", DateTime.Now);
+                                        adosql.AddParameter("@Datum", DateTime.Now);
 
                                         adosql.SetQuery = @"INSERT INTO tb_a_Obrazky (Id_Tabulky, Id_Zaznamu, Obrazek, Datum, MachineName, UserName, LogonName)
                                             VALUES (
@@ -713,12 +713,12 @@ namespace OwnForm
                                             adosql.AddParameterAsDouble("@col_Delka", dtPostupBom.Rows[0]["col_VykonyTAC"].ToString(), "");
                                         else adosql.AddParameter("@col_Delka", DBNull.Value);
 
-                                        adosql.AddParameter("@col_poznamka", dtPostupBom.Rows[0]["col_poznamka"].ToString());
+                                        adosql.AddParameter("@col_Poznamka", dtPostupBom.Rows[0]["col_poznamka"].ToString());
 
                                         adosql.AddParameter("@MachineName", Environment.MachineName);
                                         adosql.AddParameter("@UserName", Environment.UserName);
                                         adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                        adosql.AddParameter("@datum", DateTime.Now);
+                                        adosql.AddParameter("@Datum", DateTime.Now);
 
                                         adosql.ExcecuteCommandTransaction();
 
@@ -746,7 +746,7 @@ namespace OwnForm
                                         adosql.AddParameter("@MachineName", Environment.MachineName);
                                         adosql.AddParameter("@UserName", Environment.UserName);
                                         adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                        adosql.AddParameter("@datum", DateTime.Now);
+                                        adosql.AddParameter("@Datum", DateTime.Now);
 
                                         adosql.ExcecuteCommandTransaction();
 
@@ -835,12 +835,12 @@ namespace OwnForm
                                         adosql.AddParameterAsDouble("@col_Delka", dtPostup.Rows[p]["col_VykonyTAC"].ToString(), "");
                                     else adosql.AddParameter("@col_Delka", DBNull.Value);
 
-                                    adosql.AddParameter("@col_poznamka", dtPostup.Rows[p]["col_poznamka"].ToString());
+                                    adosql.AddParameter("@col_Poznamka", dtPostup.Rows[p]["col_poznamka"].ToString());
 
                                     adosql.AddParameter("@MachineName", Environment.MachineName);
                                     adosql.AddParameter("@UserName", Environment.UserName);
                                     adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                    adosql.AddParameter("@datum", DateTime.Now);
+                                    adosql.AddParameter("@Datum", DateTime.Now);
 
                                     adosql.ExcecuteCommandTransaction();
 
@@ -868,7 +868,7 @@ namespace OwnForm
                                     adosql.AddParameter("@MachineName", Environment.MachineName);
                                     adosql.AddParameter("@UserName", Environment.UserName);
                                     adosql.AddParameter("@LogonName", Ev.App.LogonName);
-                                    adosql.AddParameter("@datum", DateTime.Now);
+                                    adosql.AddParameter("@Datum", DateTime.Now);
 
                                     adosql.ExcecuteCommandTransaction();
 

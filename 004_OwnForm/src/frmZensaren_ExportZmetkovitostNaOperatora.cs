@@ -240,7 +240,7 @@ namespace OwnForm
                             {
                                 for (int u = 0; u < dtPolozky.Rows.Count; u++)
                                 {
-                                    if (dtPolozky.Rows[u]["col_Stroj"].ToString() == cislostroje)
+                                    if (dtPolozky.Rows[u]["Číslo stroje"].ToString() == cislostroje)
                                     {
                                         dicD1.Add(cislostroje, LastValPoc(dtPolozky, u));
                                         break;

@@ -95,7 +95,7 @@ namespace OwnForm
                             string DelkaPrace = dt.Rows[i][colDELKA_PRACE].ToString().Trim();
                             string DilCast = dt.Rows[i][colDILCI_CAST_PD].ToString().Trim();
                             string ProjDok = dt.Rows[i][colProjektovaDok].ToString().Trim();
-                            string OddClen = dt.Rows[i][colODDELENI].ToString().Trim();
+                            string OddClen = colODDELENI == -1 ? "" : dt.Rows[i][colODDELENI].ToString().Trim();
 
                             // Either separator ends up as a comma, e.g. "7.5" becomes "7,5",
                             // before it goes to the double parameter.
@@ -131,7 +131,7 @@ namespace OwnForm
                                 ado.AddParameter("@MachineName", Environment.MachineName);
                                 ado.AddParameter("@UserName", Environment.UserName);
                                 ado.AddParameter("@LogonName", App.LogonName);
-                                ado.AddParameter("@datum", DateTime.Now);
+                                ado.AddParameter("@Datum", DateTime.Now);
                                 ado.ExcecuteCommandTransaction();
                             }
                             //vyhledání zakázky-pokud není přidej do tabulek zakázky
@@ -203,7 +203,7 @@ namespace OwnForm
                                 {
                                     oddC_ = Int32.Parse(dtOddKopie.Rows[0][0].ToString());
                                     ado.SetQuery = @"SELECT id, col_Cast FROM tb_b_CastZak WHERE col_Odd IN (SELECT O.Id FROM tb_b_Odd AS O WHERE O.Id = @col_Oddeleni)";
-                                    ado.AddParameter("@col_Oddeleni", dtOddKopie.Rows[0][1].ToString());
+                                    ado.AddParameter("@col_Oddeleni", dtOddKopie.Rows[0][0].ToString());
                                     dtOddC_ = ado.ReturnDataTableTransaction();
                                 }
                             }
@@ -274,7 +274,7 @@ namespace OwnForm
                                 ado.AddParameter("@MachineName", Environment.MachineName);
                                 ado.AddParameter("@UserName", Environment.UserName);
                                 ado.AddParameter("@LogonName", App.LogonName);
-                                ado.AddParameter("@datum", DateTime.Now);
+                                ado.AddParameter("@Datum", DateTime.Now);
                                 ado.AddParameterAsDouble("@col_DelkaPrace", DelkaPrace, "");
                                 ado.AddParameter("@col_Poznamka", "Jméno: " + jmeno + ", zak: " + zak);
                                 ado.AddParameter("@col_Oddeleni", oddC_);
