@@ -17,7 +17,7 @@ public class PlansTests
     static (Workspace, string) Registry(long mask)
     {
         var w = Evidence.DataRoot.NewWorkspace();
-        w.Import(Zip(w.Folder, [Scan(Gtin(7), "F1", T0), Scan(Gtin(7), "F2", T0)]));
+        w.Import(Zip(w.Folder, [Gps(Scan(Gtin(7), "F1", T0), 50.08, 14.42), Gps(Scan(Gtin(7), "F2", T0), 50.08, 14.42)]));
         w.Approve([(Gtin(7), "F1"), (Gtin(7), "F2")], T0 + 1);
         var op = UserRegistry.Create(w.PathDb, w.Backups, "Jan", "Novák");
         UserRegistry.SetPermissions(w.PathDb, w.Backups, UserRegistry.ReadPermissions(w.PathDb, op), mask);
@@ -40,9 +40,9 @@ public class PlansTests
 
         // The worker's device sends its session and scans, then the task result.
         var session = Guid.NewGuid().ToString();
-        var scans = new[] { Scan(Gtin(7), "F1", T0 + 150, "E07", session) };
+        var scans = new[] { Gps(Scan(Gtin(7), "F1", T0 + 150, "E07", session), 50.08, 14.42) };
         scans[0][9] = op;
-        var s = Session(session, T0 + 100, T0 + 200); s[1] = op;
+        var s = Gps(Session(session, T0 + 100, T0 + 200), 50.08, 14.42, 8); s[1] = op;
         Assert.Equal("PASS", w.Import(Zip(w.Folder, scans, [s])).status);
         var result = JsonSerializer.SerializeToUtf8Bytes(new
         {
@@ -67,8 +67,13 @@ public class PlansTests
 
         Assert.Equal("REGISTRY_UNVERIFIED", Inventory.Read(w.PathDb, session, null, null, null).RegistryStatus);
         var snapshot = File.ReadAllBytes(Path.Combine(w.Snapshots, "revision-0000000000000000001.json"));
-        var verified = Inventory.Read(w.PathDb, session, new(session, App, 1, ZipCsvReader.Hash(snapshot)), snapshot, null);
-        Assert.Equal(("REGISTRY_VERIFIED", 1), (verified.RegistryStatus, verified.Observations));
+        var binding = new RegistryBinding(session, App, 1, ZipCsvReader.Hash(snapshot));
+        Assert.Equal(("REGISTRY_VERIFIED", "LOCATION_UNVERIFIED", 1), Inventory.Read(w.PathDb, session, binding, snapshot, null) is var r ? (r.RegistryStatus, r.Status, r.Observations) : default);
+        // With the store confirmed as the scope, the scanned bed is found and the other one is missing.
+        var scope = new InventoryScope("SKLAD", [new("SKLAD", "Sklad", "Praha", 50.08, 14.42, 100)], true);
+        var verified = Inventory.Read(w.PathDb, session, binding, snapshot, scope);
+        Assert.Equal(("FINISHED_IMPORTED_DATA", 2), (verified.Status, verified.Expected));
+        Assert.Equal(["F1:NALEZENO", "F2:CHYBI"], verified.Items.Select(i => i.Serial + ":" + i.Category));
     }
 
     [Fact]
