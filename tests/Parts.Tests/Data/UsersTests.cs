@@ -59,6 +59,15 @@ public class UsersTests
         var text = File.ReadAllText(csv);
         Assert.StartsWith("\uFEFF\"Čas UTC\";\"NUMER ID\"", text);
         Assert.All(rows, r => Assert.Contains("\"" + r.Id + "\"\r\n", text));
+        var scan = Device.Gps(Device.Scan(Device.Gtin(11), "U1", Device.T0), 50.08, 14.42); scan[9] = id;
+        w.Import(Device.Zip(w.Folder, [scan]));
+        var activity = UserHistory.Read(w.PathDb, id, false);
+        Assert.Equal(("Evidenční událost", "E01 – PŘÍJEM NA SKLAD", (1, 1, 0, 0)), (activity.Single().Category, activity.Single().Label, UserHistory.Counts(activity)));
+        UserHistory.Export(Path.Combine(w.Folder, "activity.csv"), activity, false, false);
+        Assert.Contains(";\"ACQUIRED\";\"50.08\";\"14.42\";\"5.0\";", File.ReadAllText(Path.Combine(w.Folder, "activity.csv")));
+        // Formula-like text is neutralised for spreadsheets; numeric cells keep their sign.
+        Assert.Equal(("\"'=1+1\"", "\"-12.5\""), (UserHistory.CsvField("=1+1"), UserHistory.CsvField("-12.5", true)));
+        Assert.Throws<System.InvalidOperationException>(() => UserHistory.Export(Path.Combine(w.Folder, "mixed.csv"), activity, true, false));
         var qr = UserQr.Png(UserQr.Payload(profile, UserRegistry.ReadPermissions(w.PathDb, id)));
         using var image = Image.FromStream(new MemoryStream(qr));
         Assert.Equal(ImageFormat.Png.Guid, image.RawFormat.Guid);
