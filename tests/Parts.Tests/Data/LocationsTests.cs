@@ -29,6 +29,9 @@ public class LocationsTests
         Assert.Throws<ArgumentException>(() => engine.Query(50, 14, 5, 5000));
         // The search opens only the verified original distribution; a locally built file is refused by its pinned size and hash.
         Assert.Equal("Velikost RÚIAN nesouhlasí.", Assert.Throws<InvalidDataException>(() => RuianAddressSearch.Search(Ruian, "21710001", "", "", "")).Message);
+        // The input is checked before the file is opened.
+        Assert.Equal("Neplatný kód ADM.", Assert.Throws<InvalidOperationException>(() => RuianAddressSearch.Search(Ruian, "+21710001", "", "", "")).Message);
+        Assert.Equal("Zadej obec a číslo domu nebo ADM.", Assert.Throws<InvalidOperationException>(() => RuianAddressSearch.Search(Ruian, "", "Praha", "", "")).Message);
     }
 
     [Fact]
