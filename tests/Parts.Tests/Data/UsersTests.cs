@@ -44,6 +44,8 @@ public class UsersTests
         using (var b = new Bitmap(400, 300)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(png, ImageFormat.Png); }
         var jpeg = UserPhotos.Load(png);
         using (var decoded = UserPhotos.Decode(jpeg)) Assert.Equal(new Size(256, 256), decoded.Size);
+        File.WriteAllBytes(Path.Combine(w.Folder, "photo.jpg"), jpeg);
+        Assert.Equal((256, 256, false, 1), UserPhotos.Inspect(UserPhotos.Load(Path.Combine(w.Folder, "photo.jpg"))));
         var profile = UserRegistry.ReadProfiles(w.PathDb).Single();
         UserRegistry.SetPhoto(w.PathDb, w.Backups, profile, jpeg, db => WorkspaceBackup.CheckPhotoCapacity(w, db));
         profile = UserRegistry.ReadProfiles(w.PathDb).Single();
