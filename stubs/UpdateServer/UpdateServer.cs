@@ -1,5 +1,5 @@
-// Stand-in for the update server of the desktop program (NativeUpdater, setting UpdateBaseUrl),
-// which cannot be had here. A small HTTP server on 127.0.0.1 that serves under its URL
+// Stand-in for the update server of the desktop program (NativeUpdater; update-server.json in its
+// data root names it), which cannot be had here. A small HTTP server on 127.0.0.1 that serves under its URL
 // version.json, the envelope UpdateContract.Verify expects (the release's payload signed
 // RSA-SHA256 PKCS#1 with the project's update key, update-private.pem, whose public half the
 // program holds as Evidence.UpdatePublicKey.pem), and INSTAL-<version>.exe, the installer file

@@ -6,7 +6,7 @@ namespace SeldeVex.Evidence.Ruian;
 
 internal static class RuianDistribution
 {
-    internal static string BaseUrl => System.Configuration.ConfigurationManager.AppSettings["RuianBaseUrl"] ?? "https://evidence.seldevex.example/downloads/ruian/";
+    internal static string BaseUrl => global::Evidence.Ruian.CuzkSourceDiscovery.Address(new("https://evidence.seldevex.example/downloads/ruian/"), "ruian-server.json").AbsoluteUri;
     internal const string StateDate = "2026-10-31";
     internal const string Pin = "083f40af26f4bb49c74b16bd3f650aca4749a6d4a9878d2b8b7af7a27a5b54fd";
     internal const string Folder = "C01-20261031";

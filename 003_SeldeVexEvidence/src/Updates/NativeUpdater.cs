@@ -15,7 +15,7 @@ internal static class NativeUpdater
     /// ToString(3) keeps only major.minor.build, the three-part form that ParseVersion accepts.
     /// </summary>
     internal static Version Current { get; } = UpdateContract.ParseVersion(typeof(NativeUpdater).Assembly.GetName().Version!.ToString(3));
-    internal static string BaseUrl => System.Configuration.ConfigurationManager.AppSettings["UpdateBaseUrl"] ?? "https://updates.example/downloads/win/";
+    internal static string BaseUrl => global::Evidence.Ruian.CuzkSourceDiscovery.Address(new("https://updates.example/downloads/win/"), "update-server.json").AbsoluteUri;
     /// <summary>
     /// A redirect is not followed, so a 3xx reply fails EnsureSuccessStatusCode. Only BaseUrl is
     /// ever fetched.

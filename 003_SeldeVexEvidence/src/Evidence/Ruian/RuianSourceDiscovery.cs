@@ -79,16 +79,17 @@ public static class CuzkSourceDiscovery
         return new(DatasetId, ServiceUrl, datasetUrl.AbsoluteUri, u.AbsoluteUri, date.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture), published.ToString("O",CultureInfo.InvariantCulture), bytes, "EPSG:5513", relation, "ZIP_NOT_DOWNLOADED_NO_HASH_IN_FEED");
     }
     /// <summary>
-    /// The server that answers for ČÚZK: cuzk-server.json in the data root ({"server":"http://127.0.0.1:8719/"}, README) names
-    /// one that serves the same paths, such as the replacement in stubs/Cuzk; without the file, the official address itself.
-    /// What the feeds say is checked against the official addresses either way.
+    /// The server that answers for an official address: a file in the data root ({"server":"http://127.0.0.1:8719/"}, README;
+    /// cuzk-server.json for ČÚZK, update-server.json and ruian-server.json for the program's update and RÚIAN downloads) names
+    /// one that serves the same paths, such as the replacements in stubs/Cuzk and stubs/UpdateServer; without the file, the
+    /// official address itself. What the feeds say is checked against the official addresses either way.
     /// </summary>
-    internal static Uri Address(Uri official)
+    internal static Uri Address(Uri official, string file = "cuzk-server.json")
     {
-        var setting = Path.Combine(SeldeVex.Evidence.Dashboard.Workspace.Root, "cuzk-server.json");
+        var setting = Path.Combine(SeldeVex.Evidence.Dashboard.Workspace.Root, file);
         if (!File.Exists(setting)) return official;
         using var d = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(setting));
-        return new Uri(new Uri(d.RootElement.GetProperty("server").GetString() ?? throw new InvalidDataException("cuzk-server.json")), official.AbsolutePath);
+        return new Uri(new Uri(d.RootElement.GetProperty("server").GetString() ?? throw new InvalidDataException(file)), official.AbsolutePath);
     }
     public static async Task<SourceMetadata> DiscoverAsync(DateOnly? localDate, CancellationToken cancellationToken = default)
     {
