@@ -73,7 +73,10 @@ public class WindowTests
         try
         {
             var run = (WindowRun)domain.CreateInstanceAndUnwrap(typeof(WindowRun).Assembly.FullName, typeof(WindowRun).FullName);
-            run.Prepare(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            var root = run.Prepare(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
+            // The update check at start asks a closed loopback port, not the address the code names.
+            foreach (var child in new[] { "DATA", "00_INBOX", "03_EXPORT", "04_BACKUP" }) Directory.CreateDirectory(Path.Combine(root, child));
+            File.WriteAllText(Path.Combine(root, "update-server.json"), "{\"server\":\"http://127.0.0.1:9/\"}");
             return run.Start(out opened, out result, out folder);
         }
         finally { AppDomain.Unload(domain); }
