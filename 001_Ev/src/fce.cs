@@ -68,7 +68,7 @@ namespace Ev
 			else
 				return returnVal;
 		}
-		public static int IsInteger2(object o, int returnVal)
+		public static int IsInteger2(this object o, int returnVal)
 		{
 			if (o == null)
 				return returnVal;

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -20,6 +21,16 @@ namespace OwnFormExample
 
         static string Year => DateTime.Today.Year.ToString();
 
+        /// <summary>Wednesday of the year's second week: the scrap records fall on it, the day after and a week later.</summary>
+        public static DateTime Streda
+        {
+            get
+            {
+                DateTime d = new DateTime(DateTime.Today.Year, 1, 7);
+                return d.AddDays(((int)DayOfWeek.Wednesday - (int)d.DayOfWeek + 7) % 7);
+            }
+        }
+
         /// <summary>Czech culture, as on the machines the dialogs are written for.</summary>
         public static void Culture()
         {
@@ -30,17 +41,21 @@ namespace OwnFormExample
         {
             AdoSQLite a = new AdoSQLite();
             if (pathToDb != null) a.SetConnStringToDb(pathToDb);
-            a.SetQuery = sql.Replace("{Y}", Year).Replace("{Y-1}", (DateTime.Today.Year - 1).ToString());
+            a.SetQuery = sql.Replace("{Y}", Year).Replace("{Y-1}", (DateTime.Today.Year - 1).ToString())
+                .Replace("{St}", Streda.ToString("yyyy-MM-dd")).Replace("{Ct}", Streda.AddDays(1).ToString("yyyy-MM-dd")).Replace("{St2}", Streda.AddDays(7).ToString("yyyy-MM-dd"));
             a.ExecuteCommand();
         }
 
         static string Cols(string prefix, int from, int to) =>
             string.Join(",", Enumerable.Range(from, to - from + 1).Select(i => prefix + i));
 
-        /// <summary>A new evidence.db beside the program.</summary>
-        public static void Db()
+        /// <summary>A new evidence.db in dir, where every AdoSQLite then points.</summary>
+        public static void Db(string dir)
         {
-            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, App.DbName));
+            _ = AppSettings.App_TypeOfLicence;
+            App.SQL = App.MySQL = false;
+            AppSettings.App_PathToDb = dir;
+            File.Delete(Path.Combine(dir, App.DbName));
             const string log = "Datum DATETIME, MachineName TEXT, UserName TEXT, LogonName TEXT, Storno INT DEFAULT 0";
             Exec($@"CREATE TABLE tb_a_tabulky (Id INTEGER PRIMARY KEY, tbName TEXT, Nazev TEXT, Typ TEXT, Storno INT DEFAULT 0);
 INSERT INTO tb_a_tabulky (Id, tbName, Nazev, Typ) VALUES (35, 'tb_b_Zakazky', 'Zakázky', 'Tab'), (36, 'tb_b_Polozky', 'Položky', 'TabZazn'),
@@ -67,10 +82,10 @@ CREATE TABLE tb_b_Zmetkovitost (Id INTEGER PRIMARY KEY, col_Skupina INT, col_Dat
 INSERT INTO tb_b_Zmetkovitost (col_Skupina, col_Datum, col_Stroj, col_JmenoN, col_CisloDN, col_N_Poc, col_N_OK, col_NormaN,
  col_JmenoR, col_CisloDR, col_R_Poc, col_R_OK, col_NormaR, col_JmenoO, col_CisloDO, col_O_Poc, col_O_OK, col_NormaO) VALUES
  (2, '{{Y-1}}-12-30 00:00:00', 1, 1, 1, 80, 80, 1, 2, 1, 90, 10, 1, 3, 1, 100, 10, 1),
- (2, '{{Y}}-01-07 00:00:00', 1, 1, 1, 180, 95, 0.5, 2, 1, 300, 118, 0.5, 3, 1, 420, 117, 0.5),
- (2, '{{Y}}-01-08 00:00:00', 1, 2, 2, 50, 50, 0.5, 3, 2, 120, 68, 0.5, NULL, NULL, NULL, NULL, NULL),
- (2, '{{Y}}-01-07 00:00:00', 2, 3, 2, 10, 10, 1, NULL, NULL, NULL, NULL, NULL, 2, 2, 40, 30, 1),
- (2, '{{Y}}-01-14 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
+ (2, '{{St}} 00:00:00', 1, 1, 1, 180, 95, 0.5, 2, 1, 300, 118, 0.5, 3, 1, 420, 117, 0.5),
+ (2, '{{Ct}} 00:00:00', 1, 2, 2, 50, 50, 0.5, 3, 2, 120, 68, 0.5, NULL, NULL, NULL, NULL, NULL),
+ (2, '{{St}} 00:00:00', 2, 3, 2, 10, 10, 1, NULL, NULL, NULL, NULL, NULL, 2, 2, 40, 30, 1),
+ (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
 CREATE TABLE tb_b_Zakazky (Id INTEGER PRIMARY KEY, col_CisZakV TEXT, col_Predmet TEXT, col_OddZak INT, col_StavZak INT DEFAULT 0, col_CisloPoptavky INT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Zakazky (col_CisZakV, col_Predmet, col_OddZak) VALUES ('Z-001', 'Most přes Svratku', 1), ('Z-002', 'Lávka', 1);
 CREATE TABLE tb_b_Objednavky (Id INTEGER PRIMARY KEY, col_CisloZak INT, col_StavZak INT DEFAULT 0, Storno INT DEFAULT 0);
@@ -121,25 +136,25 @@ INSERT INTO tb_b_VykazPrace (Id_Table, col_Prijmeni, col_DatumV, col_DelkaPrace)
             string db = Path.Combine(dir, "BRISALIO4_Save.db3");
             File.Delete(db);
             Exec($@"CREATE TABLE tb_SaveHead (Id INTEGER PRIMARY KEY, Typ, Cis_Zak, Cis_Vykr, Nazev, Poznamka, {Cols("H_Col", 1, 32)}, TAC, TBC, TD_Kus, TD, Zalozeno,
- Cis_Operace, Id_Typ, RozmerA, RozmerB, RozmerC, RozmerD, MachineName, UserName, LogonName, Datum, Storno, Zakaznik, CenaKs, CenaksR, CenaKsRZ, CenaCelk,
+ Cis_Operace, Id_Typ INT, RozmerA, RozmerB, RozmerC, RozmerD, MachineName, UserName, LogonName, Datum, Storno INT, Zakaznik, CenaKs, CenaksR, CenaKsRZ, CenaCelk,
  CenaCelkR, CenaCelkRZ, Mena, Jakost, Id_VM, VlastniK, Pom1, Pom2, colorARGB, LockForOwner, ImageBlob);
 INSERT INTO tb_SaveHead (Id, Cis_Vykr, Nazev, Id_Typ, Storno, colorARGB) VALUES (1, 'V-100', 'Skříň', 10, 0, NULL), (2, 'P-200', 'Rám', 10, 0, '-8355648'), (3, 'P-210', 'Plech', 10, 0, '-8323328');
-CREATE TABLE tb_Postup (Id INTEGER PRIMARY KEY, fk_Kalkulace, IndexListu, NazevListu, Nazev, C_Vykr, Zpracoval, {Cols("Pom", 1, 7)}, Poznamka, VykonyV, PocKs, CistHm, Dne, Barva);
+CREATE TABLE tb_Postup (Id INTEGER PRIMARY KEY, fk_Kalkulace INT, IndexListu INT, NazevListu, Nazev, C_Vykr, Zpracoval, {Cols("Pom", 1, 7)}, Poznamka, VykonyV, PocKs, CistHm, Dne, Barva);
 INSERT INTO tb_Postup (fk_Kalkulace, IndexListu, Nazev, C_Vykr, Pom1, Pom4, Pom5, Pom6, Poznamka, PocKs, VykonyV, Barva) VALUES
  (1, 1, 'Skříň', 'V-100', NULL, NULL, NULL, '12,5', 'Hlavní sestava', 1, 0, NULL),
  (1, 2, 'Bočnice', 'D-110', '1', 'ČSN 42 0001', '1,5', 'S235', NULL, 2, 0, '-8323328'),
  (2, 1, 'Rám', 'P-200', '2', NULL, NULL, 'S355', NULL, 1, 0, NULL),
  (3, 1, 'Plech', 'P-210', '5', NULL, '2', 'DC01', NULL, 3, 0, NULL);
-CREATE TABLE tb_GridPostup (Id INTEGER PRIMARY KEY, fk_Head, tabulka, col_EnableRow, col_Id, col_Id2, col_IdModulu, col_Typ, col_Vykon, col_Poz, col_cOP,
+CREATE TABLE tb_GridPostup (Id INTEGER PRIMARY KEY, fk_Head INT, tabulka INT, col_EnableRow, col_Id, col_Id2, col_IdModulu, col_Typ, col_Vykon, col_Poz, col_cOP,
  col_ks_sestava, col_DV, col_TextOp, col_VykonyTAC, col_VykonyTBC, col_skut, col_sazba, col_Jedn, col_Celkem, col_poznamka, col_Rozp, col_XML, {Cols("col_Pom", 1, 5)}, rowColor);
 INSERT INTO tb_GridPostup (fk_Head, tabulka, col_TextOp, col_Jedn, col_VykonyTAC, col_poznamka) VALUES
  (1, 1, 'Montáž', 'MIN', '30', NULL), (1, 2, 'Bočnice 500x300', 'M', '0,5', 'řezat laserem'), (2, 1, 'Svařit rám', 'MIN', '20', NULL), (3, 1, 'Plech 200x100', 'KS', '1', NULL);
-CREATE TABLE tb_SpojKalkPost (Id_SH, Id_Post, IndexListu, NazevListu, Pozice, Ks, Barva, IsBOM);
+CREATE TABLE tb_SpojKalkPost (Id_SH INT, Id_Post INT, IndexListu INT, NazevListu, Pozice, Ks, Barva, IsBOM INT);
 INSERT INTO tb_SpojKalkPost VALUES (1, 3, 3, 'Rám', '3', 1, '-8355648', 1);
-CREATE TABLE tb_BOM (PART, SUBPART, Poradi, QUANTITY, Pozice);
+CREATE TABLE tb_BOM (PART INT, SUBPART INT, Poradi INT, QUANTITY REAL, Pozice);
 INSERT INTO tb_BOM VALUES (2, -1, 1, 1, '3'), (3, 2, 1, 3, '5');
-CREATE TABLE tb_ImgSaveHead (Id_FK, ImageBlob, PathToFile, Odkaz);
-CREATE TABLE tb_ImgPostup (Id_FK, ImageBlob, PathToFile, Odkaz);", db);
+CREATE TABLE tb_ImgSaveHead (Id_FK INT, ImageBlob, PathToFile, Odkaz);
+CREATE TABLE tb_ImgPostup (Id_FK INT, ImageBlob, PathToFile, Odkaz);", db);
             using (Bitmap b = new Bitmap(64, 48))
             using (MemoryStream ms = new MemoryStream())
             {
@@ -162,6 +177,18 @@ CREATE TABLE tb_ImgPostup (Id_FK, ImageBlob, PathToFile, Odkaz);", db);
                 p.Save();
             }
             return cenik;
+        }
+    
+        /// <summary>Invoice lines as the host program's grid shows them: two companies, one with two lines.</summary>
+        public static DataTable Fakturace()
+        {
+            DataTable t = new DataTable();
+            foreach (string c in new[] { "Firma", "Zákazník", "Ulice", "Město", "PSČ", "IČO", "Měna", "Název", "Výrobek", "Cena", "Fakt. DPH", "Počet", "Objednávka" })
+                t.Columns.Add(c);
+            t.Rows.Add("Pobočka Brno", "Alfa s.r.o.", "Hlavní 1", "Brno", "60200", "12345678", "CZK", "Skříň", "V-100", "1250,5", "True", "2", "OBJ-1");
+            t.Rows.Add("Pobočka Brno", "Alfa s.r.o.", "Hlavní 1", "Brno", "60200", "12345678", "CZK", "Rám", "P-200", "300", "False", "1", "OBJ-1");
+            t.Rows.Add("Beta a.s.", "Beta a.s.", "Nová 5", "Praha", "11000", "87654321", "EUR", "Plech", "P-210", "12,75", "True", "10", "OBJ-7");
+            return t;
         }
     }
 }

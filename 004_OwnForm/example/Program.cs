@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -19,7 +18,7 @@ namespace OwnFormExample
         static void Main()
         {
             ExampleData.Culture();
-            ExampleData.Db();
+            ExampleData.Db(AppDomain.CurrentDomain.BaseDirectory);
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "brisalio");
             string cenik = ExampleData.Brisalio(dir);
 
@@ -51,14 +50,8 @@ namespace OwnFormExample
             });
             Add("Fakturace XML", () =>
             {
-                DataTable t = new DataTable();
-                foreach (string c in new[] { "Firma", "Zákazník", "Ulice", "Město", "PSČ", "IČO", "Měna", "Název", "Výrobek", "Cena", "Fakt. DPH", "Počet", "Objednávka" })
-                    t.Columns.Add(c);
-                t.Rows.Add("Pobočka Brno", "Alfa s.r.o.", "Hlavní 1", "Brno", "60200", "12345678", "CZK", "Skříň", "V-100", "1250,5", "True", "2", "OBJ-1");
-                t.Rows.Add("Pobočka Brno", "Alfa s.r.o.", "Hlavní 1", "Brno", "60200", "12345678", "CZK", "Rám", "P-200", "300", "False", "1", "OBJ-1");
-                t.Rows.Add("Beta a.s.", "Beta a.s.", "Nová 5", "Praha", "11000", "87654321", "EUR", "Plech", "P-210", "12,75", "True", "10", "OBJ-7");
                 Form f = new Form { Text = "Fakturace", Size = new Size(900, 250) };
-                MyDataGridView g = new MyDataGridView { Dock = DockStyle.Fill, DataSource = t, AllowUserToAddRows = false };
+                MyDataGridView g = new MyDataGridView { Dock = DockStyle.Fill, DataSource = ExampleData.Fakturace(), AllowUserToAddRows = false };
                 Button b = new Button { Text = "Vygenerovat XML", Dock = DockStyle.Bottom };
                 b.Click += (s, e) => new clsNorvovik().VygenerujXml(g);
                 f.Controls.Add(g);

@@ -892,6 +892,8 @@ namespace OwnForm
                 // in the planning database.
                 if(pocPolozekOK > 0)
                     adosql.ConfirmTransaction();
+                // The BOM reads opened a transaction on the save database; ending it frees the file for the next run.
+                adosqlBRISALIO.RejectTransaction();
 
                 lblStav.Invoke((Action)(() => lblStav.Text = "Hotovo"));
                 backgroundWorker1.ReportProgress(0);
