@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using BrisalioControls;
@@ -18,10 +20,11 @@ namespace Parts.Tests.OwnForm
 {
     /// <summary>Each dialog of 004_OwnForm on the example's data, its buttons pressed as a user would.</summary>
     [Collection("Ev")]
-    public class OwnFormTests
+    public class OwnFormTests : IDisposable
     {
         static readonly string Dir = Path.Combine(Path.GetTempPath(), "ownform-tests-" + Guid.NewGuid().ToString("N"));
         readonly List<string> messages = new List<string>();
+        readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
         public OwnFormTests()
         {
@@ -29,6 +32,13 @@ namespace Parts.Tests.OwnForm
             ExampleData.Culture();
             AppSettings.SQL_PWD = string.Empty;
             ExampleData.Db(Dir);
+        }
+
+        /// <summary>The other parts' tests keep the machine's culture.</summary>
+        public void Dispose()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = null;
+            Thread.CurrentThread.CurrentCulture = culture;
         }
 
         static T Get<T>(Form f, string name) => (T)f.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
@@ -42,7 +52,7 @@ namespace Parts.Tests.OwnForm
         /// </summary>
         void Run(Action job, string file = null, Action<Form> other = null, Func<bool> until = null)
         {
-            Timer t = new Timer { Interval = 100 };
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
