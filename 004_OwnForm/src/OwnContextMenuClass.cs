@@ -192,7 +192,7 @@ namespace OwnForm
                 // The current row is copied to history first, inside the same transaction. If the
                 // reset fails, the history insert is rolled back as well.
                 ado.SetQuery = fce.GetQueryForSaveHistory(ado, tbName);
-                ado.AddParameter("@id", id);
+                ado.AddParameter("@Id", id);
                 ado.ExcecuteCommandTransaction();
 
                 // Sets col_StavKoop2 to 5 and clears all purchase-order fields, including col_POBJ
