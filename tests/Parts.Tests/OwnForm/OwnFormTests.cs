@@ -52,6 +52,8 @@ namespace Parts.Tests.OwnForm
         /// </summary>
         void Run(Action job, string file = null, Action<Form> other = null, Func<bool> until = null)
         {
+            // As on the program's UI thread, background work reports back here (BackgroundWorker's completion).
+            SynchronizationContext.SetSynchronizationContext(new ThreadContext());
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += (s, e) =>
             {
@@ -82,6 +84,18 @@ namespace Parts.Tests.OwnForm
                     Application.DoEvents();
             }
             finally { t.Dispose(); }
+        }
+
+        /// <summary>
+        /// Posts to a control of the test's thread, which Run pumps. Mono's WindowsFormsSynchronizationContext posts
+        /// to a control of the first thread that made one, which another test's thread may have been.
+        /// </summary>
+        sealed class ThreadContext : SynchronizationContext
+        {
+            readonly Control target = new Control();
+            public ThreadContext() => _ = target.Handle;
+            public override void Post(SendOrPostCallback d, object state) => target.BeginInvoke(d, state);
+            public override void Send(SendOrPostCallback d, object state) => target.Invoke(d, state);
         }
 
         static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
