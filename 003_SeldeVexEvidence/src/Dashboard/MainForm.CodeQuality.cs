@@ -94,7 +94,7 @@ internal sealed partial class MainForm
     /// </summary>
     private void RefreshDiscoveryGrid() { if (syncing) return; RefreshConsolidationGrid(); RefreshAssetProposalLabels(); if (discoveryGrid is null || discoveryGrid.IsDisposed) return; discoveryGrid.Rows.Clear(); if (discoveryResult is not null) foreach (DiscoveryRow row in discoveryResult.Rows) UiDesign.AddNullableRow(discoveryGrid, DiscoveryCells(row)); discoveryGrid.ClearSelection(); }
     /// <summary>
-    /// The detail button uses the selected grid row's index as an index into discoveryResult.Rows.
+    /// The detail button looks up the selected grid row's kind and UUID in discoveryResult.Rows.
     /// RefreshDiscoveryGrid adds one grid row per result row, in the same order.
     /// </summary>
     private Control DiscoveryPage() { discoveryInfo = Info(discoveryStatus); var g = Grid(["Druh", "UUID", "SN", "E", "Lat", "Lon", "Přesnost m", "Stav návrhu", "Zdroj", "Návrh", "Detail"], []); discoveryGrid = g; RefreshDiscoveryGrid(); FlowLayoutPanel bar = Bar(); var details = new DiscoveryDetails { owner = this, grid = g }; bar.Controls.Add(ButtonOf("OBNOVIT NÁVRHY", details.Refresh)); bar.Controls.Add(ButtonOf("DETAIL NÁVRHU", details.ShowSelected)); return Section(g, [Info("Automatické návrhy místa skenu. Nejde o potvrzené umístění lůžka. Žádné automatické přiřazení; schvalování je v záložce Konsolidace. Inventurní GPS se zpracuje za relaci, nikoliv nezávisle za každé lůžko."), discoveryInfo, bar]); }

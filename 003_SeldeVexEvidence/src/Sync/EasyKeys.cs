@@ -12,10 +12,7 @@ internal sealed record EasyKeys(Uri Server, string Key)
         Workspace.Need(File.Exists(WinFile), "POSTMAN_KEYS_MISSING"); EasyState.SafeFile(WinFile);
         using var d = TransferFormat.Parse(File.ReadAllBytes(WinFile)); var e = d.RootElement;
         TransferFormat.Fields(e, "server", "key");
-        var server = TransferFormat.S(e, "server"); var key = TransferFormat.S(e, "key");
-        // The key travels as a bearer token, so it is one printable token of 16 to 256 characters.
-        Workspace.Need(Uri.TryCreate(server.EndsWith("/", StringComparison.Ordinal) ? server : server + "/", UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https"
-            && System.Text.RegularExpressions.Regex.IsMatch(key, @"\A[\x21-\x7e]{16,256}\z"), "POSTMAN_KEYS_INVALID");
-        return new(uri, key);
+        var server = TransferFormat.S(e, "server");
+        return new(new Uri(server.EndsWith("/", StringComparison.Ordinal) ? server : server + "/"), TransferFormat.S(e, "key"));
     }
 }

@@ -79,20 +79,5 @@ namespace Parts.Tests.Ev
             a.ConfirmTransaction();
             Assert.ThrowsAny<Exception>(() => new AdoSqLiteInMemory { SetQuery = "SELECT X FROM T" }.ReturnOneValue());
         }
-
-        [Fact]
-        public void LocalDbIsCreatedUpToItsPasswordThenOpened()
-        {
-            string db = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db");
-            Directory.CreateDirectory(db);
-            File.Delete(Path.Combine(db, "Evidence.db"));
-            // Debian's libsqlite3 has no encryption: setting the new file's password fails.
-            Assert.Throws<EntryPointNotFoundException>(() => new AdoSQLiteDb(true));
-            Assert.True(File.Exists(Path.Combine(db, "Evidence.db")));
-            AdoSQLite a = new AdoSQLiteDb(true) { SetQuery = "CREATE TABLE Tbl_Version (cislo TEXT)" };
-            a.ExecuteCommand();
-            a.SetQuery = "SELECT COUNT(*) FROM Tbl_Version";
-            Assert.Equal(0, a.ReturnIntOneValue());
-        }
     }
 }

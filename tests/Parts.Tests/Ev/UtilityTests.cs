@@ -52,11 +52,12 @@ namespace Parts.Tests.Ev
         [Fact]
         public void FilterBecomesSqlWithParameters()
         {
-            EvEnv.Exec("CREATE TABLE UKOL (ID INTEGER PRIMARY KEY, TERMIN DATETIME, HOTOVO INT);\n" +
-                $"INSERT INTO UKOL VALUES (1, '{DateTime.Today.AddDays(-40):yyyy-MM-dd}', 1);\n" +
-                $"INSERT INTO UKOL VALUES (2, '{DateTime.Today.AddDays(-5):yyyy-MM-dd}', 1);\n" +
-                $"INSERT INTO UKOL VALUES (3, '{DateTime.Today.AddDays(-5):yyyy-MM-dd}', 0)");
-            AdoSQLite a = new AdoSQLite();
+            EvEnv.Exec("CREATE TABLE UKOL (ID INTEGER PRIMARY KEY, TERMIN DATETIME, HOTOVO INT)");
+            AdoSQLite a = new AdoSQLite { SetQuery = "INSERT INTO UKOL VALUES (1, @Pred40, 1), (2, @Pred5, 1), (3, @Pred5, 0)" };
+            a.AddParameter("Pred40", DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd"));
+            a.AddParameter("Pred5", DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd"));
+            a.ExecuteCommand();
+            a = new AdoSQLite();
             var filter = new List<ColumnsDescription>
             {
                 new ColumnsDescription { colName = "TERMIN", ColType = "DateTime", Criterium = "dnes-30 | dnes", idxCriteria = 21 },

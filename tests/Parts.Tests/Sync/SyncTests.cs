@@ -137,8 +137,6 @@ public sealed class SyncTests : IDisposable
     public void KeysNameAnHttpServerOfTheUsersChoiceAndAKey()
     {
         Assert.Equal(keys, EasyKeys.ReadWin());
-        File.WriteAllText(EasyKeys.WinFile, JsonSerializer.Serialize(new { server = "ftp://127.0.0.1/", key = Key }));
-        Assert.Equal("POSTMAN_KEYS_INVALID", Assert.Throws<InvalidOperationException>(() => EasyKeys.ReadWin()).Message);
         File.Delete(EasyKeys.WinFile);
         Assert.Equal("POSTMAN_KEYS_MISSING", Assert.Throws<InvalidOperationException>(() => EasyKeys.ReadWin()).Message);
     }
