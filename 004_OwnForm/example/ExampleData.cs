@@ -71,7 +71,7 @@ CREATE TABLE tb_b_DilySestavy (Id INTEGER PRIMARY KEY, Id_Table INT, col_Pozice 
 CREATE TABLE tb_b_Skupiny (Id INTEGER PRIMARY KEY, col_Skupina TEXT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Skupiny (col_Skupina) VALUES ('Skupina 10'), ('Skupina 9');
 CREATE TABLE tb_b_Stroje (Id INTEGER PRIMARY KEY, col_Stroj TEXT);
-INSERT INTO tb_b_Stroje (col_Stroj) VALUES ('Lis 1'), ('Lis 2');
+INSERT INTO tb_b_Stroje (col_Stroj) VALUES ('Lis 1'), ('Lis 2'), ('Lis 3'), ('Lis 4');
 CREATE TABLE tb_b_Pracovnici2 (Id INTEGER PRIMARY KEY, col_Jmeno TEXT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Pracovnici2 (col_Jmeno) VALUES ('Novák'), ('Dvořák'), ('Černý');
 INSERT INTO tb_b_Dily (col_CisloD) VALUES ('D-1'), ('D-2');
@@ -85,7 +85,10 @@ INSERT INTO tb_b_Zmetkovitost (col_Skupina, col_Datum, col_Stroj, col_JmenoN, co
  (2, '{{St}} 00:00:00', 1, 1, 1, 180, 95, 0.5, 2, 1, 300, 118, 0.5, 3, 1, 420, 117, 0.5),
  (2, '{{Ct}} 00:00:00', 1, 2, 2, 50, 50, 0.5, 3, 2, 120, 68, 0.5, NULL, NULL, NULL, NULL, NULL),
  (2, '{{St}} 00:00:00', 2, 3, 2, 10, 10, 1, NULL, NULL, NULL, NULL, NULL, 2, 2, 40, 30, 1),
- (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
+ (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+ (2, '{{Y-1}}-12-30 00:00:00', 3, 1, 2, 50, 45, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+ (2, '{{Ct}} 00:00:00', 3, 2, 2, 70, 60, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+ (2, '{{Ct}} 00:00:00', 4, 2, 1, 30, 25, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
 CREATE TABLE tb_b_Zakazky (Id INTEGER PRIMARY KEY, col_CisZakV TEXT, col_Predmet TEXT, col_OddZak INT, col_StavZak INT DEFAULT 0, col_CisloPoptavky INT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Zakazky (col_CisZakV, col_Predmet, col_OddZak) VALUES ('Z-001', 'Most přes Svratku', 1), ('Z-002', 'Lávka', 1);
 CREATE TABLE tb_b_Objednavky (Id INTEGER PRIMARY KEY, col_CisloZak INT, col_StavZak INT DEFAULT 0, Storno INT DEFAULT 0);
@@ -121,7 +124,7 @@ INSERT INTO tb_b_VykazPrace (Id_Table, col_Prijmeni, col_DatumV, col_DelkaPrace)
             string Row(params (int i, string v)[] v) { var r = new string[21]; foreach (var x in v) r[x.i] = x.v; return string.Join("\t", r); }
             return string.Join("\r\n", Row((0, "Výkaz práce")), Row(), string.Join("\t", hlavicka),
                 Row((1, "Jan Novák"), (2, "3.1." + Year), (17, "8")),
-                Row((1, "Jan Novák"), (2, "5.1." + Year), (4, "Most přes Svratku"), (16, "Výpočty"), (17, "7.5"), (18, "z-001"), (20, "DPS")),
+                Row((1, "jan novák"), (2, "5.1." + Year), (4, "Most přes Svratku"), (16, "Výpočty"), (17, "7.5"), (18, "z-001"), (20, "DPS")),
                 Row((1, "Eva Malá"), (2, "6.1." + Year), (3, "statika"), (4, "Nová zakázka"), (16, "Výpočty"), (17, "4,5"))) + "\r\n";
         }
 

@@ -161,8 +161,6 @@ namespace OwnForm
                     FROM tb_b_Zmetkovitost
                     WHERE Storno = 0 AND col_Skupina = @col_Skupina AND (col_N_Poc IS NOT NULL OR col_R_Poc IS NOT NULL OR col_O_Poc IS NOT NULL)";
 
-                query_s1 += " AND col_Datum >= @start AND col_Datum<=@end ";
-                
                 // Limits the extra query to the latest date before the start of the year that has
                 // any count, giving the state to carry into the first week.
                 string sub_query_info = @" AND col_Datum = (SELECT MAX(ZZ.col_Datum) FROM tb_b_Zmetkovitost AS ZZ WHERE ZZ.Storno = 0 AND ZZ.col_Skupina = @col_Skupina 
@@ -191,6 +189,7 @@ namespace OwnForm
                 ado2.AddParameter("@col_Skupina", cbo_CisSkupiny.SelectedValue, false, false);
 
                 // data za zvoleny rok
+                query_s1 += " AND col_Datum >= @start AND col_Datum<=@end ";
                 ado2.SetQuery = query_s1 + order_q;
                 DataTable dt2 = ado2.ReturnDataTable();
 
@@ -245,6 +244,9 @@ namespace OwnForm
                             wsNewW = CopyWS(excelPackage.Workbook, "VZOR", "W" + tyden.ToString());
                             wsNewW.Cells[rn_Stroj].Value = col_Stroj;
                             lstNextStroj.Add(col_Stroj);
+                            wsNewW.Cells[rn_JmenoN].Value = dt2.Rows[i]["JmenaN"].ToString();
+                            wsNewW.Cells[rn_JmenoR].Value = dt2.Rows[i]["JmenaR"].ToString();
+                            wsNewW.Cells[rn_JmenoO].Value = dt2.Rows[i]["JmenaO"].ToString();
                             wsNewW.Cells[rn_Skupina].Value = wsNewW.Cells[rn_Skupina].Value.NullSafeToString() + " " + cbo_CisSkupiny.Text;
                         }
 
@@ -258,9 +260,9 @@ namespace OwnForm
                             string writeIn = "B" + iRadekNasledujici + ":" + "Y" + (iRadekNasledujici + 9);                            
                             excelWorksheet.Cells["B3:Y12"].Copy(wsNewW.Cells[writeIn]);
                             wsNewW.Cells["B" + iRadekNasledujici].Value = col_Stroj; // stroj
-                            wsNewW.Cells[rn_JmenoN].Value =  dt2.Rows[i]["JmenaN"].ToString();
-                            wsNewW.Cells[rn_JmenoR].Value = dt2.Rows[i]["JmenaR"].ToString();
-                            wsNewW.Cells[rn_JmenoO].Value = dt2.Rows[i]["JmenaO"].ToString();
+                            wsNewW.Cells[rn_JmenoN].Offset(iRadekNasledujici - rowTab, 0).Value =  dt2.Rows[i]["JmenaN"].ToString();
+                            wsNewW.Cells[rn_JmenoR].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaR"].ToString();
+                            wsNewW.Cells[rn_JmenoO].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaO"].ToString();
                             lstNextStroj.Add(col_Stroj);
                         }
 
@@ -268,7 +270,7 @@ namespace OwnForm
                         // nacti posledni hodnotu
                         if (!dcLastVal2.ContainsKey(col_Stroj))
                         {
-                            if (dt2_lastVal.Rows.Count == 0)
+                            if (dt2_lastVal.Rows.Cast<DataRow>().All(r => r["col_Stroj"].ToString() != col_Stroj))
                             {
                                 polH polHRowLast = new polH();
                                 polHRowLast.pocet = 0;
@@ -277,9 +279,6 @@ namespace OwnForm
                             }
                             else
                             {
-                                // If earlier rows exist but none belongs to this machine, no entry
-                                // is added and the later dcLastVal2[col_Stroj] lookups throw,
-                                // which the outer catch logs.
                                 for (int ii = 0; ii < dt2_lastVal.Rows.Count; ii++)
                                 {
                                     if (dt2_lastVal.Rows[ii]["col_Stroj"].ToString() == col_Stroj)

@@ -132,7 +132,6 @@ namespace OwnForm
 	
                 FROM tb_b_Zmetkovitost
                 WHERE Storno = 0 AND col_Skupina = @col_Skupina ";
-                squery += " AND col_Datum >= @start AND col_Datum<=@end ";
                 // Keeps only the rows on the single latest date before @start, for example the
                 // last record dated in December of the previous year.
                 string squeryDoPolozkyBezDatumu = " AND col_Datum = (SELECT MAX(ZZ.col_Datum) FROM tb_b_Zmetkovitost AS ZZ WHERE ZZ.Storno = 0                 \t\t\t\t\t\t \r\n                \t\t\t\t\t\t\tAND ZZ.col_Datum < @start) ";
@@ -156,6 +155,7 @@ namespace OwnForm
                 ado.AddParameterAsDate("@end", To.ToShortDateString());
                 ado.AddParameter("@col_Skupina", cbo_CisSkupiny.SelectedValue);
                 ado.AddParameter("@op", op);
+                squery += " AND col_Datum >= @start AND col_Datum<=@end ";
                 ado.SetQuery = squery+ squeryOrder;
                 DataTable dtPolozkyBezDatumu = ado.ReturnDataTable();
 
@@ -225,11 +225,11 @@ namespace OwnForm
                         dicD.Add(cislostroje, LastValPoc(dtPolozkyBezDatumu,i));
 
                         // The first time a machine appears, dicD1 is seeded from the matching row
-                        // of dtPolozky. When dtPolozky is empty, the seed is 0 with an empty part
+                        // of dtPolozky. When it has no row for the machine, the seed is 0 with an empty part
                         // number.
                         if (!dicD1.ContainsKey(cislostroje))
                         {
-                            if (dtPolozky.Rows.Count == 0)
+                            if (dtPolozky.Rows.Cast<DataRow>().All(r => r["Číslo stroje"].ToString() != cislostroje))
                             {
                                 polCislo = new polH();
                                 polCislo.pocet = 0;

@@ -256,7 +256,7 @@ namespace OwnForm
 		                                        ,col_Poznamka, col_Oddeleni, col_Pol, col_PodE, col_Sazba )
 	                                        VALUES
 		                                        ((SELECT Id FROM tb_a_tabulky WHERE tbName = 'tb_b_VykazPrace')
-		                                        ,(SELECT tb_b_Pracovnici.Id FROM tb_b_Pracovnici WHERE tb_b_Pracovnici.col_Jmeno=@jm)
+		                                        ,(SELECT tb_b_Pracovnici.Id FROM tb_b_Pracovnici WHERE tb_b_Pracovnici.col_Jmeno=@jm COLLATE MYNOCASE)
 		                                        ,@col_DatumV
 		                                        ,@Datum
 		                                        ,@MachineName
@@ -264,7 +264,7 @@ namespace OwnForm
 		                                        ,@LogonName		                                        
 		                                        ,@idZak	                                        
 		                                        ,@col_DelkaPrace
-		                                        ,@col_Poznamka, @col_Oddeleni, @col_Pol, @col_PodE, (SELECT PR.col_Sazba FROM tb_b_Pracovnici AS PR WHERE PR.col_Jmeno=@jm))";
+		                                        ,@col_Poznamka, @col_Oddeleni, @col_Pol, @col_PodE, (SELECT PR.col_Sazba FROM tb_b_Pracovnici AS PR WHERE PR.col_Jmeno=@jm COLLATE MYNOCASE))";
 
                                 ado.AddParameter("@col_DatumV", dtm);
                                 // -1 is written for any order, department, section or sub-phase

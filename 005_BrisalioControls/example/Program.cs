@@ -97,7 +97,7 @@ namespace ControlsExample
         /// <summary>Shows uc_Calculator in a small window; its OK puts the result into the window's Tag.</summary>
         static void Calculate(MyTextBox target)
         {
-            var host = new Form { Text = "Kalkulačka", ClientSize = new Size(230, 40), StartPosition = FormStartPosition.CenterParent };
+            var host = new Form { Text = "Kalkulačka", ClientSize = new Size(270, 40), StartPosition = FormStartPosition.CenterParent };
             var panel = new Panel { Dock = DockStyle.Fill };
             panel.Controls.Add(new uc_Calculator { Location = new Point(8, 10) });
             host.Controls.Add(panel);

@@ -78,17 +78,20 @@ namespace BrisalioControls
             }
 
             Rectangle content = Rectangle.Inflate(ClientRectangle, -3, -3);
-            if (Image != null)
+            // Mono's Image throws for an index past the ImageList; as in .NET, its last image is drawn, or none.
+            int last = ImageList == null ? -1 : ImageList.Images.Count - 1;
+            Image image = ImageList != null && ImageIndex > last ? (last >= 0 ? ImageList.Images[last] : null) : Image;
+            if (image != null)
             {
-                Rectangle img = new Rectangle(content.Location, Image.Size);
+                Rectangle img = new Rectangle(content.Location, image.Size);
                 if (TextImageRelation == TextImageRelation.Overlay || string.IsNullOrEmpty(Text))
-                    img.Location = new Point(content.Left + (content.Width - Image.Width) / 2, content.Top + (content.Height - Image.Height) / 2);
+                    img.Location = new Point(content.Left + (content.Width - image.Width) / 2, content.Top + (content.Height - image.Height) / 2);
                 else
                 {
-                    img.Y = content.Top + (content.Height - Image.Height) / 2;
+                    img.Y = content.Top + (content.Height - image.Height) / 2;
                     content = new Rectangle(img.Right + 2, content.Top, content.Right - img.Right - 2, content.Height);
                 }
-                if (Enabled) g.DrawImage(Image, img); else ControlPaint.DrawImageDisabled(g, Image, img.X, img.Y, BackColor);
+                if (Enabled) g.DrawImage(image, img); else ControlPaint.DrawImageDisabled(g, image, img.X, img.Y, BackColor);
             }
             TextFormatFlags flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak;
             TextRenderer.DrawText(g, Text, Font, content, Enabled ? ForeColor : SystemColors.GrayText, flags);

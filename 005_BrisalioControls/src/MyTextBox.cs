@@ -628,8 +628,9 @@ namespace BrisalioControls
                     }
                 }
 
-                // Builds the text as it would be after this key, replacing any selection.
-                string strCheckIn = base.Text.Substring(0, SelectionStart) + e.KeyChar.ToString() + base.Text.Substring(SelectionStart + base.SelectionLength);
+                // Builds the text as it would be after this key, replacing any selection (its text's
+                // length: Mono counts more than that for a multi-line selection).
+                string strCheckIn = base.Text.Substring(0, SelectionStart) + e.KeyChar.ToString() + base.Text.Substring(SelectionStart + base.SelectedText.Length);
                 // Where the decimal separator is a comma and the group separator is not a dot, a
                 // typed dot is checked as a comma; the dot itself is still inserted.
                 if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ","

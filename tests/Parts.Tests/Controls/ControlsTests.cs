@@ -54,6 +54,16 @@ namespace Parts.Tests.Controls
         }
 
         [Fact]
+        public void MyTextBoxTypingReplacesAMultiLineSelection()
+        {
+            var t = new MyTextBox { Multiline = true, Text = "první\r\ndruhá" };
+            t.CreateControl();
+            t.SelectAll();
+            Type(t, "x");
+            Assert.Equal("x", t.Text);
+        }
+
+        [Fact]
         public void MyTextBoxMapsCzechNumberRowOnMono()
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo("cs-CZ");

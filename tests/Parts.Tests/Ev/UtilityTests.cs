@@ -141,6 +141,7 @@ namespace Parts.Tests.Ev
         public void InputBoxReturnsTheTypedText()
         {
             InputBoxResult r = null;
+            Exception paint = null;
             // Its own UI thread, so no message loop state of other tests reaches the dialog.
             Thread ui = new Thread(() =>
             {
@@ -150,8 +151,11 @@ namespace Parts.Tests.Ev
                     Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Name == "frmInputBox");
                     if (box == null || !box.Visible || box.Controls.Find("btnOK", true).Length == 0) return;
                     t.Stop();
+                    // Drawn here: Mono leaves the painting of a dialog off its first UI thread to that thread.
+                    Button ok = (Button)box.Controls.Find("btnOK", true)[0];
+                    paint = Record.Exception(() => ok.DrawToBitmap(new Bitmap(ok.Width, ok.Height), ok.ClientRectangle));
                     box.Controls.Find("txtInput", true)[0].Text += " 7";
-                    ((Button)box.Controls.Find("btnOK", true)[0]).PerformClick();
+                    ok.PerformClick();
                 };
                 t.Start();
                 // Messages left by other tests' controls would end the first modal loop at once.
@@ -161,6 +165,7 @@ namespace Parts.Tests.Ev
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(ui.Join(20000));
+            Assert.Null(paint);
             Assert.Equal((DialogResult.OK, "Kusů: 7"), (r.ReturnCode, r.Text));
         }
 

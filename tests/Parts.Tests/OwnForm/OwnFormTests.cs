@@ -180,6 +180,9 @@ namespace Parts.Tests.OwnForm
             Assert.Equal(("Lis 2", "D-2", 40.0), (w.Cells["B13"].Value, w.Cells["O18"].Value, w.Cells["P18"].Value));
             Assert.Equal("IF(D18>0,D18-E18,0)", w.Cells["G18"].Formula);
             Assert.Equal((160.0, 120.0), (ws[3].Cells["D8"].Value, ws[3].Cells["E8"].Value));
+            // Each block's header has its own names; Lis 1 and Lis 3 carry December's count, Lis 4 (none before the year) starts at 0.
+            Assert.Equal(new object[] { "Novák", "Dvořák", "Černý", "Černý", "Dvořák", "Dvořák", 100.0, 50.0, 0.0 },
+                new[] { "D3", "J3", "P3", "D13", "P13", "D33", "E8", "E29", "E39" }.Select(a => w.Cells[a].Value));
         }
 
         [Fact]
@@ -194,12 +197,14 @@ namespace Parts.Tests.OwnForm
 
             using ExcelPackage p = new ExcelPackage(new FileInfo(xlsx));
             ExcelWorksheet w = p.Workbook.Worksheets[1];
-            Assert.Equal(4, w.Dimension.End.Row);
+            Assert.Equal(6, w.Dimension.End.Row);
             Assert.Equal(ExampleData.Streda, w.Cells[2, 2].GetValue<DateTime>());
             Assert.Equal(new object[] { "Skupina 9", "Lis 1", 300.0, 118.0, 0.5, "D-1", "Dvořák", 180.0 },
                 new[] { 1, 3, 4, 5, 6, 7, 8, 9 }.Select(c => w.Cells[2, c].Value));
             // Lis 2: the O shift starts from N's counter; Thursday's N shift on another part starts from 0.
             Assert.Equal((10.0, 0.0, "D4-I4"), (w.Cells[3, 9].Value, w.Cells[4, 9].Value, w.Cells[4, 10].Formula));
+            // Lis 3 starts from its December counter, Lis 4 (no records before the year) from 0.
+            Assert.Equal((50.0, 0.0), (w.Cells[5, 9].Value, w.Cells[6, 9].Value));
         }
 
         [Theory]
@@ -219,6 +224,7 @@ namespace Parts.Tests.OwnForm
             Assert.Equal(new[] { "Opravdu chcete načíst data?", "Počet vložených zázanmů 2" }, messages);
             var rows = Query(@"SELECT P.col_Jmeno, V.col_CisloZak, V.col_DelkaPrace, V.col_Oddeleni, V.col_Pol, V.col_PodE, V.col_Sazba
                 FROM tb_b_VykazPrace V JOIN tb_b_Pracovnici P ON P.Id = V.col_Prijmeni WHERE V.Id > 1 ORDER BY V.Id").Rows;
+            // The report's "jan novák" is the existing Jan Novák, with his rate.
             Assert.Equal(new[] { "Jan Novák|1|7,5|1|1|1|350", $"Eva Malá|-1|4,5|{oddeleniEvy}|{oddeleniEvy}|-1|" },
                 rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
         }
