@@ -19,7 +19,7 @@ public sealed class Server : IDisposable
     sealed class Fail(int code, string error) : Exception(error) { public int Code = code; }
     public sealed class Packet { public string device { get; set; } public string id { get; set; } public string sha256 { get; set; } public bool Acked { get; set; } }
     public sealed class TaskRow { public string Operator { get; set; } public string Sha256 { get; set; } public bool Delivered { get; set; } }
-    public sealed class Registration { public string Device { get; set; } public string KeySha256 { get; set; } public long Expires { get; set; } public int Pending { get; set; } public int Acknowledged { get; set; } public long ProfileRevision { get; set; } public string ProfileSha256 { get; set; } }
+    public sealed class Registration { public string Device { get; set; } public string KeySha256 { get; set; } public long Expires { get; set; } public int Pending { get; set; } public int Acknowledged { get; set; } public long ProfileRevision { get; set; } public long PermissionRevision { get; set; } public string ProfileSha256 { get; set; } }
     public sealed class Result { public Dictionary<string, object> Address { get; set; } public string Manifest { get; set; } public string Payload { get; set; } public bool Acked { get; set; } }
     public sealed class Photo { public string Id { get; set; } public string Operator { get; set; } public string Sha256 { get; set; } public string Decision { get; set; } }
     public sealed class Generation
@@ -195,16 +195,17 @@ public sealed class Server : IDisposable
         return Json(new { status = "STORED" });
     }
     /// <summary>
-    /// A profile revision never goes back, and one revision always has the same bytes.
+    /// A profile revision never goes back; within one, the permission revision never goes back,
+    /// and one pair of revisions always has the same bytes.
     /// </summary>
     Registration Profile(Generation g, string id, byte[] body)
     {
         using var d = JsonDocument.Parse(body); var e = d.RootElement;
         Need(Regex.IsMatch(id, @"\A[0-9]{1,32}\z") && e.GetProperty("type").GetString() == "HIAI_USER_PROFILE" && e.GetProperty("profile_id").GetString() == id, 400, "PROFILE_PACKET");
         if (!g.Users.TryGetValue(id, out var u)) g.Users[id] = u = new Registration();
-        var revision = e.GetProperty("profile_revision").GetInt64(); var sha = Blob(body);
-        Need(revision > u.ProfileRevision || revision == u.ProfileRevision && sha == u.ProfileSha256, 409, "PROFILE_CONFLICT");
-        u.ProfileRevision = revision; u.ProfileSha256 = sha; return u;
+        var revision = e.GetProperty("profile_revision").GetInt64(); var permissions = e.GetProperty("permission_revision").GetInt64(); var sha = Blob(body);
+        Need(revision > u.ProfileRevision || revision == u.ProfileRevision && (permissions > u.PermissionRevision || permissions == u.PermissionRevision && sha == u.ProfileSha256), 409, "PROFILE_CONFLICT");
+        u.ProfileRevision = revision; u.PermissionRevision = permissions; u.ProfileSha256 = sha; return u;
     }
     /// <summary>
     /// A new invite replaces an unused one; a user whose device is still bound is refused.

@@ -174,13 +174,13 @@ internal sealed partial class MainForm
 
             Append(Heading($"{targets.Length} vybraných lůžek"));
             Append(Info("Opravit adresu skenu: místo bylo chybně přiřazeno. Původní GPS zůstane zachována."));
-            Append(ButtonOf("OPRAVIT ADRESU SKENU", delegate
+            Append(ButtonOf("OPRAVIT ADRESU SKENU", delegate { f.DialogResult = DialogResult.OK; }));
+            Append(Info("Nové umístění: nové rozhodnutí HI bez přepisu historie a bez vytvoření pohybové události."));
+            Append(ButtonOf("NOVÉ UMÍSTĚNÍ", delegate
             {
                 update = true;
                 f.DialogResult = DialogResult.OK;
             }));
-            Append(Info("Nové umístění: nové rozhodnutí HI bez přepisu historie a bez vytvoření pohybové události."));
-            Append(ButtonOf("NOVÉ UMÍSTĚNÍ", delegate { f.DialogResult = DialogResult.OK; }));
             var cancel = ButtonOf("ZRUŠIT", delegate { f.DialogResult = DialogResult.No; });
             Append(cancel);
             // Esc ends the dialog with No, not OK, so nothing is edited.
@@ -204,8 +204,8 @@ internal sealed partial class MainForm
                 return;
             }
 
-            // The OPRAVIT button path passes no event keys and the flag true. The other path
-            // passes one (Kind, TargetId) key per target, in target order.
+            // The NOVÉ UMÍSTĚNÍ button path passes no event keys and the flag true. The OPRAVIT
+            // path passes one (Kind, TargetId) key per target, in target order.
             if (update)
             {
                 EditLocation([], targets, true);

@@ -8,6 +8,14 @@ namespace SeldeVex.Evidence.Dashboard;
 
 internal sealed partial class MainForm : Form
 {
+    /// <summary>
+    /// Shows a folder in the desktop's file manager; Mono cannot shell-open a folder, so off
+    /// Windows the desktop's xdg-open does.
+    /// </summary>
+    internal static void OpenFolder(string path) => System.Diagnostics.Process.Start(OperatingSystem.IsWindows()
+        ? new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }
+        : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + path + "\""));
+
     [System.Serializable]
     private sealed class kj
     {
@@ -105,7 +113,7 @@ internal sealed partial class MainForm : Form
 
         internal void dep()
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(WorkspaceBackup.TestRoot) { UseShellExecute = true });
+            OpenFolder(WorkspaceBackup.TestRoot);
         }
 
         internal long dev(SeldeVex.Evidence.History.HistoryEvent e) => e.At;
@@ -423,9 +431,7 @@ internal sealed partial class MainForm : Form
             else djy.BackupWarnings(receipt);
         }
 
-        internal void dki() => djy.Run(() =>
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(WorkspaceBackup.TestRoot)
-                { UseShellExecute = true }), false);
+        internal void dki() => djy.Run(() => OpenFolder(WorkspaceBackup.TestRoot), false);
 
         internal void dkj() => djy.Run(dkk, false);
 

@@ -72,9 +72,9 @@ static class SpImportGuard
         }
         if(state==null)return "ASSET_STATE_MISSING";
         var now=Workspace.Now();
-        // A plan interval outside 1..1200 months, or one that is not an integer, is treated as
-        // having no interval.
-        var interval=long.TryParse(db.Scalar("SELECT btk_interval_months FROM products WHERE gtin IS "+L(gtin)),NumberStyles.Integer,CultureInfo.InvariantCulture,out var plan)&&plan is>=1 and<=1200?plan:(long?)null;
+        // A missing product, or a plan interval outside 1..1200 months or not an integer, is
+        // treated as having no interval.
+        var interval=long.TryParse(db.Query("SELECT btk_interval_months FROM products WHERE gtin IS "+L(gtin)).SingleOrDefault()?[0],NumberStyles.Integer,CultureInfo.InvariantCulture,out var plan)&&plan is>=1 and<=1200?plan:(long?)null;
         var today=DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(now),TZConvert.GetTimeZoneInfo("Central Europe Standard Time")).DateTime);
         var plans=ProcessGuard.ReadServicePlans(db);
         var service=BtkService.Evaluate(state,interval,now,today,asset.ProductionDate);

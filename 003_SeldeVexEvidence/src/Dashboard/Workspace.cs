@@ -13,19 +13,17 @@ using Inventory;
 internal sealed class Workspace {
     internal static string Root { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRAVIRA-EVIDENCE", "WIN");
     /// <summary>
-    /// Builds the folder tree only when Root does not exist yet. If Root exists as a file, Guard
-    /// rejects it.
+    /// Builds whatever part of the folder tree is missing. If Root exists as a file, it is
+    /// rejected.
     /// </summary>
     internal static void Initialize() {
         var parent = Path.GetDirectoryName(Root)!;
         Directory.CreateDirectory(parent);
         // Checked before anything is written below Root, so a link in its place is refused.
         DirectorySafe(parent);
-        if (!Directory.Exists(Root) && !File.Exists(Root)) {
-            Directory.CreateDirectory(Root);
-            DirectorySafe(Root);
-            foreach (var child in new[] { "DATA","00_INBOX","03_EXPORT","04_BACKUP" }) Directory.CreateDirectory(Path.Combine(Root, child));
-        }
+        if (!Directory.Exists(Root) && !File.Exists(Root)) Directory.CreateDirectory(Root);
+        DirectorySafe(Root);
+        foreach (var child in new[] { "DATA","00_INBOX","03_EXPORT","04_BACKUP" }) Directory.CreateDirectory(Path.Combine(Root, child));
         Guard();
         var state=EasyState.DefaultRoot;
         // A missing sync state is accepted only while DATA is still empty; otherwise startup

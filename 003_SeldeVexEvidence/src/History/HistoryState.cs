@@ -13,14 +13,14 @@ internal static class HistoryState
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     static void Need(bool ok, string code) { if (!ok) throw new InvalidOperationException(code); }
-    static string? Decode(string? hex) => hex == null ? null : Utf.GetString(Convert.FromHexString(hex));
+    static string? Decode(string? hex) => hex == null ? null : hex.StartsWith("R", StringComparison.Ordinal) ? double.Parse(hex.Substring(1), NumberStyles.Float, Inv).ToString("R", Inv) : Utf.GetString(Convert.FromHexString(hex));
     static long Num(string value) => long.Parse(value, Inv);
     /// <summary>
-    /// Every column is read back as hex of its stored bytes so text survives unchanged; reals are
-    /// first printed with '%!.26g' so they round-trip at full precision rather than at SQLite's
-    /// default.
+    /// Every column is read back as hex of its stored bytes so text survives unchanged; a real
+    /// comes as 'R' and its 17 significant digits, which Decode turns into the shortest text of
+    /// the same double, so an imported 50.075596 reads back as 50.075596.
     /// </summary>
-    static string Hex(string c) => $"CASE WHEN {c} IS NULL THEN NULL WHEN typeof({c})='real' THEN hex(CAST(printf('%!.26g',{c}) AS BLOB)) ELSE hex(CAST({c} AS BLOB)) END";
+    static string Hex(string c) => $"CASE WHEN {c} IS NULL THEN NULL WHEN typeof({c})='real' THEN 'R'||printf('%!.17g',{c}) ELSE hex(CAST({c} AS BLOB)) END";
 
     static Dictionary<string, string>[] ReadRows(Database.Database db, string table)
     {

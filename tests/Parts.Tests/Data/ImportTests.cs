@@ -14,9 +14,12 @@ public class ImportTests
     {
         var w = Evidence.DataRoot.NewWorkspace();
         var s = System.Guid.NewGuid().ToString();
-        var zip = Zip(w.Folder, [Scan(Gtin(1), "A1", T0), Scan(Gtin(1), "A1", T0 + 10, "E07", s)], [Session(s, T0 + 5, T0 + 20)]);
+        var zip = Zip(w.Folder, [Gps(Scan(Gtin(1), "A1", T0), 50.075596, 14.4378), Scan(Gtin(1), "A1", T0 + 10, "E07", s)], [Session(s, T0 + 5, T0 + 20)]);
         var r = w.Import(zip);
         Assert.Equal(("PASS", 2, 1, null), (r.status, r.evidence_insert, r.sessions_insert, r.reason));
+        // The source record shows the fix as it was imported.
+        var source = SeldeVex.Evidence.History.HistoryState.Read(w.PathDb).Single().History.First().Source;
+        Assert.Equal(("50.075596", "14.4378", "5"), (source["latitude"], source["longitude"], source["accuracy_m"]));
         Assert.Equal(Path.Combine(w.Imports, Path.GetFileName(r.audit)), r.audit);
         Assert.Equal(["original.zip", "prepared.json", "result.json"], Directory.GetFiles(r.audit).Select(Path.GetFileName).OrderBy(x => x));
         var again = w.Import(zip);
@@ -43,6 +46,18 @@ public class ImportTests
         Assert.Equal("EVENT_LINK", w.Import(Zip(w.Folder, [e07WithoutSession])).reason);
         var empty = Path.Combine(w.Folder, "empty.zip"); File.WriteAllBytes(empty, []);
         Assert.Equal("ZIP_SIZE", Assert.Throws<InvalidDataException>(() => w.Import(empty)).Message);
+    }
+
+    [Fact]
+    public void MovementOfAnApprovedBedWithoutAProductRowIsStored()
+    {
+        var w = Evidence.DataRoot.NewWorkspace();
+        AssetArchive.Ensure(w); SpImportGuard.Ensure(w);
+        var key = (Gtin(3), "C1");
+        w.Import(Zip(w.Folder, [Scan(key.Item1, key.Item2, T0)]));
+        w.Approve([key], T0 + 1);
+        var r = w.Import(Zip(w.Folder, [Scan(key.Item1, key.Item2, Workspace.Now() - 1000, "E03")]));
+        Assert.Equal(("PASS", 1), (r.status, r.evidence_insert));
     }
 
     [Theory]

@@ -206,6 +206,10 @@ public sealed class SyncTests : IDisposable
             Assert.Equal("ČEKÁ NA DEAKTIVACI | čeká DEACTIVATE 1", (await client.ReadMobileRegistrationsAsync(None)).LabelFor(id));
             using (var told = await http.GetAsync(keys.Server + "device/phone-2/state")) Assert.Contains("true", await told.Content.ReadAsStringAsync());
             Assert.Equal("NEAKTIVNÍ | ACK 1", (await client.ReadMobileRegistrationsAsync(None)).LabelFor(id));
+            // Changed permissions make a new profile state, which the next QR carries.
+            UserRegistry.SetPermissions(w.PathDb, w.Backups, UserRegistry.ReadPermissions(w.PathDb, id), 65);
+            await client.IssueMobileRegistrationAsync(UserRegistry.ReadPublication(w.PathDb, id), UserSyncFormat.NewKey(), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600, None);
+            Assert.Equal("ČEKÁ NA AKTIVACI | ACK 1", (await client.ReadMobileRegistrationsAsync(None)).LabelFor(id));
         }
     }
 }

@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SeldeVex.Evidence.Dashboard;
+using SeldeVex.Evidence.Users;
+using static Parts.Tests.Data.Device;
 using Xunit;
 
 namespace Parts.Tests.Window;
@@ -74,8 +76,9 @@ public class WindowTests
         {
             var run = (WindowRun)domain.CreateInstanceAndUnwrap(typeof(WindowRun).Assembly.FullName, typeof(WindowRun).FullName);
             var root = run.Prepare(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
-            // The update check at start asks a closed loopback port, not the address the code names.
-            foreach (var child in new[] { "DATA", "00_INBOX", "03_EXPORT", "04_BACKUP" }) Directory.CreateDirectory(Path.Combine(root, child));
+            // The update check at start asks a closed loopback port, not the address the code names:
+            // a setting put into the data root before the first start.
+            Directory.CreateDirectory(root);
             File.WriteAllText(Path.Combine(root, "update-server.json"), "{\"server\":\"http://127.0.0.1:9/\"}");
             return run.Start(out opened, out result, out folder);
         }
@@ -95,5 +98,47 @@ public class WindowTests
         Assert.NotEmpty(Directory.GetFiles(home, "EVIDENCE_BACKUP_ON_EXIT_*.zip", SearchOption.AllDirectories));
         Assert.Empty(Start(home, out _, out result, out var second));
         Assert.Equal((0, first), (result, second));
+    }
+
+    /// <summary>Opens ZMĚNIT LOKALITU for the grid's bed, presses the button and gives the title of the window that follows.</summary>
+    static string AfterChoice(Workspace w, (string, string) bed, string button)
+    {
+        string title = null;
+        var thread = new Thread(() =>
+        {
+            using var main = new MainForm(w, null, false);
+            var grid = new DataGridView { ColumnCount = 2 };
+            main.Controls.Add(grid);
+            grid.Rows.Add(bed.Item1, bed.Item2);
+            grid.Rows[0].Selected = true;
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f is not MainForm);
+                if (dialog is null) return;
+                if (dialog.Text == "Změna lokality majetku") { Find(dialog, button).PerformClick(); return; }
+                title ??= dialog.Text; dialog.Close();
+            };
+            timer.Start();
+            typeof(MainForm).GetMethod("ChangeAssetLocation", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, new object[] { grid });
+            timer.Dispose();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromMinutes(1)));
+        return title;
+    }
+    static Button Find(Control c, string text) => c is Button b && b.Text == text ? b : c.Controls.Cast<Control>().Select(x => Find(x, text)).FirstOrDefault(x => x is not null);
+
+    [Fact]
+    public void EachLocationChangeButtonOpensItsOwnEdit()
+    {
+        var w = Parts.Tests.Evidence.DataRoot.NewWorkspace();
+        var bed = (Gtin(12), "L1");
+        w.Import(Zip(w.Folder, [Gps(Scan(bed.Item1, bed.Item2, T0), 50.08, 14.42)]));
+        w.Approve([bed], T0 + 1);
+        UserRegistry.Create(w.PathDb, w.Backups, "Jan", "Novák");
+        Assert.Equal("Ruční změna – Aktuální umístění majetku", AfterChoice(w, bed, "NOVÉ UMÍSTĚNÍ"));
+        Assert.Equal("Ruční změna – Místo skenu", AfterChoice(w, bed, "OPRAVIT ADRESU SKENU"));
     }
 }
