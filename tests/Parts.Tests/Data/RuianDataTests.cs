@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Evidence.Ruian;
 using SeldeVex.Evidence.Dashboard;
@@ -32,7 +30,7 @@ public class RuianDataTests
         var data = Path.Combine(Path.GetTempPath(), "cuzk-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
         var archive = RuianFixture.Zip(Path.Combine(data, "20261130_OB_ADR_csv.zip"), RuianFixture.Members);
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var port = Evidence.DataRoot.FreePort();
         var setting = Path.Combine(Workspace.Root, "cuzk-server.json");
         using var server = new Cuzk.Server($"http://127.0.0.1:{port}/", data);
         File.WriteAllText(setting, $"{{\"server\":\"http://127.0.0.1:{port}/\"}}");

@@ -22,6 +22,8 @@ static class DataRoot
     /// <summary>A new workspace made as EasyState makes one.</summary>
     internal static Workspace NewWorkspace() { _ = ready.Value; return new Workspace(Path.Combine(Workspace.Audit, "HD-EASY-" + Guid.NewGuid().ToString("N"))); }
     internal static int Version(string path) { using var db = Database.OpenExisting(path); return db.Version(); }
+    /// <summary>A loopback port that is free now, for a replacement server started by a test.</summary>
+    internal static int FreePort() { var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); probe.Start(); var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
 }
 
 public class DatabaseTests

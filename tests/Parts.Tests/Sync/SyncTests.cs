@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -36,7 +34,7 @@ public sealed class SyncTests : IDisposable
     public SyncTests()
     {
         DataRoot.NewWorkspace();
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var port = DataRoot.FreePort();
         keys = new EasyKeys(new Uri($"http://127.0.0.1:{port}/"), Key);
         server = new Postman.Server(keys.Server.ToString(), Path.Combine(Path.GetTempPath(), "postman-" + Guid.NewGuid().ToString("N")), Key);
         // The setting a user edits to point the program at this server.

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,7 +23,7 @@ public class UpdateTests
         var installer = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N") + ".exe");
         var bytes = new byte[70000]; new Random(1).NextBytes(bytes); File.WriteAllBytes(installer, bytes);
         var next = $"{NativeUpdater.Current.Major}.{NativeUpdater.Current.Minor}.{NativeUpdater.Current.Build + 1}";
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        var port = DataRoot.FreePort();
         using var server = new UpdateServer.Server($"http://127.0.0.1:{port}/downloads/win/", installer, next, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update-private.pem"));
         var setting = Path.Combine(Workspace.Root, "update-server.json");
         File.WriteAllText(setting, $"{{\"server\":\"http://127.0.0.1:{port}/\"}}");
