@@ -88,7 +88,8 @@ INSERT INTO tb_b_Zmetkovitost (col_Skupina, col_Datum, col_Stroj, col_JmenoN, co
  (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
  (2, '{{Y-1}}-12-30 00:00:00', 3, 1, 2, 50, 45, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
  (2, '{{Ct}} 00:00:00', 3, 2, 2, 70, 60, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
- (2, '{{Ct}} 00:00:00', 4, 2, 1, 30, 25, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
+ (2, '{{Ct}} 00:00:00', 4, 2, 1, 30, 25, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+ (1, '{{Y-1}}-12-31 00:00:00', 1, 2, 1, 999, 999, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
 CREATE TABLE tb_b_Zakazky (Id INTEGER PRIMARY KEY, col_CisZakV TEXT, col_Predmet TEXT, col_OddZak INT, col_StavZak INT DEFAULT 0, col_CisloPoptavky INT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Zakazky (col_CisZakV, col_Predmet, col_OddZak) VALUES ('Z-001', 'Most přes Svratku', 1), ('Z-002', 'Lávka', 1);
 CREATE TABLE tb_b_Objednavky (Id INTEGER PRIMARY KEY, col_CisloZak INT, col_StavZak INT DEFAULT 0, Storno INT DEFAULT 0);

@@ -132,9 +132,9 @@ namespace OwnForm
 	
                 FROM tb_b_Zmetkovitost
                 WHERE Storno = 0 AND col_Skupina = @col_Skupina ";
-                // Keeps only the rows on the single latest date before @start, for example the
+                // Keeps only the rows on the group's single latest date before @start, for example the
                 // last record dated in December of the previous year.
-                string squeryDoPolozkyBezDatumu = " AND col_Datum = (SELECT MAX(ZZ.col_Datum) FROM tb_b_Zmetkovitost AS ZZ WHERE ZZ.Storno = 0                 \t\t\t\t\t\t \r\n                \t\t\t\t\t\t\tAND ZZ.col_Datum < @start) ";
+                string squeryDoPolozkyBezDatumu = " AND col_Datum = (SELECT MAX(ZZ.col_Datum) FROM tb_b_Zmetkovitost AS ZZ WHERE ZZ.Storno = 0 AND ZZ.col_Skupina = @col_Skupina                 \t\t\t\t\t\t \r\n                \t\t\t\t\t\t\tAND ZZ.col_Datum < @start) ";
                 string squeryOrder = @" ORDER BY col_Datum, col_Stroj ;";
             
                 DateTime From = new DateTime(int.Parse(cboRok.Text), 01, 01);
