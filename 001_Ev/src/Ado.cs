@@ -5,6 +5,7 @@ namespace Ev
     using System.Collections.Generic;
     using System.Data;
     using System.Data.SqlClient;
+    using System.Globalization;
     using System.Windows.Forms;
 
     public class Ado
@@ -167,7 +168,12 @@ namespace Ev
                 // "3,5" is sent as "3.5" and SQL Server converts the text. IsDouble runs first, so
                 // the accepted format follows the current culture, while the stored text always
                 // uses a point.
-                htParameters[sKey] = oValue.ToString().Replace(',', '.').Replace(q.ci(1369365782), string.Empty);
+                string sDouble = oValue.ToString();
+                // With the culture's decimal mark also present ("1,234.5" in en-US) the group
+                // marks go first; a lone comma ("3,5") still becomes the decimal point.
+                if (sDouble.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))
+                    sDouble = sDouble.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, string.Empty);
+                htParameters[sKey] = sDouble.Replace(',', '.').Replace(q.ci(1369365782), string.Empty);
             }
             else
             {
@@ -333,8 +339,8 @@ namespace Ev
 
         /// <summary>
         /// Requires an earlier ExcecuteCommandTransaction call; before that Transaction and
-        /// Connection are null. Connection is not reset to null here, so a later transactional call
-        /// on this instance reuses the closed connection instead of opening a new one.
+        /// Connection are null. Connection is not reset to null here; a later transactional call
+        /// on this instance finds it closed and opens a new one.
         /// </summary>
         public void ConfirmTransaction()
         {
@@ -475,8 +481,16 @@ namespace Ev
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandText = this.sStoreProcedure;
             }
-            conn.Open();
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                conn.Open();
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                conn.Dispose();
+                throw;
+            }
         }
 
         public List<string> GetRow()
@@ -679,7 +693,7 @@ namespace Ev
         /// </summary>
         public void ExcecuteCommandTransaction()
         {
-            if (this.Connection == null)
+            if (this.Connection == null || this.Connection.State != ConnectionState.Open)
             {
                 this.Connection = new SqlConnection(this.sCsSql);
                 this.CommandTransaction = Connection.CreateCommand();
@@ -710,6 +724,7 @@ namespace Ev
             }
             if (!string.IsNullOrEmpty(this.sQuery))
             {
+                CommandTransaction.CommandType = CommandType.Text;
                 CommandTransaction.CommandText = this.sQuery;
             }
             else
