@@ -134,7 +134,7 @@ namespace Ev
 				// A path with a drive letter has a colon at index 1, for example "C:\data\app.db".
 				// The path must have at least two characters, or Substring throws.
 				if (pathToDb.Substring(1, 1) == @":")
-					pathToDb = @"Data Source=" + pathToDb;
+					pathToDb = System.IO.Path.GetFullPath(pathToDb);
 				string defPsw = "<db-password>";
 				// App.DbPsw, when set, overrides the built-in password.
 				if (!String.IsNullOrEmpty(App.DbPsw))
@@ -346,7 +346,7 @@ namespace Ev
 					setVal = setVal.Replace("CURRENT_TIMESTAMP", "sysdate()");
 					setVal = setVal.Replace("getdate()", "now()");
 						setVal = setVal.Replace("isnull", "ifnull");
-						setVal = setVal.Replace("random()", "NEWID()");
+						setVal = setVal.Replace("random()", "rand()");
 
 					if(_replaceBracketsForMySql){
 						// Square brackets become backticks everywhere in the text. Turn this off
@@ -380,7 +380,7 @@ namespace Ev
 			// A drive-letter path is handled the same way as in the constructor. No password is
 			// added, so an encrypted file cannot be opened with this connection string.
 			if (pathForBackup.Substring(1, 1) == @":")
-				pathForBackup = @"Data Source=" + pathForBackup;
+				pathForBackup = System.IO.Path.GetFullPath(pathForBackup);
 			_connectionString = @"Data Source=" + pathForBackup + ";Version=3;New=False;Compress=True;";
 		}
 
@@ -409,7 +409,7 @@ namespace Ev
 
 		/// <summary>
 		/// The value is true from the first transactional call until the transaction field is
-		/// cleared. Only the SQL Server and SQLite fields are tested.
+		/// cleared. The field of the active server type is tested.
 		/// </summary>
 		public bool IsTransaction
 		{
@@ -418,6 +418,13 @@ namespace Ev
 				if (SQL)
 				{
 					if (_sqlTransaction == null)
+						return false;
+					else
+						return true;
+				}
+				else if (MySQL)
+				{
+					if (_mySqlTransaction == null)
 						return false;
 					else
 						return true;
@@ -690,7 +697,12 @@ namespace Ev
 				{
 					// The stored value is always a string with a dot as the decimal mark, for
 					// example "12,50" becomes "12.50".
-					_parameters[sKey] = oValue.ToString().Replace(',', '.').Replace(" ", "").Replace(",", "");
+					string sDouble = oValue.ToString();
+					// With the culture's decimal mark also present ("1,234.5" in en-US) the group
+					// marks go first; a lone comma ("3,5") still becomes the decimal point.
+					if (sDouble.Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))
+						sDouble = sDouble.Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, string.Empty);
+					_parameters[sKey] = sDouble.Replace(',', '.').Replace(" ", "").Replace(",", "");
 				}
 			}
 		}
@@ -939,8 +951,8 @@ namespace Ev
 		public void ConfirmTransaction()
 		{
 			// A transactional call must have run first, or the transaction field is null and
-			// Commit throws NullReferenceException. The connection and transaction fields are not
-			// reset here.
+			// Commit throws NullReferenceException. The connection and transaction fields are
+			// reset here, so the next transactional call starts a new transaction.
 			if (SQL)
 			{
 				_sqlTransaction.Commit();
@@ -951,6 +963,8 @@ namespace Ev
 					_sqlCommand = null;
 					_sqlConnection.Close();
 				}
+				_sqlTransaction = null;
+				_sqlConnection = null;
 			}
 			else if(MySQL){
 				_mySqlTransaction.Commit();
@@ -960,6 +974,8 @@ namespace Ev
 					_mySqlCommand = null;
 					_mySqlConnection.Close();
 				}
+				_mySqlTransaction = null;
+				_mySqlConnection = null;
 			}
 			else
 			{
@@ -971,6 +987,8 @@ namespace Ev
 					_sqliteCommand = null;
 					_sqliteConnection.Close();
 				}
+				_sqliteTransaction = null;
+				_sqliteConnection = null;
 
 			}
 		}
@@ -997,6 +1015,8 @@ namespace Ev
 						_sqlCommand = null;
 						_sqlConnection.Close();
 					}
+				_sqlTransaction = null;
+				_sqlConnection = null;
 			}
 			else if(MySQL){
 				if (_mySqlTransaction != null) {
@@ -1010,6 +1030,8 @@ namespace Ev
 						_mySqlCommand = null;
 						_mySqlConnection.Close();
 					}
+				_mySqlTransaction = null;
+				_mySqlConnection = null;
 			}
 			else
 			{
@@ -1026,6 +1048,8 @@ namespace Ev
 						_sqliteCommand = null;
 						_sqliteConnection.Close();
 					}
+				_sqliteTransaction = null;
+				_sqliteConnection = null;
 			}
 		}
 		#endregion
@@ -1170,6 +1194,7 @@ namespace Ev
 
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_sqlCommand.CommandType = CommandType.Text;
 					_sqlCommand.CommandText = _query;
 				}
 				else
@@ -1207,6 +1232,7 @@ namespace Ev
 
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_mySqlCommand.CommandType = CommandType.Text;
 					_mySqlCommand.CommandText = _query;
 				}
 				else
@@ -1392,6 +1418,7 @@ namespace Ev
 
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_sqlCommand.CommandType = CommandType.Text;
 					_sqlCommand.CommandText = _query;
 				}
 				else
@@ -1428,6 +1455,7 @@ namespace Ev
 
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_mySqlCommand.CommandType = CommandType.Text;
 					_mySqlCommand.CommandText = _query;
 				}
 				else
@@ -1647,6 +1675,7 @@ namespace Ev
 
 					if (_query != "" && _query != null)
 					{
+						_sqlCommand.CommandType = CommandType.Text;
 						_sqlCommand.CommandText = _query;
 					}
 					else
@@ -1697,6 +1726,7 @@ namespace Ev
 
 					if (_query != "" && _query != null)
 					{
+						_mySqlCommand.CommandType = CommandType.Text;
 						_mySqlCommand.CommandText = _query;
 					}
 					else
@@ -2095,6 +2125,7 @@ namespace Ev
 
 					if (_query != "" && _query != null)
 					{
+						_sqlCommand.CommandType = CommandType.Text;
 						_sqlCommand.CommandText = _query;
 					}
 					else
@@ -2148,6 +2179,7 @@ namespace Ev
 
 					if (_query != "" && _query != null)
 					{
+						_mySqlCommand.CommandType = CommandType.Text;
 						_mySqlCommand.CommandText = _query;
 					}
 					else
@@ -2240,7 +2272,7 @@ namespace Ev
 		/// <returns></returns>
 		public SQLiteDataReader ReturnRow()
 		{
-			using (SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString))
+			SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString);
 			{
 				lannovexCon.Open();
 				SQLiteCommand myCommand = lannovexCon.CreateCommand();
@@ -2258,8 +2290,7 @@ namespace Ev
 					myCommand.CommandType = CommandType.StoredProcedure;
 					myCommand.CommandText = _storedProcedureName;
 				}
-				SQLiteDataReader lannovexReader = myCommand.ExecuteReader();
-				lannovexCon.Close();
+				SQLiteDataReader lannovexReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
 				return lannovexReader;
 			}
 		}//ReturnRow()
@@ -2615,6 +2646,7 @@ namespace Ev
 				}
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_sqlCommand.CommandType = CommandType.Text;
 					_sqlCommand.CommandText = _query;
 				}
 				else
@@ -2674,6 +2706,7 @@ namespace Ev
 				}
 				if (!String.IsNullOrEmpty(_query))
 				{
+					_mySqlCommand.CommandType = CommandType.Text;
 					_mySqlCommand.CommandText = _query;
 				}
 				else

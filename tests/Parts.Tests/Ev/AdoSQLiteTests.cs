@@ -37,6 +37,8 @@ namespace Parts.Tests.Ev
             Assert.Equal(new DateTime(2024, 3, 15, 8, 30, 0), (DateTime)r["DATUM"]);
             Assert.Equal("Šroub", a.ReturnDataSet().Tables[0].Rows[0][0]);
             Assert.Equal("Šroub", a.GetDictionary()["NAZEV"]);
+            using (var row = a.ReturnRow())
+                Assert.True(row.Read() && (string)row["NAZEV"] == "Šroub");
             Assert.Equal(1, new AdoSQLite { SetQuery = "SELECT COUNT(*) FROM ZBOZI" }.ReturnIntOneValue());
             Assert.Throws<ApplicationException>(() => new AdoSQLite().AddParameterAsDateTime("D", "2024"));
             Assert.Throws<ApplicationException>(() => new AdoSQLite().AddParameterAsInt("K", "12,5x"));
@@ -53,6 +55,12 @@ namespace Parts.Tests.Ev
             Insert(a, "C", "3", "3", "3.1.2024", true);
             a.RejectTransaction();
             Assert.Equal("2", new AdoSQLite { SetQuery = "SELECT COUNT(*) FROM ZBOZI" }.ReturnOneValue());
+            // The same instance starts a new transaction after a reject and after a confirm.
+            Insert(a, "D", "4", "4", "4.1.2024", true);
+            a.ConfirmTransaction();
+            Insert(a, "E", "5", "5", "5.1.2024", true);
+            a.ConfirmTransaction();
+            Assert.Equal("4", new AdoSQLite { SetQuery = "SELECT COUNT(*) FROM ZBOZI" }.ReturnOneValue());
         }
 
         [Fact]
