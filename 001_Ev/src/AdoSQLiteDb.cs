@@ -22,8 +22,8 @@ namespace Ev
             {
                 str = Path.Combine(AppSettings.App_PathToDb, "db", "Evidence.db");
             }
-            // A path whose second character is a backslash, such as
-            // "\server\share\db\Evidence.db", gets a second leading backslash to form a UNC path.
+            // A network path, such as "\\server\share\db\Evidence.db", gets two more leading
+            // backslashes, as the SQLite connection string needs for a UNC path.
             if (str.Substring(1, 1) == @"\")
             {
                 str = @"\\" + str;
@@ -65,10 +65,13 @@ namespace Ev
                     // The remark default comes from the old database, so single quotes are doubled
                     // to keep the SQL literal intact.
                     string str3 = "CREATE TABLE IF NOT EXISTS [Tbl_Version] (cislo NVARCHAR(10) NOT NULL DEFAULT('" + str2 + "'),remark NVARCHAR(1000) NOT NULL DEFAULT('" + (str ?? string.Empty).Replace("'", "''") + "'))";
-                    new SQLiteCommand(str3, connection).ExecuteNonQuery();
+                    using (SQLiteCommand createCommand = new SQLiteCommand(str3, connection))
+                    {
+                        createCommand.ExecuteNonQuery();
+                    }
                 }
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Temp\db_ev3.mdb");
-                // Version rows left in Temp\db_ev3.mdb overwrite the defaults just created.
+                // Version rows left in Temp\db_ev3.mdb are copied into the version table just created.
                 if (File.Exists(path))
                 {
                     DataTable table = new DataTable();
@@ -87,18 +90,17 @@ namespace Ev
                     }
                     if (table.Rows.Count > 0)
                     {
-                        string str3 = "UPDATE Tbl_Version SET ";
-                        // With more than one row the assignments are appended one after another
-                        // with no separator between rows.
+                        string str3 = string.Empty;
+                        // Each row becomes its own INSERT statement, separated by semicolons.
                         for (int i = 0; i < table.Rows.Count; i++)
                         {
                             object obj2 = str3;
-                            str3 = string.Concat(new object[] { obj2, "cislo='", table.Rows[i][0].ToString().Replace("'", "''"), "',remark='", table.Rows[i][1].ToString().Replace("'", "''"), "'", table.Rows[i][2].ToString() });
+                            str3 = string.Concat(new object[] { obj2, "INSERT INTO Tbl_Version (cislo,remark) VALUES ('", table.Rows[i][0].ToString().Replace("'", "''"), "','", table.Rows[i][1].ToString().Replace("'", "''"), "');" });
                         }
-                        str3 = str3 + " WHERE ID=1";
-                        // A new local-database instance runs the update, and because the file now
-                        // exists its constructor does not create it again.
-                        new AdoSQLiteDb(true) { SetQuery = str3 }.ExecuteCommand();
+                        // The inserts run against the database file just created.
+                        sQLite.SetConnectionString = @"Data Source=" + dbFile + ";Pooling=true;FailIfMissing=false";
+                        sQLite.SetQuery = str3;
+                        sQLite.ExecuteCommand();
                     }
                 }
             }
