@@ -1502,6 +1502,10 @@ namespace Ev
             // posledni provedena kontola
             sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.PoslKontrola).ToString(), x, myReg);
             ms_App_PoslKontrola = sValue;
+
+            // Kontrola aktualizaci
+            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.KontrolaAkt).ToString(), x, myReg);
+            mb_App_KontrolaAkt = fce.ReturnBoolean(sValue, true, true, false);
             
             // P1
             // Zda je to ultimate verze
