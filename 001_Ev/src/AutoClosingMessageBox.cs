@@ -21,12 +21,14 @@ namespace Ev
             // The caption is kept because the timer callback finds the dialog by its window title,
             // not by a handle.
             this.caption = caption;
+            this.threadId = (uint)AppDomain.GetCurrentThreadId();
             // The timer fires once after timeout ms; Infinite as the period stops it from
             // repeating. It is started before Show because Show blocks until the box is closed.
             this.timer = new System.Threading.Timer(OnTimerElapsed, null, timeout, System.Threading.Timeout.Infinite);
             // This call blocks the calling thread until the box closes, either from the user or
             // from the timer.
             MessageBox.Show(text, caption);
+            lock (sync) { closed = true; }
         }
 
         /// <summary>
@@ -37,8 +39,10 @@ namespace Ev
             this.caption = caption;
             // The timer must be armed before the blocking Show call, or it would only start after
             // the user had closed the box.
+            this.threadId = (uint)AppDomain.GetCurrentThreadId();
             this.timer = new System.Threading.Timer(OnTimerElapsed, null, timeout, System.Threading.Timeout.Infinite);
             MessageBox.Show(text, caption, MessageBoxButtons.OK, msgIcon);
+            lock (sync) { closed = true; }
         }
 
         /// <summary>
@@ -70,15 +74,21 @@ namespace Ev
         /// </summary>
         void OnTimerElapsed(object state)
         {
-            // This runs on a thread pool thread, not the UI thread. Any top-level window with
-            // exactly this title matches, so two boxes with the same caption cannot be told apart.
-            IntPtr mbWnd = FindWindow(null, caption);
-            // If the user has already closed the box, FindWindow returns IntPtr.Zero and nothing
-            // is sent.
-            if (mbWnd != IntPtr.Zero)
+            // This runs on a thread pool thread, not the UI thread. Only a dialog window with
+            // this title owned by the thread that showed this box matches.
+            lock (sync)
             {
-                // pokud je okno otevreno, provede se jeho ukonceni
-                SendMessage(mbWnd, 0x0010, IntPtr.Zero, IntPtr.Zero);
+                if (!closed)
+                {
+                    IntPtr mbWnd = FindWindow("#32770", caption);
+                    // If the user has already closed the box, FindWindow returns IntPtr.Zero and nothing
+                    // is sent.
+                    if (mbWnd != IntPtr.Zero && GetWindowThreadProcessId(mbWnd, IntPtr.Zero) == threadId)
+                    {
+                        // pokud je okno otevreno, provede se jeho ukonceni
+                        SendMessage(mbWnd, 0x0010, IntPtr.Zero, IntPtr.Zero);
+                    }
+                }
             }
             // The timer is disposed in every case, so each instance fires at most once.
             timer.Dispose();
@@ -104,7 +114,13 @@ namespace Ev
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
+        [DllImport("user32.dll")]
+        static extern uint GetWindowThreadProcessId(IntPtr hWnd, IntPtr lpdwProcessId);
+
         System.Threading.Timer timer;
         string caption;
+        uint threadId;
+        bool closed;
+        readonly object sync = new object();
     }
 }
