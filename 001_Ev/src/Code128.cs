@@ -22,7 +22,7 @@ namespace Ev
             int fnc1Digit, position;
             bool UCC;
             string chaineRetour = String.Empty;
-            // The checks below only write warnings to the console; encoding still goes ahead with
+            // The checks below write warnings to the console and return an empty string for
             // empty or out-of-range input.
             int imsg = chaine.Length;
 
@@ -30,6 +30,7 @@ namespace Ev
             if (imsg == 0)
             {
                 Console.WriteLine("Error - Chaine vide");
+                return String.Empty;
             }
             else
             {
@@ -41,6 +42,7 @@ namespace Ev
                     if ((short)chaine[i] < 32 || (short)chaine[i] > 126)
                     {
                         Console.WriteLine("Caractere non valide dans la chaine");
+                        return String.Empty;
                     }
                     i++;
                 }
