@@ -27,6 +27,8 @@ namespace Ev
         /// </summary>
         private string fileName = "BackError.log";
 
+        private static readonly object logLock = new object();
+
         private bool bMsg;
 
         private bool bNotifyIcon;
@@ -187,7 +189,7 @@ namespace Ev
         private void Logovani()
         {
             // Each call starts a new thread, so the constructor returns before anything is
-            // written. Several errors at once can race on the same log file.
+            // written. Several errors at once take turns writing to the same log file.
             Thread logtr = new Thread(() => LogTh());
             logtr.Start();
         }
@@ -203,6 +205,7 @@ namespace Ev
                 string strProps = string.Empty;
 
                 // The log is opened to append, using the system's default ANSI code page.
+                lock (ErrToLog.logLock)
                 using (StreamWriter fsLogErr = new StreamWriter(path, true, Encoding.Default))
                 {
 
@@ -228,8 +231,7 @@ namespace Ev
 
                 if (this.bNotifyIcon)
                 {
-                    // The icon is never hidden or disposed here, and it stays only as long as this
-                    // thread keeps it.
+                    // The icon is hidden and disposed once the balloon time has passed.
                     NotifyIcon ntf = new NotifyIcon();
                     ntf.Visible = true;
                     ntf.Icon = System.Drawing.SystemIcons.Warning;
@@ -240,6 +242,9 @@ namespace Ev
                         this.mText = objExc.Message;
 
                     ntf.ShowBalloonTip(timeSpan, this.mTitle, this.mText, ToolTipIcon.Error);
+                    Thread.Sleep(timeSpan);
+                    ntf.Visible = false;
+                    ntf.Dispose();
                 }
 
                 if (this.bMsg)
@@ -283,12 +288,12 @@ namespace Ev
                         string licenceType = AppSettings.App_TypeOfLicence + " ver.: " + appVersion;
                         string myMessage = string.Format(
                             @"{0} - {1}<br />User: {2}<br />IP: {3}<br />Reg: {4}<br />Error: {5}",
-                            licenceType, machineName, userName, IPAddressLAN, reg, strProps); ;
+                            licenceType, machineName, userName, IPAddressLAN, reg, WebUtility.HtmlEncode(strProps).Replace(Environment.NewLine, "<br />")); ;
 
 
                         // This sets the protocol for the whole process, not just for this client.
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                        SmtpClient smtp = new SmtpClient()
+                        using (SmtpClient smtp = new SmtpClient()
                         {
                             Host = "smtp.gmail.com",
                             Port = 587,
@@ -296,12 +301,13 @@ namespace Ev
                             DeliveryMethod = SmtpDeliveryMethod.Network,
                             UseDefaultCredentials = false,
                             Credentials = new NetworkCredential(from.Address, pswwd)
-                        };
+                        })
 
                         using (MailMessage msg = new MailMessage(from, to)
                         {
                             Subject = predmet,
                             Body = myMessage,
+                            IsBodyHtml = true,
                         })
                         {
                             msg.CC.Add("service@mail.example");
@@ -335,9 +341,9 @@ namespace Ev
             try
             {
                 StackTrace st = new StackTrace(objExc, true);
-                // The last frame of the exception's trace is read, which is the method where it
+                // The first frame of the exception's trace is read, which is the method where it
                 // was thrown.
-                StackFrame frame = st.GetFrame(st.FrameCount - 1); // very last frame on stack
+                StackFrame frame = st.GetFrame(0); // top frame of the exception's stack
                 if (frame == null)
                 {
                     return string.Empty;
@@ -369,6 +375,7 @@ namespace Ev
                 string path = this.mAppPath + fce.BackSlash + this.fileName;
                 string strProps = string.Empty;
 
+                lock (ErrToLog.logLock)
                 using (StreamWriter fsLogErr = new StreamWriter(path, true, Encoding.Default))
                 {
 
