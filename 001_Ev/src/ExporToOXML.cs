@@ -210,6 +210,7 @@ namespace Ev
                 {
                     if (dialog.ShowDialog() != DialogResult.OK)
                     {
+                        dialog.Dispose();
                         return;
                     }
                 }
@@ -235,6 +236,7 @@ namespace Ev
                 File.Move(filePath, Path.ChangeExtension(filePath, extension));
                 filePath = Path.ChangeExtension(filePath, extension);
             }
+            dialog.Dispose();
             // A file held open elsewhere is not touched. The user only gets a warning and nothing
             // is written.
             if (fce.FileInUse(filePath))
@@ -390,22 +392,21 @@ namespace Ev
                                                 // these three names are counted but get no total.
                                                 if ((g.Columns[jCol].DataPropertyName != q.ci(1369366373)) && (g.Columns[jCol].DataPropertyName != q.ci(1369360125)) && (g.Columns[jCol].DataPropertyName != q.ci(1369360106)))
                                                 {
-                                                    // The sum runs from row 4 to row rOfs+3 and is
-                                                    // written to row rOfs+4. Example: with a title, no
+                                                    // The sum runs from row fPrvni+1 to row fPrvni+rOfs and is
+                                                    // written to row fPrvni+rOfs+1. Example: with a title, no
                                                     // dir entries and 10 rows, the header is row 3, the
                                                     // data is rows 4–13 and the total goes to row 14.
-                                                    // The range start is fixed at 4 whatever the dir
-                                                    // count.
-                                                    string[] textArray1 = new string[] { q.ci(1369360026), package.Workbook.Worksheets[wssrcPrvni].Cells[4, kRow].Address, q.ci(1369364724), package.Workbook.Worksheets[wssrcPrvni].Cells[rOfs + 3, kRow].Address, q.ci(1369360005) };
+                                                    // The range start follows the header row.
+                                                    string[] textArray1 = new string[] { q.ci(1369360026), package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + 1, kRow].Address, q.ci(1369364724), package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs, kRow].Address, q.ci(1369360005) };
                                                     cFrml = string.Concat(textArray1);
-                                                    package.Workbook.Worksheets[wssrcPrvni].Cells[rOfs + 4, kRow].Formula = cFrml;
+                                                    package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs + 1, kRow].Formula = cFrml;
                                                 }
                                             }
                                             kRow++;
                                         }
                                     }
                                 }
-                                package.Workbook.Worksheets[wssrcPrvni].Cells[rOfs + 4, 1, rOfs + 4, kRow].Style.Font.Bold = true;
+                                package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs + 1, 1, fPrvni + rOfs + 1, kRow].Style.Font.Bold = true;
                                 // Extends the range styled by SetExcelDesign by one row so it
                                 // includes the totals row.
                                 rOfs++;
@@ -491,8 +492,8 @@ namespace Ev
                     // With OnlyVisibleCell set, a value is left blank when column 0 and this
                     // column both equal the previous grid row. This applies only to columns with
                     // index below colCount-1 and only when App_ExportXlsxSpojTVse is off. The
-                    // comparison always uses grid row r-1, even on a split sheet.
-                    if (((r > 0) && this.inOnlyVisibleCell) && ((this.outColCnt - 1) > j))
+                    // comparison uses grid row r-1, so it applies only on the first sheet.
+                    if (((r > 0) && this.inOnlyVisibleCell) && ((this.outColCnt - 1) > j) && (fDelNum == -1))
                     {
                         DataGridViewRow currRow = g.Rows[r];
                         DataGridViewRow lastRow = g.Rows[r - 1];
@@ -500,7 +501,7 @@ namespace Ev
                         object lastIdComp = lastRow.Cells[0].Value;
                         object cellNow = currRow.Cells[j].Value;
                         object cellPrv = lastRow.Cells[j].Value;
-                        if ((currIdComp.ToString() == lastIdComp.ToString()) && ((cellNow.ToString() == cellPrv.ToString()) && !AppSettings.App_ExportXlsxSpojTVse))
+                        if ((Convert.ToString(currIdComp) == Convert.ToString(lastIdComp)) && ((Convert.ToString(cellNow) == Convert.ToString(cellPrv)) && !AppSettings.App_ExportXlsxSpojTVse))
                         {
                             c++;
                             continue;
@@ -553,6 +554,7 @@ namespace Ev
                             if (str4 != null)
                             {
                                 img = System.Drawing.Image.FromStream(str4);
+                                Image imgSrc = img;
                                 // 0, 1 and 2 scale to 128, 64 and 32 pixel boxes. Any other value
                                 // keeps the original size.
                                 if (velikostObr == 0)
@@ -580,9 +582,9 @@ namespace Ev
                                 {
                                     wsh.Row(((fPrvni + 1) + rowFrom)).Height = rowSz;
                                 }
-                                if ((colSz > 10.0) && (wsh.Column((c - 1)).Width < colSz))
+                                if ((colSz > 10.0) && (wsh.Column(c).Width < colSz))
                                 {
-                                    wsh.Column((c - 1)).Width = colSz;
+                                    wsh.Column(c).Width = colSz;
                                     if (this.varFormatSloupcu.ContainsKey((c - 1)))
                                     {
                                         this.varFormatSloupcu[c - 1] = colSz;
@@ -602,6 +604,12 @@ namespace Ev
                                 excelImage.To.Column = c - 1;
                                 excelImage.To.Row = fPrvni + rowFrom;
                                 excelImage.SetSize(img.Width, img.Height);
+                                if (!ReferenceEquals(imgSrc, img))
+                                {
+                                    imgSrc.Dispose();
+                                }
+                                img.Dispose();
+                                str4.Dispose();
                             }
                         }
                     }

@@ -43,7 +43,9 @@ namespace Parts.Tests.Ev
             Assert.Equal(new object[] { "Kladivo", 20.0 }, new[] { all.Cells[6, 2].Value, all.Cells[6, 3].Value });
             Assert.Equal(new[] { "Šroub", "Matice" }, new[] { ws[2].Cells[5, 2].Text, ws[2].Cells[6, 2].Text });
             // The totals formula is made of hidden strings around the summed range (the grid's new-row line counts).
-            Assert.Matches("C4.*C7", all.Cells[8, 3].Formula);
+            Assert.Matches("C5.*C8", all.Cells[9, 3].Formula);
+            // The split sheets keep their values: no totals land on their data rows.
+            Assert.Equal(new object[] { 3.0, 20.0 }, new[] { ws[2].Cells[6, 3].Value, ws[3].Cells[5, 3].Value });
         }
     }
 }
