@@ -72,7 +72,8 @@ namespace Ev
         {
             try
             {
-                OpenFileDialog openFileDialog1 = new OpenFileDialog
+                boolSucces = false;
+                using OpenFileDialog openFileDialog1 = new OpenFileDialog
                 {
                     InitialDirectory = @"D:\Projekty C#\Ev\Ev\Ev\bin\Documents",
                     Title = "Vyber obrázek osoby",
@@ -83,7 +84,7 @@ namespace Ev
                 // removed in between.
                 if ((chosenDialog == System.Windows.Forms.DialogResult.OK) && System.IO.File.Exists(openFileDialog1.FileName))
                 {
-                    System.Drawing.Image img = new Bitmap(openFileDialog1.FileName);
+                    using System.Drawing.Image img = new Bitmap(openFileDialog1.FileName);
                     // Convert image to byte array
                     byte[] imageBytes = ImageToByte(img, ImageFormat.Jpeg);
                     SaveImage(imageBytes, tbName ,colName ,id);
@@ -91,8 +92,8 @@ namespace Ev
             }
             catch (System.Exception ex)
             {
-                // Errors are logged with this message and are not rethrown, so the caller cannot
-                // tell whether the save happened.
+                // Errors are logged with this message and are not rethrown; GetSucces() then
+                // returns false.
                 new ErrToLog(ex, "Problém UL1625", true, App.AppName);
             }
         }
@@ -106,6 +107,7 @@ namespace Ev
         /// <param name="id">the key value for the desired record.</param>
         public void SaveImage(byte[] imageN, string tbName, string colName, int id)
         {
+            boolSucces = false;
             try
             {
                 AdoSQLite AdoDb = new AdoSQLite();
@@ -115,10 +117,11 @@ namespace Ev
                 AdoDb.AddParameter("1",id);
                 AdoDb.AddParameter("0", imageN, false, false);
                 AdoDb.ExecuteCommand();
+                boolSucces = true;
             }
             catch (System.Exception ex)
             {
-                // A failed update is only logged, so the caller gets no error.
+                // A failed update is logged; GetSucces() then returns false.
                 new ErrToLog(ex, "Problém UL1625", true, App.AppName);
             }
 
@@ -137,8 +140,9 @@ namespace Ev
                 // The cast requires the column to hold a blob. Any other stored type throws here.
                 byte[] arrImage = (byte[])dt.Rows[0][0];
                 using MemoryStream ms = new MemoryStream(arrImage);
+                using System.Drawing.Image loaded = System.Drawing.Image.FromStream(ms);
                 // Convert byte[] to Image
-                pb.Image = System.Drawing.Image.FromStream(ms);
+                pb.Image = new Bitmap(loaded);
             }
         }
     }
