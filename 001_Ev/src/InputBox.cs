@@ -197,6 +197,7 @@ namespace Ev
 			_Prompt = Prompt;
 			prepareToShow();
 			frmInputBox.ShowDialog();
+			frmInputBox.Dispose();
 			return _Result;
 		}
 
@@ -211,6 +212,7 @@ namespace Ev
 			_Prompt = Prompt;
 			prepareToShow();
 			frmInputBox.ShowDialog();
+			frmInputBox.Dispose();
 			return _Result;
 		}
 
@@ -225,6 +227,7 @@ namespace Ev
 			_Default = Default;
 			prepareToShow();
 			frmInputBox.ShowDialog();
+			frmInputBox.Dispose();
 			return _Result;
 		}
 
@@ -241,6 +244,7 @@ namespace Ev
 			SetYPos(YPos);
 			prepareToShow();
 			frmInputBox.ShowDialog();
+			frmInputBox.Dispose();
 			return _Result;
 		}
 
