@@ -173,6 +173,7 @@ namespace Ev
                     Notice.BalloonTipTitle = App.AppName + " - upozorn\x011bn\x00ed:";
                     Notice.BalloonTipText = text;
                     Notice.ShowBalloonTip(4000);
+                    Thread.Sleep(4000);
                     Notice.Dispose();
 
 
@@ -199,6 +200,9 @@ namespace Ev
                     // A new delegate for the same method and target compares equal, so this
                     // removes the handler. Clearing Spusteno allows a restart.
                     timer.Elapsed -= new System.Timers.ElapsedEventHandler(TimerTick);
+                    timer.Stop();
+                    timer.Dispose();
+                    timer = null;
                     Spusteno = false;
                 }
             }
