@@ -166,8 +166,9 @@ namespace Quamenix
             {
                 dt = a.ReturnDataTable();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                new ErrToLog(tbName + "  fceDb.ReturnDataTableFolCbo", ex, true, App.AppName);
                 dt = null;
             }
             return dt;
