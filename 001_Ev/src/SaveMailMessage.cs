@@ -49,6 +49,8 @@ namespace Ev
                 // connection.
                 client.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory;
                 client.PickupDirectoryLocation = tempDir;
+                try
+                {
                 client.Send(msg);
 
                 String[] files = System.IO.Directory.GetFiles(tempDir);
@@ -59,11 +61,13 @@ namespace Ev
                 {
                     fileStream.CopyTo(str);
                 }
-
-                // Reached only on success; if Send or the copy throws, the temporary folder is
-                // left behind.
+                }
+                finally
+                {
+                // Runs on success and on failure, so the temporary folder is always removed.
                 if (System.IO.Directory.Exists(tempDir))
                     System.IO.Directory.Delete(tempDir,true);
+                }
             }
             
         }
