@@ -247,7 +247,10 @@ namespace Ev
 
         public string GetFormState(Form f, string key = "")
         {
-            // Unlike the other readers, this key gets no "A" prefix.
+            // Like the other readers, a key starting with a digit gets an "A" prefix.
+            if (key != string.Empty && fce.IsInteger(key.Substring(0, 1)))
+                key = "A" + key;
+
             string xPath = m_xPathRoot + (key == string.Empty ? f.Name : key) + "/FormState";
 
             return GetSetting(xPath, SetautoSize.Normal);
