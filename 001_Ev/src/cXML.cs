@@ -147,8 +147,8 @@ namespace Ev
             //Instantiating a new Datatable
             DataTable DT = new DataTable();
 
-            // The outer catch swallows every error and returns whatever table has been built so
-            // far, which may be empty.
+            // The outer catch logs every error and returns whatever table has been built so far,
+            // which may be empty.
             try
             {
                 if (!Directory.Exists(this.mPath))
@@ -187,8 +187,9 @@ namespace Ev
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                new ErrToLog(ex, App.AppName, true);
             }
 
 
@@ -229,11 +230,13 @@ namespace Ev
             {
                 NewRow = Table.NewRow();
 
-                // Each later node must have at least as many children as the first one, in the
-                // same order. Values are placed by position, not by name.
+                // Values are placed by position, not by name; a node with fewer children than the
+                // first one leaves the remaining cells empty.
                 for (int j1 = 0; j1 < columnsCount; j1++)
                 {
-                    NewRow[j1] = xnl.Item(i).ChildNodes[j1].InnerText;
+                    XmlNode childNode = xnl.Item(i).ChildNodes[j1];
+                    if (childNode != null)
+                        NewRow[j1] = childNode.InnerText;
                 }
                 Table.Rows.Add(NewRow);
             }
