@@ -350,7 +350,7 @@ namespace Ev
 				int iDny = IsInteger2(sLR[1], 0);
 				if (x.Contains('+'))
 				{
-					Datum = dnes.AddDays(Int32.Parse(sLR[1]));
+					Datum = dnes.AddDays(iDny);
 					return Datum;
 				}
 				if (x.Contains('-'))
@@ -963,8 +963,7 @@ namespace Ev
 									}
 									else
 									{
-										s = s + @" GLOB "; //GLOB operator není case insensitive
-										a.AddParameter("@" + cs.colName, (cs.Criterium ?? String.Empty));
+										a.AddParameter("@" + cs.colName, "%" + (cs.Criterium ?? String.Empty) + "%");
 									}
 								}
 								else if (cs.idxCriteria == 1)
@@ -976,8 +975,7 @@ namespace Ev
 									}
 									else
 									{
-										s = s + @" GLOB ";
-										a.AddParameter("@" + cs.colName, (cs.Criterium ?? String.Empty));
+										a.AddParameter("@" + cs.colName, (cs.Criterium ?? String.Empty) + "%");
 									}
 								}
 								else
@@ -989,8 +987,7 @@ namespace Ev
 									}
 									else
 									{
-										s = s + @" GLOB ";
-										a.AddParameter("@" + cs.colName, (cs.Criterium ?? String.Empty));
+										a.AddParameter("@" + cs.colName, "%" + (cs.Criterium ?? String.Empty));
 									}
 								}
 							}
@@ -1048,7 +1045,7 @@ namespace Ev
 							else if (IsInteger(cs.Criterium))
 								s = s + @" AND " + sql + " " + App.DigicCriteria[cs.idxCriteria] + " " + cs.Criterium + " ";
 							else
-								s = string.Empty;
+								continue;
 						}
 						else if (cs.idxCriteria == 6) //prazdne
 							s = s + @" AND " + sql + @" is null ";
@@ -1326,12 +1323,14 @@ namespace Ev
 						else if (cs.idxCriteria == 15) // minuly den
 						{
 							if (App.SQL || App.MySQL)
-								s = s + " AND " + tabulka + "." + cs.colName + " >= @zz1" + cs.colName + " ";
+								s = s + " AND " + tabulka + "." + cs.colName + " >= @zz1" + cs.colName + " AND " + tabulka + "." + cs.colName + " < @zz2" + cs.colName + " ";
 							else
-								s = s + " AND date(" + tabulka + "." + cs.colName + ") >= @zz1" + cs.colName + " ";
+								s = s + " AND date(" + tabulka + "." + cs.colName + ") >= @zz1" + cs.colName + " AND date(" + tabulka + "." + cs.colName + ") < @zz2" + cs.colName + " ";
 
-							DateTime dt = DateTime.Today;
+							DateTime dt = DateTime.Today.AddDays(-1);
+							DateTime dt2 = DateTime.Today;
 							a.AddParameter("@zz1" + cs.colName, dt.Year + "-" + dt.Month.ToString("d2") + "-" + dt.Day.ToString("d2"));
+							a.AddParameter("@zz2" + cs.colName, dt2.Year + "-" + dt2.Month.ToString("d2") + "-" + dt2.Day.ToString("d2"));
 						}
 						else if (cs.idxCriteria == 16) // tento tyden
 						{
@@ -1340,18 +1339,20 @@ namespace Ev
 							else
 								s = s + " AND date(" + tabulka + "." + cs.colName + ") >= @zz1" + cs.colName + " ";
 
-							DateTime dt = DateTime.Today;
+							DateTime dt = DateTime.Today.FirstDateInWeek();
 							a.AddParameter("@zz1" + cs.colName, dt.Year + "-" + dt.Month.ToString("d2") + "-" + dt.Day.ToString("d2"));
 						}
 						else if (cs.idxCriteria == 17) // minuly tyden
 						{
 							if (App.SQL || App.MySQL)
-								s = s + " AND " + tabulka + "." + cs.colName + " >= @zz1" + cs.colName + " ";
+								s = s + " AND " + tabulka + "." + cs.colName + " >= @zz1" + cs.colName + " AND " + tabulka + "." + cs.colName + " < @zz2" + cs.colName + " ";
 							else
-								s = s + " AND date(" + tabulka + "." + cs.colName + ") >= @zz1" + cs.colName + " ";
+								s = s + " AND date(" + tabulka + "." + cs.colName + ") >= @zz1" + cs.colName + " AND date(" + tabulka + "." + cs.colName + ") < @zz2" + cs.colName + " ";
 
-							DateTime dt = DateTime.Today;
+							DateTime dt = DateTime.Today.FirstDateInWeek().AddDays(-7);
+							DateTime dt2 = DateTime.Today.FirstDateInWeek();
 							a.AddParameter("@zz1" + cs.colName, dt.Year + "-" + dt.Month.ToString("d2") + "-" + dt.Day.ToString("d2"));
+							a.AddParameter("@zz2" + cs.colName, dt2.Year + "-" + dt2.Month.ToString("d2") + "-" + dt2.Day.ToString("d2"));
 						}
 						else if (cs.idxCriteria == 18) // poslednich 30 dnu
 						{
@@ -1589,7 +1590,8 @@ namespace Ev
 			catch (Exception s1)
 			{
 				new ErrToLog(s1, "Module.cs -> fce", true, App.AppName);
-				return "File [Module.cs]; function [PridejFiltr()]";
+				// A failed filter selects no rows.
+				return " AND 1 = 0 ";
 			}
 			return s;
 		}
@@ -1603,7 +1605,7 @@ namespace Ev
 					object o = f;
 					ColumnsDescription cs = (ColumnsDescription)o;
 
-					if (string.IsNullOrEmpty(COLWHERE) || COLWHERE.ToUpper() == cs.colName.ToUpper())
+					if (!string.IsNullOrEmpty(COLWHERE) && COLWHERE.ToUpper() == cs.colName.ToUpper())
 						continue;
 
 					if (cs.Criterium.Length <= 0)
@@ -1616,7 +1618,8 @@ namespace Ev
 			catch (Exception s1)
 			{
 				new ErrToLog(s1, "Module.cs -> fce", true, App.AppName);
-				return "File [Module.cs]; function [PridejFiltr()]";
+				// A failed filter selects no rows.
+				return " AND 1 = 0 ";
 			}
 			return s;
 		}
@@ -2732,9 +2735,13 @@ namespace Ev
 		{
 			try
 			{
-				using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate))
+				using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open))
 				{
 				}
+				return false;
+			}
+			catch (System.IO.FileNotFoundException)
+			{
 				return false;
 			}
 			catch (System.IO.IOException)
@@ -3022,7 +3029,7 @@ namespace Ev
 			catch
 			{
 				if (webAddress != "203.0.113.10")
-					if (IsConnected("203.0.113.10"))
+					if (PingHost("203.0.113.10"))
 						return true;
 				if (IsInteger(webAddress.Replace(App.PointChar, string.Empty)))
 					return PingHost(webAddress);

@@ -66,6 +66,12 @@ namespace Parts.Tests.Ev
             string where = fce.PridejFiltr(a, filter, "UKOL", string.Empty, new Dictionary<string, string>());
             a.SetQuery = "SELECT ID FROM UKOL WHERE 1 = 1" + where;
             Assert.Equal("2", a.ReturnOneValue());
+            // A text filter ("contains") on SQLite.
+            EvEnv.Exec("CREATE TABLE ZBOZI (ID INTEGER PRIMARY KEY, NAZEV TEXT);\nINSERT INTO ZBOZI VALUES (1, 'Matice'), (2, 'Šroub')");
+            a = new AdoSQLite();
+            where = fce.PridejFiltr(a, new List<ColumnsDescription> { new ColumnsDescription { colName = "NAZEV", ColType = "Nvarchar", Criterium = "rou", idxCriteria = 0 } }, "ZBOZI", string.Empty, new Dictionary<string, string>());
+            a.SetQuery = "SELECT ID FROM ZBOZI WHERE 1 = 1" + where;
+            Assert.Equal("2", a.ReturnOneValue());
         }
 
         [Fact]
