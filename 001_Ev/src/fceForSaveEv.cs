@@ -6,6 +6,15 @@ namespace Ev
 {
     public static class fceForSaveEv
     {        
+        private static string DatumVzor(string piece)
+        {
+            // One letter keeps the standard pattern that stored numbers already carry; longer
+            // pieces are date parts (YY, MM, DD, YYYY).
+            if (piece.Length == 1)
+                return piece.ToLower();
+            return piece.ToUpper().Replace('D', 'd').Replace('Y', 'y');
+        }
+
         /// <summary>
         /// vrati cislo dokladu podle vzoru u mysql nebo sql
         /// </summary>
@@ -188,8 +197,8 @@ namespace Ev
                                 // length 4 give "0041", which becomes "0042". This relies on the
                                 // text before the counter having the same length in the stored
                                 // number as in the new one.
-                                string dsxmaxezpr2 = vratitMaxezpr.
-                                    Substring(cislododoklVzorFin.Length, Math.Min(cislododoklVzor1.Length, vratitMaxezpr.Length));
+                                string dsxmaxezpr2 = vratitMaxezpr.Length <= cislododoklVzorFin.Length ? string.Empty : vratitMaxezpr.
+                                    Substring(cislododoklVzorFin.Length, Math.Min(cislododoklVzor1.Length, vratitMaxezpr.Length - cislododoklVzorFin.Length));
                                 int xmaxezpr2 = dsxmaxezpr2.IsInteger2(0);
                                 xmaxezpr2++;
 
@@ -197,29 +206,29 @@ namespace Ev
                             }
                             oddelKonCislo = cislododoklVzorFin.Length;
                         }
-                        else if (cislododoklVzor1.ToUpper() == "D" || cislododoklVzor1.ToUpper() == "M" || cislododoklVzor1.ToUpper() == "Y")
+                        else if (cislododoklVzor1.ToUpper().Trim('D', 'M', 'Y').Length == 0)
                         {
                             if (_s1[1].Length > 0)
                             {
                                 if (tc == null)
                                 {
-                                    cislododoklVzorFin += System.DateTime.Now.ToString(cislododoklVzor1.ToLower());
+                                    cislododoklVzorFin += System.DateTime.Now.ToString(DatumVzor(cislododoklVzor1));
                                 }
                                 else
                                 {
                                     mdtpDatum = (MyDateTimePicker)tc.Controls.Find(_s1[1], true).FirstOrNull();
                                     if (mdtpDatum == null)
                                     {
-                                        cislododoklVzorFin += System.DateTime.Now.ToString(cislododoklVzor1.ToLower());
+                                        cislododoklVzorFin += System.DateTime.Now.ToString(DatumVzor(cislododoklVzor1));
                                     }
                                     else
                                     {
-                                        cislododoklVzorFin += mdtpDatum.Value.Date.ToString(cislododoklVzor1.ToLower());
+                                        cislododoklVzorFin += mdtpDatum.Value.Date.ToString(DatumVzor(cislododoklVzor1));
                                     }
                                 }
                             }
                             else
-                                cislododoklVzorFin += System.DateTime.Now.ToString(cislododoklVzor1.ToLower());
+                                cislododoklVzorFin += System.DateTime.Now.ToString(DatumVzor(cislododoklVzor1));
                         }
                         else
                             cislododoklVzorFin += cislododoklVzor1;
@@ -302,11 +311,13 @@ namespace Ev
                     int xcisxela = cislododoklVzorFin.Substring(oddelPocCislo, oddelKonCislo - oddelPocCislo).IsInteger2(1);
                     xcisxela++;
 
+                    string xcisxelaText = xcisxela.ToString(cislododoklVzorFinCislo);
                     cislododoklVzorFin =
                         cislododoklVzorFin.Substring(0, oddelPocCislo)
-                        + xcisxela.ToString(cislododoklVzorFinCislo)
+                        + xcisxelaText
                         + cislododoklVzorFin.Substring(oddelKonCislo)
                         ;
+                    oddelKonCislo = oddelPocCislo + xcisxelaText.Length;
                 }
             }
             catch (Exception ex)

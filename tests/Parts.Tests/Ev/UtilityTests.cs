@@ -93,6 +93,9 @@ namespace Parts.Tests.Ev
                 "INSERT INTO [1FAKTURY] VALUES (1, 'FA0042');\n" +
                 "INSERT INTO [1FAKTURY] VALUES (2, 'FA0041')");
             Assert.Equal("FA0043", fceForSaveEv.VratHotnoduAuto("CISLO%%FA[0000]", null, "CISLO", "FAKTURY"));
+            // A stored number shorter than the pattern still counts on.
+            EvEnv.Exec("CREATE TABLE [1DOKLADY] ([0ID] INTEGER PRIMARY KEY, [1CISLO] TEXT);\nINSERT INTO [1DOKLADY] VALUES (1, 'FA7')");
+            Assert.Equal("FA0008", fceForSaveEv.VratHotnoduAuto("CISLO%%FA[0000]", null, "CISLO", "DOKLADY"));
         }
 
         [Fact]
