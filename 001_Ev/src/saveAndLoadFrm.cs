@@ -218,12 +218,14 @@ namespace Ev
                 else if (control is CheckBox)
                 {
                     CheckBox Box = (CheckBox)control;
-                    Box.Checked = Boolean.Parse(m_varToAttribute);
+                    if (m_varToAttribute != null)
+                        Box.Checked = Boolean.Parse(m_varToAttribute);
                 }
                 else if (control is RadioButton)
                 {
                     RadioButton Box = (RadioButton)control;
-                    Box.Checked = Boolean.Parse(m_varToAttribute);
+                    if (m_varToAttribute != null)
+                        Box.Checked = Boolean.Parse(m_varToAttribute);
                 }
                 else if (control is ComboBox)
                 {
@@ -249,7 +251,8 @@ namespace Ev
                 else if (control is TrackBar)
                 {
                     TrackBar Box = (TrackBar)control;
-                    Box.Value = Int32.Parse(m_varToAttribute);
+                    if (m_varToAttribute != null)
+                        Box.Value = Int32.Parse(m_varToAttribute);
                 }
             }
         }
