@@ -202,7 +202,7 @@ sealed partial class MainForm : Form
             foreach(string key in new[]{"operation","http_status","server_error","database_id","server_database_id","activation_sequence","server_activation_sequence","transport_revision","packet_sha256","utc"})
             {var data=exception.Data[key];if(data is not null)syncStatus+=" | "+key+"="+Convert.ToString(data,Inv);}
         }
-        finally{syncCancel=null;FinishSyncUi();if(!IsDisposed && !Disposing){if(closeAfterSync){closeAfterSync=false;BeginInvoke(Close);}else QueueDiscovery(true);}}
+        finally{syncCancel=null;FinishSyncUi();if(!IsDisposed && !Disposing){if(closeAfterSync){BeginInvoke(new Action(()=>{closeAfterSync=false;Close();}));}else QueueDiscovery(true);}}
     }
     void QueueTaskSync()
     {
