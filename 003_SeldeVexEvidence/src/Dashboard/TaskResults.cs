@@ -27,6 +27,9 @@ internal static class TaskResults
         Need(v is >= 8 and <= 12, "V8_OR_LATER_REQUIRED"); if (v >= 9) return;
         BackupGuard.Execute(path, backups, db =>
         {
+            // The version is checked again inside the guard because the snapshot read above
+            // happens before the write lock.
+            if (db.Version() >= 9) return;
             var before = InventoryPlanner.Digest(db, Database.Database.Columns(8).Keys);
             db.Execute(Database.Database.Resource("Evidence.MigrationV9.sql")); db.Execute("PRAGMA user_version=9"); db.Validate();
             // V9 may only add structure. Every V8 table must digest the same, and the new tables
