@@ -118,6 +118,7 @@ internal sealed class UserProfileCard : Panel
     private readonly FlowLayoutPanel fields;
     private readonly TableLayoutPanel card;
     private bool fitting;
+    private bool hasPhoto;
     internal UserProfileCard()
     {
         picture = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = UiDesign.Pale, AccessibleName = "Profilová fotografie" };
@@ -161,8 +162,8 @@ internal sealed class UserProfileCard : Panel
             picture.SetBounds(0, 0, side, side);
             set.MaximumSize = new Size(left - Px(8), 0); remove.MaximumSize = new Size(left - Px(8), 0);
             set.Location = new Point(0, side + Px(8)); remove.Location = new Point(0, set.Bottom + Px(4));
-            // The portrait ends below the remove button only when that button is visible.
-            portrait.Height = (remove.Visible ? remove.Bottom : set.Bottom) + Px(8);
+            // The portrait ends below the remove button only when that button is shown (a photo exists).
+            portrait.Height = (hasPhoto ? remove.Bottom : set.Bottom) + Px(8);
             var textWidth = Math.Max(Px(100), width - left - card.Padding.Horizontal - Px(12));
             foreach (var label in fields.Controls.OfType<Label>()) label.MaximumSize = new Size(textWidth, 0);
             editPermissions.MaximumSize = new Size(textWidth, 0);
@@ -198,7 +199,7 @@ internal sealed class UserProfileCard : Panel
         photoStatus.ForeColor = error is null ? UiDesign.Muted : UiDesign.Red;
         set.Text = bytes is null ? "VLOŽIT FOTO" : "ZMĚNIT FOTO";
         // Remove requires everything set requires, plus an existing photo.
-        set.Enabled = writable && profile is not null && error is null; remove.Enabled = set.Enabled && bytes is not null; remove.Visible = bytes is not null;
+        set.Enabled = writable && profile is not null && error is null; remove.Enabled = set.Enabled && bytes is not null; remove.Visible = bytes is not null; hasPhoto = bytes is not null;
         // Any previous permissions are cleared, and editing stays disabled until ShowPermissions
         // receives a state.
         ShowPermissions(null, false);
