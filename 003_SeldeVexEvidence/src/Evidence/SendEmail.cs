@@ -260,9 +260,12 @@ namespace Evidence
                             }
                         }
                         // This is a synchronous send on the worker thread. Any exception,
-                        // including an invalid From address, lands in the empty catch, drops this
-                        // row's message and moves on to the next row.
-                        smtp.Send(mail);
+                        // including an invalid From address, lands in the catch, is written to
+                        // the error log, drops this row's message and moves on to the next row.
+                        using (smtp)
+                        {
+                            smtp.Send(mail);
+                        }
 
                         // History is written only after a successful send.
                         if (AppSettings.App_SaveEmailHistory)
@@ -271,7 +274,14 @@ namespace Evidence
                             em.byg(ztp, p1.Address, mail.To.ToString(), ab_th, tabulkaMailu, tabulkaMailu1);
                         }
                     }
-                    catch { }
+                    catch (Exception chyba)
+                    {
+                        new ErrToLog(chyba);
+                    }
+                    finally
+                    {
+                        mail.Dispose();
+                    }
                 }
             }
         }
@@ -357,7 +367,7 @@ namespace Evidence
                             bool konecMaileTemp = true;
                             // When this flag is set, the value stored for record dr.fyg() is read
                             // and compared with the combo's current selection. The extra recipient
-                            // is added only when they differ, or when the flag is off.
+                            // is added only when a selection exists and they differ, or when the flag is off.
                             bool filtrCisPanMnoDr = fce.ReturnBoolean(dtFiltry.Rows[j][StringDecoder.erd(1399882870)].ToString(), false, true, false);
                             string dq = string.Empty;
                             if (filtrCisPanMnoDr)
@@ -373,7 +383,7 @@ namespace Evidence
                             }
                             if (filtrCisPanMnoDr)
                             {
-                                if (dq == cm.SelectedValue.ToString())
+                                if (cm.SelectedValue == null || dq == cm.SelectedValue.ToString())
                                 {
                                     konecMaileTemp = false;
                                 }
@@ -607,7 +617,10 @@ namespace Evidence
                                 }
                             }
                         }
-                        smtp.Send(mail);
+                        using (smtp)
+                        {
+                            smtp.Send(mail);
+                        }
 
                         if (AppSettings.App_SaveEmailHistory)
                         {
@@ -615,7 +628,14 @@ namespace Evidence
                             em.byg(ds_tm, p1.Address, mail.To.ToString(), ab_th, tabulkaMailu, tabulkaMailu1);
                         }
                     }
-                    catch { }
+                    catch (Exception chyba)
+                    {
+                        new ErrToLog(chyba);
+                    }
+                    finally
+                    {
+                        mail.Dispose();
+                    }
                 }
             }
         }
@@ -659,6 +679,8 @@ namespace Evidence
             string chybneMaily = string.Empty;
             // Column 0 holds the check box and column 3 holds the addresses. Unchecked rows are
             // skipped.
+            fm.Invoke((MethodInvoker)delegate
+            {
             for (int i = 0; i < fm.bef.Rows.Count; i++)
             {
                 object ds = fm.bef[0, i].Value;
@@ -700,6 +722,7 @@ namespace Evidence
                     }
                 }
             }
+            });
 
             // odesílání mailu
             try
@@ -725,8 +748,8 @@ namespace Evidence
 
                 ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                string predmet = fm.beg.Text;
-                string zprava = fm.beh.Text;
+                string predmet = (string)fm.Invoke((Func<string>)(() => fm.beg.Text));
+                string zprava = (string)fm.Invoke((Func<string>)(() => fm.beh.Text));
                 SmtpClient smtp = new SmtpClient()
                 {
                     Host = AppSettings.se_host,
@@ -833,6 +856,7 @@ namespace Evidence
                 // In separate mode the message goes out once per address, with only To changed.
                 // Bcc is empty here because the addresses went into the list, not into Bcc. The
                 // history entry below therefore records only the last To.
+                using (smtp)
                 if (zMailuVelky)
                 {
                     foreach (string s in emails)
@@ -906,6 +930,10 @@ namespace Evidence
             {
                 MessageBox.Show(StringDecoder.erd(1399947702) + ex.Message, Ev.App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Stop);
             }
+            finally
+            {
+                mail.Dispose();
+            }
         }
         /// <summary>
         /// Sends on the caller's thread. Only adresa[0] is used. It is either a fixed keyword, a
@@ -921,11 +949,10 @@ namespace Evidence
                 Ev.AppSettings.LoadSettings();
             }
 
-            // Still no sender after reloading: nothing is sent.
+            // Still no sender after reloading: nothing is sent and the caller gets an exception.
             if (Ev.fce.NullSafeToString(AppSettings.se_from) == string.Empty)
             {
-                new Exception(StringDecoder.erd(1399883566));
-                return;
+                throw new Exception(StringDecoder.erd(1399883566));
             }
 
             string se_from = AppSettings.se_from;
@@ -934,11 +961,10 @@ namespace Evidence
             MailAddress p1 = new MailAddress(fromEmailArray[fromEmailArray.Length - 1], AppSettings.se_displayName);
             string se_psw = fce.Decrypt(AppSettings.se_psw, StringDecoder.erd(1400039318), true);
             string zpravaTemp = zprava;
-            // An empty array sends nothing.
+            // An empty array sends nothing and the caller gets an exception.
             if (adresa.Length == 0)
             {
-                new Exception(StringDecoder.erd(1399883679));
-                return;
+                throw new Exception(StringDecoder.erd(1399883679));
             }
             else
             {
@@ -995,7 +1021,10 @@ namespace Evidence
                     mail.Body = zpravaTemp;
                     // jeHtml decides whether the body is sent as HTML.
                     mail.IsBodyHtml = jeHtml;
-                    smtp.Send(mail);
+                    using (smtp)
+                    {
+                        smtp.Send(mail);
+                    }
 
                     // The note is written only after a successful send and records adresa[0] as
                     // given, not the resolved addresses.
@@ -1004,6 +1033,10 @@ namespace Evidence
                 catch (Exception ex)
                 {
                     new ErrToLog(ex, StringDecoder.erd(1399947702) + ex.Message , true);
+                }
+                finally
+                {
+                    mail.Dispose();
                 }
             }
         }
@@ -1082,11 +1115,18 @@ namespace Evidence
                     mail.From = p1;
                     mail.Subject = predmet;
                     mail.Body = zpravaTemp;
-                    smtp.Send(mail);
+                    using (smtp)
+                    {
+                        smtp.Send(mail);
+                    }
                 }
                 catch (Exception ex)
                 {
                     new ErrToLog(ex, StringDecoder.erd(1399947702) + ex.Message, true);
+                }
+                finally
+                {
+                    mail.Dispose();
                 }
             }
         }
@@ -1135,8 +1175,9 @@ namespace Evidence
                     {
                         predmet = string.Format(StringDecoder.erd(1399881733), je);
                     }
-                    // cols is declared outside the loop. When this row's eg is empty, cols keeps
-                    // the list from the previous row, or the empty list for the first row.
+                    // cols is declared outside the loop and is reset here, so a row with an
+                    // empty eg uses an empty list.
+                    cols = new List<ColumnsDescription>();
                     if (eg.Length > 0)
                     {
                         cols = new JavaScriptSerializer().Deserialize<List<ColumnsDescription>>(eg);
@@ -1164,8 +1205,8 @@ namespace Evidence
                             // applied. The table is appended below it and sent as HTML.
                             PosliEmailToUsers(adrPrij, predmet, v8 + StringDecoder.erd(1399881762) + BuildGridTable(sd.cyz, je), true);
 
-                            // PosliEmailToUsers logs failures itself and does not rethrow, so this
-                            // line is written whether or not the mail actually left.
+                            // PosliEmailToUsers logs SMTP failures itself and does not rethrow them,
+                            // so this line is written whether or not the mail actually left.
                             try
                             {
                                 string path1 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringDecoder.erd(1399883301));
