@@ -48,7 +48,7 @@ namespace Evidence
                 AdoSQLite ado = new AdoSQLite();
                 if (App.SQL)
                 {
-                    ado.SetQuery = "select table_name from information_schema.tables where table_type='BASE TABLE'";
+                    ado.SetQuery = "select table_name as name from information_schema.tables where table_type='BASE TABLE'";
                 }
                 else
                 {
@@ -63,14 +63,18 @@ namespace Evidence
                     // Only tables with names longer than 38 characters go into the script.
                     if (tableName.Length > 38)
                     {
-                        RTnQuery += "Delete From " + tableName + "\n\r";
+                        RTnQuery += "Delete From " + tableName + ";\n\r";
                         Count++;
                     }
                 }
                 // The wrapping statements are added only when at least one delete was written.
                 if (Count > 0)
                 {
-                    return "SET FOREIGN_KEY_CHECKS = 0;" + RTnQuery + "SET FOREIGN_KEY_CHECKS = 1;";
+                    if (App.SQL)
+                    {
+                        return "SET FOREIGN_KEY_CHECKS = 0;" + RTnQuery + "SET FOREIGN_KEY_CHECKS = 1;";
+                    }
+                    return "PRAGMA foreign_keys = OFF;" + RTnQuery + "PRAGMA foreign_keys = ON;";
                 }
                 else
                 {
@@ -79,9 +83,9 @@ namespace Evidence
             }
             catch (Exception Ex)
             {
-                // After being shown, the message is returned in place of a script.
+                // After the message is shown, an empty string is returned in place of a script.
                 MessageBox.Show(Ex.Message);
-                return Ex.Message;
+                return string.Empty;
             }
         }
     }
