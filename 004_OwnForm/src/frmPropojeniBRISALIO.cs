@@ -35,7 +35,7 @@ namespace OwnForm
 
         private void btnProchazet_Click(object sender, EventArgs e)
         {
-            FolderBrowserDialog folderPath = new FolderBrowserDialog();
+            using FolderBrowserDialog folderPath = new FolderBrowserDialog();
             folderPath.Description = "Výběr složky BRISALIO:";
             DialogResult result = folderPath.ShowDialog();
 
@@ -47,7 +47,7 @@ namespace OwnForm
 
         private void btnProchazetCenik_Click(object sender, EventArgs e)
         {
-            OpenFileDialog folderPath = new OpenFileDialog();
+            using OpenFileDialog folderPath = new OpenFileDialog();
             folderPath.Filter = "Sešit aplikace Excel (*.xlsx)|*.xlsx";
             DialogResult result = folderPath.ShowDialog();
 
@@ -242,8 +242,14 @@ namespace OwnForm
                 return;
             }
 
-            // The work runs in the background. Clicking again while it is still running would make
-            // RunWorkerAsync throw.
+            // The work runs in the background. A click while it is still running is ignored,
+            // because RunWorkerAsync would then throw.
+            if (backgroundWorker1.IsBusy)
+                return;
+
+            dgv.Enabled = false;
+            btnVycistit.Enabled = false;
+            btnNacistZeSchranky.Enabled = false;
             backgroundWorker1.RunWorkerAsync();
             
         }
@@ -331,7 +337,7 @@ namespace OwnForm
                         // to the catalogue.
                         if (dt.Rows.Count == 0)
                         {
-                            dgv.Rows[i].Cells[1].Value = "N/A";
+                            dgv.Invoke((Action)(() => dgv.Rows[i].Cells[1].Value = "N/A"));
                             // Progress is the share of grid rows done. For example, row index 2 of
                             // 4 rows gives 3 / 4 * 100 = 75.
                             double procentaNA = (i + 1d) / dgv.Rows.Count * 100d;
@@ -340,7 +346,7 @@ namespace OwnForm
                         }
                         else
                         {
-                            dgv.Rows[i].Cells[1].Value = "OK";
+                            dgv.Invoke((Action)(() => dgv.Rows[i].Cells[1].Value = "OK"));
                             pocPolozekOK++;
                         }
 
@@ -374,28 +380,28 @@ namespace OwnForm
                                 // number, and an INSERT follows.
                                 int id = adosql.ReturnIntOneValueTransaction();
 
-                                int radekTop = findRadek(cv, workSheet, lastRow, idxTop);
+                                int radekTop = idxTop > 0 ? findRadek(cv, workSheet, lastRow, idxTop) : -1;
 
                                 // findRadek returns -1 when nothing is found, or a row of at least
                                 // 2, because row 1 holds the headers. So "> 1" means a price row
                                 // was found.
                                 if (radekTop > 1)
-                                    dgv.Rows[i].Cells[2].Value = "OK";
+                                    dgv.Invoke((Action)(() => dgv.Rows[i].Cells[2].Value = "OK"));
                                 else
-                                    dgv.Rows[i].Cells[2].Value = "N/A";
+                                    dgv.Invoke((Action)(() => dgv.Rows[i].Cells[2].Value = "N/A"));
 
                                 // Without a price row, every tier price is 0. A missing column
                                 // (index 0) or a value that is not a number also falls back to 0.
-                                double colc1 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC1]).Value, 0) : 0;
-                                double colc3 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC3]).Value, 0) : 0;
-                                double colc5 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC5]).Value, 0) : 0;
-                                double colc10 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC10]).Value, 0) : 0;
-                                double colc20 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC20]).Value, 0) : 0;
-                                double colc25 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC25]).Value, 0) : 0;
-                                double colc50 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC50]).Value, 0) : 0;
-                                double colc100 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC100]).Value, 0) : 0;
-                                double colc250 = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC250]).Value, 0) : 0;
-                                double colcspec = radekTop > 1 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxCSpec]).Value, 0) : 0;
+                                double colc1 = radekTop > 1 && idxC1 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC1]).Value, 0) : 0;
+                                double colc3 = radekTop > 1 && idxC3 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC3]).Value, 0) : 0;
+                                double colc5 = radekTop > 1 && idxC5 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC5]).Value, 0) : 0;
+                                double colc10 = radekTop > 1 && idxC10 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC10]).Value, 0) : 0;
+                                double colc20 = radekTop > 1 && idxC20 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC20]).Value, 0) : 0;
+                                double colc25 = radekTop > 1 && idxC25 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC25]).Value, 0) : 0;
+                                double colc50 = radekTop > 1 && idxC50 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC50]).Value, 0) : 0;
+                                double colc100 = radekTop > 1 && idxC100 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC100]).Value, 0) : 0;
+                                double colc250 = radekTop > 1 && idxC250 > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxC250]).Value, 0) : 0;
+                                double colcspec = radekTop > 1 && idxCSpec > 0 ? Ev.fce.IsDouble2((workSheet.Cells[radekTop, idxCSpec]).Value, 0) : 0;
 
                                 // A lookup result of -1 means no active item exists with this
                                 // product number. The same parameter set then feeds either the
@@ -448,8 +454,10 @@ namespace OwnForm
                                         ImageHelper converter = new ImageHelper();
                                         // The catalogue item only gets a 32x32 PNG thumbnail. The
                                         // full-size image goes into tb_a_Obrazky further down.
-                                        im = im.ScaleImage(32, 32);
-                                        byte[] bImage = converter.ImageToByte(im, System.Drawing.Imaging.ImageFormat.Png);
+                                        System.Drawing.Image imScaled = im.ScaleImage(32, 32);
+                                        byte[] bImage = converter.ImageToByte(imScaled, System.Drawing.Imaging.ImageFormat.Png);
+                                        imScaled.Dispose();
+                                        im.Dispose();
 
                                         adosql.AddParameter("@col_VykresPol", bImage, true);
 
@@ -519,7 +527,7 @@ namespace OwnForm
                                 else
                                     adosql.AddParameter("@col_CSpec", "");
 
-                                if(radekTop > 1)
+                                if(radekTop > 1 && idxDate > 0)
                                     adosql.AddParameterAsDate("@col_DatumCeny", "1." + (workSheet.Cells[radekTop, idxDate]).Value.NullSafeToString());                               
                                 else
                                     adosql.AddParameterAsDate("@col_DatumCeny", "");
@@ -978,6 +986,10 @@ namespace OwnForm
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            dgv.Enabled = true;
+            btnVycistit.Enabled = true;
+            btnNacistZeSchranky.Enabled = true;
+
             // Cancelled is set only by DoWork when Zpracuj returns false.
             if (e.Cancelled)
             {

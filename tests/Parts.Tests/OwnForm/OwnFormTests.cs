@@ -132,6 +132,11 @@ namespace Parts.Tests.OwnForm
                 Assert.Equal(new[] { "D-110|plech|0,5|1|2", "P-200|podsestava||2|1", "P-210|plech||5|3" }, parts);
             }
             Assert.Equal(3, Query("SELECT Id FROM tb_b_Dily WHERE col_Material IS NOT NULL").Rows.Count);
+            // A price list without one tier's column still goes through.
+            using (ExcelPackage p = new ExcelPackage(new FileInfo(cenik))) { p.Workbook.Worksheets[1].Cells[1, 10].Value = null; p.Save(); }
+            messages.Clear();
+            Run(() => Get<Button>(f, "btnZpracovat").PerformClick(), until: () => messages.Count > 0);
+            Assert.Equal(new[] { "Hotovo" }, messages);
         }
 
         [Fact]
