@@ -23,6 +23,15 @@ namespace BrisalioControls
 
 
         bool _crossDisabled = false;
+        Font _ownFont;
+
+        private void SetOwnFont(FontStyle style)
+        {
+            Font old = _ownFont;
+            _ownFont = new Font(Font, style);
+            Font = _ownFont;
+            if (old != null) old.Dispose();
+        }
 
         [DebuggerHidden]
         protected override void WndProc(ref Message m)
@@ -159,7 +168,7 @@ namespace BrisalioControls
                 ForeColor = SystemColors.WindowText;
                 // The new font is built from the current one, so family and size are kept and only
                 // the style changes.
-                Font = new Font(Font, FontStyle.Regular);
+                SetOwnFont(FontStyle.Regular);
             }
             else
             {
@@ -167,12 +176,12 @@ namespace BrisalioControls
                 if (_crossDisabled == true)
                 {
                     ForeColor = SystemColors.ControlDark;
-                    Font = new Font(Font, FontStyle.Strikeout);
+                    SetOwnFont(FontStyle.Strikeout);
                 }
                 else
                 {
                     ForeColor = SystemColors.WindowText;
-                    Font = new Font(Font, FontStyle.Regular);
+                    SetOwnFont(FontStyle.Regular);
                 }
             }
         }
