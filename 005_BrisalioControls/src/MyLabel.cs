@@ -61,6 +61,8 @@ namespace BrisalioControls
             set
             {
                 _dblValue = value;
+                base.Text = value.ToString();
+                Invalidate();
             }
         }
 
@@ -107,7 +109,10 @@ namespace BrisalioControls
             {
                 x--;
             }
-            e.Graphics.DrawString(text, Font, new SolidBrush(ForeColor), x, y-1);
+            using (SolidBrush brush = new SolidBrush(ForeColor))
+            {
+                e.Graphics.DrawString(text, Font, brush, x, y-1);
+            }
         }
 
         public override string Text
