@@ -71,7 +71,7 @@ namespace BrisalioControls
             {
                 Font subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize));
                 // Bold carries over to the index font; other styles such as italic do not.
-                if (Font.Bold == true) subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize), FontStyle.Bold);
+                if (Font.Bold == true) { subScrFont.Dispose(); subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize), FontStyle.Bold); }
 
                 // The formatted range is left selected when the method returns.
                 Select(selStrt, m_SubscriptTxt.Length);
@@ -88,7 +88,7 @@ namespace BrisalioControls
             if (selStrt != -1)
             {
                 Font subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize));
-                if (Font.Bold == true) subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize), FontStyle.Bold);
+                if (Font.Bold == true) { subScrFont.Dispose(); subScrFont = new Font(this.Font.FontFamily, (this.Font.Size + m_CustomFontSize), FontStyle.Bold); }
 
                 Select(selStrt, m_SubscriptTxt.Length);
                 // The offset is negated, so the default -3 raises the text by 3 px.
