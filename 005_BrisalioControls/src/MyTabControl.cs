@@ -127,12 +127,14 @@ namespace BrisalioControls
             // value draws left-aligned and vertically centred.
             if (_TextAlign == TextAlign.Center)
             {
-                var _stringFlags = new StringFormat();
+                using (var _stringFlags = new StringFormat())
+                {
                 _stringFlags.Alignment = StringAlignment.Center;
                 _stringFlags.LineAlignment = StringAlignment.Center;
                 // The caption is drawn into GetTabRect rather than e.Bounds; both describe the
                 // same tab.
-                g.DrawString(_tabPage.Text, _tabFont, _textBrush, (RectangleF)_tabBounds, new StringFormat(_stringFlags));
+                g.DrawString(_tabPage.Text, _tabFont, _textBrush, (RectangleF)_tabBounds, _stringFlags);
+                }
             }
             else if (_TextAlign == TextAlign.Vertically)
             {
@@ -141,15 +143,16 @@ namespace BrisalioControls
                 _stringFlags.LineAlignment = StringAlignment.Center;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
-                // A translation by zero leaves the origin unchanged; the rotation below is applied
-                // about the control origin.
-                e.Graphics.TranslateTransform(0, 0);
+                // The origin is moved to the tab's top-left corner; the rotation below is applied
+                // about that point.
+                e.Graphics.TranslateTransform(_tabBounds.Left, _tabBounds.Top);
                 // After a -90 degree rotation the x axis points up, so the negative x below moves
                 // the text up by the tab height less 10 pixels.
                 g.RotateTransform(-90);
-                // The rotation is never reset, so anything drawn later on this Graphics in the
-                // same call is also rotated.
+                // The transform is reset after the caption, so later drawing is not rotated.
                 g.DrawString(_tabPage.Text, _tabFont, _textBrush, -(_tabBounds.Height - 10), 10);
+                g.ResetTransform();
+                _stringFlags.Dispose();
             }
             else
             {
@@ -239,6 +242,7 @@ namespace BrisalioControls
                             // The bitmap is drawn over the tab rectangle at its original size.
                             e.Graphics.DrawImage(target, mainRect);
                         }
+                        img.Dispose();
                     }
                 }
             }
