@@ -35,8 +35,8 @@ namespace BrisalioControls
 
 
         /// <summary>
-        /// Same drawing as MyTabControl with the caption always centred; the text brush is not
-        /// released at the end of this method.
+        /// Same drawing as MyTabControl with the caption always centred; the text brush is
+        /// released after the caption is drawn.
         /// </summary>
         protected override void OnDrawItem(DrawItemEventArgs e)
         {
@@ -96,7 +96,9 @@ namespace BrisalioControls
             var _stringFlags = new StringFormat();
             _stringFlags.Alignment = StringAlignment.Center;
             _stringFlags.LineAlignment = StringAlignment.Center;
-            g.DrawString(_tabPage.Text, _tabFont, _textBrush, (RectangleF)_tabBounds, new StringFormat(_stringFlags));
+            g.DrawString(_tabPage.Text, _tabFont, _textBrush, (RectangleF)_tabBounds, _stringFlags);
+            _stringFlags.Dispose();
+            _textBrush.Dispose();
 
             if (ImageList != null)
             {
@@ -121,6 +123,7 @@ namespace BrisalioControls
                         float yImage = (tBounds.Height - img.Height) / 2f + tBounds.Y;
 
                         e.Graphics.DrawImage(img, xImage, yImage);
+                        img.Dispose();
                     }
                 }
             }
