@@ -143,6 +143,7 @@ namespace BrisalioControls
                 ControlPaint.DrawBorder(g, ClientRectangle, _borderColor, _borderStyle);
                 // Mono paints text boxes itself and never calls OnPaint, so the placeholder is drawn here.
                 if (waterMarkTextEnabled) OnPaint(new PaintEventArgs(g, ClientRectangle));
+                g.Dispose();
 
             }
             //WM_PASTE
@@ -152,7 +153,7 @@ namespace BrisalioControls
                 if (iData.GetDataPresent(DataFormats.Text))
                 {
                     var PastedText = (string)iData.GetData(DataFormats.Text);
-                    string NewTextBoxString = Text;
+                    string NewTextBoxString = base.Text;
                     if (SelectionLength > 0)
                     {
                         // With the selection at the start, the pasted text replaces the first
@@ -632,13 +633,17 @@ namespace BrisalioControls
                 // length: Mono counts more than that for a multi-line selection).
                 string strCheckIn = base.Text.Substring(0, SelectionStart) + e.KeyChar.ToString() + base.Text.Substring(SelectionStart + base.SelectedText.Length);
                 // Where the decimal separator is a comma and the group separator is not a dot, a
-                // typed dot is checked as a comma; the dot itself is still inserted.
+                // typed dot is checked as a comma; in numeric mode a comma is inserted in its place.
                 if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == ","
                     && CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator != ".")
                 {
                     if (strCheckIn.Contains('.'))
                     {
                         strCheckIn = strCheckIn.Replace('.', ',');
+                    }
+                    if (_useAsNumericTextBox && e.KeyChar == '.')
+                    {
+                        e.KeyChar = ',';
                     }
                 }
 
@@ -705,6 +710,7 @@ namespace BrisalioControls
         private void EnableWaterMark()
         {
             // The current font is saved so it can be restored when user painting is turned off.
+            oldFont?.Dispose();
             oldFont = new Font(Font.FontFamily, Font.Size, Font.Style, Font.Unit);
             SetStyle(ControlStyles.UserPaint, true);
             waterMarkTextEnabled = true;
@@ -717,7 +723,10 @@ namespace BrisalioControls
             waterMarkTextEnabled = false;
             SetStyle(ControlStyles.UserPaint, false);
             if (oldFont != null)
-                Font = new Font(oldFont.FontFamily, oldFont.Size, oldFont.Style, oldFont.Unit);
+            {
+                Font = oldFont;
+                oldFont = null;
+            }
         }
 
         private void WaterMark_FontChanged(object sender, EventArgs args)
@@ -726,6 +735,7 @@ namespace BrisalioControls
             {
                 // A font change while the placeholder shows updates the saved font so it is
                 // restored later.
+                oldFont?.Dispose();
                 oldFont = new Font(Font.FontFamily, Font.Size, Font.Style, Font.Unit);
                 Refresh();
             }
