@@ -73,9 +73,11 @@ namespace BrisalioControls
             
 
         }
+        ToolTip tt;
         void NastavToolTip()
         {
-            ToolTip tt = new ToolTip();
+            if (tt == null)
+                tt = new ToolTip();
             tt.ToolTipIcon = ToolTipIcon.Info;
             tt.SetToolTip(this, string.Empty);
             if (inputType == TypTolerance.Delkova)
