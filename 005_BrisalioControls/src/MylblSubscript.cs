@@ -102,7 +102,7 @@ namespace BrisalioControls
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            SolidBrush myBrush = new SolidBrush(this.ForeColor);
+            SolidBrush myBrush = new SolidBrush(this.Enabled ? this.ForeColor : Color.FromKnownColor(KnownColor.ControlDarkDark));
             // Measured with GenericTypographic to avoid default padding, so the index starts
             // directly after the main text.
             Size sizText = Size.Round(e.Graphics.MeasureString(this.Text
@@ -144,12 +144,6 @@ namespace BrisalioControls
                
             }
 
-            if(this.Enabled == false)
-            {
-                // The brush was already made from the earlier color, so the dimmed color shows
-                // only from the next paint.
-                this.ForeColor = Color.FromKnownColor(KnownColor.ControlDarkDark);
-            }
             myBrush.Dispose();
         }
         //-- On changed, update the font size of the subscripttext
