@@ -90,7 +90,7 @@ namespace BrisalioControls
         #region Pridat
         private void btnPridat_Click(object sender, EventArgs e)
         {
-            OpenFileDialog open = new OpenFileDialog();
+            using OpenFileDialog open = new OpenFileDialog();
             open.Title = "Výběr souboru";
             open.Filter = "PDF soubory (.pdf)|*.pdf|All files (*.*)|*.*";
 
@@ -106,7 +106,7 @@ namespace BrisalioControls
                 string safeFileName = open.SafeFileName;
                 // Cesta keeps the folder with its trailing separator, so Otevrit can rebuild the
                 // full path by appending Nazev.
-                string path = fileName.Replace(safeFileName, "");
+                string path = fileName.Substring(0, fileName.Length - safeFileName.Length);
 
                 myDataGridView1[col_Cesta.Index, i].Value = path;
                 myDataGridView1[col_Nazev.Index, i].Value = safeFileName;
