@@ -41,7 +41,7 @@ namespace OwnForm
         {
             try
             {
-                SaveFileDialog fd = new SaveFileDialog();
+                using SaveFileDialog fd = new SaveFileDialog();
                 fd.Filter = "Soubor xml (*.xml)|*.xml";
 
                 if (fd.ShowDialog() == DialogResult.OK)

@@ -75,7 +75,7 @@ namespace OwnForm
                     return;
                 }
 
-                SaveFileDialog dialog = new SaveFileDialog();
+                using SaveFileDialog dialog = new SaveFileDialog();
                 dialog.Filter = Translate.LngM("m315", "Sešit aplikace Excel (*.xlsx)|*.xlsx");
                 dialog.Title = Translate.LngF("Export do Excelu");
                 dialog.FileName = DateTime.Now.ToShortDateString() + " " + fce.RemoveIllegalFileNameChars("NOK_Zmetkovitost", ""); // nazev souboru

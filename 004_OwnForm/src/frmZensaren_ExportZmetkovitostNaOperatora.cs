@@ -185,7 +185,7 @@ namespace OwnForm
                     return;
                 }
  
-                SaveFileDialog saveFileDialog1 = new SaveFileDialog();
+                using SaveFileDialog saveFileDialog1 = new SaveFileDialog();
                 saveFileDialog1.Filter = Ev.Translate.LngM("m315", "Sešit aplikace Excel (*.xlsx)|*.xlsx");
                 saveFileDialog1.Title = Ev.Translate.LngF("Export do Excelu");
                 saveFileDialog1.FileName = DateTime.Now.ToShortDateString() + " " + Ev.fce.RemoveIllegalFileNameChars("NOK_Zmetkovitost", "");

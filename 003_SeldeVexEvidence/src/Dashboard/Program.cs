@@ -497,7 +497,7 @@ internal sealed partial class MainForm : Form
 
         internal void dkq()
         {
-            var fd = new FolderBrowserDialog
+            using var fd = new FolderBrowserDialog
             {
                 Description = "Vyber složku pro sekundární zálohy EVIDENCE",
                 UseDescriptionForTitle = true,
