@@ -181,8 +181,8 @@ internal static class AssetLocations
         if (latest is null) return new("UNKNOWN", "Lokalita neznámá");
         var at = events.Where(e => e.At == latest).ToArray();
         var codes = at.Select(e => e.Code).Distinct().ToArray();
-        // Transit applies only when every event at the latest time is E02 or E04; a mix with
-        // placing events is a conflict.
+        // Transit applies only to a single code, E02 or E04, at the latest time; E02 with E04 (a
+        // simultaneous movement) or a mix with placing events is a conflict.
         if (codes.Contains("E02") || codes.Contains("E04"))
             return codes.Length == 1 ? new("TRANSIT", "Na cestě – lokalita neznámá", latest)
                 : new("CONFLICT", "Rozpor evidence", latest);
