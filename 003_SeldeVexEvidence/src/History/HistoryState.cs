@@ -111,23 +111,23 @@ internal static class HistoryState
         var active = canonical.ToLookup(x => (x.Gtin, x.Serial));
         return approved.Keys.Concat(grouped.Select(g => g.Key)).Distinct().OrderBy(k => k.Item1, StringComparer.Ordinal).ThenBy(k => k.Item2, StringComparer.Ordinal).Select(k =>
         {
-            var has = approved.TryGetValue(k, out var reg);
-            var ae = Sort(grouped[k]);
-            var ac = Sort(active[k]);
+            var isApproved = approved.TryGetValue(k, out var reg);
+            var history = Sort(grouped[k]);
+            var effective = Sort(active[k]);
             var warnings = new SortedSet<string>(StringComparer.Ordinal);
-            var retirement = Unknown(has ? "REGISTERED_NO_RETIREMENT" : "UNKNOWN");
+            var retirement = Unknown(isApproved ? "REGISTERED_NO_RETIREMENT" : "UNKNOWN");
             var movement = Unknown();
-            var customer = Unknown();
-            var transit = Unknown();
-            var cb = Unknown("NO_RECORD");
-            var condition = Unknown();
+            var service = Unknown();
+            var btk = Unknown();
+            var inventory = Unknown("NO_RECORD");
+            var hygiene = Unknown();
             var retirementSeen = false;
             // Checked over all events, including those dropped from the active set.
-            if (ae.Any(e => e.SpRejection != null)) warnings.Add("SP_REJECTED_MOVEMENT");
-            if (ac.Select(e => e.Date).Concat(reg == null ? [] : [reg.ProductionDate]).Distinct(StringComparer.Ordinal).Count() > 1) warnings.Add("PRODUCTION_DATE_CONFLICT");
+            if (history.Any(e => e.SpRejection != null)) warnings.Add("SP_REJECTED_MOVEMENT");
+            if (effective.Select(e => e.Date).Concat(reg == null ? [] : [reg.ProductionDate]).Distinct(StringComparer.Ordinal).Count() > 1) warnings.Add("PRODUCTION_DATE_CONFLICT");
             // Groups come in ascending time order because the events are sorted, so a later
             // instant overwrites each dimension and the latest instant wins.
-            foreach (var group in ac.GroupBy(x => x.At))
+            foreach (var group in effective.GroupBy(x => x.At))
             {
                 var retire = group.Where(x => x.Code == "E08").ToArray();
                 var logistic = group.Where(x => x.Code is "E01" or "E02" or "E03" or "E04").ToArray();
@@ -166,9 +166,9 @@ internal static class HistoryState
                     var occurred = group.Where(x => x.Code == code).ToArray();
                     if (occurred.Length == 0) continue;
                     var recorded = Value("RECORDED", occurred);
-                    if (code == "E05") customer = recorded;
-                    else if (code == "E06") transit = recorded;
-                    else cb = recorded;
+                    if (code == "E05") service = recorded;
+                    else if (code == "E06") btk = recorded;
+                    else inventory = recorded;
                 }
                 // E01 and E04 count both as movement and as a return.
                 var returnEvents = group.Where(x => x.Code is "E01" or "E04" or "E09").ToArray();
@@ -178,12 +178,12 @@ internal static class HistoryState
                     var disinfection = returnEvents.Any(x => x.Code == "E09");
                     if (ret && disinfection)
                     {
-                        condition = Value("CONFLICT", returnEvents, "SIMULTANEOUS_RETURN_DISINFECTION"); warnings.Add("SIMULTANEOUS_RETURN_DISINFECTION");
+                        hygiene = Value("CONFLICT", returnEvents, "SIMULTANEOUS_RETURN_DISINFECTION"); warnings.Add("SIMULTANEOUS_RETURN_DISINFECTION");
                     }
-                    else condition = Value(ret ? "RETURN_RECORDED" : "DISINFECTION_RECORDED", returnEvents);
+                    else hygiene = Value(ret ? "RETURN_RECORDED" : "DISINFECTION_RECORDED", returnEvents);
                 }
             }
-            return new AssetState(k.Item1, k.Item2, has, ae, ac, retirement, movement, customer, transit, cb, condition, [.. warnings]);
+            return new AssetState(k.Item1, k.Item2, isApproved, history, effective, retirement, movement, service, btk, inventory, hygiene, [.. warnings]);
         }).ToArray();
     }
 
