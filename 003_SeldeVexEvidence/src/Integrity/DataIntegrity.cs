@@ -188,7 +188,7 @@ internal static class DataIntegrity
         var sha = ZipCsvReader.Hash(raw);
         // The exact ZIP bytes are preserved before parsing or database access.
         ZipCsvReader.WriteNew(Combine(audit, "original.zip"), raw);
-        var ei = 0; var es = 0; var si = 0; var ss = 0; var su = 0; BackupReceipt? backup = null;
+        var evidenceInserted = 0; var evidenceSkipped = 0; var sessionsInserted = 0; var sessionsSkipped = 0; var sessionsUpdated = 0; BackupReceipt? backup = null;
         var provenance = new List<object>();
         // Set only after prepared.json is written, so a later generic failure is reported as
         // COMMIT_OR_GUARD_FAILURE rather than BACKUP_OR_IO_FAILURE.
@@ -213,12 +213,12 @@ internal static class DataIntegrity
                     if (db.Version() >= 3 && r.Table == "evidence_records" && db.Scalar("SELECT count(*) FROM manual_events WHERE record_id IS " + Literal(r.Values[0])) != "0")
                     { Write(Combine(audit, "conflict.json"), new { Table = r.Table, Row = r.Row, Identity = r.Values[0], ConflictField = new[] { "origin" }, SourceZipSha = sha }); throw new ImportRejected("UUID_CONFLICT"); }
                     var q = Q(r.Table); var key = Key(r);
-                    var has = db.Scalar("SELECT count(*) FROM " + q + " WHERE " + key) == "1";
+                    var exists = db.Scalar("SELECT count(*) FROM " + q + " WHERE " + key) == "1";
                     // An existing row conflicts only when it differs; an exact replay is a SKIP.
                     var finishing = false;
                     string? sp = null;
                     // An existing row that matches exactly is a SKIP and runs no write.
-                    if (has && !ExistsEqual(db, r))
+                    if (exists && !ExistsEqual(db, r))
                     {
                         var prior = Stored(db, r.Table == "inventory_sessions", key).Single();
                         // 既有 session 由 OPEN 轉 FINISHED 時就地更新，其餘差異皆為衝突。
@@ -240,7 +240,7 @@ internal static class DataIntegrity
                             throw new ImportRejected("UUID_CONFLICT");
                         }
                     }
-                    if (!has)
+                    if (!exists)
                     {
                         // Runs only for new rows on schema 12 or later. A non-null result still
                         // inserts the row, which is then marked and recorded as
@@ -252,18 +252,18 @@ internal static class DataIntegrity
                     }
                     // Evidence is only ever inserted or skipped; sessions can also be updated in
                     // place.
-                    if (r.Table == "evidence_records") { if (has) es++; else ei++; }
-                    else if (finishing) su++;
-                    else if (has) ss++; else si++;
+                    if (r.Table == "evidence_records") { if (exists) evidenceSkipped++; else evidenceInserted++; }
+                    else if (finishing) sessionsUpdated++;
+                    else if (exists) sessionsSkipped++; else sessionsInserted++;
                     // Finished sessions were already recorded with their prior values.
-                    if (!finishing) provenance.Add(new { Table = r.Table, Row = r.Row, Identity = r.Values[0], Mode = has ? "SKIP" : sp is not null ? "SP_REJECTED_MOVEMENT" : "INSERT", SpRejectionReason = sp, SourceZipSha = sha });
+                    if (!finishing) provenance.Add(new { Table = r.Table, Row = r.Row, Identity = r.Values[0], Mode = exists ? "SKIP" : sp is not null ? "SP_REJECTED_MOVEMENT" : "INSERT", SpRejectionReason = sp, SourceZipSha = sha });
                 }
                 // Runs after all rows, so pre-v12 evidence that precedes its session in package
                 // order is still checked.
                 foreach (var s in sessions) ValidateSession(db, s);
                 // v6 起，提交前擷取使用者歷史。
                 if (db.Version() >= 6) UserRegistry.CaptureHistory(db, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                Write(Combine(audit, "prepared.json"), new { Stage = "PREPARED_NOT_COMMITTED", SourceZipSha = sha, EvidenceInserted = ei, EvidenceSkipped = es, InventoryInserted = si, InventorySkipped = ss, SessionsUpdated = su, Provenance = provenance });
+                Write(Combine(audit, "prepared.json"), new { Stage = "PREPARED_NOT_COMMITTED", SourceZipSha = sha, EvidenceInserted = evidenceInserted, EvidenceSkipped = evidenceSkipped, InventoryInserted = sessionsInserted, InventorySkipped = sessionsSkipped, SessionsUpdated = sessionsUpdated, Provenance = provenance });
                 committing = true;
             });
             status = "PASS";
@@ -278,9 +278,9 @@ internal static class DataIntegrity
         {
             Write(Combine(audit, "quarantine.json"), new { Stage = status, ErrorCode = error, SourceZipSha = sha, QuarantinedFile = "original.zip" });
             // A non-PASS result never reports inserted, skipped or updated rows.
-            ei = es = si = ss = su = 0;
+            evidenceInserted = evidenceSkipped = sessionsInserted = sessionsSkipped = sessionsUpdated = 0;
         }
-        var result = new ImportResult(status, ei, es, si, ss, error, sha, audit, backup, su);
+        var result = new ImportResult(status, evidenceInserted, evidenceSkipped, sessionsInserted, sessionsSkipped, error, sha, audit, backup, sessionsUpdated);
         // result.json is written for every outcome. Being outside the try, a failure here
         // propagates to the caller.
         Write(Combine(audit, "result.json"), result);
