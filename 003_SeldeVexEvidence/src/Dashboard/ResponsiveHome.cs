@@ -179,14 +179,14 @@ internal sealed class ResponsiveHome : Panel
                 : "—";
         metrics =
         [
-            MakeCard("Schválený majetek", Exz("Schválený majetek"), Petrol, numberFont),
-            MakeCard("Ve skladu", Exz("Ve skladu"), Petrol, numberFont),
-            MakeCard("U zákazníků", Exz("U zákazníků"), Petrol, numberFont),
+            MakeCard("Schválený majetek", CountText("Schválený majetek"), Petrol, numberFont),
+            MakeCard("Ve skladu", CountText("Ve skladu"), Petrol, numberFont),
+            MakeCard("U zákazníků", CountText("U zákazníků"), Petrol, numberFont),
             MakeCard("V převozu", inTransit, Petrol, numberFont),
-            MakeCard("Vyřazené", Exz("Vyřazené"), Muted, numberFont)
+            MakeCard("Vyřazené", CountText("Vyřazené"), Muted, numberFont)
         ];
         HashSet<string> mainNames = new(["Schválený majetek", "Ve skladu", "U zákazníků", "Vyřazené"], StringComparer.Ordinal);
-        string Exz(string name) => values.TryGetValue(name, out int count) ? N(count) : "—";
+        string CountText(string name) => values.TryGetValue(name, out int count) ? N(count) : "—";
         assetDetail = L(string.Join("   |   ", totals.Where(x => !mainNames.Contains(x.Name)).Select(x => x.Name + ": " + N(x.Count))), smallFont, Navy);
         string[] primary = ["BTK_OVERDUE", "BTK_RESULT_UNKNOWN", "SERVICE_FAULT_UNRESOLVED", "HYGIENE_PENDING_DISINFECTION", "HYGIENE_UNKNOWN"];
         (string Text, int Count, string Key)[] orderedWarnings = warnings
