@@ -55,7 +55,7 @@ namespace Evidence
                     ado.SetQuery = "SELECT name FROM sqlite_master WHERE type='table' order by name";
                 }
                 DataTable dt = ado.ReturnDataTable();
-                string RTnQuery = string.Empty;
+                string deleteQuery = string.Empty;
                 int Count = 0;
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -63,7 +63,7 @@ namespace Evidence
                     // Only tables with names longer than 38 characters go into the script.
                     if (tableName.Length > 38)
                     {
-                        RTnQuery += "Delete From " + tableName + ";\n\r";
+                        deleteQuery += "Delete From " + tableName + ";\n\r";
                         Count++;
                     }
                 }
@@ -72,9 +72,9 @@ namespace Evidence
                 {
                     if (App.SQL)
                     {
-                        return "SET FOREIGN_KEY_CHECKS = 0;" + RTnQuery + "SET FOREIGN_KEY_CHECKS = 1;";
+                        return "SET FOREIGN_KEY_CHECKS = 0;" + deleteQuery + "SET FOREIGN_KEY_CHECKS = 1;";
                     }
-                    return "PRAGMA foreign_keys = OFF;" + RTnQuery + "PRAGMA foreign_keys = ON;";
+                    return "PRAGMA foreign_keys = OFF;" + deleteQuery + "PRAGMA foreign_keys = ON;";
                 }
                 else
                 {
