@@ -152,7 +152,7 @@ internal static class RuianMonthly
             var dir = Path.GetDirectoryName(prep.Next.DbPath)!;
             Guard.Need(Read<MonthlyPending>(Path.Combine(dir, "LOCAL-RECEIPT.json")) == prep,
                 "Protokol kandidáta nesouhlasí.");
-            using var nk = OpenIdentity(legacy, prep.Next, null, default).Keep;
+            using var nextKeep = OpenIdentity(legacy, prep.Next, null, default).Keep;
             var protectedIds = Protected(work);
             AdmChange[] changes;
             using (var A = new ReadDb(old.DbPath, false)) using (var B = new ReadDb(prep.Next.DbPath, false))
