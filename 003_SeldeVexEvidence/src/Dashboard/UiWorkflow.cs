@@ -42,8 +42,8 @@ internal sealed class UserPermissionsEditor : Form
         content.Controls.Add(UiDesign.Info($"NUMER ID: {profile.Id} | {profile.Fields.FirstName} {profile.Fields.LastName}"));
         content.Controls.Add(UiDesign.Info("Nastavení WIN MASTER. Změny se publikují při SYNC; telefon je převezme při příští úspěšné synchronizaci (Android 0.17.0+)."));
         content.Controls.Add(count);
-        // 511 has the nine lowest bits set (2^9 − 1), one for each check box.
-        var allow = UiDesign.Button("Povolit vše", () => SetMask(511L));
+        // PermissionBits.All has the nine lowest bits set, one for each check box.
+        var allow = UiDesign.Button("Povolit vše", () => SetMask(PermissionBits.All));
         // 0 gives a configured but empty mask; only a null mask shows the not-configured note.
         var none = UiDesign.Button("Odebrat vše", () => SetMask(0));
         bulk = new FlowLayoutPanel { AutoSize = true, WrapContents = true, AutoSizeMode = AutoSizeMode.GrowOnly }; bulk.Controls.AddRange([allow, none]);
