@@ -360,7 +360,7 @@ internal static class UserRegistry
     internal static void ValidatePhoto(byte[] bytes)
     {
         int n = bytes.Length;
-        Need(n is >= 4 and <= 131_072 && bytes[0] == 0xff && bytes[1] == 0xd8, "PHOTO_JPEG_REQUIRED");
+        Need(n is >= 4 and <= UserPhotos.MaxOutput && bytes[0] == 0xff && bytes[1] == 0xd8, "PHOTO_JPEG_REQUIRED");
         bool frame = false, scan = false, eoi = false, entropy = false; int i = 2;
         while (i < bytes.Length)
         {
@@ -387,14 +387,14 @@ internal static class UserRegistry
             // The SOF payload holds precision at i+2, height at i+3..i+4 and width at i+5..i+6,
             // all big-endian; len >= 8 keeps these bytes inside the segment. Only one frame is
             // allowed, and it must be C0, C1 or C2 at exactly 256×256.
-            if (sof) { Need(!frame && m is 0xc0 or 0xc1 or 0xc2 && len >= 8, "JPEG_FRAME_INVALID"); Need(((bytes[i + 3] << 8) | bytes[i + 4]) == 256 && ((bytes[i + 5] << 8) | bytes[i + 6]) == 256, "PHOTO_DIMENSIONS_INVALID"); frame = true; }
+            if (sof) { Need(!frame && m is 0xc0 or 0xc1 or 0xc2 && len >= 8, "JPEG_FRAME_INVALID"); Need(((bytes[i + 3] << 8) | bytes[i + 4]) == UserPhotos.Size && ((bytes[i + 5] << 8) | bytes[i + 6]) == UserPhotos.Size, "PHOTO_DIMENSIONS_INVALID"); frame = true; }
             if (m == 0xda) { Need(frame, "JPEG_SCAN_BEFORE_FRAME"); scan = true; entropy = true; }
             i += len;
         }
         Need(frame && scan && eoi, "JPEG_INCOMPLETE");
         using var source = new MemoryStream(bytes, writable: false);
         using var image = System.Drawing.Image.FromStream(source, useEmbeddedColorManagement: true, validateImageData: true);
-        Need(image.RawFormat.Guid == ImageFormat.Jpeg.Guid && image.Width == 256 && image.Height == 256 && !image.PropertyIdList.Any(id => id is 0x8769 or 0x8825), "PHOTO_STANDARD_INVALID");
+        Need(image.RawFormat.Guid == ImageFormat.Jpeg.Guid && image.Width == UserPhotos.Size && image.Height == UserPhotos.Size && !image.PropertyIdList.Any(id => id is 0x8769 or 0x8825), "PHOTO_STANDARD_INVALID");
     }
     /// <summary>
     /// Every operator needs both a profile and a permission row, every ID in operators or history
