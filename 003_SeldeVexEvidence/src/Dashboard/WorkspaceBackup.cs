@@ -54,7 +54,7 @@ internal static class WorkspaceBackup
     }
     internal static void CheckPhotoBudget(long dbBytes, long auditBytes, int auditCount)
     {
-        Need(dbBytes>0 && dbBytes<=32L*1024*1024,"Fotografie by překročila limit databáze v záloze (32 MiB).");
+        Need(dbBytes>0 && dbBytes<=MaxFile,"Fotografie by překročila limit databáze v záloze (32 MiB).");
         // Database plus audit files must stay within 120 MiB, which is 8 MiB under MaxTotal. The
         // count must stay below 9,996, so one more audit file still fits under the cap in
         // AuditFiles.
