@@ -7,7 +7,7 @@ namespace SeldeVex.Evidence.History;
 /// <param name="Detail">Optional scalar (e.g. km for service when it came from a capa-km schedule).</param>
 internal sealed record Dimension(string Status, long? At, string[] EvidenceIds, string? Detail = null);
 
-/// <summary>Deterministic cascade fold over verified history — GATE-HIST-DERIVATIVE-DETERMINISTIC.</summary>
+/// <summary>Deterministic cascade fold over verified history.</summary>
 /// <remarks>
 /// The fold order is fixed and is NOT a claim of world truth — it is the
 /// capa-syntropy no-single-root-of-truth rule in miniature: lifecycle →
