@@ -804,20 +804,20 @@ namespace Ev
 				if (oValue.ToString().IndexOf(":") != -1)
 				{
 					string[] sSplitCas = oValue.ToString().Trim().Split(new char[] { '.' });
-					string[] sDnesniDatum = sSplitCas[0].Trim().Split(new char[] { ' ' });
-					string[] sSvatek = sSplitCas[1].Trim().Split(new char[] { ' ' });
-					string[] sCasited = sSplitCas[2].Trim().Split(new char[] { ' ' });
-					string[] sCas = sCasited[1].Trim().Split(new char[] { ':' });
+					string[] sDen = sSplitCas[0].Trim().Split(new char[] { ' ' });
+					string[] sMesic = sSplitCas[1].Trim().Split(new char[] { ' ' });
+					string[] sRokCas = sSplitCas[2].Trim().Split(new char[] { ' ' });
+					string[] sCas = sRokCas[1].Trim().Split(new char[] { ':' });
 
 					// A two-digit year is widened by the current culture's calendar, for example
 					// "10" usually becomes 2010. The cut-over year comes from the calendar's
 					// TwoDigitYearMax, not from this code.
-					if (sCasited[0].Length == 2) //rok 2010 posilam jen 10
+					if (sRokCas[0].Length == 2) //rok 2010 posilam jen 10
 					{
-						sCasited[0] = System.Globalization.CultureInfo.CurrentCulture.Calendar.ToFourDigitYear(Int32.Parse(sCasited[0])).ToString();
+						sRokCas[0] = System.Globalization.CultureInfo.CurrentCulture.Calendar.ToFourDigitYear(Int32.Parse(sRokCas[0])).ToString();
 					}
 
-					datumCas = new DateTime(Int32.Parse(sCasited[0]), Int32.Parse(sSplitCas[1]), Int32.Parse(sSplitCas[0]), Int32.Parse(sCas[0]), Int32.Parse(sCas[1]), Int32.Parse(sCas[2]));
+					datumCas = new DateTime(Int32.Parse(sRokCas[0]), Int32.Parse(sSplitCas[1]), Int32.Parse(sSplitCas[0]), Int32.Parse(sCas[0]), Int32.Parse(sCas[1]), Int32.Parse(sCas[2]));
 				}
 				else
 				{
@@ -2272,10 +2272,10 @@ namespace Ev
 		/// <returns></returns>
 		public SQLiteDataReader ReturnRow()
 		{
-			SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString);
+			SQLiteConnection myConnection = new SQLiteConnection(_connectionString);
 			{
-				lannovexCon.Open();
-				SQLiteCommand myCommand = lannovexCon.CreateCommand();
+				myConnection.Open();
+				SQLiteCommand myCommand = myConnection.CreateCommand();
 				foreach (DictionaryEntry de in _parameters)
 				{
 					myCommand.Parameters.AddWithValue((string)de.Key, de.Value);
@@ -2290,8 +2290,8 @@ namespace Ev
 					myCommand.CommandType = CommandType.StoredProcedure;
 					myCommand.CommandText = _storedProcedureName;
 				}
-				SQLiteDataReader lannovexReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
-				return lannovexReader;
+				SQLiteDataReader myReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+				return myReader;
 			}
 		}//ReturnRow()
 
@@ -2302,9 +2302,9 @@ namespace Ev
 		public List<string> GetRow()
 		{
 			List<string> list = new List<string>();
-			using (SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString))
+			using (SQLiteConnection myConnection = new SQLiteConnection(_connectionString))
 			{
-				SQLiteCommand myCommand = lannovexCon.CreateCommand();
+				SQLiteCommand myCommand = myConnection.CreateCommand();
 				foreach (DictionaryEntry de in _parameters)
 				{
 					myCommand.Parameters.AddWithValue((string)de.Key, de.Value);
@@ -2321,16 +2321,16 @@ namespace Ev
 				}
 				try
 				{
-					lannovexCon.Open();
+					myConnection.Open();
 					// SingleRow reads at most the first row. An empty result returns an empty
 					// list, and DBNull values become "".
-					using (SQLiteDataReader lannovexReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
+					using (SQLiteDataReader myReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
 					{
-						while (lannovexReader.Read())
+						while (myReader.Read())
 						{
-							for (int i = 0; i < lannovexReader.FieldCount; i++)
+							for (int i = 0; i < myReader.FieldCount; i++)
 							{
-								list.Add(lannovexReader.GetValue(i).ToString());
+								list.Add(myReader.GetValue(i).ToString());
 							}
 						}
 						return list;
@@ -2342,7 +2342,7 @@ namespace Ev
 				}
 				finally
 				{
-					lannovexCon.Close();
+					myConnection.Close();
 				}
 			}
 		}
@@ -2354,9 +2354,9 @@ namespace Ev
 		public ArrayList GetArray()
 		{
 			ArrayList fieldValue = new ArrayList();
-			using (SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString))
+			using (SQLiteConnection myConnection = new SQLiteConnection(_connectionString))
 			{
-				SQLiteCommand myCommand = lannovexCon.CreateCommand();
+				SQLiteCommand myCommand = myConnection.CreateCommand();
 				foreach (DictionaryEntry de in _parameters)
 				{
 					myCommand.Parameters.AddWithValue((string)de.Key, de.Value);
@@ -2373,16 +2373,16 @@ namespace Ev
 				}
 				try
 				{
-					lannovexCon.Open();
-					using (SQLiteDataReader lannovexReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
+					myConnection.Open();
+					using (SQLiteDataReader myReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
 					{
-						while (lannovexReader.Read())
+						while (myReader.Read())
 						{
-							for (int i = 0; i < lannovexReader.FieldCount; i++)
+							for (int i = 0; i < myReader.FieldCount; i++)
 							{
 								// Values keep their provider types, and DBNull stays DBNull, so
 								// the caller must know each column's type.
-								fieldValue.Add(lannovexReader.GetValue(i));
+								fieldValue.Add(myReader.GetValue(i));
 							}
 						}
 						return fieldValue;
@@ -2394,7 +2394,7 @@ namespace Ev
 				}
 				finally
 				{
-					lannovexCon.Close();
+					myConnection.Close();
 				}
 			}
 		}
@@ -2406,9 +2406,9 @@ namespace Ev
 		public Dictionary<string, object> GetDictionary()
 		{
 			Dictionary<string, object> dic = new Dictionary<string, object>();
-			using (SQLiteConnection lannovexCon = new SQLiteConnection(_connectionString))
+			using (SQLiteConnection myConnection = new SQLiteConnection(_connectionString))
 			{
-				SQLiteCommand myCommand = lannovexCon.CreateCommand();
+				SQLiteCommand myCommand = myConnection.CreateCommand();
 				foreach (DictionaryEntry de in _parameters)
 				{
 					myCommand.Parameters.AddWithValue((string)de.Key, de.Value);
@@ -2425,16 +2425,16 @@ namespace Ev
 				}
 				try
 				{
-					lannovexCon.Open();
-					using (SQLiteDataReader lannovexReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
+					myConnection.Open();
+					using (SQLiteDataReader myReader = myCommand.ExecuteReader(CommandBehavior.SingleRow))
 					{
-						while (lannovexReader.Read())
+						while (myReader.Read())
 						{
-							for (int i = 0; i < lannovexReader.FieldCount; i++)
+							for (int i = 0; i < myReader.FieldCount; i++)
 							{
 								// A result with two columns of the same name makes Add throw. The
 								// error is wrapped into an ApplicationException.
-								dic.Add(lannovexReader.GetName(i).ToString(), lannovexReader[i]);
+								dic.Add(myReader.GetName(i), myReader[i]);
 							}
 						}
 						return dic;
@@ -2446,7 +2446,7 @@ namespace Ev
 				}
 				finally
 				{
-					lannovexCon.Close();
+					myConnection.Close();
 				}
 			}
 		}
