@@ -35,12 +35,12 @@ namespace Ev
                 // name of the date picker. The last part is the number template. A pattern with
                 // fewer than two parts throws here, the catch handles it, and an empty string is
                 // returned.
-                string[] _s1 = colFceForSave.Split(new char[] { '%' });
+                string[] castiVzoru = colFceForSave.Split(new char[] { '%' });
 
                 // A caller-supplied AdoSQLite means a running transaction. Every query then reuses
                 // that object and goes through the *Transaction methods. Without one, a fresh
                 // AdoSQLite is created for each query.
-                bool jevnoTran = (a != null);
+                bool jeTransakce = (a != null);
                 if (a == null)
                     a = new AdoSQLite();
 
@@ -49,9 +49,9 @@ namespace Ev
                 DataSet ds;
                 // When a date column is named, the last number is looked up only among rows of the
                 // chosen date, so the counter restarts for each date.
-                if (_s1[1].Length > 0)
+                if (castiVzoru[1].Length > 0)
                 {
-                    if (!jevnoTran)
+                    if (!jeTransakce)
                         a = new AdoSQLite();
 
                     // With byId the row with the highest [0ID] for that date is taken even if its
@@ -62,30 +62,30 @@ namespace Ev
                         if (App.SQL)
                             a.SetQuery =
                                 "" +
-                                "SELECT TOP 1 [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + ")";
+                                "SELECT TOP 1 [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + ")";
                         else if (App.MySQL)
                             a.SetQuery =
                                 "" +
-                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + ")";
+                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + ")";
                         else
                             a.SetQuery =
                                 "" +
-                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE DateValue([1" + _s1[1] + "]) = @1" + _s1[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE DateValue([1" + _s1[1] + "]) = @1" + _s1[1] + ")";
+                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE DateValue([1" + castiVzoru[1] + "]) = @1" + castiVzoru[1] + " AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE DateValue([1" + castiVzoru[1] + "]) = @1" + castiVzoru[1] + ")";
                     }
                     else
                     {
                         if (App.SQL)
                             a.SetQuery =
                                 "" +
-                                "SELECT TOP 1 [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + ")";
+                                "SELECT TOP 1 [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + ")";
                         else if (App.MySQL)
                             a.SetQuery =
                                 "" +
-                                "SELECT DISTINCT [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + ")";
+                                "SELECT DISTINCT [1" + colName + "] FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + ")";
                         else
                             a.SetQuery =
                                 "" +
-                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE DateValue([1" + _s1[1] + "]) = @1" + _s1[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE DateValue([1" + _s1[1] + "]) = @1" + _s1[1] + ")";
+                                "SELECT [1" + colName + "] FROM [1" + tblName + "] WHERE DateValue([1" + castiVzoru[1] + "]) = @1" + castiVzoru[1] + " AND [1" + colName + "] IS NOT NULL AND [0ID] = (SELECT MAX([0ID]) FROM [1" + tblName + "] WHERE DateValue([1" + castiVzoru[1] + "]) = @1" + castiVzoru[1] + ")";
                     }
 
 
@@ -94,37 +94,37 @@ namespace Ev
                     // the number is built and checked, so all three steps use one date.
                     if (tc == null)
                     {
-                        a.AddParameterAsDate("@1" + _s1[1],
+                        a.AddParameterAsDate("@1" + castiVzoru[1],
                             System.DateTime.Now.ToString("yyyy-MM-dd")
                             );
                     }
                     else
                     {
-                        mdtpDatum = (MyDateTimePicker)tc.Controls.Find(_s1[1], true).FirstOrNull();
+                        mdtpDatum = (MyDateTimePicker)tc.Controls.Find(castiVzoru[1], true).FirstOrNull();
                         if (mdtpDatum == null)
                         {
-                            a.AddParameterAsDate("@1" + _s1[1],
+                            a.AddParameterAsDate("@1" + castiVzoru[1],
                                 System.DateTime.Now.ToString("yyyy-MM-dd")
                                 );
 
                         }
                         else
                         {
-                            a.AddParameterAsDate("@1" + _s1[1],
+                            a.AddParameterAsDate("@1" + castiVzoru[1],
                                 mdtpDatum.Value.Date.ToString("yyyy-MM-dd")
                                 );
                         }
                     }
                     a.AddParameter("@0ID", 0, false, false);
 
-                    if (jevnoTran)
+                    if (jeTransakce)
                         ds = a.ReturnDataSetTransaction();
                     else
                         ds = a.ReturnDataSet();
                 }
                 else
                 {
-                    if (!jevnoTran)
+                    if (!jeTransakce)
                         a = new AdoSQLite();
 
                     // Without a date column, the number on the row with the highest [0ID] in the
@@ -140,19 +140,19 @@ namespace Ev
 
                     a.AddParameter("@0ID", 0, false, false);
 
-                    if (jevnoTran)
+                    if (jeTransakce)
                         ds = a.ReturnDataSetTransaction();
                     else
                         ds = a.ReturnDataSet();
                 }
 
-                string vratitMaxezpr = string.Empty;
+                string posledniCislo = string.Empty;
 
                 // No row, or a NULL number, leaves this empty, and the counter then starts from
                 // the template's own digits.
                 if (ds.Tables[0].Rows.Count > 0)
                 {
-                    vratitMaxezpr = ds.Tables[0].Rows[0][0].ToString();
+                    posledniCislo = ds.Tables[0].Rows[0][0].ToString();
                 }
 
                 string[] vzorec = colFceForSave.Split(new char[] { '%' });
@@ -184,11 +184,11 @@ namespace Ev
                             cislododoklVzorFinCislo = string.Empty.PadRight(cislododoklVzor1.Length, '0');
                             // With no stored number the template digits are incremented, so "0000"
                             // gives "0001".
-                            if (vratitMaxezpr == string.Empty)
+                            if (posledniCislo == string.Empty)
                             {
-                                int xmaxezpr2 = cislododoklVzor1.IsInteger2(0);
-                                xmaxezpr2++;
-                                cislododoklVzorFin += xmaxezpr2.ToString(cislododoklVzorFinCislo);
+                                int novyCitac = cislododoklVzor1.IsInteger2(0);
+                                novyCitac++;
+                                cislododoklVzorFin += novyCitac.ToString(cislododoklVzorFinCislo);
                             }
                             else
                             {
@@ -197,18 +197,18 @@ namespace Ev
                                 // length 4 give "0041", which becomes "0042". This relies on the
                                 // text before the counter having the same length in the stored
                                 // number as in the new one.
-                                string dsxmaxezpr2 = vratitMaxezpr.Length <= cislododoklVzorFin.Length ? string.Empty : vratitMaxezpr.
-                                    Substring(cislododoklVzorFin.Length, Math.Min(cislododoklVzor1.Length, vratitMaxezpr.Length - cislododoklVzorFin.Length));
-                                int xmaxezpr2 = dsxmaxezpr2.IsInteger2(0);
-                                xmaxezpr2++;
+                                string ulozenyCitac = posledniCislo.Length <= cislododoklVzorFin.Length ? string.Empty : posledniCislo.
+                                    Substring(cislododoklVzorFin.Length, Math.Min(cislododoklVzor1.Length, posledniCislo.Length - cislododoklVzorFin.Length));
+                                int novyCitac = ulozenyCitac.IsInteger2(0);
+                                novyCitac++;
 
-                                cislododoklVzorFin += xmaxezpr2.ToString(cislododoklVzorFinCislo);
+                                cislododoklVzorFin += novyCitac.ToString(cislododoklVzorFinCislo);
                             }
                             oddelKonCislo = cislododoklVzorFin.Length;
                         }
                         else if (cislododoklVzor1.ToUpper().Trim('D', 'M', 'Y').Length == 0)
                         {
-                            if (_s1[1].Length > 0)
+                            if (castiVzoru[1].Length > 0)
                             {
                                 if (tc == null)
                                 {
@@ -216,7 +216,7 @@ namespace Ev
                                 }
                                 else
                                 {
-                                    mdtpDatum = (MyDateTimePicker)tc.Controls.Find(_s1[1], true).FirstOrNull();
+                                    mdtpDatum = (MyDateTimePicker)tc.Controls.Find(castiVzoru[1], true).FirstOrNull();
                                     if (mdtpDatum == null)
                                     {
                                         cislododoklVzorFin += System.DateTime.Now.ToString(DatumVzor(cislododoklVzor1));
@@ -240,42 +240,42 @@ namespace Ev
                 // is repeated until an unused number is found.
                 while (true)
                 {
-                    if (!jevnoTran)
+                    if (!jeTransakce)
                         a = new AdoSQLite();
 
-                    if (_s1[1].Length > 0)
+                    if (castiVzoru[1].Length > 0)
                     {
 
-                        if (!jevnoTran)
+                        if (!jeTransakce)
                             a = new AdoSQLite();
 
                         if (App.SQL || App.MySQL)
                             a.SetQuery =
                                 "" +
-                                "SELECT COUNT(*) FROM [1" + tblName + "] WHERE [1" + colName + "] LIKE @1cislo AND (CAST([1" + _s1[1] + "] AS DATE) = @1" + _s1[1] + ")";
+                                "SELECT COUNT(*) FROM [1" + tblName + "] WHERE [1" + colName + "] LIKE @1cislo AND (CAST([1" + castiVzoru[1] + "] AS DATE) = @1" + castiVzoru[1] + ")";
                         else
                             a.SetQuery =
                                 "" +
-                                "SELECT COUNT(*) FROM [1" + tblName + "] WHERE [1" + colName + "] LIKE @1cislo AND (DateValue([1" + _s1[1] + "]) = @1" + _s1[1] + ")";
+                                "SELECT COUNT(*) FROM [1" + tblName + "] WHERE [1" + colName + "] LIKE @1cislo AND (DateValue([1" + castiVzoru[1] + "]) = @1" + castiVzoru[1] + ")";
 
                         if (tc == null)
                         {
-                            a.AddParameterAsDate("@1" + _s1[1],
+                            a.AddParameterAsDate("@1" + castiVzoru[1],
                                 System.DateTime.Now.ToString("yyyy-MM-dd")
                                 );
                         }
                         else
                         {
-                            mdtpDatum = (MyDateTimePicker)tc.Controls.Find(_s1[1], true).FirstOrNull();
+                            mdtpDatum = (MyDateTimePicker)tc.Controls.Find(castiVzoru[1], true).FirstOrNull();
                             if (mdtpDatum == null)
                             {
-                                a.AddParameterAsDate("@1" + _s1[1],
+                                a.AddParameterAsDate("@1" + castiVzoru[1],
                                     System.DateTime.Now.ToString("yyyy-MM-dd")
                                     );
                             }
                             else
                             {
-                                a.AddParameterAsDate("@1" + _s1[1],
+                                a.AddParameterAsDate("@1" + castiVzoru[1],
                                     mdtpDatum.Value.Date.ToString("yyyy-MM-dd")
                                     );
                             }
@@ -292,15 +292,15 @@ namespace Ev
                     // than with '='.
                     a.AddParameter("@1cislo", cislododoklVzorFin, false, false);
 
-                    int xMaxEidpd1 = 0;
+                    int pocetShod = 0;
 
-                    if (jevnoTran)
-                        xMaxEidpd1 = a.ReturnIntOneValueTransaction();
+                    if (jeTransakce)
+                        pocetShod = a.ReturnIntOneValueTransaction();
                     else
-                        xMaxEidpd1 = a.ReturnIntOneValue();
+                        pocetShod = a.ReturnIntOneValue();
 
                     // A count of zero means the number is unused. Only here is the result set.
-                    if (xMaxEidpd1 == 0)
+                    if (pocetShod == 0)
                     {
                         vratit = cislododoklVzorFin;
                         break;
@@ -308,16 +308,16 @@ namespace Ev
                     // Only the counter slice is replaced, and the text before and after it is
                     // kept. For example, "FA0042-25" becomes "FA0043-25". If the slice does not
                     // parse, 1 is used, which gives 2.
-                    int xcisxela = cislododoklVzorFin.Substring(oddelPocCislo, oddelKonCislo - oddelPocCislo).IsInteger2(1);
-                    xcisxela++;
+                    int dalsiCitac = cislododoklVzorFin.Substring(oddelPocCislo, oddelKonCislo - oddelPocCislo).IsInteger2(1);
+                    dalsiCitac++;
 
-                    string xcisxelaText = xcisxela.ToString(cislododoklVzorFinCislo);
+                    string dalsiCitacText = dalsiCitac.ToString(cislododoklVzorFinCislo);
                     cislododoklVzorFin =
                         cislododoklVzorFin.Substring(0, oddelPocCislo)
-                        + xcisxelaText
+                        + dalsiCitacText
                         + cislododoklVzorFin.Substring(oddelKonCislo)
                         ;
-                    oddelKonCislo = oddelPocCislo + xcisxelaText.Length;
+                    oddelKonCislo = oddelPocCislo + dalsiCitacText.Length;
                 }
             }
             catch (Exception ex)
