@@ -317,7 +317,7 @@ namespace Ev
                         int cntCols = this.GetVisibleColumnCountInDataGridView(g, onlyVisible);
                         // Maps a split-sheet name to the zero-based index of the last row written
                         // on that sheet.
-                        Dictionary<string, int> retPsVejAdrRadku = new Dictionary<string, int>();
+                        Dictionary<string, int> posledniRadekListu = new Dictionary<string, int>();
                         for (int i = 0; i < g.Rows.Count; i++)
                         {
                             if (vcObrazku)
@@ -334,11 +334,11 @@ namespace Ev
                                     // the sheet name used for lookups. The same conversion is
                                     // applied again in the totals loop.
                                     ws = fce.nazevListuProExcel(ws);
-                                    if (retPsVejAdrRadku.ContainsKey(ws))
+                                    if (posledniRadekListu.ContainsKey(ws))
                                     {
-                                        retPsVejAdrRadku[ws]++;
+                                        posledniRadekListu[ws]++;
                                         ExcelWorksheet wsc = package.Workbook.Worksheets[ws];
-                                        this.ExportRow(g, wsc, i, fPrvni, onlyVisible, false, retPsVejAdrRadku[ws], vcObrazku, velikostObr);
+                                        this.ExportRow(g, wsc, i, fPrvni, onlyVisible, false, posledniRadekListu[ws], vcObrazku, velikostObr);
                                     }
                                     else
                                     {
@@ -346,8 +346,8 @@ namespace Ev
                                         // A new sheet starts at row offset 0 and gets its header
                                         // written (saveFirst true). Later rows on that sheet
                                         // increment the offset before they are written.
-                                        retPsVejAdrRadku.Add(ws, 0);
-                                        this.ExportRow(g, wse, i, fPrvni, onlyVisible, true, retPsVejAdrRadku[ws], vcObrazku, velikostObr);
+                                        posledniRadekListu.Add(ws, 0);
+                                        this.ExportRow(g, wse, i, fPrvni, onlyVisible, true, posledniRadekListu[ws], vcObrazku, velikostObr);
                                     }
                                 }
                             }
@@ -355,21 +355,21 @@ namespace Ev
                             // sheet holds the whole grid and the split sheets hold copies.
                             this.ExportRow(g, wsh, i, fPrvni, onlyVisible, i == 0, -1, vcObrazku, velikostObr);
                         }
-                        for (int wssrcPrvni = 1; wssrcPrvni <= package.Workbook.Worksheets.Count; wssrcPrvni++)
+                        for (int cisloListu = 1; cisloListu <= package.Workbook.Worksheets.Count; cisloListu++)
                         {
                             string cFrml;
-                            int rOfs = -1;
-                            if (wssrcPrvni == 1)
+                            int pocetRadku = -1;
+                            if (cisloListu == 1)
                             {
                                 // The first sheet holds every grid row, so its row count is the
                                 // grid's. A split sheet holds its last offset + 1 rows; for
-                                // example, 5 rows give offset 4 and rOfs 5.
-                                rOfs = g.Rows.Count;
+                                // example, 5 rows give offset 4 and pocetRadku 5.
+                                pocetRadku = g.Rows.Count;
                             }
                             else
                             {
-                                string nms = fce.nazevListuProExcel(package.Workbook.Worksheets[wssrcPrvni].Name);
-                                rOfs = retPsVejAdrRadku[nms] + 1;
+                                string nazevListu = fce.nazevListuProExcel(package.Workbook.Worksheets[cisloListu].Name);
+                                pocetRadku = posledniRadekListu[nazevListu] + 1;
                             }
                             if (this.inVytvoritSoucet)
                             {
@@ -392,26 +392,25 @@ namespace Ev
                                                 // these three names are counted but get no total.
                                                 if ((g.Columns[jCol].DataPropertyName != q.ci(1369366373)) && (g.Columns[jCol].DataPropertyName != q.ci(1369360125)) && (g.Columns[jCol].DataPropertyName != q.ci(1369360106)))
                                                 {
-                                                    // The sum runs from row fPrvni+1 to row fPrvni+rOfs and is
-                                                    // written to row fPrvni+rOfs+1. Example: with a title, no
+                                                    // The sum runs from row fPrvni+1 to row fPrvni+pocetRadku and is
+                                                    // written to row fPrvni+pocetRadku+1. Example: with a title, no
                                                     // dir entries and 10 rows, the header is row 3, the
                                                     // data is rows 4–13 and the total goes to row 14.
                                                     // The range start follows the header row.
-                                                    string[] textArray1 = new string[] { q.ci(1369360026), package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + 1, kRow].Address, q.ci(1369364724), package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs, kRow].Address, q.ci(1369360005) };
-                                                    cFrml = string.Concat(textArray1);
-                                                    package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs + 1, kRow].Formula = cFrml;
+                                                    cFrml = string.Concat(q.ci(1369360026), package.Workbook.Worksheets[cisloListu].Cells[fPrvni + 1, kRow].Address, q.ci(1369364724), package.Workbook.Worksheets[cisloListu].Cells[fPrvni + pocetRadku, kRow].Address, q.ci(1369360005));
+                                                    package.Workbook.Worksheets[cisloListu].Cells[fPrvni + pocetRadku + 1, kRow].Formula = cFrml;
                                                 }
                                             }
                                             kRow++;
                                         }
                                     }
                                 }
-                                package.Workbook.Worksheets[wssrcPrvni].Cells[fPrvni + rOfs + 1, 1, fPrvni + rOfs + 1, kRow].Style.Font.Bold = true;
+                                package.Workbook.Worksheets[cisloListu].Cells[fPrvni + pocetRadku + 1, 1, fPrvni + pocetRadku + 1, kRow].Style.Font.Bold = true;
                                 // Extends the range styled by SetExcelDesign by one row so it
                                 // includes the totals row.
-                                rOfs++;
+                                pocetRadku++;
                             }
-                            this.SetExcelDesign(package.Workbook.Worksheets[wssrcPrvni], SecondRow, cntCols, fPrvni, rOfs);
+                            this.SetExcelDesign(package.Workbook.Worksheets[cisloListu], SecondRow, cntCols, fPrvni, pocetRadku);
                         }
                         // The splash is closed before Save. This keeps it from staying up behind
                         // the message box. The catch block closes it as well.
@@ -474,10 +473,10 @@ namespace Ev
                         }
                         else if ((((g.Columns[j].ValueType == typeof(double)) || (g.Columns[j].ValueType == typeof(decimal))) || ((g.Columns[j].DefaultCellStyle.Format.Length > 0) && (g.Columns[j].DefaultCellStyle.Format.First<char>().ToString().ToUpper() == q.ci(1369360117)))) || ((g.Columns[j].DefaultCellStyle.Format.Length > 0) && (g.Columns[j].DefaultCellStyle.Format.First<char>().ToString().ToUpper() == q.ci(1369360077))))
                         {
-                            string str2 = this.GetExcelFormatFromDotNetFormat(g.Columns[j].DefaultCellStyle.Format);
-                            if (!string.IsNullOrEmpty(str2))
+                            string excelFormat = this.GetExcelFormatFromDotNetFormat(g.Columns[j].DefaultCellStyle.Format);
+                            if (!string.IsNullOrEmpty(excelFormat))
                             {
-                                wsh.Column(c).Style.Numberformat.Format = str2;
+                                wsh.Column(c).Style.Numberformat.Format = excelFormat;
                             }
                         }
                         else if (fce.NullSafeToString(g.Columns[j].DefaultCellStyle.Format) != null)
@@ -529,13 +528,12 @@ namespace Ev
                             }
                             else
                             {
-                                string[] textArray3 = new string[] { q.ci(1369359626), this.varColNameFK, q.ci(1369359849), this.varTableName, q.ci(1369359766) };
-                                ado.SetQuery = string.Concat(textArray3);
+                                ado.SetQuery = string.Concat(q.ci(1369359626), this.varColNameFK, q.ci(1369359849), this.varTableName, q.ci(1369359766));
                                 ado.AddParameter(q.ci(1369359807), this.varIdFkTable, false, false);
                                 ado.AddParameter(q.ci(1369359441), sKey, false, false);
                             }
                             DataTable dt = ado.ReturnDataTable();
-                            MemoryStream str4 = null;
+                            MemoryStream msObrazek = null;
                             // If the query returns no row, the picture bytes come from the grid
                             // cell itself. If it returns a row with NULL, no picture is added.
                             if (dt.Rows.Count > 0)
@@ -543,17 +541,17 @@ namespace Ev
                                 if (dt.Rows[0][0] != DBNull.Value)
                                 {
                                     rImg = (byte[]) dt.Rows[0][0];
-                                    str4 = new MemoryStream(rImg);
+                                    msObrazek = new MemoryStream(rImg);
                                 }
                             }
                             else
                             {
                                 rImg = (byte[]) g[j, r].Value;
-                                str4 = new MemoryStream(rImg);
+                                msObrazek = new MemoryStream(rImg);
                             }
-                            if (str4 != null)
+                            if (msObrazek != null)
                             {
-                                img = System.Drawing.Image.FromStream(str4);
+                                img = System.Drawing.Image.FromStream(msObrazek);
                                 Image imgSrc = img;
                                 // 0, 1 and 2 scale to 128, 64 and 32 pixel boxes. Any other value
                                 // keeps the original size.
@@ -609,7 +607,7 @@ namespace Ev
                                     imgSrc.Dispose();
                                 }
                                 img.Dispose();
-                                str4.Dispose();
+                                msObrazek.Dispose();
                             }
                         }
                     }
