@@ -54,7 +54,7 @@ namespace Quamenix
                     tbName = arrId[0];
         
             /* STD description */
-            AdoSQLite rTbD = new AdoSQLite();
+            AdoSQLite adoPopis = new AdoSQLite();
             string sqlTbdStd = Qry.CommonTblDescrSelectSTDCols;
             string fk_colDesc = string.Empty;
             if (!string.IsNullOrEmpty(fk_col) && !string.IsNullOrEmpty(columns))
@@ -73,7 +73,7 @@ namespace Quamenix
             if (fce.IsInteger(id_Tbl))
             {
                 sql = sqlTbdStd + Qry.Where_ID + fk_colDesc + Qry.OrdBy;
-                rTbD.AddParameter(FN.ID, id_Tbl);
+                adoPopis.AddParameter(FN.ID, id_Tbl);
             }
             else
             {
@@ -81,11 +81,11 @@ namespace Quamenix
                     sql = sqlTbdStd + Qry.TableNameUpper + fk_colDesc + Qry.OrdBy;
                 else
                     sql = sqlTbdStd + Qry.TableName + fk_colDesc + Qry.OrdBy;
-                rTbD.AddParameter(FN.TABLENAME, tbName);
+                adoPopis.AddParameter(FN.TABLENAME, tbName);
             }
-            rTbD.SetQuery = sql;
+            adoPopis.SetQuery = sql;
 
-            dt_TbDescription = rTbD.ReturnDataTable();
+            dt_TbDescription = adoPopis.ReturnDataTable();
             TableDescription td = new TableDescription();
             td.FillDescription(dt_TbDescription);
             string TableNameLoc_ = td.tbName;
@@ -95,13 +95,13 @@ namespace Quamenix
             Dictionary<string, string> subQueries = new Dictionary<string, string>();
             string[] arrQuery = Quamenix.fceDb.ReturnQuery(TableNameLoc_, dt_TbDescription, HideColForRole, HideColDefaultNO, subQueries, bHideColDefault, false);
             string sQuery = arrQuery[0];
-            string sQueryAai = arrQuery[1];
+            string sQueryHistorie = arrQuery[1];
 
             if(sQuery.Length == 0)
                 return null;
 
             sQuery = sQuery.Substring(0, sQuery.Length - 1);
-            sQueryAai = sQueryAai.Substring(0, sQueryAai.Length - 1);
+            sQueryHistorie = sQueryHistorie.Substring(0, sQueryHistorie.Length - 1);
             AdoSQLite a = new AdoSQLite();
 
             string select = Qry.Select + sQuery +
@@ -177,8 +177,8 @@ namespace Quamenix
         public static string[] ReturnQuery(string sTableName, DataTable dt_TbDescription, List<string> HideColForRole, List<string> HideColForDefault, Dictionary<string, string> subQueries, bool bHideColDefault = false, bool colNameAsDisplay = true)
         {
             string sQuery = string.Empty;
-            string sQueryAai = string.Empty;
-            string sMOinTable = sTableName + FN.Aai;
+            string sQueryHistorie = string.Empty;
+            string sTableNameHistorie = sTableName + FN.Aai;
             string sQuery_Sub = string.Empty;
             string displayCol = string.Empty;
 
@@ -198,12 +198,12 @@ namespace Quamenix
                     if (typeCol == TypPole.B.ToString())
                     {
                         sQuery += Qry.LitRCZ + displayCol + Qry.LitTrN;
-                        sQueryAai += Qry.LitRCZ + displayCol + Qry.LitTrN;
+                        sQueryHistorie += Qry.LitRCZ + displayCol + Qry.LitTrN;
                     }
                     else
                     {
                         sQuery += Qry.Lit_0 + displayCol + Qry.LitTrN;
-                        sQueryAai += Qry.Lit_0 + displayCol + Qry.LitTrN;
+                        sQueryHistorie += Qry.Lit_0 + displayCol + Qry.LitTrN;
                     }
                     HideColForRole.Add(displayCol);
                     continue;
@@ -220,80 +220,80 @@ namespace Quamenix
                     if (dt_TbDescription.Rows[i][FN.SELECTStr].ToString().Substring(0, 3) == SQLexp.SQLexp1)
                     {
                         string[] SELECT_PrN = dt_TbDescription.Rows[i][FN.SELECTStr].ToString().Split('%');
-                        string b_SelectSel = string.Empty;
-                        string b_Aai = string.Empty;
+                        string subSelect = string.Empty;
+                        string subSelectHistorie = string.Empty;
 
                         string SELECT_5 = SELECT_PrN[3];
                         for (int l3 = 4; l3 < SELECT_PrN.Length; l3++)
                             SELECT_5 += Qry.Between + SELECT_PrN[l3];
 
-                        b_SelectSel   += Qry.SQLa + SELECT_5.Replace(Qry.Ptrn_MyTable, string.Empty);
-                        b_Aai += Qry.SQLa + SELECT_5.Replace(Qry.Ptrn_MyTable, Qry.Aai);
+                        subSelect   += Qry.SQLa + SELECT_5.Replace(Qry.Ptrn_MyTable, string.Empty);
+                        subSelectHistorie += Qry.SQLa + SELECT_5.Replace(Qry.Ptrn_MyTable, Qry.Aai);
 
-                        string[] PodminkaAaiRC = SELECT_PrN[2].Replace(Qry.Ptrn_MyTable, string.Empty).Split(';');
-                        string[] PodminkaAai = SELECT_PrN[2].Replace(Qry.Ptrn_MyTable, Qry.Aai).Split(';');
-                        b_SelectSel += Qry.Ptrn_From + PodminkaAaiRC[0] + Qry.SubSel_Alias + PodminkaAaiRC[0] + Qry.SubSel_Where;
-                        b_Aai += Qry.Ptrn_From + PodminkaAai[0] + Qry.SubSel_AliasAai + PodminkaAai[0] + Qry.SubSel_WhereAai;
-                        if (PodminkaAaiRC.Length == 1)
+                        string[] Podminka = SELECT_PrN[2].Replace(Qry.Ptrn_MyTable, string.Empty).Split(';');
+                        string[] PodminkaHistorie = SELECT_PrN[2].Replace(Qry.Ptrn_MyTable, Qry.Aai).Split(';');
+                        subSelect += Qry.Ptrn_From + Podminka[0] + Qry.SubSel_Alias + Podminka[0] + Qry.SubSel_Where;
+                        subSelectHistorie += Qry.Ptrn_From + PodminkaHistorie[0] + Qry.SubSel_AliasAai + PodminkaHistorie[0] + Qry.SubSel_WhereAai;
+                        if (Podminka.Length == 1)
                         {
-                            b_SelectSel += Qry.SubSel_And + sTableName + Qry.SubSel_IdEq;
-                            b_Aai += Qry.SubSel_And + sMOinTable + Qry.SubSel_IdEqAai;
-                            b_SelectSel += Qry.SubSel_And + PodminkaAaiRC[0] + Qry.SubSel_Eq + sTableName + Qry.SubSel_Dot + PodminkaAaiRC[0] + Qry.SubSel_End;
-                            b_Aai += Qry.SubSel_And + PodminkaAaiRC[0] + Qry.SubSel_EqAai + sMOinTable + Qry.SubSel_Dot + PodminkaAai[0] + Qry.SubSel_End;
+                            subSelect += Qry.SubSel_And + sTableName + Qry.SubSel_IdEq;
+                            subSelectHistorie += Qry.SubSel_And + sTableNameHistorie + Qry.SubSel_IdEqAai;
+                            subSelect += Qry.SubSel_And + Podminka[0] + Qry.SubSel_Eq + sTableName + Qry.SubSel_Dot + Podminka[0] + Qry.SubSel_End;
+                            subSelectHistorie += Qry.SubSel_And + Podminka[0] + Qry.SubSel_EqAai + sTableNameHistorie + Qry.SubSel_Dot + PodminkaHistorie[0] + Qry.SubSel_End;
                         }
                         else
                         {
-                            b_SelectSel += Qry.SubSel_And + sTableName + Qry.SubSel_IdEq2;
-                            b_Aai += Qry.SubSel_And + sMOinTable + Qry.SubSel_IdEq2Aai;
-                            b_SelectSel += PodminkaAaiRC[1] + Qry.SubSel_Eq2 + sTableName + Qry.SubSel_Dot + PodminkaAaiRC[0] + Qry.SubSel_End;
-                            b_Aai += PodminkaAai[1] + Qry.SubSel_Eq2Aai + sMOinTable + Qry.SubSel_Dot + PodminkaAai[0] + Qry.SubSel_End;
+                            subSelect += Qry.SubSel_And + sTableName + Qry.SubSel_IdEq2;
+                            subSelectHistorie += Qry.SubSel_And + sTableNameHistorie + Qry.SubSel_IdEq2Aai;
+                            subSelect += Podminka[1] + Qry.SubSel_Eq2 + sTableName + Qry.SubSel_Dot + Podminka[0] + Qry.SubSel_End;
+                            subSelectHistorie += PodminkaHistorie[1] + Qry.SubSel_Eq2Aai + sTableNameHistorie + Qry.SubSel_Dot + PodminkaHistorie[0] + Qry.SubSel_End;
                         }
 
-                        b_SelectSel += Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                        b_Aai += Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                        subSelect += Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                        subSelectHistorie += Qry.Ptrn_As + displayCol + Qry.LitTrN;
 
-                        sQuery += b_SelectSel;
-                        sQueryAai += b_Aai;
+                        sQuery += subSelect;
+                        sQueryHistorie += subSelectHistorie;
                     }
                     else
                     {
                         string SQLSelect = dt_TbDescription.Rows[i][FN.SELECTStr].ToString().Replace(Qry.Ptrn_MyTable, string.Empty).Replace(Qry.Ptrn_SMyTB, sTableName)
                             .Replace(Convert.ToChar(160).ToString(), SQLexp.SQLexp1);  /* č. 160 jako mezera */
-                        string SQLSelectAai = dt_TbDescription.Rows[i][FN.SELECTStr].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai).Replace(Qry.Ptrn_SMyTB, sMOinTable)
+                        string SQLSelectHistorie = dt_TbDescription.Rows[i][FN.SELECTStr].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai).Replace(Qry.Ptrn_SMyTB, sTableNameHistorie)
                             .Replace(Convert.ToChar(160).ToString(), SQLexp.SQLexp1);
 
                         sQuery += Qry.Ptrn_ZZaY + SQLSelect + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
-                        sQueryAai += Qry.Ptrn_ZZaY + SQLSelectAai + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
+                        sQueryHistorie += Qry.Ptrn_ZZaY + SQLSelectHistorie + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
                     }
                 }
                 else if (typeCol == TypPole.R.ToString())
                 {
                     if (dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Contains(Qry.WhereFk_wildc))
                     {
-                        string aa_FK = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_SMyTB, FN.ARR_Ltr+ i.ToString());
-                        sQuery_Sub = Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                        string fkSelect = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_SMyTB, FN.ARR_Ltr+ i.ToString());
+                        sQuery_Sub = Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
                                       Qry.Where + sTableName + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_With;
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
 
-                        sQueryAai += Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
+                        sQueryHistorie += Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
                                      + Qry.Ptrn_EndAs + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
                     }
                     else if (dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Contains(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString())))
                     {
-                        string aa_FK = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, string.Empty)
+                        string fkSelect = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, string.Empty)
                                        .Replace(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()), FN.ARR_Ltr + i.ToString());
-                        string b_FK_ = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai)
+                        string fkSelectHistorie = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai)
                                        .Replace(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()), FN.ARR_Ltr + i.ToString());
                         
-                        sQuery_Sub = Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                        sQuery_Sub = Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
                                       Qry.Where + sTableName + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_With;
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
 
-                        sQueryAai += Qry.SQLa + b_FK_ + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
+                        sQueryHistorie += Qry.SQLa + fkSelectHistorie + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
                                      + Qry.Ptrn_EndAs + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
                     }
                     else
@@ -304,9 +304,9 @@ namespace Quamenix
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                         
-                        sQueryAai += Qry.QryBegin + i.ToString() + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.FKTABULKA].ToString() + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) +
+                        sQueryHistorie += Qry.QryBegin + i.ToString() + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.FKTABULKA].ToString() + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) +
                                      FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
                                      + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
                     }
                 }
@@ -314,30 +314,30 @@ namespace Quamenix
                 {
                     if (dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Contains(Qry.WhereFk_wildc))
                     {
-                        string aa_FK = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_SMyTB, FN.ARR_Ltr + i.ToString());
-                        sQuery_Sub = Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                        string fkSelect = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_SMyTB, FN.ARR_Ltr + i.ToString());
+                        sQuery_Sub = Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
                                       Qry.Where + sTableName + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_With;
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
                         
-                        sQueryAai += Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
+                        sQueryHistorie += Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
                                      + Qry.Ptrn_EndAs + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
                     }
                     else if (dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Contains(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString())))
                     {
-                        string aa_FK = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, string.Empty)
+                        string fkSelect = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, string.Empty)
                                        .Replace(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()), FN.ARR_Ltr + i.ToString());
-                        string b_FK_ = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai)
+                        string fkSelectHistorie = dt_TbDescription.Rows[i][FN.FKTABULKA].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai)
                                        .Replace(TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()), FN.ARR_Ltr + i.ToString());
 
-                        sQuery_Sub = Qry.SQLa + aa_FK + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                        sQuery_Sub = Qry.SQLa + fkSelect + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
                                       Qry.Where + sTableName + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_With;
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
 
-                        sQueryAai += Qry.SQLa + b_FK_ + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
+                        sQueryHistorie += Qry.SQLa + fkSelectHistorie + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) + FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString()
                                      + Qry.Ptrn_EndAs + dt_TbDescription.Rows[i][FN.NAZEVHLAVICKA].ToString() + Qry.LitTrN;
                     }
                     else
@@ -348,9 +348,9 @@ namespace Quamenix
                         subQueries.Add(dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString(), sQuery_Sub);
                         sQuery += sQuery_Sub + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                         
-                        sQueryAai += Qry.QryBegin + i.ToString() + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.FKTABULKA].ToString() + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) +
+                        sQueryHistorie += Qry.QryBegin + i.ToString() + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.FKTABULKA].ToString() + Qry.Ptrn_From + TableName(dt_TbDescription.Rows[i][FN.TABLENAME].ToString()) +
                                      FN.ARR_ML + i.ToString() + Qry._a + i.ToString() +
-                                     Qry.Where + sMOinTable + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.VZOREC].ToString()
+                                     Qry.Where + sTableNameHistorie + Qry.ConditionOD + dt_TbDescription.Rows[i][FN.VZOREC].ToString()
                                      + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
                     }
                 }
@@ -364,9 +364,9 @@ namespace Quamenix
                              + Qry.RtOn + i.ToString() + Qry.RtEq + i.ToString() + Qry.RtWhere + sTableName + Qry.RtAnd + i.ToString()
                              + Qry.RtCond + sTableName + Qry.RtId + i.ToString() + Qry.RtIdEq + id_tb + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
 
-                        sQueryAai += Qry.RtBeginAai + i.ToString() + Qry.RtFrom + sTableN + Qry.RtAliasAai + i.ToString() + Qry.RtJoin + i.ToString()
+                        sQueryHistorie += Qry.RtBeginAai + i.ToString() + Qry.RtFrom + sTableN + Qry.RtAliasAai + i.ToString() + Qry.RtJoin + i.ToString()
                              + Qry.RtOn + i.ToString() + Qry.RtEq + i.ToString() + Qry.RtWhereAai + i.ToString()
-                             + Qry.RtCond + sMOinTable + Qry.RtId + i.ToString() + Qry.RtIdEq + id_tb + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
+                             + Qry.RtCond + sTableNameHistorie + Qry.RtId + i.ToString() + Qry.RtIdEq + id_tb + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
                     }
                     else
                     {   // bez vazby do jake tabulky se hodnota dotazuje
@@ -374,9 +374,9 @@ namespace Quamenix
                              + Qry.RtOn + i.ToString() + Qry.RtEq + i.ToString() + Qry.RtWhere + sTableName + Qry.RtAnd + i.ToString()
                              + Qry.RtCond + sTableName + Qry.RtId + i.ToString() + Qry.RtTbl + sTableN + Qry.RtEndAs + displayCol + Qry.LitTrN;
 
-                        sQueryAai += Qry.RtBeginAai + i.ToString() + Qry.RtFrom + sTableN + Qry.RtAliasAai + i.ToString() + Qry.RtJoin + i.ToString()
+                        sQueryHistorie += Qry.RtBeginAai + i.ToString() + Qry.RtFrom + sTableN + Qry.RtAliasAai + i.ToString() + Qry.RtJoin + i.ToString()
                              + Qry.RtOn + i.ToString() + Qry.RtEq + i.ToString() + Qry.RtWhereAai + i.ToString()
-                             + Qry.RtCond + sMOinTable + Qry.RtId + i.ToString() + Qry.RtTblAai + sTableN + Qry.RtEndAs + displayCol + Qry.LitTrN;
+                             + Qry.RtCond + sTableNameHistorie + Qry.RtId + i.ToString() + Qry.RtTblAai + sTableN + Qry.RtEndAs + displayCol + Qry.LitTrN;
                     }
                 }
                 else if (typeCol == TypPole.FD.ToString())
@@ -394,24 +394,24 @@ namespace Quamenix
                         {
                             sQuery += Qry.Ptrn_ToDays + sCols[0] + Qry.Ptrn_DiffCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.Ptrn_DaysAs
                             + displayCol + Qry.LitTrN;
-                            sQueryAai += Qry.Ptrn_ToDays + sCols[0] + Qry.Ptrn_DiffCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.Ptrn_DaysAs
+                            sQueryHistorie += Qry.Ptrn_ToDays + sCols[0] + Qry.Ptrn_DiffCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.Ptrn_DaysAs
                             + displayCol + Qry.LitTrN;
                         }
                         else if (App.SQL)
                         {
                             sQuery += Qry.Ptrn_DfCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.DateDifCon + sCols[0] + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
-                            sQueryAai += Qry.Ptrn_DfCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.DateDifCon + sCols[0] + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
+                            sQueryHistorie += Qry.Ptrn_DfCast + cast + SQLexp.SQLexp1 + sCols[1] + Qry.DateDifCon + sCols[0] + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
                         }
                         else if (fkTabulky.Contains("X") || fkTabulky.Contains(FN.vsMkty1))
                         {
                             sQuery += Qry.Ptrn_DtDif + sCols[0] + Qry.CastDateDif + cast + Qry.Ptrn_DtCast + sCols[1] + Qry.Ptrn_DtDifAs + displayCol + Qry.LitTrN;
-                            sQueryAai += Qry.Ptrn_DtDif + sCols[0] + Qry.CastDateDif + cast + Qry.Ptrn_DtCast + sCols[1] + Qry.Ptrn_DtDifAs + displayCol + Qry.LitTrN;
+                            sQueryHistorie += Qry.Ptrn_DtDif + sCols[0] + Qry.CastDateDif + cast + Qry.Ptrn_DtCast + sCols[1] + Qry.Ptrn_DtDifAs + displayCol + Qry.LitTrN;
                         }
                     }
                     else
                     {
                         sQuery += Qry.Ptrn_ZZaY + sTableName + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                        sQueryAai += Qry.Ptrn_ZZaY + sMOinTable + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                        sQueryHistorie += Qry.Ptrn_ZZaY + sTableNameHistorie + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                     }
                 }
                 else if (typeCol == TypPole.F.ToString())
@@ -419,16 +419,16 @@ namespace Quamenix
                     if (dt_TbDescription.Rows[i][FN.DATATYP].ToString().ToLower() == FN.datadruh_C)
                     {
                         sQuery += Qry.Litr + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                        sQueryAai += Qry.Litr + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                        sQueryHistorie += Qry.Litr + dt_TbDescription.Rows[i][FN.VZOREC].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                     }
                     else
                     {
                         string priponaFC = dt_TbDescription.Rows[i][FN.VZOREC].ToString().Replace(Qry.Ptrn_MyTable, string.Empty);
-                        string priponaFCAai = dt_TbDescription.Rows[i][FN.VZOREC].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai);
+                        string priponaFCHistorie = dt_TbDescription.Rows[i][FN.VZOREC].ToString().Replace(Qry.Ptrn_MyTable, Qry.Aai);
                         if (string.IsNullOrEmpty(priponaFC))
                         {
                             sQuery += Qry.Litr + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                            sQueryAai += Qry.Litr + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                            sQueryHistorie += Qry.Litr + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                         }
                         else
                         {
@@ -441,41 +441,41 @@ namespace Quamenix
                                 {
                                     if (!listFC[li].Contains(Qry.A_NAZEV_NOT))
                                     {
-                                        string FCaai = listFC[li].Trim();
+                                        string polozkaFC = listFC[li].Trim();
                                         int index_po_odebrani = -1;
 
                                         string regP_pred = string.Empty;
                                         string regPFinal_pred = string.Empty;
-                                        if (FCaai.Length > 2)
+                                        if (polozkaFC.Length > 2)
                                         {
-                                            if (FCaai.Substring(0, 2) == FN.vs_FCINT)
+                                            if (polozkaFC.Substring(0, 2) == FN.vs_FCINT)
                                             {
                                                 index_po_odebrani = 0;
                                                 regP_pred = FN.vs_INT;
                                                 if (App.SQL)
                                                     regP_pred = FN.vs_CINT;
 
-                                                FCaai = FCaai.Substring(2);
+                                                polozkaFC = polozkaFC.Substring(2);
                                                 regPFinal_pred = FN.vsP_1;
                                             }
-                                            else if (FCaai.Substring(0, 2) == FN.vs_FCSTR)
+                                            else if (polozkaFC.Substring(0, 2) == FN.vs_FCSTR)
                                             {
                                                 index_po_odebrani = 1;
                                                 regP_pred = FN.vs_STR;
                                                 if (App.SQL)
                                                     regP_pred = FN.vs_CINT;
 
-                                                FCaai = FCaai.Substring(2);
+                                                polozkaFC = polozkaFC.Substring(2);
                                                 regPFinal_pred = FN.vs_Prp;
                                             }
-                                            else if (FCaai.Substring(0, 2) == FN.vs_FCdate)
+                                            else if (polozkaFC.Substring(0, 2) == FN.vs_FCdate)
                                             {
                                                 index_po_odebrani = 2;
                                                 regP_pred = FN.vs_DT;
                                                 if (App.SQL)
                                                     regP_pred = FN.vs_CINT;
 
-                                                FCaai = FCaai.Substring(2);
+                                                polozkaFC = polozkaFC.Substring(2);
                                                 regPFinal_pred = FN.vs_datum1;
                                             }
 
@@ -484,7 +484,7 @@ namespace Quamenix
                                         }
 
                                         
-                                        int index = index_FC(FCaai, dt_TbDescription);
+                                        int index = index_FC(polozkaFC, dt_TbDescription);
                                         if (index != -1)
                                         {
                                             string FCNAZEV = dt_TbDescription.Rows[index][FN.TABLENAME].ToString();
@@ -495,7 +495,7 @@ namespace Quamenix
                                             if (!string.IsNullOrEmpty(FCNAZEV) && !string.IsNullOrEmpty(FCFK))
                                             {
                                                 string popisSub = Qry.FcBegin + FCNAZEV + Qry.ConditionOD + FCFK + Qry.Ptrn_From + FCNAZEV + Qry.FcAlias + FCNAZEV
-                                                   + Qry.Where + sTableName + Qry.ConditionOD + (FCNAZEVSLOUPCE == string.Empty ? FCaai : FCNAZEVSLOUPCE) + Qry.Ptrn_With;
+                                                   + Qry.Where + sTableName + Qry.ConditionOD + (FCNAZEVSLOUPCE == string.Empty ? polozkaFC : FCNAZEVSLOUPCE) + Qry.Ptrn_With;
 
                                                 if (regP_pred == string.Empty)
                                                     priponaFCFinal += regP_pred + Qry.Fc_Open + popisSub + Qry.Fc_Mid + popisSub + Qry.Fc_Close
@@ -507,20 +507,20 @@ namespace Quamenix
                                             }
                                             else if (FCDATATYP != ColType.Numeric.ToString())
                                             {   //datove typy texty a cislice
-                                                priponaFCFinal += regP_pred + Qry.Fc_Open + FCaai + Qry.Fc_Mid + FCaai + Qry.Fc_Close
+                                                priponaFCFinal += regP_pred + Qry.Fc_Open + polozkaFC + Qry.Fc_Mid + polozkaFC + Qry.Fc_Close
                                                     + regPFinal_pred + Qry.A_Param;
                                             }
                                             else
                                             {   //datove typy čislice
-                                                priponaFCFinal += Qry.Fc_Conv + regP_pred + Qry.Fc_Open + FCaai + Qry.Fc_Mid + FCaai + Qry.Fc_Close
+                                                priponaFCFinal += Qry.Fc_Conv + regP_pred + Qry.Fc_Open + polozkaFC + Qry.Fc_Mid + polozkaFC + Qry.Fc_Close
                                                     + regPFinal_pred + Qry.Fc_ConvEnd;
                                             }
                                         }
                                         else if (regP_pred == string.Empty)
-                                            priponaFCFinal += regP_pred + Qry.Fc_Open + FCaai + Qry.Fc_Mid + FCaai + Qry.Fc_Close
+                                            priponaFCFinal += regP_pred + Qry.Fc_Open + polozkaFC + Qry.Fc_Mid + polozkaFC + Qry.Fc_Close
                                                 + regPFinal_pred + Qry.A_Param;
                                         else
-                                            priponaFCFinal += Qry.Fc_Conv + regP_pred + Qry.Fc_Open + FCaai + Qry.Fc_Mid + FCaai + Qry.Fc_Close
+                                            priponaFCFinal += Qry.Fc_Conv + regP_pred + Qry.Fc_Open + polozkaFC + Qry.Fc_Mid + polozkaFC + Qry.Fc_Close
                                                 + regPFinal_pred + Qry.Fc_ConvEnd;
                                     }
                                     else
@@ -528,13 +528,13 @@ namespace Quamenix
                                 }
                                 priponaFCFinal = priponaFCFinal.Substring(0, priponaFCFinal.Length - 3);
                                 sQuery += Qry.Ptrn_ZZaY + priponaFCFinal.Replace(Qry.Ptrn_MyTable, string.Empty) + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
-                                sQueryAai += Qry.Ptrn_ZZaY + priponaFCFinal.Replace(Qry.Ptrn_MyTable, Qry.Aai) + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
+                                sQueryHistorie += Qry.Ptrn_ZZaY + priponaFCFinal.Replace(Qry.Ptrn_MyTable, Qry.Aai) + Qry.Ptrn_EndAs + displayCol + Qry.LitTrN;
 
                             }
                             else
                             {
                                 sQuery += priponaFC + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                                sQueryAai += priponaFCAai + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                                sQueryHistorie += priponaFCHistorie + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                             }
                         }
                     }
@@ -550,23 +550,23 @@ namespace Quamenix
                     }
                     CASE_vnitru += Qry.Ptrn_Endas + displayCol + Qry.LitTrN;
                     sQuery += CASE_vnitru;
-                    sQueryAai += CASE_vnitru;
+                    sQueryHistorie += CASE_vnitru;
                 }
                 else if (typeCol == TypPole.BL.ToString())
                 {
                     sQuery += Qry.Ptrn_ZZaY + sTableName + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                    sQueryAai += Qry.Ptrn_ZZaY + sMOinTable + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                    sQueryHistorie += Qry.Ptrn_ZZaY + sTableNameHistorie + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                 }
                 else
                 {
                     sQuery += Qry.Ptrn_ZZaY + sTableName + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
-                    sQueryAai += Qry.Ptrn_ZZaY + sMOinTable + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
+                    sQueryHistorie += Qry.Ptrn_ZZaY + sTableNameHistorie + Qry.A_ParamFolSLCBO + dt_TbDescription.Rows[i][FN.NAZEVSLOUPCE].ToString() + Qry.Ptrn_As + displayCol + Qry.LitTrN;
                 }
             } //for
 
             string[] arrQr = new string[2];
             arrQr[0] = sQuery;
-            arrQr[1] = sQueryAai;
+            arrQr[1] = sQueryHistorie;
             return arrQr;
         }
 
@@ -750,12 +750,12 @@ namespace Quamenix
             if (arrId.Length == 2 && fce.IsInteger(arrId[1]))
                 id_Td = int.Parse(arrId[1]);
             
-            AdoSQLite rTbD = new AdoSQLite();
+            AdoSQLite adoTabulky = new AdoSQLite();
             if (id_Td ==-1)   
             {
-                rTbD.SetQuery = Qry.IdTableNameWhere;
-                rTbD.AddParameter(FN.TABLENAME, tableName);
-                id_Td = rTbD.ReturnIntOneValue();
+                adoTabulky.SetQuery = Qry.IdTableNameWhere;
+                adoTabulky.AddParameter(FN.TABLENAME, tableName);
+                id_Td = adoTabulky.ReturnIntOneValue();
             }
             return id_Td;
         }
@@ -800,12 +800,12 @@ namespace Quamenix
             if (arrId.Length == 2 && fce.IsInteger(arrId[1]))
                 id_Td = int.Parse(arrId[1]);
 
-            AdoSQLite rTbD = new AdoSQLite();
+            AdoSQLite adoTabulky = new AdoSQLite();
             if (id_Td == -1)
             {
-                rTbD.SetQuery = Qry.IdTableStorno;
-                rTbD.AddParameter(FN.TABLENAME, tableName);
-                DataTable dtId = rTbD.ReturnDataTable();
+                adoTabulky.SetQuery = Qry.IdTableStorno;
+                adoTabulky.AddParameter(FN.TABLENAME, tableName);
+                DataTable dtId = adoTabulky.ReturnDataTable();
                 if(dtId.Rows.Count > 0)
                 {
                     id_Td = int.Parse(dtId.Rows[0][0].ToString());
@@ -816,9 +816,9 @@ namespace Quamenix
             }
             else
             {
-                rTbD.SetQuery = Qry.IdTableNameStorno;
-                rTbD.AddParameter(FN.ID, id_Td);
-                DataTable dtId = rTbD.ReturnDataTable();
+                adoTabulky.SetQuery = Qry.IdTableNameStorno;
+                adoTabulky.AddParameter(FN.ID, id_Td);
+                DataTable dtId = adoTabulky.ReturnDataTable();
                 if (dtId.Rows.Count > 0)
                 {
                     id_Td = int.Parse(dtId.Rows[0][0].ToString());
@@ -841,46 +841,46 @@ namespace Quamenix
         public static void SaveFileToDb(string sFilePath, string nazev, int id_Z, int id_Table, string tabulka)
         {
             FileInfo fi = new FileInfo(sFilePath);
-            AdoSQLite ai = new AdoSQLite();
+            AdoSQLite adoSoubor = new AdoSQLite();
 
             try
             {
-                ai.AddParameter(ATTACH.FILESTREAM, fce.ReadFile(sFilePath));
-                ai.AddParameter(ATTACH.NAZEV, nazev);
-                ai.AddParameter(ATTACH.POPIS, string.Empty);
-                ai.AddParameter(ATTACH.EXT, fi.Extension);
-                ai.AddParameter(ATTACH.SIZE , fce.fileSize(sFilePath));
-                ai.AddParameter(ATTACH.BITE, fi.Length);
-                ai.AddParameter(ATTACH.FILEDATE, fi.LastWriteTime);
-                ai.AddParameter (FN.VAR_DPL_MACHINENAME, System.Environment.MachineName);
-                ai.AddParameter (FN.VAR_DPL_USERNAME, System.Environment.UserName);
-                ai.AddParameter (FN.VAR_LOGONNAME, App.LogonName);
-                ai.AddParameter (FN.VAR_DPL_DATETIME3, DateTime.Now);
+                adoSoubor.AddParameter(ATTACH.FILESTREAM, fce.ReadFile(sFilePath));
+                adoSoubor.AddParameter(ATTACH.NAZEV, nazev);
+                adoSoubor.AddParameter(ATTACH.POPIS, string.Empty);
+                adoSoubor.AddParameter(ATTACH.EXT, fi.Extension);
+                adoSoubor.AddParameter(ATTACH.SIZE , fce.fileSize(sFilePath));
+                adoSoubor.AddParameter(ATTACH.BITE, fi.Length);
+                adoSoubor.AddParameter(ATTACH.FILEDATE, fi.LastWriteTime);
+                adoSoubor.AddParameter (FN.VAR_DPL_MACHINENAME, System.Environment.MachineName);
+                adoSoubor.AddParameter (FN.VAR_DPL_USERNAME, System.Environment.UserName);
+                adoSoubor.AddParameter (FN.VAR_LOGONNAME, App.LogonName);
+                adoSoubor.AddParameter (FN.VAR_DPL_DATETIME3, DateTime.Now);
 
-                ai.SetQuery = Qry.InsertFiles;
-                ai.ExcecuteCommandTransaction();
+                adoSoubor.SetQuery = Qry.InsertFiles;
+                adoSoubor.ExcecuteCommandTransaction();
 
-                ai.AddParameter(FN.ID_Tbl, id_Table);
-                ai.AddParameter(FN.ID_zaznam, id_Z);
-                ai.AddParameter(ATTACH.CISLO_ZALOHA, 0);
-                ai.AddParameter(ATTACH.NAZEV, nazev);
-                ai.AddParameter(ATTACH.KATALOG, string.Empty);
-                ai.AddParameter(ATTACH.POPIS, string.Empty);
-                ai.AddParameter(ATTACH.EXT, fi.Extension);
-                ai.AddParameter(ATTACH.SIZE , fce.fileSize(sFilePath));
+                adoSoubor.AddParameter(FN.ID_Tbl, id_Table);
+                adoSoubor.AddParameter(FN.ID_zaznam, id_Z);
+                adoSoubor.AddParameter(ATTACH.CISLO_ZALOHA, 0);
+                adoSoubor.AddParameter(ATTACH.NAZEV, nazev);
+                adoSoubor.AddParameter(ATTACH.KATALOG, string.Empty);
+                adoSoubor.AddParameter(ATTACH.POPIS, string.Empty);
+                adoSoubor.AddParameter(ATTACH.EXT, fi.Extension);
+                adoSoubor.AddParameter(ATTACH.SIZE , fce.fileSize(sFilePath));
 
-                ai.AddParameter(FN.VAR_DPL_MACHINENAME, System.Environment.MachineName);
-                ai.AddParameter(FN.VAR_DPL_USERNAME, System.Environment.UserName);
-                ai.AddParameter(FN.VAR_LOGONNAME, App.LogonName);
-                ai.AddParameter(FN.VAR_DPL_DATETIME3, DateTime.Now);
+                adoSoubor.AddParameter(FN.VAR_DPL_MACHINENAME, System.Environment.MachineName);
+                adoSoubor.AddParameter(FN.VAR_DPL_USERNAME, System.Environment.UserName);
+                adoSoubor.AddParameter(FN.VAR_LOGONNAME, App.LogonName);
+                adoSoubor.AddParameter(FN.VAR_DPL_DATETIME3, DateTime.Now);
 
-                ai.SetQuery = Qry.AttachFirst;
-                ai.ExcecuteCommandTransaction();
-                ai.ConfirmTransaction();
+                adoSoubor.SetQuery = Qry.AttachFirst;
+                adoSoubor.ExcecuteCommandTransaction();
+                adoSoubor.ConfirmTransaction();
             }
             catch (Exception ex)
             {
-                ai.RejectTransaction();
+                adoSoubor.RejectTransaction();
                 new ErrToLog(tabulka + "  fceDb.SaveFileToDb", ex, true, App.AppName);
             }
         }
