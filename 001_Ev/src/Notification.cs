@@ -30,7 +30,7 @@ namespace Ev
             Spusteno = true;
             // This first check is consumed by the play flag, so the first balloon can only appear
             // after one full interval.
-            OzkoumejUpozorneni();
+            ProzkoumejUpozorneni();
             timer = new System.Timers.Timer(cas);
             timer.Elapsed += new System.Timers.ElapsedEventHandler(TimerTick);
             timer.Enabled = true;            
@@ -49,20 +49,20 @@ namespace Ev
 
         void TimerTick(object sender, System.Timers.ElapsedEventArgs e)
         {
-            OzkoumejUpozorneni();
+            ProzkoumejUpozorneni();
         }
 
-        private void OzkoumejUpozorneni()
+        private void ProzkoumejUpozorneni()
         {
             // Nothing is queried unless App_IsUltimate is set, but the timer keeps ticking.
             if (!AppSettings.App_IsUltimate)
                 return;
             // Each check runs on its own thread, so the queries never run on the caller's thread.
-            Thread vypocetThread = new Thread(OzkoumejUpozorneniThread);
+            Thread vypocetThread = new Thread(ProzkoumejUpozorneniThread);
             vypocetThread.Start();
         }
 
-        private void UdavanceObskoumejUpozorneni()
+        private void VyhodnotUpozorneni()
         {
             try
             {
@@ -185,9 +185,9 @@ namespace Ev
             }
         }
 
-        private void OzkoumejUpozorneniThread()
+        private void ProzkoumejUpozorneniThread()
         {
-            UdavanceObskoumejUpozorneni();
+            VyhodnotUpozorneni();
             return;
         }
 
