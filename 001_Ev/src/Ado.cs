@@ -518,15 +518,15 @@ namespace Ev
                     conn.Open();
                     // SingleRow asks the provider for only the first row, so the loop normally
                     // adds one row's fields; an empty result gives an empty list.
-                    using (SqlDataReader oSd = cmd.ExecuteReader(CommandBehavior.SingleRow))
+                    using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
                     {
-                        while (oSd.Read())
+                        while (reader.Read())
                         {
-                            for (int iRozsahObjektu = 0; iRozsahObjektu < oSd.FieldCount; iRozsahObjektu++)
+                            for (int iSloupec = 0; iSloupec < reader.FieldCount; iSloupec++)
                             {
                                 // DBNull values become empty strings here, so NULL and an empty
                                 // text cannot be told apart.
-                                lrow.Add(oSd.GetValue(iRozsahObjektu).ToString());
+                                lrow.Add(reader.GetValue(iSloupec).ToString());
                             }
                         }
                         return lrow;
@@ -566,15 +566,15 @@ namespace Ev
                 try
                 {
                     conn.Open();
-                    using (SqlDataReader oSd = cmd.ExecuteReader(CommandBehavior.SingleRow))
+                    using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
                     {
-                        while (oSd.Read())
+                        while (reader.Read())
                         {
-                            for (int iFieldCount = 0; iFieldCount < oSd.FieldCount; iFieldCount++)
+                            for (int iFieldCount = 0; iFieldCount < reader.FieldCount; iFieldCount++)
                             {
                                 // Unlike GetRow, values keep their types, and database NULLs stay
                                 // as DBNull.Value.
-                                alArray.Add(oSd.GetValue(iFieldCount));
+                                alArray.Add(reader.GetValue(iFieldCount));
                             }
                         }
                         return alArray;
@@ -614,15 +614,15 @@ namespace Ev
                 try
                 {
                     conn.Open();
-                    using (SqlDataReader oSd = cmd.ExecuteReader(CommandBehavior.SingleRow))
+                    using (SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
                     {
-                        while (oSd.Read())
+                        while (reader.Read())
                         {
-                            for (int iRozsahObjektu = 0; iRozsahObjektu < oSd.FieldCount; iRozsahObjektu++)
+                            for (int iSloupec = 0; iSloupec < reader.FieldCount; iSloupec++)
                             {
                                 // Keys are the column names; two result columns with the same name
                                 // make Add throw ArgumentException, which is wrapped below.
-                                alDictionary.Add(oSd.GetName(iRozsahObjektu).ToString(), oSd[iRozsahObjektu]);
+                                alDictionary.Add(reader.GetName(iSloupec), reader[iSloupec]);
                             }
                         }
                         return alDictionary;
