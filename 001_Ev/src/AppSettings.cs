@@ -1247,7 +1247,6 @@ namespace Ev
         public static void LoadSettings()
         {
             // z předchozí verze - ale je v parametrech i v registrech - musí se načíst dříve:
-            // P1
             string sValue;
             cXML x = new cXML();
             ModifyRegistry myReg = new ModifyRegistry();
@@ -1316,21 +1315,18 @@ namespace Ev
             bWriteFooter = fce.ReturnBoolean(GetValueFromGlobalXML(q._4800_Footer), true, false, false);
             App_ClearFilter = fce.ReturnBoolean(sValue, false, true, false);
 
-            // P1
             // Id zmena stavu poptavky na pole nn/neobj/gg
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.Id_ZmenaPolePopt).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.Id_ZmenaPolePopt.ToString(), x, myReg);
             // Unparsable values fall back to 1, which is the same as the field initialiser.
-            if (fce.IsInteger(sValue)) mi_App_ZmenaPolePoptNa = (int)(int.Parse(sValue));
+            if (fce.IsInteger(sValue)) mi_App_ZmenaPolePoptNa = int.Parse(sValue);
             else mi_App_ZmenaPolePoptNa = 1;
-            // P1
             // Zmenit stav poptavky pri nove zakazce
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.ZmenitStavPopt).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.ZmenitStavPopt.ToString(), x, myReg);
             // Unparsable values fall back to true, which is the same as the field initialiser.
             if (fce.IsBoolean(sValue, false, false)) mb_App_ZmenitStavPoptavky = Boolean.Parse(sValue);
             else mb_App_ZmenitStavPoptavky = true;
-            // P1
             // Pole pro zjisteni stavu poptavky
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.PolePopt).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.PolePopt.ToString(), x, myReg);
             if (string.IsNullOrEmpty(sValue)) ms_App_PolePoptavky = q._5550_PPSRPolePopt;
             else ms_App_PolePoptavky = sValue;
 
@@ -1414,49 +1410,48 @@ namespace Ev
             sValue = GetValueFromGlobalXML(q._4480_SaveToAppFolder);
             App_SaveToAppFolder = fce.ReturnBoolean(sValue, false, true, false);
 
-            // P1
             // Format cisel
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.Format).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.Format.ToString(), x, myReg);
             // This fallback uses a dot decimal separator, while the field initialiser uses a
             // comma, so the default shown before and after loading differs.
-            if (String.IsNullOrEmpty(sValue)) ms_App_NumberFormat = (string)"### ### ##0.00";
+            if (String.IsNullOrEmpty(sValue)) ms_App_NumberFormat = "### ### ##0.00";
             else ms_App_NumberFormat = sValue;
 
             // The default table is stored per database by prefixing the key with App.DbName, for
             // example "MyDb_DefaultTable".
-            sValue = GetValueFromUserXML(App.DbName + "_" + ((RegKey)AppSettings.RegKey.DefaultTable).ToString(), x, myReg);
-            if (fce.IsInteger(sValue)) iDefaultTable = (int)(int.Parse(sValue));
+            sValue = GetValueFromUserXML(App.DbName + "_" + AppSettings.RegKey.DefaultTable.ToString(), x, myReg);
+            if (fce.IsInteger(sValue)) iDefaultTable = int.Parse(sValue);
             else iDefaultTable = -1;
 
             // 11.3.2016
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.DisableMouseWheel).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.DisableMouseWheel.ToString(), x, myReg);
             if (fce.IsBoolean(sValue, false, false)) mb_App_DisableMouseWheel = Boolean.Parse(sValue); else mb_App_DisableMouseWheel = false;
 
             // 8.5.2019
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.SpojTabHideSameRec).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.SpojTabHideSameRec.ToString(), x, myReg);
             bSpojTabHideSameRec = fce.ReturnBoolean(sValue, false, true, false);
 
             // 9.5.2019
-            sValue = GetValueFromGlobalXML(((RegKey)AppSettings.RegKey.SubTableOffSet).ToString(), x, myReg);
+            sValue = GetValueFromGlobalXML(AppSettings.RegKey.SubTableOffSet.ToString(), x, myReg);
             bSubTableOffSet = fce.ReturnBoolean(sValue, false, true, false);
 
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.SaveHideCol).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.SaveHideCol.ToString(), x, myReg);
             bSaveHideCol = fce.ReturnBoolean(sValue, true, true, false);
 
             // 9.5.2019
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.SaveSortCol).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.SaveSortCol.ToString(), x, myReg);
             bSaveSortCol = fce.ReturnBoolean(sValue, false, true, false);
 
             // 9.5.2019
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.EnableSortSubTable).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.EnableSortSubTable.ToString(), x, myReg);
             bEnableSortSubTable = fce.ReturnBoolean(sValue, false, true, false);
 
             // 25.10.2019
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.SaveQuickLoadFilter).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.SaveQuickLoadFilter.ToString(), x, myReg);
             mb_App_SaveQuickLoadFilter = fce.ReturnBoolean(sValue, true, true, false);
 
             // 3.12.2019
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.CopyRecCheckedDoc).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.CopyRecCheckedDoc.ToString(), x, myReg);
             mb_App_CopyRecCheckedDoc = fce.ReturnBoolean(sValue, true, true, false);
 
             // 16.5.2016
@@ -1469,14 +1464,12 @@ namespace Ev
             sValue = GetValueFromUserXML(q._4730_RowsSize, x, myReg);
             iRowHeight = fce.IsInteger2(sValue, 22);
 
-            // P1
             // Vnejsi stylizace okna
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.Styl).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.Styl.ToString(), x, myReg);
             if (string.IsNullOrEmpty(sValue)) mi_App_RibbonOrbStyle = 3; else mi_App_RibbonOrbStyle = fce.IsInteger2(sValue, 3);
 
-            // P1
             // aktualni tema vzhledu
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.Theme).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.Theme.ToString(), x, myReg);
             // This line has no lasting effect; the chain below assigns the theme in every case,
             // and unknown names map to 0.
             if (string.IsNullOrEmpty(sValue)) mi_App_RibbonTheme = 0;
@@ -1489,13 +1482,12 @@ namespace Ev
             else mi_App_RibbonTheme = 0;
 
             // Velikost pisma listboxu
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.VelPisma).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.VelPisma.ToString(), x, myReg);
             // An unparsable font size leaves the previous value, with no fallback.
-            if (fce.IsInteger(sValue)) mi_App_VelPisma = (int)(int.Parse(sValue));
+            if (fce.IsInteger(sValue)) mi_App_VelPisma = int.Parse(sValue);
 
-            // P1
             // Check all alerts
-            sValue = GetValueFromUserXML(((RegKey)AppSettings.RegKey.CheckAlerts).ToString(), x, myReg);
+            sValue = GetValueFromUserXML(AppSettings.RegKey.CheckAlerts.ToString(), x, myReg);
             App_CheckAlerts = fce.IsInteger2(sValue, 0);
 
             // P1
@@ -1801,7 +1793,7 @@ namespace Ev
                 myReg.Write(sKey, sValue);
             }
 
-            if(sKey == ((RegKey)AppSettings.RegKey.Format).ToString())
+            if(sKey == AppSettings.RegKey.Format.ToString())
             {
                 ms_App_NumberFormat = sValue;
             }else if (sKey == ((RegKey)AppSettings.RegKey.KontrolaAkt).ToString())
