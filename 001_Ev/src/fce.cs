@@ -3172,7 +3172,7 @@ namespace Ev
 			if (source == target) return 1.0;
 
 			int stepsToSame = ComputeLevenshteinDistance(source, target);
-			return (1.0 - ((double)stepsToSame / (double)Math.Max(source.Length, target.Length)));
+			return (1.0 - ((double)stepsToSame / Math.Max(source.Length, target.Length)));
 		}
 		private static int ComputeLevenshteinDistance(string a, string c)
 		{
