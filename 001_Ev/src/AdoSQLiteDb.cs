@@ -9,29 +9,29 @@ namespace Ev
     {
         public AdoSQLiteDb(bool LocalDb = true)
         {
-            string str = string.Empty;
+            string dbPath = string.Empty;
             if (LocalDb)
             {
-                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
+                dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
             }
             else if (string.IsNullOrEmpty(AppSettings.App_PathToDb))
             {
-                str = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
+                dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db", "Evidence.db");
             }
             else
             {
-                str = Path.Combine(AppSettings.App_PathToDb, "db", "Evidence.db");
+                dbPath = Path.Combine(AppSettings.App_PathToDb, "db", "Evidence.db");
             }
             // A network path, such as "\\server\share\db\Evidence.db", gets two more leading
             // backslashes, as the SQLite connection string needs for a UNC path.
-            if (str.Substring(1, 1) == @"\")
+            if (dbPath.Substring(1, 1) == @"\")
             {
-                str = @"\\" + str;
+                dbPath = @"\\" + dbPath;
             }
             // The existence check gets every backslash doubled, while the connection string gets
             // the single-backslash path.
-            this.CreateDbIfNotExists(str.Replace(@"\", @"\\"));
-            this._connectionString = @"Data Source=" + str + ";Pooling=true;FailIfMissing=false";
+            this.CreateDbIfNotExists(dbPath.Replace(@"\", @"\\"));
+            this._connectionString = @"Data Source=" + dbPath + ";Pooling=true;FailIfMissing=false";
             SQL = false;
             MySQL = false;
         }
@@ -45,14 +45,14 @@ namespace Ev
             if (!File.Exists(dbFile))
             {
                 AdoSQLite sQLite = new AdoSQLite();
-                string str = string.Empty;
+                string staraVerze = string.Empty;
                 // The version number of an older evidence.db beside the executable is read first
                 // and later stored as the default remark of the new version table.
                 if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"evidence.db")))
                 {
                     sQLite.SetQuery = "SELECT cislo FROM verze";
                     sQLite.SetConnectionString = @"Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"evidence.db") + ";Pooling=true;FailIfMissing=false";
-                    str = fce.NullSafeToString(sQLite.ReturnOneValue());
+                    staraVerze = fce.NullSafeToString(sQLite.ReturnOneValue());
                 }
                 // The file is created empty and the password is set before the first table exists,
                 // so every table is written under that password.
@@ -61,11 +61,11 @@ namespace Ev
                 {
                     connection.Open();
                     connection.ChangePassword(@"DB_PASSWORD_PLACEHOLDER");
-                    string str2 = fce.Encrypt(@"DB_PASSWORD_PLACEHOLDER", "ENCRYPTION_KEY_PLACEHOLDER", true);
+                    string sifrovaneHeslo = fce.Encrypt(@"DB_PASSWORD_PLACEHOLDER", "ENCRYPTION_KEY_PLACEHOLDER", true);
                     // The remark default comes from the old database, so single quotes are doubled
                     // to keep the SQL literal intact.
-                    string str3 = "CREATE TABLE IF NOT EXISTS [Tbl_Version] (cislo NVARCHAR(10) NOT NULL DEFAULT('" + str2 + "'),remark NVARCHAR(1000) NOT NULL DEFAULT('" + (str ?? string.Empty).Replace("'", "''") + "'))";
-                    using (SQLiteCommand createCommand = new SQLiteCommand(str3, connection))
+                    string sqlCreate = "CREATE TABLE IF NOT EXISTS [Tbl_Version] (cislo NVARCHAR(10) NOT NULL DEFAULT('" + sifrovaneHeslo + "'),remark NVARCHAR(1000) NOT NULL DEFAULT('" + (staraVerze ?? string.Empty).Replace("'", "''") + "'))";
+                    using (SQLiteCommand createCommand = new SQLiteCommand(sqlCreate, connection))
                     {
                         createCommand.ExecuteNonQuery();
                     }
@@ -90,16 +90,15 @@ namespace Ev
                     }
                     if (table.Rows.Count > 0)
                     {
-                        string str3 = string.Empty;
+                        string sqlInsert = string.Empty;
                         // Each row becomes its own INSERT statement, separated by semicolons.
                         for (int i = 0; i < table.Rows.Count; i++)
                         {
-                            object obj2 = str3;
-                            str3 = string.Concat(new object[] { obj2, "INSERT INTO Tbl_Version (cislo,remark) VALUES ('", table.Rows[i][0].ToString().Replace("'", "''"), "','", table.Rows[i][1].ToString().Replace("'", "''"), "');" });
+                            sqlInsert = string.Concat(new object[] { sqlInsert, "INSERT INTO Tbl_Version (cislo,remark) VALUES ('", table.Rows[i][0].ToString().Replace("'", "''"), "','", table.Rows[i][1].ToString().Replace("'", "''"), "');" });
                         }
                         // The inserts run against the database file just created.
                         sQLite.SetConnectionString = @"Data Source=" + dbFile + ";Pooling=true;FailIfMissing=false";
-                        sQLite.SetQuery = str3;
+                        sQLite.SetQuery = sqlInsert;
                         sQLite.ExecuteCommand();
                     }
                 }
