@@ -443,17 +443,17 @@ namespace Ev
 
         /// <summary>
         /// Writes grid row r to one sheet. rowFrom is r on the first sheet and the sheet's own
-        /// offset (fDelNum) on a split sheet; data lands on row fPrvni+1+rowFrom. When saveFirst is
+        /// offset (rowOffset) on a split sheet; data lands on row fPrvni+1+rowFrom. When saveFirst is
         /// true, the header and column number formats are written too. Those formats are set only
         /// once, from the first row.
         /// </summary>
-        private void ExportRow(DataGridView g, ExcelWorksheet wsh, int r, int fPrvni, bool onlyVisible, bool saveFirst, int fDelNum, bool vcObrazku, int velikostObr)
+        private void ExportRow(DataGridView g, ExcelWorksheet wsh, int r, int fPrvni, bool onlyVisible, bool saveFirst, int rowOffset, bool vcObrazku, int velikostObr)
         {
             int c = 1;
             int rowFrom = r;
-            if (fDelNum != -1)
+            if (rowOffset != -1)
             {
-                rowFrom = fDelNum;
+                rowFrom = rowOffset;
             }
             for (int j = 0; j < g.Columns.Count; j++)
             {
@@ -492,7 +492,7 @@ namespace Ev
                     // column both equal the previous grid row. This applies only to columns with
                     // index below colCount-1 and only when App_ExportXlsxSpojTVse is off. The
                     // comparison uses grid row r-1, so it applies only on the first sheet.
-                    if (((r > 0) && this.inOnlyVisibleCell) && ((this.outColCnt - 1) > j) && (fDelNum == -1))
+                    if (((r > 0) && this.inOnlyVisibleCell) && ((this.outColCnt - 1) > j) && (rowOffset == -1))
                     {
                         DataGridViewRow currRow = g.Rows[r];
                         DataGridViewRow lastRow = g.Rows[r - 1];
@@ -671,13 +671,13 @@ namespace Ev
 
         /// <summary>
         /// Autofits from the dir block down to the last data or totals row. Borders go only on the
-        /// grid part, across rokCnt columns. Panes are frozen at row 4 regardless of layout.
+        /// grid part, across cntCols columns. Panes are frozen at row 4 regardless of layout.
         /// </summary>
-        private void SetExcelDesign(ExcelWorksheet wsh, int fPrvni, int rokCnt, int prvniRadek, int dRowOfsset)
+        private void SetExcelDesign(ExcelWorksheet wsh, int secondRow, int cntCols, int prvniRadek, int pocetRadku)
         {
-            ExcelRange rngAllToEnd = wsh.Cells[fPrvni, 1, prvniRadek + dRowOfsset, rokCnt];
+            ExcelRange rngAllToEnd = wsh.Cells[secondRow, 1, prvniRadek + pocetRadku, cntCols];
             rngAllToEnd.AutoFitColumns();
-            ExcelRange rngDesign = wsh.Cells[prvniRadek, 1, prvniRadek + dRowOfsset, rokCnt];
+            ExcelRange rngDesign = wsh.Cells[prvniRadek, 1, prvniRadek + pocetRadku, cntCols];
             Border border = rngDesign.Style.Border;
             border.Bottom.Style = border.Top.Style = border.Left.Style = border.Right.Style = ExcelBorderStyle.Thin;
             wsh.View.FreezePanes(4, 1);
@@ -713,51 +713,51 @@ namespace Ev
         /// when it contains the first token. Otherwise the result is empty and the caller leaves
         /// the column format unchanged.
         /// </summary>
-        private string GetExcelFormatFromDotNetFormat(string dnf)
+        private string GetExcelFormatFromDotNetFormat(string dotNetFormat)
         {
-            if (dnf == q.ci(1369359511))
+            if (dotNetFormat == q.ci(1369359511))
             {
                 return q.ci(1369359488);
             }
-            if (dnf == q.ci(1369359500))
+            if (dotNetFormat == q.ci(1369359500))
             {
                 return q.ci(1369362488);
             }
-            if (dnf == q.ci(1369361476))
+            if (dotNetFormat == q.ci(1369361476))
             {
                 return q.ci(1369359541);
             }
-            if (dnf == q.ci(1369359524))
+            if (dotNetFormat == q.ci(1369359524))
             {
                 return q.ci(1369359533);
             }
-            if (dnf == q.ci(1369359197))
+            if (dotNetFormat == q.ci(1369359197))
             {
                 return q.ci(1369359174);
             }
-            if (dnf == q.ci(1369359223))
+            if (dotNetFormat == q.ci(1369359223))
             {
                 return q.ci(1369359200);
             }
-            if (dnf == q.ci(1369359123))
+            if (dotNetFormat == q.ci(1369359123))
             {
                 return q.ci(1369359132);
             }
-            if (dnf == q.ci(1369359155))
+            if (dotNetFormat == q.ci(1369359155))
             {
                 return q.ci(1369359164);
             }
-            if (dnf == q.ci(1369359319))
+            if (dotNetFormat == q.ci(1369359319))
             {
                 return q.ci(1369359296);
             }
-            if (dnf == q.ci(1369359357))
+            if (dotNetFormat == q.ci(1369359357))
             {
                 return q.ci(1369359333);
             }
-            if (dnf.Contains(q.ci(1369359488)))
+            if (dotNetFormat.Contains(q.ci(1369359488)))
             {
-                return dnf;
+                return dotNetFormat;
             }
             return string.Empty;
         }
