@@ -86,17 +86,17 @@ internal sealed class Projection : IDisposable
             if (!File.Exists(Path.Combine(data, "proj.db"))) throw new FileNotFoundException("PROJ database missing");
             nint p = Marshal.StringToCoTaskMemUTF8(Path.GetFullPath(data)), arr = Marshal.AllocHGlobal(IntPtr.Size); try { Marshal.WriteIntPtr(arr, p); Load<SearchPaths>("proj_context_set_search_paths")(ctx, 1, arr); } finally { Marshal.FreeHGlobal(arr); Marshal.FreeCoTaskMem(p); }
             Create create = Load<Create>("proj_create");
-            nint src = 0, dst = 0, op = 0, optP = 0, optS = 0; try
+            nint src = 0, dst = 0, op = 0, optionList = 0, optionText = 0; try
             {
                 src = create(ctx, "EPSG:5514"); dst = create(ctx, "EPSG:4326"); if (src == 0 || dst == 0) throw new Exception("PROJ CRS");
                 // PROJ expects a null-terminated char* list, hence the second slot is zero.
-                optS = Marshal.StringToCoTaskMemUTF8("ALLOW_BALLPARK=NO"); optP = Marshal.AllocHGlobal(IntPtr.Size * 2); Marshal.WriteIntPtr(optP, 0, optS); Marshal.WriteIntPtr(optP, IntPtr.Size, 0);
-                op = Load<CrsToCrs>("proj_create_crs_to_crs_from_pj")(ctx, src, dst, 0, optP); if (op == 0) throw new Exception("PROJ CRS operation");
+                optionText = Marshal.StringToCoTaskMemUTF8("ALLOW_BALLPARK=NO"); optionList = Marshal.AllocHGlobal(IntPtr.Size * 2); Marshal.WriteIntPtr(optionList, 0, optionText); Marshal.WriteIntPtr(optionList, IntPtr.Size, 0);
+                op = Load<CrsToCrs>("proj_create_crs_to_crs_from_pj")(ctx, src, dst, 0, optionList); if (op == 0) throw new Exception("PROJ CRS operation");
                 // Normalization yields a separate object with longitude-first order. The
                 // intermediates can then be destroyed in the finally below.
                 pj = Load<Normalize>("proj_normalize_for_visualization")(ctx, op); if (pj == 0) throw new Exception("PROJ normalized operation");
             }
-            finally { if (op != 0) destroy(op); if (src != 0) destroy(src); if (dst != 0) destroy(dst); if (optP != 0) Marshal.FreeHGlobal(optP); if (optS != 0) Marshal.FreeCoTaskMem(optS); }
+            finally { if (op != 0) destroy(op); if (src != 0) destroy(src); if (dst != 0) destroy(dst); if (optionList != 0) Marshal.FreeHGlobal(optionList); if (optionText != 0) Marshal.FreeCoTaskMem(optionText); }
             trans = Load<TransPoint>("proj_trans"); last = Load<LastOperation>("proj_trans_get_last_used_operation"); name = Load<OperationName>("proj_get_name"); accuracy = Load<OperationAccuracy>("proj_coordoperation_get_accuracy");
         }
         catch { Dispose(); throw; }

@@ -41,11 +41,11 @@ static partial class Program
                 {
                     var batch = Read(members[i], idx);
                     var points = batch.Where(r => r.Y != null).ToArray();
-                    var ll = proj.Convert(points.Select(r => (r.Y!.Value, r.X!.Value)).ToArray());
+                    var latLon = proj.Convert(points.Select(r => (r.Y!.Value, r.X!.Value)).ToArray());
                     int k = 0;
                     foreach (var r in batch)
                     {
-                        (double Lat, double Lon)? p = r.Y == null ? null : ll[k++];
+                        (double Lat, double Lon)? p = r.Y == null ? null : latLon[k++];
                         address.Insert([r.Adm, .. r.Fields.Select(f => f.Length == 0 ? null : f), r.Y, r.X, p?.Lat, p?.Lon, r.Valid]);
                         if (p != null) spatial.Insert(r.Adm, p.Value.Lat, p.Value.Lon);
                     }

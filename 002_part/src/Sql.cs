@@ -30,15 +30,15 @@ sealed class Sql:IDisposable
     public string Scalar(string s){using var c=Prepare(s);return c.Single();}
     public sealed class St:IDisposable
     {
-        Sql cz;nint st;
-        public St(Sql owner,nint ptr){cz=owner;st=ptr;}
+        Sql sql;nint st;
+        public St(Sql owner,nint ptr){sql=owner;st=ptr;}
         /// <summary>
         /// Only null, long, double and string bind; a boxed int throws. Parameters are 1-based,
         /// hence i+1. The -1 destructor makes SQLite copy the text, whose marshalled buffer is
         /// freed after the call. 101 means done; reset and clearing bindings let the statement take
         /// the next row.
         /// </summary>
-        public void Insert(params object?[] values){for(int i=0;i<values.Length;i++){int p=i+1;var x=cz;x.Check(values[i] switch{null=>sqlite3_bind_null(st,p),long v=>sqlite3_bind_int64(st,p,v),double v=>sqlite3_bind_double(st,p,v),string v=>sqlite3_bind_text(st,p,v,-1,new(-1)),_=>throw new ArgumentException("SQL bind type")});}var code=sqlite3_step(st);if(code!=101)cz.Check(code);cz.Check(sqlite3_reset(st));cz.Check(sqlite3_clear_bindings(st));}
+        public void Insert(params object?[] values){for(int i=0;i<values.Length;i++){int p=i+1;sql.Check(values[i] switch{null=>sqlite3_bind_null(st,p),long v=>sqlite3_bind_int64(st,p,v),double v=>sqlite3_bind_double(st,p,v),string v=>sqlite3_bind_text(st,p,v,-1,new(-1)),_=>throw new ArgumentException("SQL bind type")});}var code=sqlite3_step(st);if(code!=101)sql.Check(code);sql.Check(sqlite3_reset(st));sql.Check(sqlite3_clear_bindings(st));}
         /// <summary>
         /// The column text is copied before the second step, which invalidates that pointer. A NULL
         /// value gives "". Exactly one row is required.
