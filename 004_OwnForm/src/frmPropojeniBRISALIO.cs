@@ -59,22 +59,22 @@ namespace OwnForm
 
         private void btnNacistZeSchranky_Click(object sender, EventArgs e)
         {
-            System.Data.DataTable ZaResult = readClipBoard(false);
+            System.Data.DataTable dtSchranka = readClipBoard(false);
 
             // Exactly one column of product numbers is accepted. Tab-separated text with more
             // cells is refused.
-            if (ZaResult.Columns.Count > 1)
+            if (dtSchranka.Columns.Count > 1)
             {
                 MessageBox.Show("Data ze schránky mají více než jeden sloupec!", Ev.App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            else if (ZaResult.Columns.Count != 1)
+            else if (dtSchranka.Columns.Count != 1)
             {
                 MessageBox.Show("Data ze schránky musí mít jeden sloupec!", Ev.App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
-            if (ZaResult.Rows.Count == 0)
+            if (dtSchranka.Rows.Count == 0)
             {
                 MessageBox.Show("Není co vložit!", Ev.App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -83,10 +83,10 @@ namespace OwnForm
             // The grid's last row is the new-row placeholder. Rows.Add inserts before it, so the
             // first new row ends up at index Rows.Count - 1.
             int count = dgv.Rows.Count - 1;
-            for (int i = 0; i < ZaResult.Rows.Count; i++)
+            for (int i = 0; i < dtSchranka.Rows.Count; i++)
             {
                 dgv.Rows.Add();
-                dgv[0, count + i].Value = ZaResult.Rows[i][0].ToString();
+                dgv[0, count + i].Value = dtSchranka.Rows[i][0].ToString();
             }
         }
 
@@ -352,7 +352,7 @@ namespace OwnForm
 
                         // Starts at a value no sheet index can take, so the first row of each
                         // index always gets through the "already handled" checks.
-                        int lastIndexlisky = -111;
+                        int lastIndexListu = -111;
                         // Relies on the second result set being ordered by IndexListu, so its last
                         // row holds the highest sheet index. That value decides below whether
                         // index-1 rows are also treated as parts.
@@ -366,10 +366,10 @@ namespace OwnForm
                             // only extra operations and are skipped.
                             if (indexListu == 1)
                             {
-                                if (lastIndexlisky == indexListu)
+                                if (lastIndexListu == indexListu)
                                     continue;
 
-                                lastIndexlisky = indexListu;
+                                lastIndexListu = indexListu;
 
                                 string cv = dtPostup.Rows[p]["C_Vykr"].ToString();
                                 lblStav.Invoke((Action)(() => lblStav.Text = "Načítám postup: " + cv));
@@ -596,10 +596,10 @@ namespace OwnForm
                                 // With several sheets, only the first row of each sheet index
                                 // makes a part and an assembly line. The other rows of that sheet
                                 // carry only further operations.
-                                if (lastIndexlisky == indexListu && MaxIndex > 1)
+                                if (lastIndexListu == indexListu && MaxIndex > 1)
                                     continue;
 
-                                lastIndexlisky = indexListu;
+                                lastIndexListu = indexListu;
 
                                 bool isBom = Ev.fce.ReturnBoolean(dtPostup.Rows[p]["IsBOM"].ToString(), false, true, false);
                                 

@@ -198,7 +198,7 @@ namespace OwnForm
                 using (var excelPackage = new ExcelPackage(fileInfo))
                 {
                     ExcelWorksheet excelWorksheet = excelPackage.Workbook.Worksheets[1];
-                    ExcelWorksheet wsNewW = null;
+                    ExcelWorksheet wsTyden = null;
                     
                     string rn_Skupina = CheckName(excelPackage.Workbook, excelWorksheet, "rn_Skupina");
                     string rn_Stroj = CheckName(excelPackage.Workbook, excelWorksheet, "rn_Stroj");
@@ -241,13 +241,13 @@ namespace OwnForm
 
 
                             lstNextStroj = new List<string>();
-                            wsNewW = CopyWS(excelPackage.Workbook, "VZOR", "W" + tyden.ToString());
-                            wsNewW.Cells[rn_Stroj].Value = col_Stroj;
+                            wsTyden = CopyWS(excelPackage.Workbook, "VZOR", "W" + tyden.ToString());
+                            wsTyden.Cells[rn_Stroj].Value = col_Stroj;
                             lstNextStroj.Add(col_Stroj);
-                            wsNewW.Cells[rn_JmenoN].Value = dt2.Rows[i]["JmenaN"].ToString();
-                            wsNewW.Cells[rn_JmenoR].Value = dt2.Rows[i]["JmenaR"].ToString();
-                            wsNewW.Cells[rn_JmenoO].Value = dt2.Rows[i]["JmenaO"].ToString();
-                            wsNewW.Cells[rn_Skupina].Value = wsNewW.Cells[rn_Skupina].Value.NullSafeToString() + " " + cbo_CisSkupiny.Text;
+                            wsTyden.Cells[rn_JmenoN].Value = dt2.Rows[i]["JmenaN"].ToString();
+                            wsTyden.Cells[rn_JmenoR].Value = dt2.Rows[i]["JmenaR"].ToString();
+                            wsTyden.Cells[rn_JmenoO].Value = dt2.Rows[i]["JmenaO"].ToString();
+                            wsTyden.Cells[rn_Skupina].Value = wsTyden.Cells[rn_Skupina].Value.NullSafeToString() + " " + cbo_CisSkupiny.Text;
                         }
 
                         // A machine not yet on this week's sheet gets a new 10-row block copied
@@ -255,14 +255,14 @@ namespace OwnForm
                         // used row.
                         if (!lstNextStroj.Contains(col_Stroj))
                         {
-                            int iRadekNasledujici = wsNewW.Dimension.End.Row + 1;
-                            int Cnow = wsNewW.Dimension.End.Column;
+                            int iRadekNasledujici = wsTyden.Dimension.End.Row + 1;
+                            int posledniSloupec = wsTyden.Dimension.End.Column;
                             string writeIn = "B" + iRadekNasledujici + ":" + "Y" + (iRadekNasledujici + 9);                            
-                            excelWorksheet.Cells["B3:Y12"].Copy(wsNewW.Cells[writeIn]);
-                            wsNewW.Cells["B" + iRadekNasledujici].Value = col_Stroj; // stroj
-                            wsNewW.Cells[rn_JmenoN].Offset(iRadekNasledujici - rowTab, 0).Value =  dt2.Rows[i]["JmenaN"].ToString();
-                            wsNewW.Cells[rn_JmenoR].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaR"].ToString();
-                            wsNewW.Cells[rn_JmenoO].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaO"].ToString();
+                            excelWorksheet.Cells["B3:Y12"].Copy(wsTyden.Cells[writeIn]);
+                            wsTyden.Cells["B" + iRadekNasledujici].Value = col_Stroj; // stroj
+                            wsTyden.Cells[rn_JmenoN].Offset(iRadekNasledujici - rowTab, 0).Value =  dt2.Rows[i]["JmenaN"].ToString();
+                            wsTyden.Cells[rn_JmenoR].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaR"].ToString();
+                            wsTyden.Cells[rn_JmenoO].Offset(iRadekNasledujici - rowTab, 0).Value = dt2.Rows[i]["JmenaO"].ToString();
                             lstNextStroj.Add(col_Stroj);
                         }
 
@@ -291,7 +291,7 @@ namespace OwnForm
                         }
                         //~ konec načtení
 
-                        int cStroj = (lstNextStroj.IndexOf(col_Stroj) * 10) + 3;
+                        int radekStroje = (lstNextStroj.IndexOf(col_Stroj) * 10) + 3;
                         
                         int dayOfWeek = (int)dt.DayOfWeek; // 1 = pondeli ... 0 = nedele
                         int iRadekKontrolniData = 3;
@@ -324,8 +324,8 @@ namespace OwnForm
 
 
                         // ukladani
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData].Value = dt2.Rows[i]["col_CisloDN"].ToString();
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 1].Value = dt2.Rows[i]["col_N_Poc"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData].Value = dt2.Rows[i]["col_CisloDN"].ToString();
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 1].Value = dt2.Rows[i]["col_N_Poc"].ToString().IsDouble2(0);
                         
                         string s_lastN = "";
                         s_lastN = dcLastVal2[col_Stroj].artikl;
@@ -334,17 +334,17 @@ namespace OwnForm
                         if (s_lastN != dt2.Rows[i]["col_CisloDN"].ToString() && dt2.Rows[i]["col_CisloDN"].ToString().Length > 0)
                         {
                             // v prislusny den je jiny dil N -> vynuluje se pocet
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 2].Value = 0;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 2].Value = 0;
                         }
                         else
                         {
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 2].Value = dcLastVal2[col_Stroj].pocet; // N_počet
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 2].Value = dcLastVal2[col_Stroj].pocet; // N_počet
                         }
 
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 3].Value = dt2.Rows[i]["col_N_OK"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 3].Value = dt2.Rows[i]["col_N_OK"].ToString().IsDouble2(0);
                         
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 6].Value = dt2.Rows[i]["col_CisloDR"].ToString();                        
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 7].Value = dt2.Rows[i]["col_R_Poc"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 6].Value = dt2.Rows[i]["col_CisloDR"].ToString();                        
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 7].Value = dt2.Rows[i]["col_R_Poc"].ToString().IsDouble2(0);
 
                         if (dt2.Rows[i]["col_CisloDR"].ToString() != dt2.Rows[i]["col_CisloDN"].ToString()) 
                         {
@@ -354,44 +354,44 @@ namespace OwnForm
                                 // Reached only when one of N or R has a part number, so both being
                                 // empty is not possible here after the carry-over above; the last
                                 // known count is written then, otherwise 0.
-                                wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = dcLastVal2[col_Stroj].pocet;
+                                wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = dcLastVal2[col_Stroj].pocet;
                             }
                             else
                             {
-                                wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = 0;
+                                wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = 0;
                             }
                         }
-                        else if (wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 1].Value.IsInteger2(0) == 0 && dcLastVal2[col_Stroj].pocet > 0) // dokud je 0 v N kontr - R je == N_kontr
+                        else if (wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 1].Value.IsInteger2(0) == 0 && dcLastVal2[col_Stroj].pocet > 0) // dokud je 0 v N kontr - R je == N_kontr
                         {
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = dcLastVal2[col_Stroj].pocet;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = dcLastVal2[col_Stroj].pocet;
                         } 
                         else 
                         {
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 1].Value;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 8].Value = wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 1].Value;
                         }
                         
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 9].Value = dt2.Rows[i]["col_R_OK"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 9].Value = dt2.Rows[i]["col_R_OK"].ToString().IsDouble2(0);
 
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 12].Value = dt2.Rows[i]["col_CisloDO"].ToString();                        
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 13].Value = dt2.Rows[i]["col_O_Poc"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 12].Value = dt2.Rows[i]["col_CisloDO"].ToString();                        
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 13].Value = dt2.Rows[i]["col_O_Poc"].ToString().IsDouble2(0);
 
                         if (dt2.Rows[i]["col_CisloDR"].ToString() != dt2.Rows[i]["col_CisloDN"].ToString())
                         {
                             // ruzne dily
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = 0;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = 0;
                         }
-                        else if (wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 7].Value.IsInteger2(0) == 0 && dcLastVal2[col_Stroj].pocet > 0) // dokud je 0 v R kontr - O == R_kontr
+                        else if (wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 7].Value.IsInteger2(0) == 0 && dcLastVal2[col_Stroj].pocet > 0) // dokud je 0 v R kontr - O == R_kontr
                         {
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = dcLastVal2[col_Stroj].pocet;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = dcLastVal2[col_Stroj].pocet;
                         }
                         else
                         {
                             // Same rule one stage later: the O count follows the R count at offset
                             // +7, or the last known count while that R count is 0.
-                            wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 7].Value;
+                            wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 7].Value;
                         }
 
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 15].Value = dt2.Rows[i]["col_O_OK"].ToString().IsDouble2(0);
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 15].Value = dt2.Rows[i]["col_O_OK"].ToString().IsDouble2(0);
 
                         
 
@@ -399,25 +399,25 @@ namespace OwnForm
                         // Scrapový čas - stanoví se pro každý stroj a den zvlášť
                         double dScrapCas = 0;
                         double dPom1 = 0;
-                        dPom1 = wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 3].Value.IsDouble2(0);
+                        dPom1 = wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 3].Value.IsDouble2(0);
                         if (dPom1 > 0)
                         {
                             dScrapCas += dt2.Rows[i]["col_NormaN"].ToString().IsDouble2(0);                            
                         }
 
-                        dPom1 = wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 9].Value.IsDouble2(0);
+                        dPom1 = wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 9].Value.IsDouble2(0);
                         if (dPom1 > 0)
                         {
                             dScrapCas += dt2.Rows[i]["col_NormaR"].ToString().IsDouble2(0);                            
                         }
 
-                        dPom1 = wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 15].Value.IsDouble2(0);
+                        dPom1 = wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 15].Value.IsDouble2(0);
                         if (dPom1 > 0)
                         {
                             dScrapCas += dt2.Rows[i]["col_NormaO"].ToString().IsDouble2(0);
                         }
 
-                        wsNewW.Cells[cStroj + 2 + dayOfWeek, iRadekKontrolniData + 19].Value = dScrapCas;
+                        wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 19].Value = dScrapCas;
 
                         // aktualizace dcLastVal2 -> statická hodnota posledního ZNÁMÉHO stavu dostupnosti
                         if (!dcLastVal2.ContainsKey(dcLastVal.ElementAt(0).Key))
@@ -467,31 +467,31 @@ namespace OwnForm
         /// </summary>
         private polH LastValPoc(DataTable dt, int row)
         {
-            polH polHdecimal = new polH();
+            polH polozka = new polH();
             // O has priority             
             if (dt.Rows[row]["col_O_Poc"].ToString() != "")
             {
-                polHdecimal.artikl = dt.Rows[row]["col_CisloDO"].ToString();
-                polHdecimal.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
-                polHdecimal.pocet = dt.Rows[row]["col_O_Poc"].ToString().IsDouble2(0);                
-                return polHdecimal;
+                polozka.artikl = dt.Rows[row]["col_CisloDO"].ToString();
+                polozka.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
+                polozka.pocet = dt.Rows[row]["col_O_Poc"].ToString().IsDouble2(0);                
+                return polozka;
             }
             if (dt.Rows[row]["col_R_Poc"].ToString() != "")
             {
-                polHdecimal.artikl = dt.Rows[row]["col_CisloDR"].ToString();
-                polHdecimal.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
-                polHdecimal.pocet = dt.Rows[row]["col_R_Poc"].ToString().IsDouble2(0);                
-                return polHdecimal;
+                polozka.artikl = dt.Rows[row]["col_CisloDR"].ToString();
+                polozka.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
+                polozka.pocet = dt.Rows[row]["col_R_Poc"].ToString().IsDouble2(0);                
+                return polozka;
             }
             if (dt.Rows[row]["col_N_Poc"].ToString() != "")
             {
-                polHdecimal.artikl = dt.Rows[row]["col_CisloDN"].ToString();
-                polHdecimal.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
-                polHdecimal.pocet = dt.Rows[row]["col_N_Poc"].ToString().IsDouble2(0);                
-                return polHdecimal;
+                polozka.artikl = dt.Rows[row]["col_CisloDN"].ToString();
+                polozka.datum = DateTime.Parse(dt.Rows[row]["col_Datum"].ToString());
+                polozka.pocet = dt.Rows[row]["col_N_Poc"].ToString().IsDouble2(0);                
+                return polozka;
             }
-            polHdecimal.pocet = 0;
-            return polHdecimal;
+            polozka.pocet = 0;
+            return polozka;
         }
 
         public ExcelWorksheet CopyWS(ExcelWorkbook workbook, string existingWorksheetName, string newWorksheetName)

@@ -159,25 +159,25 @@ namespace OwnForm
                 ado.SetQuery = squery+ squeryOrder;
                 DataTable dtPolozkyBezDatumu = ado.ReturnDataTable();
 
-                string souborOzacl = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NOK_Zmetkovitost_OP_VZOR.xlsx");
+                string soubor = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NOK_Zmetkovitost_OP_VZOR.xlsx");
                 // Appends .xlsx only when the template path does not already end with it, compared
                 // without regard to case.
-                int nDelkaRetezceOsablony = ".xlsx".Length;
-                if (Ev.fce.Right(souborOzacl, nDelkaRetezceOsablony).ToLower() != ".xlsx".ToLower())
+                int nDelkaPripony = ".xlsx".Length;
+                if (Ev.fce.Right(soubor, nDelkaPripony).ToLower() != ".xlsx".ToLower())
                 {
-                    souborOzacl += ".xlsx";
+                    soubor += ".xlsx";
                 }
 
                 string text = "";
                 // A missing template and a locked template both stop the export before the save
                 // dialog opens. The lock check runs only when the file exists.
-                if (!File.Exists(souborOzacl))
+                if (!File.Exists(soubor))
                 {
-                    text += String.Format("Soubor {0} neexistuje, nemohu uložit šablonu!!!\r\n", souborOzacl);
+                    text += String.Format("Soubor {0} neexistuje, nemohu uložit šablonu!!!\r\n", soubor);
                 }
-                if (text == "" && Ev.fce.FileInUse(souborOzacl))
+                if (text == "" && Ev.fce.FileInUse(soubor))
                 {
-                    text += string.Format(Ev.Translate.LngM("m317", "Soubor '{0}' používá jiná aplikace a proto není přístupný!\r\nZavřete soubor v aplikaci."), souborOzacl);
+                    text += string.Format(Ev.Translate.LngM("m317", "Soubor '{0}' používá jiná aplikace a proto není přístupný!\r\nZavřete soubor v aplikaci."), soubor);
                 }
                 if (text != "")
                 {
@@ -200,7 +200,7 @@ namespace OwnForm
                     return;
                 }
 
-                FileInfo fileInfo = new FileInfo(souborOzacl);
+                FileInfo fileInfo = new FileInfo(soubor);
                 // The template opens read-only into memory. The result is written only through
                 // SaveAs to the chosen path, so the template file is never overwritten.
                 using (ExcelPackage excelPackage = new ExcelPackage(fileInfo))
@@ -357,17 +357,17 @@ namespace OwnForm
 
                     // The target is the dialog's FileName. Its folder is remembered and offered as
                     // the initial folder on the next export.
-                    souborOzacl = saveFileDialog1.FileName;
-                    FileInfo excelFile = new FileInfo(souborOzacl);
+                    soubor = saveFileDialog1.FileName;
+                    FileInfo excelFile = new FileInfo(soubor);
                     excelPackage.SaveAs(excelFile);
-                    Ev.fce.SaveLastOpenFolder(System.IO.Path.GetDirectoryName(souborOzacl));
+                    Ev.fce.SaveLastOpenFolder(System.IO.Path.GetDirectoryName(soubor));
 
-                    System.Windows.Forms.DialogResult odpoved = System.Windows.Forms.MessageBox.Show("Exportováno do souboru\r\n" + souborOzacl + "\r\nOtevřít tento soubor?",
+                    System.Windows.Forms.DialogResult odpoved = System.Windows.Forms.MessageBox.Show("Exportováno do souboru\r\n" + soubor + "\r\nOtevřít tento soubor?",
                         Ev.App.AppName + " (" + Ev.fce.dobaTrvani(dtStart) + ")", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Information);
 
                     if (odpoved == System.Windows.Forms.DialogResult.Yes)
                     {
-                        System.Diagnostics.Process.Start(souborOzacl);
+                        System.Diagnostics.Process.Start(soubor);
                     }
                 }
             }

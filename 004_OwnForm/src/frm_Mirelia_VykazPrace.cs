@@ -89,9 +89,9 @@ namespace OwnForm
                             string zak = dt.Rows[i][colNAZEV_ZAKAZKY].ToString().Trim();
                             string cisZak = dt.Rows[i][colCISLO_ZAKAZKY].ToString().Trim();
                             string dil = dt.Rows[i][colDILCI_CAST].ToString().Trim();
-                            string cin = dt.Rows[i][colCINNOST].ToString().Trim();
+                            string cinnost = dt.Rows[i][colCINNOST].ToString().Trim();
                             string polTxt = dt.Rows[i][colCINNOST_1].ToString().Trim();
-                            string zoo = dt.Rows[i][colCINNOST_2].ToString().Trim();
+                            string cinnost2 = dt.Rows[i][colCINNOST_2].ToString().Trim();
                             string DelkaPrace = dt.Rows[i][colDELKA_PRACE].ToString().Trim();
                             string DilCast = dt.Rows[i][colDILCI_CAST_PD].ToString().Trim();
                             string ProjDok = dt.Rows[i][colProjektovaDok].ToString().Trim();
@@ -234,9 +234,9 @@ namespace OwnForm
                                             (SELECT tb_a_SpojTab.Id_ZaznamuP FROM tb_a_SpojTab WHERE tb_a_SpojTab.Id_ZaznamuT = @col_Pol  AND tb_a_SpojTab.Id_Tabulky=61) AND col_PodEtapa=@PE";
                                 ado.AddParameter("@col_Pol", pol);
                                 ado.AddParameter("@PE", ProjDok);
-                                DataTable dtNalPE = ado.ReturnDataTableTransaction();
-                                if (dtNalPE.Rows.Count > 0) {
-                                    PE = Int32.Parse(dtNalPE.Rows[0][0].ToString());
+                                DataTable dtPodetapa = ado.ReturnDataTableTransaction();
+                                if (dtPodetapa.Rows.Count > 0) {
+                                    PE = Int32.Parse(dtPodetapa.Rows[0][0].ToString());
                                 }
                             }
                             //vložení v podhledu

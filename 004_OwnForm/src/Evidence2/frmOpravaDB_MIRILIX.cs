@@ -230,8 +230,8 @@ namespace Evidence2
                                 // Items count as the same when both col_VykresN and col_PorCisN
                                 // match; single quotes are doubled so the values can sit inside a
                                 // DataTable.Select filter string.
-                                DataRow[] rch = tbObjednavkaPolozky.Select($@"col_VykresN = '{tbZakazkyPolozky.Rows[i2]["col_VykresN"].ToString().Replace("'", "''")}' AND col_PorCisN = '{tbZakazkyPolozky.Rows[i2]["col_PorCisN"].ToString().Replace("'", "''")}'");
-                                if (rch == null || rch.Count() == 0)
+                                DataRow[] nalezeneRadky = tbObjednavkaPolozky.Select($@"col_VykresN = '{tbZakazkyPolozky.Rows[i2]["col_VykresN"].ToString().Replace("'", "''")}' AND col_PorCisN = '{tbZakazkyPolozky.Rows[i2]["col_PorCisN"].ToString().Replace("'", "''")}'");
+                                if (nalezeneRadky == null || nalezeneRadky.Count() == 0)
                                 {
                                     //pokud není zkopíruji ji do objednávky
                                     ddSQLite.SetQuery =
