@@ -371,12 +371,12 @@ namespace BrisalioControls
                                 //Zkontroluju jesli ten string není ve sciových notaci, pokud ano, text ponechám beze změny
                                 if (value.ToUpper().Contains("E"))
                                 {
-                                    string Cislo = ExtractDigicS(value);
+                                    string Cislo = ExtractDigits(value);
                                     string zbytek = value.Substring(Cislo.Length);
-                                    string Omniferous = ExtractString(zbytek).ToLower();
-                                    string CisloExpo = zbytek.Substring(Omniferous.Length);
+                                    string ZnakExpo = ExtractString(zbytek).ToLower();
+                                    string CisloExpo = zbytek.Substring(ZnakExpo.Length);
 
-                                    if (IsDouble(Cislo) && Omniferous.ToUpper() == "E" && IsInteger(CisloExpo))
+                                    if (IsDouble(Cislo) && ZnakExpo.ToUpper() == "E" && IsInteger(CisloExpo))
                                     {
                                         int _indexOfSub = value.IndexOf("E", StringComparison.OrdinalIgnoreCase);
                                         // This local and SciString are computed but the method
@@ -456,14 +456,14 @@ namespace BrisalioControls
                         //Zkontroluju jesli ten string není ve sciových notaci, pokud ano, text vrátím beze změny
                         if (base.Text.ToUpper().Contains("E"))
                         {
-                            string Cislo = ExtractDigicS(base.Text);
+                            string Cislo = ExtractDigits(base.Text);
                             string zbytek = base.Text.Substring(Cislo.Length);
-                            string Omniferous = ExtractString(zbytek).ToLower();
-                            string CisloExpo = zbytek.Substring(Omniferous.Length);
+                            string ZnakExpo = ExtractString(zbytek).ToLower();
+                            string CisloExpo = zbytek.Substring(ZnakExpo.Length);
 
                             // Scientific text is returned unchanged so the exponent is not lost by
                             // reformatting.
-                            if (IsDouble(Cislo) && Omniferous.ToUpper() == "E" && IsInteger(CisloExpo))
+                            if (IsDouble(Cislo) && ZnakExpo.ToUpper() == "E" && IsInteger(CisloExpo))
                             {
                                 return base.Text;
                             }
@@ -507,10 +507,10 @@ namespace BrisalioControls
                 {
                     // On Czech and Slovak keyboards the top row produces accented letters without
                     // Shift; in numeric mode they are mapped to the digits on the same keys.
-                    string curkeb = System.Windows.Forms.InputLanguage.CurrentInputLanguage.Culture.Name;
+                    string keyboardCulture = System.Windows.Forms.InputLanguage.CurrentInputLanguage.Culture.Name;
                     // Mono gives the input language no culture; the keyboard then follows the UI culture.
-                    if (curkeb == "") curkeb = CultureInfo.CurrentCulture.Name;
-                    if (curkeb == "cs-CZ")
+                    if (keyboardCulture == "") keyboardCulture = CultureInfo.CurrentCulture.Name;
+                    if (keyboardCulture == "cs-CZ")
                     {
                         switch (newKeyChar.ToLower())
                         {
@@ -568,7 +568,7 @@ namespace BrisalioControls
                                 break;
                         }
                     }
-                    else if (curkeb == "sk-SK")
+                    else if (keyboardCulture == "sk-SK")
                     {
                         switch (newKeyChar.ToLower())
                         {
@@ -765,7 +765,7 @@ namespace BrisalioControls
         /// Collects the leading run of digits, spaces, non-breaking spaces (160) and the culture's
         /// separators; "1 234,5E3" returns "1 234,5".
         /// </summary>
-        private string ExtractDigicS(string a)
+        private string ExtractDigits(string a)
         {
             string k = string.Empty;
             for (int i = 0; i < a.Length; i++)

@@ -316,7 +316,7 @@ namespace BrisalioControls
             // H8" splits into "100 ", "h" and "8", giving Cislo 100 and TolerancniPole "h8". The
             // field is always stored in lower case. The grade is not checked, so "100 H" gives
             // "h".
-            string cislo = ExtractDigicS(input);
+            string cislo = ExtractDigits(input);
             string temp = input.Substring(cislo.Length);
             string tolerancePole = ExtractString(temp).ToLower();
             string jakost = temp.Substring(tolerancePole.Length);
@@ -383,7 +383,7 @@ namespace BrisalioControls
         /// Returns the leading run of digits, spaces, no-break spaces (160) and both culture
         /// separators.
         /// </summary>
-        private string ExtractDigicS(string s)
+        private string ExtractDigits(string s)
         {
             string digits = string.Empty;
             for (int i = 0; i < s.Length; i++)
