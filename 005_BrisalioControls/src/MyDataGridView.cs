@@ -372,20 +372,17 @@ namespace BrisalioControls
             // 600x400 grid puts it at (160, 200).
             if (UsePaintBackground)
             {
-                //Define your message
-                string strText = DrawString;
+                Font messageFont = new Font("Microsoft Sans Serif", 14);
+                SolidBrush messageBrush = new SolidBrush(Color.LightGray);
 
-                Font fntPerson = new Font("Microsoft Sans Serif", 14);
-                SolidBrush semiTransBrush2 = new SolidBrush(Color.LightGray);
-
-                float fltStringWidth = this.Width / 2 - 140;
-                float fltStringHeight = this.Height / 2;
+                float messageX = this.Width / 2 - 140;
+                float messageY = this.Height / 2;
 
                 //Position the string in the middle using offsets
                 StringFormat sf = new StringFormat();
-                graphics.DrawString(strText, fntPerson, semiTransBrush2, fltStringWidth, fltStringHeight, sf);
-                fntPerson.Dispose();
-                semiTransBrush2.Dispose();
+                graphics.DrawString(DrawString, messageFont, messageBrush, messageX, messageY, sf);
+                messageFont.Dispose();
+                messageBrush.Dispose();
                 sf.Dispose();
             }
         }
