@@ -51,10 +51,10 @@ internal sealed partial class MainForm:Form{
  /// The previously selected asset is preselected if it is still listed. Otherwise the first asset
  /// is chosen, or no item at all when the list is empty.
  /// </summary>
- Control SourceHistory(){var k=new kt{dhx=this,all=data.History,host=new Panel{Dock=DockStyle.Fill},combo=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=370}};foreach(var a in k.all)k.combo.Items.Add(a.Gtin+" / "+a.Serial);int at=selected==null?-1:Array.FindIndex(k.all,k.did);k.combo.SelectedIndex=at>=0?at:k.all.Length>0?0:-1;var bar=Bar();bar.Controls.Add(k.combo);
-  // The grid is rebuilt on every change of selection (kt). The shared selection is updated so that
+ Control SourceHistory(){var k=new SourceHistoryView{owner=this,all=data.History,host=new Panel{Dock=DockStyle.Fill},combo=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=370}};foreach(var a in k.all)k.combo.Items.Add(a.Gtin+" / "+a.Serial);int at=selected==null?-1:Array.FindIndex(k.all,k.IsSelected);k.combo.SelectedIndex=at>=0?at:k.all.Length>0?0:-1;var bar=Bar();bar.Controls.Add(k.combo);
+  // The grid is rebuilt on every change of selection (SourceHistoryView). The shared selection is updated so that
   // other pages open on the same asset.
-  k.combo.SelectedIndexChanged+=k.dif;bar.Controls.Add(ButtonOf("RUČNÍ UDÁLOST",k.dig));bar.Controls.Add(ButtonOf("KOREKCE",k.dii));bar.Controls.Add(ButtonOf("ZDROJ ZÁZNAMU",k.dil));k.die();return Section(k.host,Heading("HISTORIE A KOREKCE"),Info(UiDesign.Subtitle("HISTORIE")),bar);}
+  k.combo.SelectedIndexChanged+=k.AssetChanged;bar.Controls.Add(ButtonOf("RUČNÍ UDÁLOST",k.ShowManualEvent));bar.Controls.Add(ButtonOf("KOREKCE",k.ShowCorrection));bar.Controls.Add(ButtonOf("ZDROJ ZÁZNAMU",k.ShowSourceRecord));k.Render();return Section(k.host,Heading("HISTORIE A KOREKCE"),Info(UiDesign.Subtitle("HISTORIE")),bar);}
  void ShowText(string title,string value){using var f=new Form{Text=title,Size=new(800,540),StartPosition=FormStartPosition.CenterParent};f.Controls.Add(new TextBox{Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Both,WordWrap=false,Text=value,Font=new("Consolas",10)});UiDesign.ShowDialog(f,this);}
  /// <summary>
  /// Approval events are not movement events, so they can be neither corrected nor used as a base.

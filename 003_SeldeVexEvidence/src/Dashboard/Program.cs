@@ -160,23 +160,23 @@ internal sealed partial class MainForm : Form
         internal void dgq(object sender, System.EventArgs e) => dgp();
     }
 
-    private sealed class kt
+    private sealed class SourceHistoryView
     {
-        public MainForm dhx;
+        public MainForm owner;
         public Panel host;
         public ComboBox combo;
         public SeldeVex.Evidence.History.AssetState[] all;
         public DataGridView g;
-        public System.Action dhy;
-        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> dhz;
-        public System.Action dia;
-        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> dib;
-        public System.Action dic;
+        public System.Action manualEventAction;
+        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> selectedEventFilter;
+        public System.Action correctionAction;
+        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> selectedRecordFilter;
+        public System.Action sourceRecordAction;
 
-        internal bool did(SeldeVex.Evidence.History.AssetState state) =>
-            state.Gtin == dhx.selected!.Value.Item1 && state.Serial == dhx.selected.Value.Item2;
+        internal bool IsSelected(SeldeVex.Evidence.History.AssetState state) =>
+            state.Gtin == owner.selected!.Value.Item1 && state.Serial == owner.selected.Value.Item2;
 
-        internal void die()
+        internal void Render()
         {
             // Old grids are removed and disposed before rebuilding, so switching assets does not
             // leave stale grids stacked in the host panel.
@@ -196,7 +196,7 @@ internal sealed partial class MainForm : Form
             var asset = all[combo.SelectedIndex];
             // The selection is stored on the form as (Gtin, Serial) so other views can find this
             // asset again.
-            dhx.selected = (asset.Gtin, asset.Serial);
+            owner.selected = (asset.Gtin, asset.Serial);
             var effective = asset.Effective.Select(e => e.Id).ToHashSet();
 
             g = Grid(["UUID", "Čas události UTC", "Čas zadání UTC", "Původ", "E", "Poznámka", "Efektivní",
@@ -219,19 +219,19 @@ internal sealed partial class MainForm : Form
             host.Controls.Add(g);
         }
 
-        internal void dif(object sender, System.EventArgs e) => die();
+        internal void AssetChanged(object sender, System.EventArgs e) => Render();
 
-        internal void dig() => dhx.Run(dih, true);
+        internal void ShowManualEvent() => owner.Run(EditManualEvent, true);
 
-        internal void dih()
+        internal void EditManualEvent()
         {
             Workspace.Need(combo.SelectedIndex >= 0, "Vyber majetek.");
-            dhx.EditEvent(all[combo.SelectedIndex], null);
+            owner.EditEvent(all[combo.SelectedIndex], null);
         }
 
-        internal void dii() => dhx.Run(dij, true);
+        internal void ShowCorrection() => owner.Run(EditCorrection, true);
 
-        internal void dij()
+        internal void EditCorrection()
         {
             // g is null until an asset has been shown once, so this guard also covers an empty
             // panel.
@@ -239,23 +239,23 @@ internal sealed partial class MainForm : Form
             var asset = all[combo.SelectedIndex];
             // Single throws when no event, or more than one, in the history has the selected row's
             // id.
-            dhx.EditEvent(asset, asset.History.Single(e => e.Id == Cell(g!, 0)));
+            owner.EditEvent(asset, asset.History.Single(e => e.Id == Cell(g!, 0)));
         }
 
-        internal bool dik(SeldeVex.Evidence.History.HistoryEvent e) => e.Id == Cell(g!, 0);
+        internal bool IsSelectedEvent(SeldeVex.Evidence.History.HistoryEvent e) => e.Id == Cell(g!, 0);
 
-        internal void dil() => dhx.Run(dim, true);
+        internal void ShowSourceRecord() => owner.Run(ShowSelectedRecord, true);
 
-        internal void dim()
+        internal void ShowSelectedRecord()
         {
             Workspace.Need(combo.SelectedIndex >= 0 && g != null, "Vyber událost.");
             var z = all[combo.SelectedIndex].History.Single(e => e.Id == Cell(g!, 0));
-            dhx.ShowText("Originální údaje",
+            owner.ShowText("Originální údaje",
                 System.Text.Json.JsonSerializer.Serialize(z,
                     new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         }
 
-        internal bool din(SeldeVex.Evidence.History.HistoryEvent z) => z.Id == Cell(g!, 0);
+        internal bool IsSelectedRecord(SeldeVex.Evidence.History.HistoryEvent z) => z.Id == Cell(g!, 0);
     }
 
     private sealed class ky
