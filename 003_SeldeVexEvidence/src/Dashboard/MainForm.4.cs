@@ -75,11 +75,11 @@ internal sealed partial class MainForm:Form{
  /// The snapshot is closed before the grid is built, and sessions are ordered by start time.
  /// Exactly one row must be selected.
  /// </summary>
- Control ImportedInventories(){string[][] rows;using(var db=SeldeVex.Evidence.Database.Database.OpenReadSnapshot(work.PathDb))rows=db.Query("SELECT inventory_session_id,inventory_status,registry_revision,operator_id,app_instance_id FROM inventory_sessions ORDER BY started_at_ms").ToArray();var g=Grid(["UUID relace","Stav","Revize","Pracovník","Zařízení"],rows.Select(r=>new object[]{r[0],Display(r[1]),r[2],r[3],r[4]}));var bar=Bar();var k=new ky{g=g,dis=this};bar.Controls.Add(ButtonOf("POZOROVÁNÍ / NEOVĚŘENÁ",k.diw));
+ Control ImportedInventories(){string[][] rows;using(var db=SeldeVex.Evidence.Database.Database.OpenReadSnapshot(work.PathDb))rows=db.Query("SELECT inventory_session_id,inventory_status,registry_revision,operator_id,app_instance_id FROM inventory_sessions ORDER BY started_at_ms").ToArray();var g=Grid(["UUID relace","Stav","Revize","Pracovník","Zařízení"],rows.Select(r=>new object[]{r[0],Display(r[1]),r[2],r[3],r[4]}));var bar=Bar();var k=new InventoryReadView{g=g,owner=this};bar.Controls.Add(ButtonOf("POZOROVÁNÍ / NEOVĚŘENÁ",k.ShowUnverified));
  // The unverified read uses imported data only; the evidenced read asks for the binding,
- // the historical registry and the historical scope files (ky). Sessions that are neither
+ // the historical registry and the historical scope files (InventoryReadView). Sessions that are neither
  // OPEN nor FINISHED count only in the total.
- bar.Controls.Add(ButtonOf("VYHODNOTIT S DŮKAZY",k.diy));return Section(g,Heading("INVENTURNÍ RELACE"),new UiSummary(("Inventurní relace",rows.Length,Petrol,""),("Otevřené",rows.Count(x=>x[1]=="OPEN"),UiDesign.Amber,""),("Ukončené",rows.Count(x=>x[1]=="FINISHED"),UiDesign.Green,"")),Info("Bez doložené historické revize a lokality se rozdíly neprohlásí za ověřené."),bar);}
+ bar.Controls.Add(ButtonOf("VYHODNOTIT S DŮKAZY",k.ShowVerified));return Section(g,Heading("INVENTURNÍ RELACE"),new UiSummary(("Inventurní relace",rows.Length,Petrol,""),("Otevřené",rows.Count(x=>x[1]=="OPEN"),UiDesign.Amber,""),("Ukončené",rows.Count(x=>x[1]=="FINISHED"),UiDesign.Green,"")),Info("Bez doložené historické revize a lokality se rozdíly neprohlásí za ověřené."),bar);}
  /// <summary>
  /// The size is checked before reading: files over 16 MiB (16,777,216 bytes) are rejected. While
  /// the file is open, others may read it but not write to it.

@@ -258,14 +258,14 @@ internal sealed partial class MainForm : Form
         internal bool IsSelectedRecord(SeldeVex.Evidence.History.HistoryEvent z) => z.Id == Cell(g!, 0);
     }
 
-    private sealed class ky
+    private sealed class InventoryReadView
     {
         public DataGridView g;
-        public MainForm dis;
-        public System.Action dit;
-        public System.Action diu;
+        public MainForm owner;
+        public System.Action unverifiedRead;
+        public System.Action verifiedRead;
 
-        internal void div(bool verified)
+        internal void Read(bool verified)
         {
             var id = Cell(g, 0);
             SeldeVex.Evidence.Inventory.RegistryBinding? reg = null;
@@ -276,17 +276,17 @@ internal sealed partial class MainForm : Form
             // anything is read.
             if (verified)
             {
-                var bindingPath = dis.Pick("Doložená vazba (*.json)|*.json", dis.work.Folder);
+                var bindingPath = owner.Pick("Doložená vazba (*.json)|*.json", owner.work.Folder);
                 if (bindingPath == null) return;
-                var snapPath = dis.Pick("Historický registr (*.json)|*.json", dis.work.Snapshots);
+                var snapPath = owner.Pick("Historický registr (*.json)|*.json", owner.work.Snapshots);
                 if (snapPath == null) return;
-                var scopePath = dis.Pick("Historický číselník (*.json)|*.json", dis.work.Folder);
+                var scopePath = owner.Pick("Historický číselník (*.json)|*.json", owner.work.Folder);
                 if (scopePath == null) return;
 
                 // The user must confirm the files' real origin; matching revisions alone is not
                 // accepted as proof.
-                if (!dis.Confirm("Potvrzuješ skutečný původ vazby revize zařízení a historického číselníku? " +
-                                 "Samotná shoda revize nestačí."))
+                if (!owner.Confirm("Potvrzuješ skutečný původ vazby revize zařízení a historického číselníku? " +
+                                   "Samotná shoda revize nestačí."))
                     return;
 
                 reg = System.Text.Json.JsonSerializer.Deserialize<SeldeVex.Evidence.Inventory.RegistryBinding>(
@@ -299,11 +299,11 @@ internal sealed partial class MainForm : Form
             RegistryTransportMap? inventoryMap = null;
             // Only a verified read has a binding, so the unverified path never reaches the
             // generation-map check.
-            if (reg != null && dis.syncState is { } generationSync &&
+            if (reg != null && owner.syncState is { } generationSync &&
                 generationSync.HasGenerationMap(reg.Revision))
             {
                 var map = generationSync.GenerationSnapshot(
-                    dis.work, generationSync.GenerationId(dis.work), reg.Revision);
+                    owner.work, generationSync.GenerationId(owner.work), reg.Revision);
                 // The chosen snapshot must match the generation's stored snapshot byte for byte,
                 // or the read stops with REGISTRY_SNAPSHOT_MISMATCH.
                 Workspace.Need(snap != null && snap.SequenceEqual(map.Item2),
@@ -312,8 +312,8 @@ internal sealed partial class MainForm : Form
             }
 
             // The binding, snapshot, scope and map are all null for the unverified path.
-            var r = SeldeVex.Evidence.Inventory.Inventory.Read(dis.work.PathDb, id, reg, snap, scope, inventoryMap);
-            dis.ShowText("Výsledek inventury – pouze importovaná data",
+            var r = SeldeVex.Evidence.Inventory.Inventory.Read(owner.work.PathDb, id, reg, snap, scope, inventoryMap);
+            owner.ShowText("Výsledek inventury – pouze importovaná data",
                 System.Text.Json.JsonSerializer.Serialize(r,
                     new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         }
@@ -321,13 +321,13 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// The delegate is created on first use and reused after that.
         /// </summary>
-        internal void diw() => dis.Run(dit ??= dix, true);
+        internal void ShowUnverified() => owner.Run(unverifiedRead ??= ReadUnverified, true);
 
-        internal void dix() => div(false);
+        internal void ReadUnverified() => Read(false);
 
-        internal void diy() => dis.Run(diu ??= diz, true);
+        internal void ShowVerified() => owner.Run(verifiedRead ??= ReadVerified, true);
 
-        internal void diz() => div(true);
+        internal void ReadVerified() => Read(true);
     }
 
     private sealed class la
