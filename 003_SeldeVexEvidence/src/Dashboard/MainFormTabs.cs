@@ -64,8 +64,8 @@ internal sealed partial class MainForm
             // rows are ordered by the key column.
             using(var db=Database.Database.OpenReadSnapshot(work.PathDb))rows=db.Query($"SELECT {string.Join(',',cols)} FROM {table} ORDER BY {cols[0]}").ToArray();
             var g=Grid(cols,rows.Select(x=>x.Cast<object>().ToArray()));
-            var d=new la{title=title,table=table,g=g,cols=cols,djg=this};
-            var bar=Bar();bar.Controls.Add(ButtonOf("NOVÝ",d.djl));bar.Controls.Add(ButtonOf("UPRAVIT / DEAKTIVOVAT",d.djn));
+            var d=new DictionaryEditor{title=title,table=table,g=g,cols=cols,owner=this};
+            var bar=Bar();bar.Controls.Add(ButtonOf("NOVÝ",d.ShowNew));bar.Controls.Add(ButtonOf("UPRAVIT / DEAKTIVOVAT",d.ShowUpdate));
             var page=new TabPage(title);page.Controls.Add(Section(g,bar));tabs.TabPages.Add(page);
         }
         return Section(tabs,Heading("ČÍSELNÍKY"),Info(UiDesign.Subtitle("ČÍSELNÍKY")));

@@ -330,17 +330,17 @@ internal sealed partial class MainForm : Form
         internal void ReadVerified() => Read(true);
     }
 
-    private sealed class la
+    private sealed class DictionaryEditor
     {
         public string title;
         public string table;
         public System.Windows.Forms.DataGridView g;
         public string[] cols;
-        public MainForm djg;
-        public System.Action djh;
-        public System.Action dji;
+        public MainForm owner;
+        public System.Action newAction;
+        public System.Action updateAction;
 
-        internal void djj(bool update)
+        internal void Save(bool update)
         {
             string[] seed;
             // A new row starts with empty fields and "1" in the last column, so it is active by
@@ -357,42 +357,42 @@ internal sealed partial class MainForm : Form
                     .Select(c => System.Convert.ToString(c.Value, Inv) ?? "").ToArray();
             }
 
-            var v = djg.Ask(title, cols, seed);
+            var v = owner.Ask(title, cols, seed);
             if (v == null) return;
             // The first column is the key, so an edit may not change it.
             Workspace.Need(!update || v[0] == seed[0], "Klíč nelze změnit.");
             // These checks run before the confirmation, so invalid input never reaches the save
             // prompt.
             Workspace.Need(v[^1] is "0" or "1", "active musí být 0 nebo 1.");
-            if (!djg.Confirm("Uložit do testovacího číselníku?")) return;
+            if (!owner.Confirm("Uložit do testovacího číselníku?")) return;
             var active = v[^1] == "1";
 
             if (table == "products")
             {
-                SeldeVex.Evidence.Dictionaries.Dictionaries.SaveProduct(djg.work.PathDb, djg.work.Backups, new(
+                SeldeVex.Evidence.Dictionaries.Dictionaries.SaveProduct(owner.work.PathDb, owner.work.Backups, new(
                     v[0], v[1], v[2], long.Parse(v[3], Inv), active), update);
                 return;
             }
 
             // Locations parse fields 3 to 5 as invariant-culture doubles, so "1,5" is rejected and
             // "1.5" is accepted.
-            SeldeVex.Evidence.Dictionaries.Dictionaries.SaveLocation(djg.work.PathDb, djg.work.Backups, new(
+            SeldeVex.Evidence.Dictionaries.Dictionaries.SaveLocation(owner.work.PathDb, owner.work.Backups, new(
                 v[0], v[1], v[2], double.Parse(v[3], Inv), double.Parse(v[4], Inv), double.Parse(v[5], Inv),
                 active), update);
             // Discovery is queued again only after a location changes; the product branch has
             // already returned.
-            djg.QueueDiscovery(false);
+            owner.QueueDiscovery(false);
         }
 
-        internal string djk(string column, int i) => i == cols.Length - 1 ? "1" : "";
+        internal string SeedValue(string column, int i) => i == cols.Length - 1 ? "1" : "";
 
-        internal void djl() => djg.Run(djh ??= djm, true);
+        internal void ShowNew() => owner.Run(newAction ??= SaveNew, true);
 
-        internal void djm() => djj(false);
+        internal void SaveNew() => Save(false);
 
-        internal void djn() => djg.Run(dji ??= djo, true);
+        internal void ShowUpdate() => owner.Run(updateAction ??= SaveUpdate, true);
 
-        internal void djo() => djj(true);
+        internal void SaveUpdate() => Save(true);
     }
 
     private sealed class ld
