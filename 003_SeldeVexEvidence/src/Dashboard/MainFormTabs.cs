@@ -131,12 +131,12 @@ internal sealed partial class MainForm
         // File times are shown in UTC and formatted with the invariant culture, so sorting by text
         // matches time order.
         var g=Grid(["Záložní ZIP","Čas souboru UTC","Velikost B"],paths.Select(x=>new object[]{Path.GetFileName(x),File.GetLastWriteTimeUtc(x).ToString("yyyy-MM-dd HH:mm:ss",Inv),new FileInfo(x).Length}));
-        var bar=Bar();var d=new ld{g=g,paths=paths,djy=this};
-        bar.Controls.Add(ButtonOf("VYTVOŘIT ZÁLOHU",d.dkg));
-        bar.Controls.Add(ButtonOf("OTEVŘÍT SLOŽKU ZÁLOH",d.dki));
-        bar.Controls.Add(ButtonOf("OVĚŘIT / DETAIL",d.dkj));
-        bar.Controls.Add(ButtonOf("OBNOVIT VYBRANOU ZÁLOHU",d.dkl));
-        bar.Controls.Add(ButtonOf("DŮKAZY MIGRACE G001",d.dkn));
+        var bar=Bar();var d=new BackupActions{g=g,paths=paths,owner=this};
+        bar.Controls.Add(ButtonOf("VYTVOŘIT ZÁLOHU",d.CreateBackup));
+        bar.Controls.Add(ButtonOf("OTEVŘÍT SLOŽKU ZÁLOH",d.OpenBackupFolder));
+        bar.Controls.Add(ButtonOf("OVĚŘIT / DETAIL",d.Inspect));
+        bar.Controls.Add(ButtonOf("OBNOVIT VYBRANOU ZÁLOHU",d.Restore));
+        bar.Controls.Add(ButtonOf("DŮKAZY MIGRACE G001",d.ShowG001));
         bar.Controls.Add(ButtonOf("PŘIŘADIT OVĚŘENOU G001",RegisterInitialGeneration));
         bar.Controls.Add(ButtonOf("OBNOVIT ARCHIVOVANOU GENERACI",RestoreArchivedGeneration));
         bar.Controls.Add(ButtonOf("UVOLNIT MOBILNÍ PROVOZ",ReleaseGenerationMobile));
@@ -148,8 +148,8 @@ internal sealed partial class MainForm
             var loaded=BackupLocations.Load(Workspace.Root);
             targetText=loaded?.Target??"Vypnuto";
         }catch(Exception error){targetText="Chyba nastavení: "+error.Message;}
-        targetBar.Controls.Add(ButtonOf("VYBRAT DRUHÉ ÚLOŽIŠTĚ",d.dkp));
-        targetBar.Controls.Add(ButtonOf("VYPNOUT DRUHÉ ÚLOŽIŠTĚ",d.dkr));
+        targetBar.Controls.Add(ButtonOf("VYBRAT DRUHÉ ÚLOŽIŠTĚ",d.ChooseSecondary));
+        targetBar.Controls.Add(ButtonOf("VYPNOUT DRUHÉ ÚLOŽIŠTĚ",d.DisableSecondary));
         return Section(g,Heading("ZÁLOHOVÁNÍ A OBNOVA"),Info(
             $"SQLite V{CurrentSchema()} | REV {data.Revision} | aktuální integrita ověřena při načtení.\n"+
             $"Lokální: {WorkspaceBackup.Root}\nDruhé úložiště: {targetText}\nAutomatická záloha při ukončení: ZAPNUTO. Retence: 3 ověřené ZIP na každé úložiště.\nZIP integrita se ověřuje při výběru, SQLite při obnově. Interní bezpečnostní snímky se nemažou."),

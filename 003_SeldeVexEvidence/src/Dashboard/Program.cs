@@ -395,19 +395,19 @@ internal sealed partial class MainForm : Form
         internal void SaveUpdate() => Save(true);
     }
 
-    private sealed class ld
+    private sealed class BackupActions
     {
         public DataGridView g;
         public string[] paths;
-        public MainForm djy;
-        public System.Action djz;
-        public System.Action dka;
-        public System.Action dkb;
-        public System.Action dkc;
-        public System.Action dkd;
-        public System.Action dke;
+        public MainForm owner;
+        public System.Action createAction;
+        public System.Action inspectAction;
+        public System.Action restoreAction;
+        public System.Action g001Action;
+        public System.Action chooseSecondaryAction;
+        public System.Action disableSecondaryAction;
 
-        internal string dkf()
+        internal string SelectedPath()
         {
             var name = Cell(g, 0);
             // The file name shown in column 0 is matched back to its full path, and Single throws
@@ -415,87 +415,87 @@ internal sealed partial class MainForm : Form
             return paths.Single(x => Path.GetFileName(x) == name);
         }
 
-        internal void dkg() => djy.Run(dkh, false);
+        internal void CreateBackup() => owner.Run(PublishBackup, false);
 
-        internal void dkh()
+        internal void PublishBackup()
         {
             // The backup is recorded with the sync state right after publishing, so later
             // same-generation restore checks know about it.
-            var receipt = WorkspaceBackup.Publish(djy.work, "MANUAL", Workspace.Now(), null, false);
-            djy.syncState?.RecordBackupBinding(djy.work, receipt);
-            djy.message = "Záloha ověřena: " + receipt.Path;
+            var receipt = WorkspaceBackup.Publish(owner.work, "MANUAL", Workspace.Now(), null, false);
+            owner.syncState?.RecordBackupBinding(owner.work, receipt);
+            owner.message = "Záloha ověřena: " + receipt.Path;
             // A backup with warnings still succeeds, but the warnings are shown in place of the
             // PASS box.
             if (receipt.Warnings.Length == 0)
-                MessageBox.Show(djy, djy.message, "Záloha PASS");
-            else djy.BackupWarnings(receipt);
+                MessageBox.Show(owner, owner.message, "Záloha PASS");
+            else owner.BackupWarnings(receipt);
         }
 
-        internal void dki() => djy.Run(() => OpenFolder(WorkspaceBackup.TestRoot), false);
+        internal void OpenBackupFolder() => owner.Run(() => OpenFolder(WorkspaceBackup.TestRoot), false);
 
-        internal void dkj() => djy.Run(dkk, false);
+        internal void Inspect() => owner.Run(ShowInspection, false);
 
-        internal void dkk()
+        internal void ShowInspection()
         {
-            var path = dkf();
+            var path = SelectedPath();
             var receipt = WorkspaceBackup.Inspect(path);
-            djy.ShowText("ZIP integrita – kontrola souborů",
+            owner.ShowText("ZIP integrita – kontrola souborů",
                 System.Text.Json.JsonSerializer.Serialize(receipt, new System.Text.Json.JsonSerializerOptions
                     { WriteIndented = true }));
         }
 
-        internal void dkl() => djy.Run(dkm, false);
+        internal void Restore() => owner.Run(RestoreSelected, false);
 
-        internal void dkm()
+        internal void RestoreSelected()
         {
             // A restore is refused while a sync is running.
-            if (djy.syncing)
+            if (owner.syncing)
                 throw new System.InvalidOperationException("Nejdříve dokonči synchronizaci.");
-            var path = dkf();
+            var path = SelectedPath();
             // The archive is inspected before restoring, and its hash is passed to Restore so the
             // file that was checked is the one restored.
             var inspected = WorkspaceBackup.Inspect(path);
             // This check runs before anything is changed, so a backup from another generation is
             // rejected while the workspace is still intact.
-            djy.syncState?.RequireSameGenerationBackup(djy.work, inspected);
+            owner.syncState?.RequireSameGenerationBackup(owner.work, inspected);
             var manifest = inspected.Manifest;
             // The callback runs once the current state has been backed up, and throwing
             // OperationCanceledException there cancels the restore.
-            var r = WorkspaceBackup.Restore(djy.work, path, Workspace.Now(), inspected.Sha256, before =>
+            var r = WorkspaceBackup.Restore(owner.work, path, Workspace.Now(), inspected.Sha256, before =>
             {
-                djy.BackupWarnings(before);
-                if (!djy.Confirm($"Záloha je ověřena, aktuální stav zazálohován.\nObnovit revizi " +
-                                 $"{manifest.registry_revision}, majetek {manifest.registry_rows}, události " +
-                                 $"{manifest.events}?\nPůvodní pracovní prostor zůstane zachován."))
+                owner.BackupWarnings(before);
+                if (!owner.Confirm($"Záloha je ověřena, aktuální stav zazálohován.\nObnovit revizi " +
+                                   $"{manifest.registry_revision}, majetek {manifest.registry_rows}, události " +
+                                   $"{manifest.events}?\nPůvodní pracovní prostor zůstane zachován."))
                     throw new System.OperationCanceledException("Obnova zrušena; původní stav zůstává zachován.");
             });
             // The sync state is switched to the restored workspace before work is replaced, while
             // both the old and new states are still reachable.
-            if (djy.syncState != null) djy.syncState.ActivateSameGenerationRestored(djy.work, r.Restored);
-            djy.work = r.Restored;
+            if (owner.syncState != null) owner.syncState.ActivateSameGenerationRestored(owner.work, r.Restored);
+            owner.work = r.Restored;
             // Archive and SP import guard storage are ensured on the restored workspace, which may
             // come from a backup made before they existed.
-            AssetArchive.Ensure(djy.work);
-            SpImportGuard.Ensure(djy.work);
-            djy.QueueDiscovery(false);
+            AssetArchive.Ensure(owner.work);
+            SpImportGuard.Ensure(owner.work);
+            owner.QueueDiscovery(false);
             // The selection and page are reset because the old selection may not exist in the
             // restored data.
-            djy.selected = null; djy.page = "HOME";
-            djy.message = "Obnoveno: " + djy.work.Folder;
-            MessageBox.Show(djy,
-                djy.message + "\nZáloha před obnovou: " + r.BeforeRestore.Path, "Obnova PASS");
-            djy.BackupWarnings(r.BeforeRestore);
+            owner.selected = null; owner.page = "HOME";
+            owner.message = "Obnoveno: " + owner.work.Folder;
+            MessageBox.Show(owner,
+                owner.message + "\nZáloha před obnovou: " + r.BeforeRestore.Path, "Obnova PASS");
+            owner.BackupWarnings(r.BeforeRestore);
         }
 
-        internal void dkn() => djy.Run(dko, false);
+        internal void ShowG001() => owner.Run(ShowG001Evidence, false);
 
-        internal void dko() =>
-            djy.ShowText("Důkazy G001", djy.syncState?.InitialMigrationEvidence(djy.work)
+        internal void ShowG001Evidence() =>
+            owner.ShowText("Důkazy G001", owner.syncState?.InitialMigrationEvidence(owner.work)
                 ?? throw new System.InvalidOperationException("SYNC není nastaven."));
 
-        internal void dkp() => djy.Run(dkd ??= dkq, false);
+        internal void ChooseSecondary() => owner.Run(chooseSecondaryAction ??= ChooseSecondaryFolder, false);
 
-        internal void dkq()
+        internal void ChooseSecondaryFolder()
         {
             using var fd = new FolderBrowserDialog
             {
@@ -507,39 +507,39 @@ internal sealed partial class MainForm : Form
             // backup setting unchanged.
             using (fd)
             {
-                if (fd.ShowDialog(djy) != DialogResult.OK) return;
+                if (fd.ShowDialog(owner) != DialogResult.OK) return;
                 var r = BackupLocations.Save(Workspace.Root, fd.SelectedPath);
-                djy.message = "Druhé úložiště nastaveno: " + r.Target;
+                owner.message = "Druhé úložiště nastaveno: " + r.Target;
             }
         }
 
-        internal void dkr() => djy.Run(dks, false);
+        internal void DisableSecondary() => owner.Run(DisableSecondaryFolder, false);
 
-        internal void dks()
+        internal void DisableSecondaryFolder()
         {
-            if (!djy.Confirm("Vypnout sekundární zálohování? Existující kopie zůstanou zachovány."))
+            if (!owner.Confirm("Vypnout sekundární zálohování? Existující kopie zůstanou zachovány."))
                 return;
             // Saving null turns secondary backups off, and existing copies stay where they are.
             BackupLocations.Save(Workspace.Root, null);
-            djy.message = "Druhé úložiště vypnuto";
+            owner.message = "Druhé úložiště vypnuto";
         }
     }
 
-    private sealed class lf
+    private sealed class RestoreConfirmation
     {
-        public BundleManifest m;
-        public MainForm.ld dku;
+        public BundleManifest manifest;
+        public MainForm.BackupActions actions;
 
         /// <summary>
         /// Same confirmation as the restore callback: it shows warnings first, and cancelling
         /// throws so the restore stops with the original kept.
         /// </summary>
-        internal void dkv(BundleReceipt before)
+        internal void Confirm(BundleReceipt before)
         {
-            dku.djy.BackupWarnings(before);
-            if (!dku.djy.Confirm($"Záloha je ověřena, aktuální stav zazálohován.\nObnovit revizi " +
-                                 $"{m.registry_revision}, majetek {m.registry_rows}, události " +
-                                 $"{m.events}?\nPůvodní pracovní prostor zůstane zachován."))
+            actions.owner.BackupWarnings(before);
+            if (!actions.owner.Confirm($"Záloha je ověřena, aktuální stav zazálohován.\nObnovit revizi " +
+                                       $"{manifest.registry_revision}, majetek {manifest.registry_rows}, události " +
+                                       $"{manifest.events}?\nPůvodní pracovní prostor zůstane zachován."))
                 throw new System.OperationCanceledException("Obnova zrušena; původní stav zůstává zachován.");
         }
     }
