@@ -157,14 +157,14 @@ internal sealed partial class MainForm
     }
     private void AttachMaintenanceDetail(DataGridView grid,FlowLayoutPanel bar)
     {
-        var d=new lg{dkw=this,grid=grid};
-        d.detail=ButtonOf("DETAIL",d.dkx);
+        var d=new MaintenanceDetail{owner=this,grid=grid};
+        d.detail=ButtonOf("DETAIL",d.ShowDetail);
         bar.Controls.Add(d.detail);
         // The detail needs exactly one selected row and is unavailable while syncing.
         d.detail.Enabled=grid.SelectedRows.Count==1&&!syncing;
-        grid.SelectionChanged+=d.dky;
+        grid.SelectionChanged+=d.SelectionChanged;
         // Double-clicks on the header (RowIndex −1) are ignored.
-        grid.CellMouseDoubleClick+=d.dkz;
+        grid.CellMouseDoubleClick+=d.CellDoubleClicked;
     }
     /// <summary>
     /// No source gives "Neuveden"; a source without names gives a placeholder; an operator ID is

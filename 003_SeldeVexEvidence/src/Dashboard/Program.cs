@@ -544,38 +544,38 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private sealed class lg
+    private sealed class MaintenanceDetail
     {
-        public MainForm dkw;
+        public MainForm owner;
         public DataGridView grid;
         public Button detail;
 
-        internal void dkx()
+        internal void ShowDetail()
         {
             // The detail view is not opened during a sync.
-            if (dkw.syncing) return;
+            if (owner.syncing) return;
             try
             {
                 // Errors from the workspace check or from the detail view are shown as a warning
                 // rather than propagated.
-                dkw.work.Check();
-                dkw.ShowMaintenanceDetail(Cell(grid, 0), Cell(grid, 1));
+                owner.work.Check();
+                owner.ShowMaintenanceDetail(Cell(grid, 0), Cell(grid, 1));
             }
             catch (System.Exception ex)
             {
-                MessageBox.Show(dkw, ex.Message, "DETAIL LŮŽKA", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, ex.Message, "DETAIL LŮŽKA", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
-        internal void dky(object sender, System.EventArgs e)
+        internal void SelectionChanged(object sender, System.EventArgs e)
         {
             // The selection event can still fire after the button has been disposed, so the button
             // is updated only while it still exists.
             if (!detail.IsDisposed)
-                detail.Enabled = grid.SelectedRows.Count == 1 && !dkw.syncing;
+                detail.Enabled = grid.SelectedRows.Count == 1 && !owner.syncing;
         }
 
-        internal void dkz(object sender, System.Windows.Forms.DataGridViewCellMouseEventArgs e)
+        internal void CellDoubleClicked(object sender, System.Windows.Forms.DataGridViewCellMouseEventArgs e)
         {
             // RowIndex is -1 for header clicks, so only a left click on a data row selects that
             // one row and opens its detail.
@@ -583,7 +583,7 @@ internal sealed partial class MainForm : Form
             {
                 grid.ClearSelection();
                 grid.Rows[e.RowIndex].Selected = true;
-                dkx();
+                ShowDetail();
             }
         }
     }
