@@ -31,10 +31,10 @@ internal sealed partial class MainForm
     /// <summary>
     /// The time of a row's latest effective event, and the events at that time.
     /// </summary>
-    private sealed class lk
+    private sealed class LatestEvent
     {
         public long? last;
-        internal bool dll(HistoryEvent e) => IsLastEvent(e, last);
+        internal bool IsLatest(HistoryEvent e) => IsLastEvent(e, last);
     }
 
     private void ReloadLifecycleTab(UiTabs tabs)

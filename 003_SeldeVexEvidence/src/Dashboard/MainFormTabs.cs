@@ -224,7 +224,7 @@ internal sealed partial class MainForm
         // ToDictionary throws on a duplicate GTIN and serial, and the lookup in HistoryFilter throws
         // for an asset absent from the projection.
         var h=new HistoryFilter{now=now,byKey=MaintenanceHistory(now).ToDictionary(a=>(a.Gtin,a.Serial))};
-        var g=h.g=Grid(["GTIN","SN","Produkt","Pohyb","Hygiena","Poslední E09 (UTC)","Pracovník","Vyskladnění – hygiena","E02 bez doložené dezinfekce"],data.Assets.Select(h.dlg));
+        var g=h.g=Grid(["GTIN","SN","Produkt","Pohyb","Hygiena","Poslední E09 (UTC)","Pracovník","Vyskladnění – hygiena","E02 bez doložené dezinfekce"],data.Assets.Select(h.RowValues));
         var bar=Bar();AttachMaintenanceDetail(g,bar);
         var filters=Bar();
         // Filter choices are built from the already rendered cells, so they list only values

@@ -596,18 +596,18 @@ internal sealed partial class MainForm : Form
         public DataGridView g;
         public ComboBox state;
         public ComboBox workerFilter;
-        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> dlf;
+        public System.Func<SeldeVex.Evidence.History.HistoryEvent, bool> openE09Filter;
 
-        internal object[] dlg(DashboardRow row)
+        internal object[] RowValues(DashboardRow row)
         {
-            var latest = new lk();
+            var latest = new LatestEvent();
             // The indexer throws when a dashboard row has no matching asset state.
             var x = byKey[(row.Gtin, row.Serial)];
-            var effective = x.Effective.Where(dlf ??= IsOpenE09).ToArray();
+            var effective = x.Effective.Where(openE09Filter ??= IsOpenE09).ToArray();
             // With no filtered effective events, the time and worker columns stay null.
             latest.last = effective.Length == 0 ? null : (long?)effective.Max(e => e.At);
             var worker = latest.last == null ? null : string.Join("; ",
-                effective.Where(latest.dll).Select(EventWorker).Distinct(StringComparer.Ordinal));
+                effective.Where(latest.IsLatest).Select(EventWorker).Distinct(StringComparer.Ordinal));
             // The count is taken at the captured `now`, so all rows in one refresh use the same
             // moment.
             var unprotected = SeldeVex.Evidence.Maintenance.HygieneGuard.UnprotectedDispatches(x, now).Length;
