@@ -261,7 +261,7 @@ async void CheckUpdatesManually()=>await CheckUpdateAsync(true);
  /// awaits them.
  /// </summary>
  static class GenerationRunner{internal static Task Publish(Workspace work,Action publish)=>RunInBackground(publish);}
- static void LayoutAskEditors(FlowLayoutPanel p,List<TextBox> edits)=>new kn{p=p,edits=edits}.dgp();
+ static void LayoutAskEditors(FlowLayoutPanel p,List<TextBox> edits)=>new AskLayout{p=p,edits=edits}.FitEditors();
  /// <summary>
  /// A null first cell gives "".
  /// </summary>

@@ -109,43 +109,43 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// A null cell value becomes "" rather than null.
         /// </summary>
-        internal string den(System.Windows.Forms.DataGridViewCell c) => System.Convert.ToString(c.Value, Inv) ?? "";
+        internal string CellText(System.Windows.Forms.DataGridViewCell c) => System.Convert.ToString(c.Value, Inv) ?? "";
 
-        internal void dep()
+        internal void OpenBackupFolder()
         {
             OpenFolder(WorkspaceBackup.TestRoot);
         }
 
-        internal long dev(SeldeVex.Evidence.History.HistoryEvent e) => e.At;
+        internal long EventTime(SeldeVex.Evidence.History.HistoryEvent e) => e.At;
     }
 
-    private sealed class kl
+    private sealed class RouteButton
     {
         public string route;
-        public MainForm dgh;
+        public MainForm owner;
 
-        internal void dgi() => dgh.Go(route);
+        internal void Go() => owner.Go(route);
     }
 
-    private sealed class kn
+    private sealed class AskLayout
     {
         public Form f;
         public System.Windows.Forms.FlowLayoutPanel p;
         public System.Collections.Generic.List<TextBox> edits;
 
-        internal void dgn()
+        internal void Accept()
         {
             f.DialogResult = DialogResult.OK;
             f.Close();
         }
 
-        internal void dgo()
+        internal void Cancel()
         {
             f.DialogResult = DialogResult.Cancel;
             f.Close();
         }
 
-        internal void dgp()
+        internal void FitEditors()
         {
             // The width allows for padding, a possible vertical scrollbar and an 8-pixel margin,
             // with at least 150; for example 400 − 20 − 17 − 8 = 355.
@@ -157,7 +157,7 @@ internal sealed partial class MainForm : Form
             foreach (var l in p.Controls.OfType<Label>()) l.MaximumSize = new(width, 0);
         }
 
-        internal void dgq(object sender, System.EventArgs e) => dgp();
+        internal void PanelResized(object sender, System.EventArgs e) => FitEditors();
     }
 
     private sealed class SourceHistoryView
