@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
 {
     private sealed partial class UserHistoryView
     {
-        internal void dsr(object? a, DataGridViewCellEventArgs e)
+        internal void RowDoubleClicked(object? a, DataGridViewCellEventArgs e)
         {
             // Ignores header clicks and rows without a history tag.
             if (e.RowIndex < 0 || grid.Rows[e.RowIndex].Tag is not UserHistoryRow row) return;
@@ -21,19 +21,19 @@ internal sealed partial class MainForm : Form
                 form.Controls.Add(text); UiDesign.ShowDialog(form, owner); }
             catch (Exception x) { MessageBox.Show(owner, "FAIL – detail: " + x.Message); }
         }
-        internal void dss(object? a, EventArgs b) { LoadSelected(); }
-        internal void dsu(object? a, EventArgs b) { ApplyFilter(); }
-        internal void dsv(object? a, EventArgs b) { ApplyFilter(); }
-        internal void dsw(object? a, EventArgs b) { ApplyFilter(); }
-        internal void dsx(object? a, EventArgs b) { ApplyFilter(); }
-        internal void dsy(object? a, EventArgs b) { ApplyFilter(); }
+        internal void IdChanged(object? a, EventArgs b) { LoadSelected(); }
+        internal void FromChanged(object? a, EventArgs b) { ApplyFilter(); }
+        internal void ToChanged(object? a, EventArgs b) { ApplyFilter(); }
+        internal void CodeChanged(object? a, EventArgs b) { ApplyFilter(); }
+        internal void OriginChanged(object? a, EventArgs b) { ApplyFilter(); }
+        internal void SearchChanged(object? a, EventArgs b) { ApplyFilter(); }
         /// <summary>
         /// The host is shown only outside audit mode and with at least 680×370 DPI-scaled pixels;
         /// otherwise the one-line count replaces it.
         /// </summary>
-        internal void dsz() { var room = !audit && section.ClientSize.Width >= UiDesign.Px(680, section) && section.ClientSize.Height >= UiDesign.Px(370, section); host.Visible = room; countLine.Visible = !host.Visible; }
+        internal void FitCounts() { var room = !audit && section.ClientSize.Width >= UiDesign.Px(680, section) && section.ClientSize.Height >= UiDesign.Px(370, section); host.Visible = room; countLine.Visible = !host.Visible; }
 
-        internal void dta(object? a, EventArgs b) { dsz(); }
+        internal void SectionResized(object? a, EventArgs b) { FitCounts(); }
     }
 
     private sealed class mw

@@ -78,11 +78,11 @@ internal sealed partial class MainForm : Form
         v.host=new Panel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink};
         v.prev=ButtonOf("PŘEDCHOZÍ",v.PreviousPage);v.next=ButtonOf("DALŠÍ",v.NextPage);v.export=ButtonOf("EXPORT CSV",v.Export);
         actions.Controls.Add(ButtonOf("OBNOVIT",v.Reload));actions.Controls.Add(v.prev);actions.Controls.Add(v.next);actions.Controls.Add(v.export);
-        grid.CellDoubleClick+=v.dsr;v.id.SelectedIndexChanged+=v.dss;
+        grid.CellDoubleClick+=v.RowDoubleClicked;v.id.SelectedIndexChanged+=v.IdChanged;
         // Any filter change goes back to the first page.
-        v.from.ValueChanged+=v.dsu;v.to.ValueChanged+=v.dsv;v.code.SelectedIndexChanged+=v.dsw;v.origin.SelectedIndexChanged+=v.dsx;v.search.TextChanged+=v.dsy;
+        v.from.ValueChanged+=v.FromChanged;v.to.ValueChanged+=v.ToChanged;v.code.SelectedIndexChanged+=v.CodeChanged;v.origin.SelectedIndexChanged+=v.OriginChanged;v.search.TextChanged+=v.SearchChanged;
         var section=v.section=Section(grid,controls,actions,v.status,v.countLine,v.host);
-        section.ClientSizeChanged+=v.dta;
+        section.ClientSizeChanged+=v.SectionResized;
         v.Clear("Vyber pracovníka v Přehledu.");
         return (section,v.LoadIds);
     }
