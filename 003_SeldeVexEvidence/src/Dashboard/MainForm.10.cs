@@ -36,11 +36,11 @@ internal sealed partial class MainForm : Form
         internal void SectionResized(object? a, EventArgs b) { FitCounts(); }
     }
 
-    private sealed class mw
+    private sealed class UsersPageView
     {
         public DataGridView grid = null!;
         public UserProfileCard detail = null!;
-        public MainForm dtc = null!;
+        public MainForm owner = null!;
         public UiTabs tabs = null!;
         public TabPage historyTab = null!;
         public (Control, Action<string?>) history = default; public TabPage auditTab = null!; public (Control, Action<string?>) audit = default;
@@ -50,78 +50,78 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// Returns a profile only when exactly one row is selected.
         /// </summary>
-        internal UserProfile? dtg() => grid.SelectedRows.Count == 1 && grid.SelectedRows[0].Tag is UserProfile p ? p : null;
+        internal UserProfile? SelectedProfile() => grid.SelectedRows.Count == 1 && grid.SelectedRows[0].Tag is UserProfile p ? p : null;
 
-        internal void dth()
+        internal void ShowSelected()
         {
-            var selected = dtg();
+            var selected = SelectedProfile();
             if (selected is null) { detail.ShowProfile(null, null, false); return; }
             // If the photo cannot be read, the profile is still shown without a photo, and editing
             // is turned off.
-            try { detail.ShowProfile(selected, UserRegistry.ReadPhoto(dtc.work.PathDb, selected), !dtc.syncing && !dtc.installingUpdate && !dtc.closeAfterSync); }
+            try { detail.ShowProfile(selected, UserRegistry.ReadPhoto(owner.work.PathDb, selected), !owner.syncing && !owner.installingUpdate && !owner.closeAfterSync); }
             catch (Exception x) { detail.ShowProfile(selected, null, false, "Fotografii nelze ověřit: " + x.Message); }
             // Permissions are read separately, so a failure here still leaves the profile visible.
-            try { detail.ShowPermissions(UserRegistry.ReadPermissions(dtc.work.PathDb, selected.Id), !dtc.syncing && !dtc.installingUpdate && !dtc.closeAfterSync); }
+            try { detail.ShowPermissions(UserRegistry.ReadPermissions(owner.work.PathDb, selected.Id), !owner.syncing && !owner.installingUpdate && !owner.closeAfterSync); }
             catch (Exception x) { detail.ShowPermissions(null, false, "Oprávnění nelze ověřit: " + x.Message); }
         }
-        internal void dti() { if (dtg() is { } p) dtc.Run(() => dtc.EditPhoto(p, false), true); }
-        internal void dtj() { if (dtg() is { } p) dtc.Run(() => dtc.EditPermissions(p), true); }
-        internal void dtk() { if (dtg() is { } p) dtc.Run(() => dtc.EditPhoto(p, true), true); }
-        internal void dtl() => dtc.Run(dtm, true);
-        internal void dtm() => dtc.EditUser(null);
-        internal void dtn() => dtc.Run(dto, true);
-        internal void dto() => dtc.EditUser(dtg() ?? throw new InvalidOperationException("Vyber uživatele."));
-        internal void dtp() => dtc.Run(dtq, true);
-        internal void dtq() => dtc.ToggleUser(dtg() ?? throw new InvalidOperationException("Vyber uživatele."));
-        internal async void dtr()
+        internal void OnSetPhoto() { if (SelectedProfile() is { } p) owner.Run(() => owner.EditPhoto(p, false), true); }
+        internal void OnEditPermissions() { if (SelectedProfile() is { } p) owner.Run(() => owner.EditPermissions(p), true); }
+        internal void OnRemovePhoto() { if (SelectedProfile() is { } p) owner.Run(() => owner.EditPhoto(p, true), true); }
+        internal void NewUser() => owner.Run(CreateUser, true);
+        internal void CreateUser() => owner.EditUser(null);
+        internal void EditSelected() => owner.Run(EditSelectedUser, true);
+        internal void EditSelectedUser() => owner.EditUser(SelectedProfile() ?? throw new InvalidOperationException("Vyber uživatele."));
+        internal void ToggleSelected() => owner.Run(ToggleSelectedUser, true);
+        internal void ToggleSelectedUser() => owner.ToggleUser(SelectedProfile() ?? throw new InvalidOperationException("Vyber uživatele."));
+        internal async void IssueQr()
         {
-            if (dtg() is { } selected)
-                await dtc.ShowUserQrAsync(selected.Id);
+            if (SelectedProfile() is { } selected)
+                await owner.ShowUserQrAsync(selected.Id);
         }
-        internal async void dts()
+        internal async void ResetActivation()
         {
-            if (dtg() is { } selected)
-                await dtc.ResetUserAsync(selected.Id);
+            if (SelectedProfile() is { } selected)
+                await owner.ResetUserAsync(selected.Id);
         }
-        internal void dtt()
+        internal void RefreshHistoryTab()
         {
             // Only the visible tab is refreshed; a null id is passed when no single row is
             // selected.
-            if (tabs.SelectedTab == historyTab) history.Item2(dtg()?.Id);
-            else if (tabs.SelectedTab == auditTab) audit.Item2(dtg()?.Id);
+            if (tabs.SelectedTab == historyTab) history.Item2(SelectedProfile()?.Id);
+            else if (tabs.SelectedTab == auditTab) audit.Item2(SelectedProfile()?.Id);
         }
 
-        internal void dtu(object? a, EventArgs b) { dtc.userDetailOpen = tabs.SelectedTab == profileTab; dtt(); }
+        internal void TabChanged(object? a, EventArgs b) { owner.userDetailOpen = tabs.SelectedTab == profileTab; RefreshHistoryTab(); }
 
-        internal void dtv()
+        internal void UpdateSelection()
         {
             // Skipped while the grid is refilled or torn down, so it does not touch disposed
             // controls or half-built rows.
-            if (filtering || dtc.disposingPage || grid.IsDisposed || grid.Disposing) return;
-            var selected = dtg();
-            dtc.userSelected = selected?.Id;
-            edit.Enabled = toggle.Enabled = !dtc.syncing && selected is not null;
+            if (filtering || owner.disposingPage || grid.IsDisposed || grid.Disposing) return;
+            var selected = SelectedProfile();
+            owner.userSelected = selected?.Id;
+            edit.Enabled = toggle.Enabled = !owner.syncing && selected is not null;
             // QR and reset also stay off during an update install or a pending close after sync;
             // edit and toggle are blocked only by syncing.
-            qr.Enabled = reset.Enabled = !dtc.syncing && !dtc.installingUpdate && !dtc.closeAfterSync && selected is not null;
-            dth();
-            dtt();
+            qr.Enabled = reset.Enabled = !owner.syncing && !owner.installingUpdate && !owner.closeAfterSync && selected is not null;
+            ShowSelected();
+            RefreshHistoryTab();
         }
-        internal void dtw()
+        internal void FillGrid()
         {
-            // While this flag is set, dtv returns at once, so the selection events raised by
+            // While this flag is set, UpdateSelection returns at once, so the selection events raised by
             // clearing and refilling the grid cannot overwrite userSelected.
             filtering = true;
             try
             {
                 // Captured before the rows are cleared, so the same profile can be reselected if
                 // it still passes the filter.
-                var previous = dtc.userSelected;
+                var previous = owner.userSelected;
                 grid.Rows.Clear();
                 foreach (var p in UserRegistry.FilterProfiles(profiles, search.Text, activity.SelectedIndex))
                 {
                     var f = p.Fields;
-                    var row = grid.Rows.Add(p.Id, f.FirstName, f.LastName, f.Active ? "Aktivní" : "Neaktivní", dtc.MobileRegistrationLabel(p.Id), f.Email ?? "", f.Phone ?? "");
+                    var row = grid.Rows.Add(p.Id, f.FirstName, f.LastName, f.Active ? "Aktivní" : "Neaktivní", owner.MobileRegistrationLabel(p.Id), f.Email ?? "", f.Phone ?? "");
                     grid.Rows[row].Tag = p;
                     grid.Rows[row].Height = UiDesign.Px(34, grid);
                 }
@@ -133,23 +133,23 @@ internal sealed partial class MainForm : Form
                 if (match is not null) { grid.CurrentCell = match.Cells[0]; match.Selected = true; }
             }
             finally { filtering = false; }
-            dtv();      // one selection event can prove the final state as well
+            UpdateSelection();      // one selection event can prove the final state as well
         }
-        internal void dtx(object? a, EventArgs b) { dtv(); }
+        internal void SelectionChanged(object? a, EventArgs b) { UpdateSelection(); }
         /// <summary>
         /// Header double-clicks (RowIndex -1) and double-clicks without a single selection do not
         /// switch tabs.
         /// </summary>
-        internal void dty(object? a, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && dtg() is not null) tabs.SelectedTab = profileTab; }
-        internal void dtz(object? a, EventArgs b) { dtc.userQuery = search.Text; dtw(); }
-        internal void dua(object? a, EventArgs b) { dtc.userActivity = activity.SelectedIndex; dtw(); }
+        internal void RowDoubleClicked(object? a, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && SelectedProfile() is not null) tabs.SelectedTab = profileTab; }
+        internal void SearchChanged(object? a, EventArgs b) { owner.userQuery = search.Text; FillGrid(); }
+        internal void ActivityChanged(object? a, EventArgs b) { owner.userActivity = activity.SelectedIndex; FillGrid(); }
 
         /// <summary>
         /// Counts need at least 490×460 scaled pixels; below that the compact label is shown.
         /// </summary>
-        internal void dub() { var room = section.ClientSize.Width >= UiDesign.Px(490, section) && section.ClientSize.Height >= UiDesign.Px(460, section); counts.Visible = room; compact.Visible = !room; }
-        internal void duc(object? a, EventArgs b) { dub(); }
-        internal void dud(object? a, EventArgs b) { dub(); }
+        internal void FitCounts() { var room = section.ClientSize.Width >= UiDesign.Px(490, section) && section.ClientSize.Height >= UiDesign.Px(460, section); counts.Visible = room; compact.Visible = !room; }
+        internal void SectionResized(object? a, EventArgs b) { FitCounts(); }
+        internal void SectionDpiChanged(object? a, EventArgs b) { FitCounts(); }
     }
 
     private sealed class nc

@@ -88,7 +88,7 @@ internal sealed partial class MainForm : Form
     }
     private Control UsersPage()
     {
-        var m=new mw{dtc=this,profiles=UserRegistry.ReadProfiles(work.PathDb)};var profiles=m.profiles;
+        var m=new UsersPageView{owner=this,profiles=UserRegistry.ReadProfiles(work.PathDb)};var profiles=m.profiles;
         var grid=m.grid=Grid(["NUMER ID","Jméno","Příjmení","Stav","Mobilní registrace","E-mail","Telefon"],[]);grid.MultiSelect=false;
         // Search text and the activity filter are restored from fields so they survive page
         // rebuilds.
@@ -103,24 +103,24 @@ internal sealed partial class MainForm : Form
         var historyTab=m.historyTab=new TabPage("Historie činnosti");historyTab.Controls.Add(history.Item1);tabs.TabPages.Add(historyTab);
         var auditTab=m.auditTab=new TabPage("Administrativní audit");auditTab.Controls.Add(audit.Item1);tabs.TabPages.Add(auditTab);
         if(userDetailOpen)tabs.SelectedTab=profileTab;
-        detail.SetRequested+=m.dti;detail.PermissionsRequested+=m.dtj;detail.RemoveRequested+=m.dtk;
+        detail.SetRequested+=m.OnSetPhoto;detail.PermissionsRequested+=m.OnEditPermissions;detail.RemoveRequested+=m.OnRemovePhoto;
         var actions=Bar();
-        var newer=ButtonOf("NOVÝ UŽIVATEL",m.dtl);
-        var edit=m.edit=ButtonOf("UPRAVIT",m.dtn);
-        var toggle=m.toggle=ButtonOf("AKTIVOVAT / DEAKTIVOVAT",m.dtp);
-        var qr=m.qr=ButtonOf("GENEROVAT QR PRACOVNÍKA",m.dtr);
-        var reset=m.reset=ButtonOf("RESET AKTIVACE",m.dts);
+        var newer=ButtonOf("NOVÝ UŽIVATEL",m.NewUser);
+        var edit=m.edit=ButtonOf("UPRAVIT",m.EditSelected);
+        var toggle=m.toggle=ButtonOf("AKTIVOVAT / DEAKTIVOVAT",m.ToggleSelected);
+        var qr=m.qr=ButtonOf("GENEROVAT QR PRACOVNÍKA",m.IssueQr);
+        var reset=m.reset=ButtonOf("RESET AKTIVACE",m.ResetActivation);
         actions.Controls.Add(newer);actions.Controls.Add(edit);actions.Controls.Add(toggle);actions.Controls.Add(qr);actions.Controls.Add(reset);
         // The activity history and the audit receive the selected profile when their tab is shown.
-        tabs.SelectedIndexChanged+=m.dtu;grid.SelectionChanged+=m.dtx;grid.CellDoubleClick+=m.dty;search.TextChanged+=m.dtz;activity.SelectedIndexChanged+=m.dua;
+        tabs.SelectedIndexChanged+=m.TabChanged;grid.SelectionChanged+=m.SelectionChanged;grid.CellDoubleClick+=m.RowDoubleClicked;search.TextChanged+=m.SearchChanged;activity.SelectedIndexChanged+=m.ActivityChanged;
         var activeCount=profiles.Count(p=>p.Fields.Active);var counts=m.counts=new UiSummary(("Celkem",profiles.Length,Petrol,""),("Aktivní",activeCount,UiDesign.Green,""),("Neaktivní",profiles.Length-activeCount,UiDesign.Muted,""));
         var compact=m.compact=Info($"Celkem: {profiles.Length}   |   Aktivní: {activeCount}   |   Neaktivní: {profiles.Length-activeCount}");
         var section=m.section=Section(tabs,Heading("UŽIVATELÉ"),counts,compact,bar,actions,Info("Mobilní registrace: poslední stav potvrzený POSTMANEM. NEPOTVRZENO = stav dosud nebyl ověřen."));
         // Below the room the tiles need, the single-line totals replace them. The check runs again
         // after resize and DPI change.
-        section.ClientSizeChanged+=m.duc;
-        section.DpiChangedAfterParent+=m.dud;
-        m.dtw();m.dub();
+        section.ClientSizeChanged+=m.SectionResized;
+        section.DpiChangedAfterParent+=m.SectionDpiChanged;
+        m.FillGrid();m.FitCounts();
         return section;
     }
 }
