@@ -152,7 +152,7 @@ internal sealed partial class MainForm : Form
         internal void SectionDpiChanged(object? a, EventArgs b) { FitCounts(); }
     }
 
-    private sealed class nc
+    private sealed class UserQrDialog
     {
         public Form dialog = null!; public Label info = null!; public Label warning = null!; public UserProfile profile = null!; public byte[] bytes = null!;
 
@@ -160,10 +160,10 @@ internal sealed partial class MainForm : Form
         /// Labels wrap 16 px inside the dialog but never narrower than 100: a client width of 90
         /// still gives 100.
         /// </summary>
-        internal void duo() { var w = Math.Max(100, dialog.ClientSize.Width - 16); warning.MaximumSize = info.MaximumSize = new Size(w, 0); }
+        internal void FitLabels() { var w = Math.Max(100, dialog.ClientSize.Width - 16); warning.MaximumSize = info.MaximumSize = new Size(w, 0); }
 
-        internal void dup(object? a, EventArgs b) { duo(); }
-        internal void duq()
+        internal void DialogResized(object? a, EventArgs b) { FitLabels(); }
+        internal void SavePng()
         {
             try
             {
@@ -180,50 +180,50 @@ internal sealed partial class MainForm : Form
             }
             catch (Exception x) { MessageBox.Show(dialog, x.Message, "QR – soubor nebyl potvrzen", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
-        internal void dur() { dialog.Close(); }
+        internal void CloseDialog() { dialog.Close(); }
     }
 
-    private sealed class ne
+    private sealed class UserEditor
     {
         public FlowLayoutPanel panel = null!; public TextBox first = null!; public TextBox last = null!; public TextBox mail = null!; public TextBox phone = null!; public TextBox note = null!;
-        public CheckBox active = null!; public MainForm duu = null!; public string path = null!; public UserProfile? original; public Form dialog = null!;
+        public CheckBox active = null!; public MainForm owner = null!; public string path = null!; public UserProfile? original; public Form dialog = null!;
 
-        internal TextBox duv(string caption, string value, bool multiline = false)
+        internal TextBox AddField(string caption, string value, bool multiline = false)
         {
             panel.Controls.Add(MainForm.Info(caption));
             var box = new TextBox { Width = 480, Text = value ?? "", Multiline = multiline, Height = multiline ? 85 : 27, ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None };
             panel.Controls.Add(box);
             return box;
         }
-        internal void duw()
+        internal void Save()
         {
             try
             {
                 var fields = UserRegistry.ValidateFields(new UserFields(first.Text, last.Text, mail.Text, phone.Text, note.Text, active.Checked));
-                duu.CheckUserWrite(path);
+                owner.CheckUserWrite(path);
                 // Confirmation is asked only when an active profile is being deactivated; No is
                 // the default button.
                 if (original is not null && original.Fields.Active && !fields.Active && MessageBox.Show(dialog, "Deaktivovat pracovníka? Historie zůstane zachována.", "EVIDENCE – potvrzení", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                var resolvedEmail = duu.ApproveEmail(path, fields, original?.Id, dialog);
+                var resolvedEmail = owner.ApproveEmail(path, fields, original?.Id, dialog);
                 // A null result stops the save with the dialog still open.
                 if (resolvedEmail is null) return;
                 // Write access is checked again after the prompts, because the modal dialogs can
                 // wait an unbounded time.
-                duu.CheckUserWrite(path);
+                owner.CheckUserWrite(path);
                 // The stored search and activity filter are reset before the list is rebuilt.
-                if (original is null) { duu.userSelected = UserRegistry.CreateProfile(path, duu.work.Backups, fields, resolvedEmail); duu.userQuery = ""; duu.userActivity = 0; }
-                else { UserRegistry.UpdateProfile(path, duu.work.Backups, original, fields, resolvedEmail); duu.userSelected = original.Id; }
-                dialog.DialogResult = DialogResult.OK; dialog.Close(); duu.QueueUserSync();
+                if (original is null) { owner.userSelected = UserRegistry.CreateProfile(path, owner.work.Backups, fields, resolvedEmail); owner.userQuery = ""; owner.userActivity = 0; }
+                else { UserRegistry.UpdateProfile(path, owner.work.Backups, original, fields, resolvedEmail); owner.userSelected = original.Id; }
+                dialog.DialogResult = DialogResult.OK; dialog.Close(); owner.QueueUserSync();
             }
             catch (Exception x) { MessageBox.Show(dialog, x.Message, "EVIDENCE – profil neuložen", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
-        internal void dux() { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); }
+        internal void Cancel() { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); }
         /// <summary>
         /// Width is the client width minus padding, scrollbar and 10 px, with a floor of 130.
         /// </summary>
-        internal void duy() { var w = Math.Max(130, panel.ClientSize.Width - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 10); foreach (var box in panel.Controls.OfType<TextBox>()) box.Width = w; foreach (var warning in panel.Controls.OfType<Label>()) warning.MaximumSize = new Size(w, 0); }
+        internal void FitFields() { var w = Math.Max(130, panel.ClientSize.Width - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 10); foreach (var box in panel.Controls.OfType<TextBox>()) box.Width = w; foreach (var warning in panel.Controls.OfType<Label>()) warning.MaximumSize = new Size(w, 0); }
 
-        internal void duz(object? a, EventArgs b) { duy(); }
+        internal void PanelResized(object? a, EventArgs b) { FitFields(); }
     }
 
     private sealed partial class AddressDialog

@@ -113,8 +113,8 @@ internal sealed partial class MainForm:Form
   var info=Info($"NUMER ID {profile.Id} | {profile.Fields.FirstName} {profile.Fields.LastName} | {(profile.Fields.Active?"Aktivní":"Neaktivní")} | Oprávnění: {PermissionBits.Summary(permissions.Mask)}");info.Dock=DockStyle.Top;
   var warning=Info("AKTIVAČNÍ QR – obsahuje tajný jednorázový klíč. Předej pouze danému pracovníkovi. Platnost do "+DateTimeOffset.FromUnixTimeSeconds(expires).ToLocalTime().ToString("dd.MM.yyyy HH:mm")+".");warning.Dock=DockStyle.Top;
   var preview=new PictureBox{Dock=DockStyle.Fill,BackColor=Color.White,SizeMode=PictureBoxSizeMode.Zoom,Image=image};
-  // The labels wrap to the dialog width (nc).
-  var wrap=new nc{dialog=dialog,info=info,warning=warning,profile=profile,bytes=bytes};dialog.ClientSizeChanged+=wrap.dup;wrap.duo();
+  // The labels wrap to the dialog width (UserQrDialog).
+  var wrap=new UserQrDialog{dialog=dialog,info=info,warning=warning,profile=profile,bytes=bytes};dialog.ClientSizeChanged+=wrap.DialogResized;wrap.FitLabels();
   // Saves exactly the bytes that were shown. The file name is the cleaned full name followed by
   // the ID.
   var bar=Bar();bar.Dock=DockStyle.Bottom;var save=ButtonOf("ULOŽIT PNG",()=>{using var saveDialog=new SaveFileDialog{Filter="PNG|*.png",FileName=$"{(profile.Fields.FirstName+" "+profile.Fields.LastName).Clean()} - {profile.Id}.png",OverwritePrompt=true};if(saveDialog.ShowDialog(dialog)==DialogResult.OK)File.WriteAllBytes(saveDialog.FileName,bytes);});
@@ -202,16 +202,16 @@ internal sealed partial class MainForm:Form
   var fields=original?.Fields??new UserFields("","",null,null,null,true);
   using(var dialog=new Form{Text=(original==null?"Nový uživatel":"Upravit uživatele")+" | EVIDENCE",Font=Font,StartPosition=FormStartPosition.CenterParent,Size=new Size(600,680),MinimumSize=new Size(380,330),AutoScaleMode=AutoScaleMode.Dpi,MinimizeBox=false,MaximizeBox=false})
   {
-   // The fields are validated, the duplicate e-mail is confirmed and the profile is saved by ne.
-   var e=new ne{duu=this,path=path,original=original,dialog=dialog,panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(12)}};
+   // The fields are validated, the duplicate e-mail is confirmed and the profile is saved by UserEditor.
+   var e=new UserEditor{owner=this,path=path,original=original,dialog=dialog,panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(12)}};
    e.panel.Controls.Add(Info("NUMER ID: "+(original?.Id??"Přidělí WIN při uložení")));
-   e.first=e.duv("Jméno *",fields.FirstName);e.last=e.duv("Příjmení *",fields.LastName);e.mail=e.duv("E-mail",fields.Email);e.phone=e.duv("Telefon",fields.Phone);e.note=e.duv("Poznámka ADMINA",fields.Note,true);
+   e.first=e.AddField("Jméno *",fields.FirstName);e.last=e.AddField("Příjmení *",fields.LastName);e.mail=e.AddField("E-mail",fields.Email);e.phone=e.AddField("Telefon",fields.Phone);e.note=e.AddField("Poznámka ADMINA",fields.Note,true);
    e.active=new CheckBox{Text="Aktivní uživatel",Checked=fields.Active,AutoSize=true};e.panel.Controls.Add(e.active);if(original==null)e.panel.Controls.Add(Info("Výchozí oprávnění: 0/9"));
    var bar=Bar();bar.Dock=DockStyle.Bottom;
-   var save=ButtonOf("ULOŽIT",e.duw);
-   var cancel=ButtonOf("ZRUŠIT",e.dux);
+   var save=ButtonOf("ULOŽIT",e.Save);
+   var cancel=ButtonOf("ZRUŠIT",e.Cancel);
    bar.Controls.Add(save);bar.Controls.Add(cancel);dialog.Controls.Add(e.panel);dialog.Controls.Add(bar);
-   e.panel.ClientSizeChanged+=e.duz;e.duy();
+   e.panel.ClientSizeChanged+=e.PanelResized;e.FitFields();
    dialog.AcceptButton=save;dialog.CancelButton=cancel;UiDesign.ShowDialog(dialog,this);
   }
  }
