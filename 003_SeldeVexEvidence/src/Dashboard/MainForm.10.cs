@@ -240,44 +240,44 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// Returns a choice only when exactly one row is selected.
         /// </summary>
-        internal ApprovalChoice? dvs() => grid.SelectedRows.Count == 1 ? grid.SelectedRows[0].Tag as ApprovalChoice : null;
+        internal ApprovalChoice? SelectedChoice() => grid.SelectedRows.Count == 1 ? grid.SelectedRows[0].Tag as ApprovalChoice : null;
 
         /// <summary>
         /// Saving needs no search running, results matching the latest input, exactly one address
         /// row, an operator and a non-blank reason.
         /// </summary>
-        internal void dvt() { save.Enabled = !searching && shownRevision == revision && dvs() is not null && op.SelectedIndex >= 0 && !string.IsNullOrWhiteSpace(reason.Text); }
-        internal void dvu()
+        internal void UpdateSaveButton() { save.Enabled = !searching && shownRevision == revision && SelectedChoice() is not null && op.SelectedIndex >= 0 && !string.IsNullOrWhiteSpace(reason.Text); }
+        internal void UpdateSelection()
         {
             // SingleOrDefault throws if two known locations share the selected key.
-            var selected = dvs(); var existing = selected is null ? null : known.SingleOrDefault(l => l.Id == selected.Key);
+            var selected = SelectedChoice(); var existing = selected is null ? null : known.SingleOrDefault(l => l.Id == selected.Key);
             // An address that is already a known location keeps its stored name and tolerance;
             // only a new one can be edited, with a default tolerance of 50.
             name.Enabled = tolerance.Enabled = selected is not null && existing is null;
             name.Text = existing?.Name ?? selected?.Address ?? "";
             tolerance.Text = existing?.ToleranceM.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? "50";
-            dvt();
+            UpdateSaveButton();
         }
 
-        internal void dvv(object? a, EventArgs b) { dvu(); }
-        internal void dvw(object? a, EventArgs b) { dvt(); }
-        internal void dvx(object? a, EventArgs b) { dvt(); }
+        internal void OnSelectionChanged(object? a, EventArgs b) { UpdateSelection(); }
+        internal void OnOperatorChanged(object? a, EventArgs b) { UpdateSaveButton(); }
+        internal void OnReasonChanged(object? a, EventArgs b) { UpdateSaveButton(); }
 
         /// <summary>
         /// A search starts with any non-blank ADM text, or at least two city characters after
         /// trimming: "Br" qualifies, " B " does not.
         /// </summary>
-        internal bool dvy() => adm.Text.Trim().Length > 0 || city.Text.Trim().Length >= 2;
-        internal void dvz()
+        internal bool CanSearch() => adm.Text.Trim().Length > 0 || city.Text.Trim().Length >= 2;
+        internal void InputChanged()
         {
             // Each input change bumps revision and sets shownRevision to -1, so results from an
             // older search never enable saving. Stopping and restarting the timer waits until
             // typing pauses.
-            revision++; shownRevision = -1; timer.Stop(); grid.Rows.Clear(); dvu();
-            if (dvy()) { info.Text = "Čekám na dokončení zadání…"; timer.Start(); }
+            revision++; shownRevision = -1; timer.Stop(); grid.Rows.Clear(); UpdateSelection();
+            if (CanSearch()) { info.Text = "Čekám na dokončení zadání…"; timer.Start(); }
             else info.Text = "Zadej nejméně dva znaky obce nebo ADM.";
         }
 
-        internal void dwa(object? a, EventArgs b) { dvz(); }
+        internal void OnInputChanged(object? a, EventArgs b) { InputChanged(); }
     }
 }

@@ -12,13 +12,13 @@ internal sealed partial class MainForm : Form
         internal async Task Search()
         {
             timer.Stop();
-            if (closed || searching || !dvy()) return;
+            if (closed || searching || !CanSearch()) return;
             int request = revision;
             // The control texts are read here on the UI thread, because the lambdas below run on
             // the thread pool.
             string localAdm = adm.Text, localCity = city.Text, localStreet = street.Text, localHouse = house.Text;
             searching = true;
-            dvt();
+            UpdateSaveButton();
             form.UseWaitCursor = true;
             info.Text = (session == null ? "Ověřuji SHA-256 lokálního RÚIAN a hledám…" : "Hledám v ověřeném RÚIAN…");
             try
@@ -60,10 +60,10 @@ internal sealed partial class MainForm : Form
             finally
             {
                 searching = false; form.UseWaitCursor = false;
-                dvt();
+                UpdateSaveButton();
                 // The guard at the top drops searches requested while one is running. If the input
                 // changed meanwhile, restart the timer so the newest text still gets searched.
-                if (request != revision && dvy() && !closed) timer.Start();
+                if (request != revision && CanSearch() && !closed) timer.Start();
             }
         }
 
@@ -90,7 +90,7 @@ internal sealed partial class MainForm : Form
                 // set only after a search completes with the latest revision, and an error sets it
                 // to -1.
                 if (searching || shownRevision != revision || session == null) throw new InvalidOperationException("Počkej na aktuální návrhy RÚIAN.");
-                var choice = dvs() ?? throw new InvalidOperationException("Vyber skutečnou adresu z RÚIAN.");
+                var choice = SelectedChoice() ?? throw new InvalidOperationException("Vyber skutečnou adresu z RÚIAN.");
                 if (op.SelectedIndex < 0 || string.IsNullOrWhiteSpace(reason.Text)) throw new InvalidOperationException("Vyber pracovníka a zadej důvod.");
                 // The tolerance is parsed in the current culture, so a decimal comma is expected
                 // on a Czech system. Bad text throws and is shown by the catch.

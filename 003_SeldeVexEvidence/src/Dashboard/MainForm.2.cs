@@ -53,7 +53,7 @@ internal sealed partial class MainForm : Form {
 		// pause (AddressDialog).
 		using System.Windows.Forms.Timer timer=new(){Interval=650};d.timer=timer;timer.Tick+=d.OnTimerTick;
 		d.save=ButtonOf("ULOŽIT ZMĚNU LOKALITY",()=>{});d.save.Enabled=false;d.save.Click+=d.OnSave;
-		d.grid.SelectionChanged+=d.dvv;d.op.SelectedIndexChanged+=d.dvw;d.reason.TextChanged+=d.dvx;foreach(TextBox box in new[]{d.city,d.street,d.house,d.adm})box.TextChanged+=d.dwa;
+		d.grid.SelectionChanged+=d.OnSelectionChanged;d.op.SelectedIndexChanged+=d.OnOperatorChanged;d.reason.TextChanged+=d.OnReasonChanged;foreach(TextBox box in new[]{d.city,d.street,d.house,d.adm})box.TextChanged+=d.OnInputChanged;
 		d.saved=d.known.Where(l=>l.Id.StartsWith("ADM:",StringComparison.Ordinal)).OrderBy(l=>l.Name).ToArray();
 		d.savedCombo=new(){DropDownStyle=ComboBoxStyle.DropDownList,Width=290};
 		foreach(var l in d.saved)d.savedCombo.Items.Add(l.Name+" — "+l.Address);d.savedCombo.SelectedIndex=-1;d.savedCombo.SelectedIndexChanged+=d.OnSavedSelected;
@@ -64,7 +64,7 @@ internal sealed partial class MainForm : Form {
 		form.FormClosing+=d.OnFormClosing;
 		FlowLayoutPanel buttons=Bar();buttons.Controls.Add(d.save);buttons.Controls.Add(ButtonOf("ZRUŠIT",d.Cancel));
 		form.Controls.Add(Section(d.grid,Heading($"{objectName} – {d.count} vybraných {(updateAsset?"lůžek":"GPS cílů")}"),current,Info($"Navázané inventurní skeny bez individuálního přiřazení: {d.shared}. Obec a ulice: prefix s českou diakritikou; ADM: přesný kód."),picker,searchBar,d.info,nameBar,opBar,buttons));
-		d.dvt();
+		d.UpdateSaveButton();
 		// A register session exists only if a search has run, and the save needs that session.
 		if(UiDesign.ShowDialog(form,this)!=DialogResult.OK||d.selectedAddress==null||d.session==null)return;
 		// Sync or update may have started while the dialog was open, so this is checked again
