@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
 {
     private sealed partial class UserHistoryView
     {
-        internal void RowDoubleClicked(object? a, DataGridViewCellEventArgs e)
+        internal void RowDoubleClicked(object? sender, DataGridViewCellEventArgs e)
         {
             // Ignores header clicks and rows without a history tag.
             if (e.RowIndex < 0 || grid.Rows[e.RowIndex].Tag is not UserHistoryRow row) return;
@@ -21,19 +21,19 @@ internal sealed partial class MainForm : Form
                 form.Controls.Add(text); UiDesign.ShowDialog(form, owner); }
             catch (Exception x) { MessageBox.Show(owner, "FAIL – detail: " + x.Message); }
         }
-        internal void IdChanged(object? a, EventArgs b) { LoadSelected(); }
-        internal void FromChanged(object? a, EventArgs b) { ApplyFilter(); }
-        internal void ToChanged(object? a, EventArgs b) { ApplyFilter(); }
-        internal void CodeChanged(object? a, EventArgs b) { ApplyFilter(); }
-        internal void OriginChanged(object? a, EventArgs b) { ApplyFilter(); }
-        internal void SearchChanged(object? a, EventArgs b) { ApplyFilter(); }
+        internal void IdChanged(object? sender, EventArgs e) { LoadSelected(); }
+        internal void FromChanged(object? sender, EventArgs e) { ApplyFilter(); }
+        internal void ToChanged(object? sender, EventArgs e) { ApplyFilter(); }
+        internal void CodeChanged(object? sender, EventArgs e) { ApplyFilter(); }
+        internal void OriginChanged(object? sender, EventArgs e) { ApplyFilter(); }
+        internal void SearchChanged(object? sender, EventArgs e) { ApplyFilter(); }
         /// <summary>
         /// The host is shown only outside audit mode and with at least 680×370 DPI-scaled pixels;
         /// otherwise the one-line count replaces it.
         /// </summary>
         internal void FitCounts() { var room = !audit && section.ClientSize.Width >= UiDesign.Px(680, section) && section.ClientSize.Height >= UiDesign.Px(370, section); host.Visible = room; countLine.Visible = !host.Visible; }
 
-        internal void SectionResized(object? a, EventArgs b) { FitCounts(); }
+        internal void SectionResized(object? sender, EventArgs e) { FitCounts(); }
     }
 
     private sealed class UsersPageView
@@ -91,7 +91,7 @@ internal sealed partial class MainForm : Form
             else if (tabs.SelectedTab == auditTab) audit.Item2(SelectedProfile()?.Id);
         }
 
-        internal void TabChanged(object? a, EventArgs b) { owner.userDetailOpen = tabs.SelectedTab == profileTab; RefreshHistoryTab(); }
+        internal void TabChanged(object? sender, EventArgs e) { owner.userDetailOpen = tabs.SelectedTab == profileTab; RefreshHistoryTab(); }
 
         internal void UpdateSelection()
         {
@@ -135,21 +135,21 @@ internal sealed partial class MainForm : Form
             finally { filtering = false; }
             UpdateSelection();      // one selection event can prove the final state as well
         }
-        internal void SelectionChanged(object? a, EventArgs b) { UpdateSelection(); }
+        internal void SelectionChanged(object? sender, EventArgs e) { UpdateSelection(); }
         /// <summary>
         /// Header double-clicks (RowIndex -1) and double-clicks without a single selection do not
         /// switch tabs.
         /// </summary>
-        internal void RowDoubleClicked(object? a, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && SelectedProfile() is not null) tabs.SelectedTab = profileTab; }
-        internal void SearchChanged(object? a, EventArgs b) { owner.userQuery = search.Text; FillGrid(); }
-        internal void ActivityChanged(object? a, EventArgs b) { owner.userActivity = activity.SelectedIndex; FillGrid(); }
+        internal void RowDoubleClicked(object? sender, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0 && SelectedProfile() is not null) tabs.SelectedTab = profileTab; }
+        internal void SearchChanged(object? sender, EventArgs e) { owner.userQuery = search.Text; FillGrid(); }
+        internal void ActivityChanged(object? sender, EventArgs e) { owner.userActivity = activity.SelectedIndex; FillGrid(); }
 
         /// <summary>
         /// Counts need at least 490×460 scaled pixels; below that the compact label is shown.
         /// </summary>
         internal void FitCounts() { var room = section.ClientSize.Width >= UiDesign.Px(490, section) && section.ClientSize.Height >= UiDesign.Px(460, section); counts.Visible = room; compact.Visible = !room; }
-        internal void SectionResized(object? a, EventArgs b) { FitCounts(); }
-        internal void SectionDpiChanged(object? a, EventArgs b) { FitCounts(); }
+        internal void SectionResized(object? sender, EventArgs e) { FitCounts(); }
+        internal void SectionDpiChanged(object? sender, EventArgs e) { FitCounts(); }
     }
 
     private sealed class UserQrDialog
@@ -162,7 +162,7 @@ internal sealed partial class MainForm : Form
         /// </summary>
         internal void FitLabels() { var w = Math.Max(100, dialog.ClientSize.Width - 16); warning.MaximumSize = info.MaximumSize = new Size(w, 0); }
 
-        internal void DialogResized(object? a, EventArgs b) { FitLabels(); }
+        internal void DialogResized(object? sender, EventArgs e) { FitLabels(); }
         internal void SavePng()
         {
             try
@@ -223,7 +223,7 @@ internal sealed partial class MainForm : Form
         /// </summary>
         internal void FitFields() { var w = Math.Max(130, panel.ClientSize.Width - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 10); foreach (var box in panel.Controls.OfType<TextBox>()) box.Width = w; foreach (var warning in panel.Controls.OfType<Label>()) warning.MaximumSize = new Size(w, 0); }
 
-        internal void PanelResized(object? a, EventArgs b) { FitFields(); }
+        internal void PanelResized(object? sender, EventArgs e) { FitFields(); }
     }
 
     private sealed partial class AddressDialog
@@ -259,9 +259,9 @@ internal sealed partial class MainForm : Form
             UpdateSaveButton();
         }
 
-        internal void OnSelectionChanged(object? a, EventArgs b) { UpdateSelection(); }
-        internal void OnOperatorChanged(object? a, EventArgs b) { UpdateSaveButton(); }
-        internal void OnReasonChanged(object? a, EventArgs b) { UpdateSaveButton(); }
+        internal void OnSelectionChanged(object? sender, EventArgs e) { UpdateSelection(); }
+        internal void OnOperatorChanged(object? sender, EventArgs e) { UpdateSaveButton(); }
+        internal void OnReasonChanged(object? sender, EventArgs e) { UpdateSaveButton(); }
 
         /// <summary>
         /// A search starts with any non-blank ADM text, or at least two city characters after
@@ -278,6 +278,6 @@ internal sealed partial class MainForm : Form
             else info.Text = "Zadej nejméně dva znaky obce nebo ADM.";
         }
 
-        internal void OnInputChanged(object? a, EventArgs b) { InputChanged(); }
+        internal void OnInputChanged(object? sender, EventArgs e) { InputChanged(); }
     }
 }
