@@ -354,10 +354,10 @@ internal sealed partial class MainForm : Form
             prev.Enabled = page > 0;
             // Pages hold 100 rows. With 250 rows, page 1 enables Next (200 < 250) and page 2 does
             // not (300 ≥ 250).
-            next.Enabled = (page + 1) * 100 < filtered.Length;
+            next.Enabled = (page + 1) * UserHistory.PageSize < filtered.Length;
             export.Enabled = loaded;
             // Ceiling division: 250 rows gives 3 pages, and 0 rows still shows page 1/1.
-            status.Text = $"NUMER ID {selected} | {filtered.Length} z {all.Length} záznamů | Strana {page + 1}/{Math.Max(1, (filtered.Length + 100 - 1) / 100)}"
+            status.Text = $"NUMER ID {selected} | {filtered.Length} z {all.Length} záznamů | Strana {page + 1}/{Math.Max(1, (filtered.Length + UserHistory.PageSize - 1) / UserHistory.PageSize)}"
                 + (filtered.Length == 0 ? " | Žádný odpovídající záznam" : "");
         }
 
@@ -477,7 +477,7 @@ internal sealed partial class MainForm : Form
 
         internal void NextPage()
         {
-            if ((page + 1) * 100 < filtered.Length) {
+            if ((page + 1) * UserHistory.PageSize < filtered.Length) {
                 page++;
                 Render();
             }
