@@ -605,7 +605,7 @@ internal sealed partial class MainForm : Form
             var x = byKey[(row.Gtin, row.Serial)];
             var effective = x.Effective.Where(openE09Filter ??= IsOpenE09).ToArray();
             // With no filtered effective events, the time and worker columns stay null.
-            latest.last = effective.Length == 0 ? null : (long?)effective.Max(e => e.At);
+            latest.last = effective.Length == 0 ? null : effective.Max(e => e.At);
             var worker = latest.last == null ? null : string.Join("; ",
                 effective.Where(latest.IsLatest).Select(EventWorker).Distinct(StringComparer.Ordinal));
             // The count is taken at the captured `now`, so all rows in one refresh use the same
