@@ -210,7 +210,7 @@ internal sealed partial class MainForm
         syncing = true; using CancellationTokenSource ct = new(); syncCancel = ct;
         try
         {
-            BeginSyncUi("MOBILE RELEASE"); using PostmanClient client = new(EasyKeys.ReadWin()); var state2 = await state.ReleaseMobileAsync(work, client, ct.Token); syncStatus = "MOBILE OPEN | " + state2.State.active_database_id;
+            BeginSyncUi("MOBILE RELEASE"); using PostmanClient client = new(EasyKeys.ReadWin()); var receipt = await state.ReleaseMobileAsync(work, client, ct.Token); syncStatus = "MOBILE OPEN | " + receipt.State.active_database_id;
             MessageBox.Show(this, syncStatus, "EVIDENCE – MOBILE RELEASE");
         }
         catch (Exception ex) { syncStatus = "MOBILE RELEASE STOP – " + ex.Message; MessageBox.Show(this, syncStatus, "EVIDENCE – STOP"); }
