@@ -497,7 +497,7 @@ internal sealed partial class MainForm : Form
 
         internal void ChooseSecondaryFolder()
         {
-            using var fd = new FolderBrowserDialog
+            var fd = new FolderBrowserDialog
             {
                 Description = "Vyber složku pro sekundární zálohy EVIDENCE",
                 UseDescriptionForTitle = true,
