@@ -145,13 +145,13 @@ namespace Evidence2
             {
                 SetQuery = $@"SELECT ID FROM {tmpTb1} WHERE Storno=0 AND col_StavZak NOT IN (2,7) ORDER BY Id;"
             };
-            // Starts the transaction that every later query and insert in the loop joins, so the
-            // whole run is committed or rolled back together.
-            DataTable tbZakazky = ddSQLite.ReturnDataTableTransaction();
-
             int pocetPridanych = 0;
             try
             {
+                // Starts the transaction that every later query and insert in the loop joins, so the
+                // whole run is committed or rolled back together.
+                DataTable tbZakazky = ddSQLite.ReturnDataTableTransaction();
+
                 for (int i1 = 0; i1 < tbZakazky.Rows.Count; i1++)
                 {
                     ddSQLite.SetQuery =

@@ -247,6 +247,11 @@ namespace Parts.Tests.OwnForm
             DataRow r = Query(@"SELECT P.col_VykresN, P.col_PorCisN, L.Id_Typ FROM tb_a_SpojTab L JOIN tb_b_Polozky P ON P.Id = L.Id_ZaznamuP
                 WHERE L.Id_Tabulky = 59 AND L.Id_ZaznamuT = 1 ORDER BY P.Id DESC").Rows[0];
             Assert.Equal($"VY-2|2|{(int)IdTypSpoj.polOvj}", string.Join("|", r.ItemArray));
+
+            // A source table without the order status column ends in its message, not in a crash.
+            Get<MyComboBox>(f, "cboT1").SelectedValue = "74;tb_b_Dily";
+            Run(opravit.PerformClick);
+            Assert.Contains("col_StavZak", messages.Last());
         }
 
         [Fact]
