@@ -1260,9 +1260,8 @@ namespace Ev
 					_sqliteTransaction = _sqliteConnection.BeginTransaction();
 					_sqliteCommand.Transaction = _sqliteTransaction;
 				}
+				_sqliteCommand.Parameters.Clear();
 
-				// Here the SQLite command's parameters are not cleared before adding. Parameters
-				// left from an earlier call stay on the shared command.
 				foreach (DictionaryEntry de in _parameters)
 				{
 					_sqliteCommand.Parameters.AddWithValue((string)de.Key, de.Value);
@@ -1483,6 +1482,7 @@ namespace Ev
 					_sqliteTransaction = _sqliteConnection.BeginTransaction();
 					_sqliteCommand.Transaction = _sqliteTransaction;
 				}
+				_sqliteCommand.Parameters.Clear();
 
 				foreach (DictionaryEntry de in _parameters)
 				{

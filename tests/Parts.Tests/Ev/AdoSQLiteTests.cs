@@ -61,6 +61,16 @@ namespace Parts.Tests.Ev
             Insert(a, "E", "5", "5", "5.1.2024", true);
             a.ConfirmTransaction();
             Assert.Equal("4", new AdoSQLite { SetQuery = "SELECT COUNT(*) FROM ZBOZI" }.ReturnOneValue());
+            // A transactional read binds only its own parameters, none left from the read before it.
+            foreach (Func<DataTable> read in new Func<DataTable>[] { a.ReturnDataTableTransaction, () => a.ReturnDataSetTransaction().Tables[0] })
+            {
+                a.SetQuery = "SELECT NAZEV FROM ZBOZI WHERE NAZEV = @NAZEV";
+                a.AddParameter("NAZEV", "D");
+                Assert.Single(read().Rows);
+                a.SetQuery = "SELECT NAZEV FROM ZBOZI WHERE @NAZEV = NAZEV";
+                Assert.ThrowsAny<Exception>(read);
+                a.RejectTransaction();
+            }
         }
 
         [Fact]
