@@ -104,7 +104,7 @@ INSERT INTO tb_b_Pracovnici (Id_Table, col_Jmeno, col_Sazba) VALUES (76, 'Jan No
 CREATE TABLE tb_b_Odd (Id INTEGER PRIMARY KEY, col_Odd TEXT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Odd (col_Odd) VALUES ('Statika');
 CREATE TABLE tb_b_CastZak (Id INTEGER PRIMARY KEY, col_Cast TEXT, col_Odd INT);
-INSERT INTO tb_b_CastZak (col_Cast, col_Odd) VALUES ('Výpočty (V1)', 1);
+INSERT INTO tb_b_CastZak (col_Cast, col_Odd) VALUES ('Výpočty (V1)', 1), ('Výkresy', 1);
 CREATE TABLE tb_b_Podetapa (Id INTEGER PRIMARY KEY, col_PodEtapa TEXT, Storno INT DEFAULT 0);
 INSERT INTO tb_b_Podetapa (col_PodEtapa) VALUES ('DPS');
 CREATE TABLE tb_b_VykazPrace (Id INTEGER PRIMARY KEY, Id_Table INT, col_Prijmeni INT, col_DatumV DATETIME, col_CisloZak INT, col_DelkaPrace REAL,
@@ -126,7 +126,7 @@ INSERT INTO tb_b_VykazPrace (Id_Table, col_Prijmeni, col_DatumV, col_DelkaPrace)
             return string.Join("\r\n", Row((0, "Výkaz práce")), Row(), string.Join("\t", hlavicka),
                 Row((1, "Jan Novák"), (2, "3.1." + Year), (17, "8")),
                 Row((1, "jan novák"), (2, "5.1." + Year), (4, "Most přes Svratku"), (16, "Výpočty"), (17, "7.5"), (18, "z-001"), (20, "DPS")),
-                Row((1, "Eva Malá"), (2, "6.1." + Year), (3, "statika"), (4, "Nová zakázka"), (16, "Výpočty"), (17, "4,5"))) + "\r\n";
+                Row((1, "Eva Malá"), (2, "6.1." + Year), (3, "statika"), (4, "Nová zakázka"), (16, "Výkresy"), (17, "4,5"))) + "\r\n";
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace OwnForm
                             if (dtZak.Rows.Count == 0)//chybí záznamy v tabulkách, to ho spíše nalezne
                             {
                                 ado.SetQuery = @"SELECT Id FROM tb_b_VykazPrace WHERE col_DatumV=@d  
-                                                    AND col_CisloZak IS NULL 
+                                                    AND (col_CisloZak IS NULL OR col_CisloZak = -1) 
                                                     AND  col_Prijmeni = (SELECT tb_b_Pracovnici.Id FROM tb_b_Pracovnici WHERE tb_b_Pracovnici.col_Jmeno=@jm COLLATE MYNOCASE );";
                             } else
                             {
@@ -215,9 +215,8 @@ namespace OwnForm
                                 {
                                     // The section caption is compared only up to its first "(",
                                     // e.g. "Statika (S1)" compares as "STATIKA"; a caption without
-                                    // "(" makes IndexOf return -1 and Substring throw, which rolls
-                                    // back the whole import.
-                                    string tx = dtOddC_.Rows[k][1].ToString().ToUpper().Substring(0,dtOddC_.Rows[k][1].ToString().IndexOf('(')).Trim();
+                                    // "(" is compared whole.
+                                    string tx = dtOddC_.Rows[k][1].ToString().ToUpper().Split('(')[0].Trim();
                                     if (DilCast.ToUpper() == tx.ToUpper())
                                     {
                                         pol = Int32.Parse(dtOddC_.Rows[k][0].ToString());
@@ -287,7 +286,7 @@ namespace OwnForm
                     }
                 }
                 // The transaction is committed only when at least one record was inserted;
-                // otherwise it is left unconfirmed.
+                // otherwise it is rolled back.
                 if (Ok > 0)
                 {
                     ado.ConfirmTransaction();
@@ -295,7 +294,7 @@ namespace OwnForm
                     this.DialogResult = DialogResult.OK;
                     this.Close();
                 }
-                else { MessageBox.Show("Žádné záznamy pro přidání", App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                else { ado.RejectTransaction(); MessageBox.Show("Žádné záznamy pro přidání", App.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information); }
             }
             catch (Exception ex)
             {

@@ -213,9 +213,9 @@ namespace Parts.Tests.OwnForm
         }
 
         [Theory]
-        [InlineData("Oddělení", 1)]
-        [InlineData("Bez oddělení", -1)]
-        public void WorkReportIsPreviewedAndImportedFromTheDate(string hlavicka, int oddeleniEvy)
+        [InlineData("Oddělení", 1, 2)]
+        [InlineData("Bez oddělení", -1, -1)]
+        public void WorkReportIsPreviewedAndImportedFromTheDate(string hlavicka, int oddeleniEvy, int castEvy)
         {
             Clipboard.SetText(ExampleData.Vykaz().Replace("Oddělení", hlavicka));
             using frm_Mirelia_VykazPrace f = new frm_Mirelia_VykazPrace();
@@ -230,8 +230,17 @@ namespace Parts.Tests.OwnForm
             var rows = Query(@"SELECT P.col_Jmeno, V.col_CisloZak, V.col_DelkaPrace, V.col_Oddeleni, V.col_Pol, V.col_PodE, V.col_Sazba
                 FROM tb_b_VykazPrace V JOIN tb_b_Pracovnici P ON P.Id = V.col_Prijmeni WHERE V.Id > 1 ORDER BY V.Id").Rows;
             // The report's "jan novák" is the existing Jan Novák, with his rate.
-            Assert.Equal(new[] { "Jan Novák|1|7,5|1|1|1|350", $"Eva Malá|-1|4,5|{oddeleniEvy}|{oddeleniEvy}|-1|" },
+            Assert.Equal(new[] { "Jan Novák|1|7,5|1|1|1|350", $"Eva Malá|-1|4,5|{oddeleniEvy}|{castEvy}|-1|" },
                 rows.Cast<DataRow>().Select(r => string.Join("|", r.ItemArray)));
+
+            // The same days again add nothing, and the database stays open for writing.
+            using frm_Mirelia_VykazPrace znovu = new frm_Mirelia_VykazPrace();
+            znovu.Show();
+            Get<MyDateTimePicker>(znovu, "dtpDatum").Value = new DateTime(DateTime.Today.Year, 1, 5);
+            Run(() => Get<MyButton>(znovu, "btnOK").PerformClick());
+            Assert.Equal(new[] { "Opravdu chcete načíst data?", "Žádné záznamy pro přidání" }, messages.Skip(2));
+            Assert.Equal(2L, Query("SELECT COUNT(*) FROM tb_b_VykazPrace WHERE Id > 1").Rows[0][0]);
+            new AdoSQLite { SetQuery = "UPDATE tb_b_Pracovnici SET col_Sazba = 360" }.ExecuteCommand();
         }
 
         [Fact]
