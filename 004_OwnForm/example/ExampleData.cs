@@ -85,7 +85,7 @@ INSERT INTO tb_b_Zmetkovitost (col_Skupina, col_Datum, col_Stroj, col_JmenoN, co
  (2, '{{St}} 00:00:00', 1, 1, 1, 180, 95, 0.5, 2, 1, 300, 118, 0.5, 3, 1, 420, 117, 0.5),
  (2, '{{Ct}} 00:00:00', 1, 2, 2, 50, 50, 0.5, 3, 2, 120, 68, 0.5, NULL, NULL, NULL, NULL, NULL),
  (2, '{{St}} 00:00:00', 2, 3, 2, 10, 10, 1, NULL, NULL, NULL, NULL, NULL, 2, 2, 40, 30, 1),
- (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
+ (2, '{{St2}} 00:00:00', 1, 1, 2, 160, 40, 0.5, 3, 2, 170, 30, 0.5, 1, 1, 180, 20, 0.5),
  (2, '{{Y-1}}-12-30 00:00:00', 3, 1, 2, 50, 45, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
  (2, '{{Ct}} 00:00:00', 3, 2, 2, 70, 60, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),
  (2, '{{Ct}} 00:00:00', 4, 2, 1, 30, 25, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL),

@@ -375,7 +375,7 @@ namespace OwnForm
                         wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 12].Value = dt2.Rows[i]["col_CisloDO"].ToString();                        
                         wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 13].Value = dt2.Rows[i]["col_O_Poc"].ToString().IsDouble2(0);
 
-                        if (dt2.Rows[i]["col_CisloDR"].ToString() != dt2.Rows[i]["col_CisloDN"].ToString())
+                        if (dt2.Rows[i]["col_CisloDO"].ToString() != dt2.Rows[i]["col_CisloDR"].ToString())
                         {
                             // ruzne dily
                             wsTyden.Cells[radekStroje + 2 + dayOfWeek, iRadekKontrolniData + 14].Value = 0;

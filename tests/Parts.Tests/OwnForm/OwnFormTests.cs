@@ -184,7 +184,8 @@ namespace Parts.Tests.OwnForm
                 new[] { "B1", "B3", "C8", "D8", "K8", "J8", "O8", "Q8", "P8", "V8" }.Select(a => w.Cells[a].Value));
             Assert.Equal(("Lis 2", "D-2", 40.0), (w.Cells["B13"].Value, w.Cells["O18"].Value, w.Cells["P18"].Value));
             Assert.Equal("IF(D18>0,D18-E18,0)", w.Cells["G18"].Formula);
-            Assert.Equal((160.0, 120.0), (ws[3].Cells["D8"].Value, ws[3].Cells["E8"].Value));
+            // The next Wednesday's Lis 1: R starts from N's count on the same part, O on another part from 0.
+            Assert.Equal((160.0, 120.0, 160.0, 0.0), (ws[3].Cells["D8"].Value, ws[3].Cells["E8"].Value, ws[3].Cells["K8"].Value, ws[3].Cells["Q8"].Value));
             // Each block's header has its own names; Lis 1 and Lis 3 carry December's count, Lis 4 (none before the year) starts at 0.
             Assert.Equal(new object[] { "Novák", "Dvořák", "Černý", "Černý", "Dvořák", "Dvořák", 100.0, 50.0, 0.0 },
                 new[] { "D3", "J3", "P3", "D13", "P13", "D33", "E8", "E29", "E39" }.Select(a => w.Cells[a].Value));
