@@ -144,7 +144,7 @@ namespace Quamenix
                     if (t.ToUpper().Contains(FN.VAR_U_ROLE.ToUpper()) && !a.IsExistsParameter(FN.VAR_U_ROLE))
                         a.AddParameter(FN.VAR_U_ROLE, App.Role);
                     if (t.ToUpper().Contains(FN.VAR_IDUSER.ToUpper()) && !a.IsExistsParameter(FN.VAR_IDUSER))
-                        a.AddParameter(FN.VAR_IDUSER, App.IdRole);
+                        a.AddParameter(FN.VAR_IDUSER, App.IdUser);
                 }
                 select = select + SQLexp.SQLexp1 + t + Qry.Ptrn_OrderBy + dt_TbDescription.Rows[0][FN.ORDERBY].ToString() + Qry.Ptrn_Order;
             }
