@@ -82,17 +82,11 @@ namespace BrisalioControls
         {
             SizeF textSize;
             string text = _dblValue.ToString(_format);
-            // Without a unit the base label paints base.Text, which holds the unformatted value,
-            // and Format is not applied. For example, 1234.5 with "N2" shows "1234.5", while with
-            // unit "kg" it shows "1,234.50 kg" (separators depend on culture).
+            // Without a unit the formatted value alone is painted. For example, 1234.5 with "N2"
+            // shows "1,234.50", and with unit "kg" "1,234.50 kg" (separators depend on culture).
             if (_jednotka != "")
             {
                 text += " " + _jednotka;
-            }
-            else
-            {
-                base.OnPaint(e);
-                return;
             }
 
             textSize = e.Graphics.MeasureString(text, Font);

@@ -167,6 +167,18 @@ namespace Parts.Tests.Controls
             Assert.Equal("1,234.50 kg", l.DisplayValue);
             l.Text = "x";
             Assert.Equal("1234.5", l.Text);
+            // Without a unit the value is still painted in its format.
+            Assert.NotEqual(Pixels(new MyLabel { Size = new Size(100, 20), DblValue = 1234.5, Format = "N1" }),
+                Pixels(new MyLabel { Size = new Size(100, 20), DblValue = 1234.5, Format = "N2" }));
+        }
+
+        static string Pixels(Control c)
+        {
+            using (var b = new Bitmap(c.Width, c.Height))
+            {
+                c.DrawToBitmap(b, new Rectangle(Point.Empty, c.Size));
+                return string.Join(",", Enumerable.Range(0, b.Width * b.Height).Select(i => b.GetPixel(i % b.Width, i / b.Width).ToArgb()));
+            }
         }
 
         [Fact]
