@@ -26,9 +26,9 @@ namespace OwnForm
                 DataTable POBJCount;
                 POBJCount = ado.ReturnDataTable();
 
-                // One server connection is reused for every row in the loop. Its query text is set
-                // again on each pass.
-                Ado ado2 = new Ado("db-server.example", "<db-user>", "<db-password>", "live_app");
+                // One server connection, named by AppSettings' SQL server settings, is reused for
+                // every row in the loop. Its query text is set again on each pass.
+                Ado ado2 = new Ado(AppSettings.SQL_DataSource, AppSettings.SQL_UID, AppSettings.SQL_PWD, AppSettings.SQL_Database);
                 DataTable POBJRow;
 
                 for (int i = 0; i < POBJCount.Rows.Count; i++)
@@ -80,7 +80,7 @@ namespace OwnForm
                     // Drawing and work-order data are fetched separately from the purchase-order
                     // data. This step runs even when the purchase-order lookup found no single
                     // match.
-                    Ado ado3 = new Ado("db-server.example", "<db-user>", "<db-password>", "live_app");
+                    Ado ado3 = new Ado(AppSettings.SQL_DataSource, AppSettings.SQL_UID, AppSettings.SQL_PWD, AppSettings.SQL_Database);
                     string VPquery = "SELECT VP_Popis, VP_Hmotnost, VP_Vykres, vykres_pozice FROM ST_Ev_Koop_VP WHERE VP=@VP AND pripona = @P";
 
                     ado3.AddParameter("@VP", POBJCount.Rows[i]["col_VykPrikaz"].ToString());
@@ -129,7 +129,7 @@ namespace OwnForm
                 ado.AddParameter("@Id", id);
                 DataTable POBJCount = ado.ReturnDataTable();
 
-                Ado ado2 = new Ado("db-server.example", "<db-user>", "<db-password>", "live_app");
+                Ado ado2 = new Ado(AppSettings.SQL_DataSource, AppSettings.SQL_UID, AppSettings.SQL_PWD, AppSettings.SQL_Database);
                 DataTable POBJRow;
 
                 for (int i = 0; i < POBJCount.Rows.Count; i++)
